@@ -332,10 +332,10 @@ namespace TameMate
 
                 System.Text.StringBuilder ub = new System.Text.StringBuilder(128);
                 ub.Append("\n").Append(SupremeTierEngine.GetTierBadge(ch));
-                string tierAttrs = SupremeTierEngine.GetTierAttributesSummary(ch);
-                if (!string.IsNullOrEmpty(tierAttrs))
+                string untamedTierAttrs = SupremeTierEngine.GetTierAttributesSummary(ch);
+                if (!string.IsNullOrEmpty(untamedTierAttrs))
                 {
-                    ub.Append("\n").Append(tierAttrs);
+                    ub.Append("\n").Append(untamedTierAttrs);
                 }
                 
                 string tameReason;

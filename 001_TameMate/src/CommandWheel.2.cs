@@ -5,6 +5,7 @@ using UnityEngine;
 
 namespace TameMate
 {
+#if TAMEMATE_SUPERSEDED // older CommandWheel (CommandWheel.cs builds); the hotbar patches below build
     internal sealed class CommandWheel : MonoBehaviour
     {
         /// <summary>
@@ -774,6 +775,7 @@ namespace TameMate
     {
         private static void Postfix(ref bool __result) { if (CommandWheel.IsOpen || TameMateGuidebook.IsOpen) { __result = false; } }
     }
+#endif
     [HarmonyPatch(typeof(Player), "UseHotbarItem")]
     internal static class Player_UseHotbarItem_WheelPatch
     {

@@ -78,7 +78,7 @@ namespace TameMate
             {
                 float bonus = Mathf.Min(50f, cooked * 0.2f);
                 RoutineNotificationPolicy.MessageExceptRoutineTopLeft(player, MessageHud.MessageType.Center,
-                    $"🍳 ¡Maestría Culinaria! {cooked} platos cocinados (+{bonus:F0}% duración de comida).");
+                    $"🍳 ¡Maestría Culinaria! {cooked} platos cocinados (+{bonus:F0}% duración de comida).", 0, null, false);
             }
         }
 

@@ -49,7 +49,7 @@ namespace TameMate
                         view.GetZDO().Set(CompanionState.HomeKey, point);
                     var cmd = (CompanionOrder)Mathf.Clamp(order, 0, 6);
                     if (cmd == CompanionOrder.Follow ||
-                        cmd == CompanionOrder.StayPut ||
+                        cmd == CompanionOrder.Stay ||
                         cmd == CompanionOrder.MoveTo ||
                         cmd == CompanionOrder.Home)
                         ClearCombat(c);
@@ -257,7 +257,7 @@ namespace TameMate
             }
             else
             {
-                zdo.Set(CompanionState.OrderKey, (int)CompanionOrder.StayPut, false);
+                zdo.Set(CompanionState.OrderKey, (int)CompanionOrder.Stay, false);
                 zdo.Set(CompanionState.TargetKey, c.transform.position);
                 zdo.Set(CompanionState.CommandActiveKey, 1, false);
             }

@@ -28,12 +28,14 @@ namespace TameMate
         Supreme
     }
 
+#if TAMEMATE_SUPERSEDED // MountWeightClass builds in MountedExperience.cs
     internal enum MountWeightClass
     {
         Agile,
         Standard,
         Heavy
     }
+#endif
 
     internal enum WorldSeason
     {

@@ -341,16 +341,16 @@ namespace TameMate
             // — Elixir Cataclísmico Infundido (Apex → Cataclysmic) —
             if (prefabName == ElementalElixirPrefab || itemName == ModLanguage.Text("Elixir Cataclísmico Infundido"))
             {
-                // Accepts tiers from Apex up to, but not including, Elemental. The result is
+                // Accepts tiers from Apex up to, but not including, Cataclysmic. The result is
                 // Cataclysmic.
-                if (tier >= CreatureTier.Apex && tier < CreatureTier.Elemental)
+                if (tier >= CreatureTier.Apex && tier < CreatureTier.Cataclysmic)
                 {
                     player.GetInventory()?.RemoveItem(item, 1);
                     ApplyEvolution(target, CreatureTier.Cataclysmic,
                         ModLanguage.Text("Tier Cataclísmico Elemental (+25% Daño Elemental)"));
                     return true;
                 }
-                if (tier >= CreatureTier.Elemental)
+                if (tier >= CreatureTier.Cataclysmic)
                 {
                     player.Message(MessageHud.MessageType.Center, ModLanguage.Text("Esta criatura ya posee mutación elemental."));
                     return true;
@@ -484,7 +484,7 @@ namespace TameMate
                 return ModLanguage.Text("\n<color=#FF8800>[E] Consumir Elixir de Ascensión Apex para evolucionar</color>");
             }
 
-            if (tier < CreatureTier.Elemental && s_hasElementalElixir)
+            if (tier < CreatureTier.Cataclysmic && s_hasElementalElixir)
             {
                 return ModLanguage.Text("\n<color=#FF3300>[E] Consumir Elixir Cataclísmico para mutar a Elemental</color>");
             }

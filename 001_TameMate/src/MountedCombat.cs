@@ -1,7 +1,7 @@
 using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
-using TameMate.Systems.Progression;
+using CreatureTier = TameMate.CreatureTier;
 namespace TameMate
 {
     // Mounted attacks cost configurable saddle stamina and respect cooldowns.
@@ -288,7 +288,7 @@ namespace TameMate
                 {
                     string localized = Localization.instance != null ? Localization.instance.Localize(hoverName) : hoverName;
                     RoutineNotificationPolicy.MessageExceptRoutineTopLeft(player,
-                        MessageHud.MessageType.TopLeft, $"Recolectado: {localized} (x{hits})");
+                        MessageHud.MessageType.TopLeft, $"Recolectado: {localized} (x{hits})", 0, null, false);
                 }
                 // The short cooldown is set only when something was gathered, so an empty click
                 // can be retried at once.
@@ -349,7 +349,7 @@ namespace TameMate
             float range = Mathf.Max(2.8f, radius * 1.5f);
 
             // --- Tier & size scaling ---
-            Systems.Progression.CreatureTier tier = SupremeTierEngine.GetTier(mount);
+            CreatureTier tier = SupremeTierEngine.GetTier(mount);
             // Each tier above the first adds 20%, e.g. tier value 3 gives 1.4; tier value 1 leaves
             // the base values.
             float tierMultiplier = 1.0f + ((int)tier - 1) * 0.20f;

@@ -653,10 +653,10 @@ namespace TameMate
             if (reanimated)
             {
                 // Mantener nivel y marcar como no-muerto Tier Undead definitivo
-                reanimated.SetLevel(SpecialTiers.PreserveLevel(victim.GetLevel(), 1));
+                reanimated.SetLevel(SpecialTiers.PreserveLevel(victim.GetLevel(), 1, int.MaxValue));
                 SpecialTiers.CopyReanimated(reanimated, (int)CreatureTier.Undead, victim);
                 SetUndead(reanimated, true);
-                SupremeTierEngine.EnsureTierHealthAndScale(reanimated, adjustCurrent: true);
+                SupremeTierEngine.EnsureTierHealthAndScale(reanimated, forceUpdate: true);
                 TierVisualAura.Ensure(reanimated)?.RefreshVisuals();
 
                 // Instanciar efecto de cadáveres necróticos / invocación
@@ -787,13 +787,13 @@ namespace TameMate
 
             // Verificar y consumir 1 Elixir Undead
             var inv = p.GetInventory();
-            if (inv == null || !RevisionRuntime.HasInventoryPrefab(inv, "TM_Elixir_Undead"))
+            if (inv == null || !RevisionRuntime.HasInventoryPrefab(inv, "TM_Elixir_Undead", false))
             {
                 return false; // Pocion no encontrada
             }
             // The elixir is consumed before the revival, so the revival itself has no failure path
             // left after this call.
-            SpecialTiers.ConsumePrefab(inv, "TM_Elixir_Undead");
+            SpecialTiers.ConsumePrefab(inv, "TM_Elixir_Undead", 1, 0, false);
 
             // Evaluar reanimación conservando su Tier original y subiendo a Tier 11 (No-Muerto)
             CreatureTier origTier = (CreatureTier)Math.Max((int)SupremeTierEngine.GetTier(companion), 0);
@@ -822,7 +822,7 @@ namespace TameMate
             }
 
             // Reescalar vida máxima y curar
-            SupremeTierEngine.EnsureTierHealthAndScale(companion, adjustCurrent: true);
+            SupremeTierEngine.EnsureTierHealthAndScale(companion, forceUpdate: true);
             companion.Heal(companion.GetMaxHealth(), true);
 
             // Aplicar efecto visual necro

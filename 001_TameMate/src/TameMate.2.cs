@@ -550,7 +550,7 @@ namespace TameMate
             }
 
             // 5. MINIMUM DAMAGE FLOOR
-            if (isBoss || (int)tier >= (int)CreatureTier.Veteran)
+            if (isBoss || (int)tier >= (int)CreatureTier.Apex)
             {
                 // The configured floor is kept within 0.15..0.60 before the skill bonus is added.
                 float baseFloorPct = Mathf.Clamp(TameMateConfig.MinimumDamageFloorPercent.Value, 0.15f, 0.60f);

@@ -330,7 +330,7 @@ namespace TameMate
                             GameObject dropped = UnityEngine.Object.Instantiate(__instance.m_itemPrefab, __instance.transform.position + Vector3.up * 0.4f, Quaternion.identity);
                             ItemDrop droppedItem = dropped.GetComponent<ItemDrop>();
                             if (droppedItem != null && droppedItem.m_itemData != null) droppedItem.m_itemData.m_stack = 1;
-                            RoutineNotificationPolicy.MessageExceptRoutineTopLeft(player, MessageHud.MessageType.TopLeft, "<color=#55FF88>🌾 ¡Cosecha Abundante (+1)!</color>");
+                            RoutineNotificationPolicy.MessageExceptRoutineTopLeft(player, MessageHud.MessageType.TopLeft, "<color=#55FF88>🌾 ¡Cosecha Abundante (+1)!</color>", 0, null, false);
                         }
                     }
                 }

@@ -28,7 +28,7 @@ internal sealed class TameMateCommand : ConsoleCommand
             // nothing changes.
             if (args.Length > 1 && DifficultyManager.TryParseDifficulty(args[1], out GameDifficulty difficulty))
             {
-                DifficultyManager.SetDifficulty(difficulty, applyGameplaySettings: true);
+                DifficultyManager.SetDifficulty(difficulty, notifyPlayer: true);
                 Print(ModLanguage.Text("Dificultad global cambiada a: ") + DifficultyManager.GetDisplayName(difficulty, false) + " — " + DifficultyManager.GetSummaryDescription(difficulty, false));
             }
             else

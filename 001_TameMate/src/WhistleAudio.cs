@@ -69,7 +69,7 @@ namespace TameMate
             if (Vector3.SqrMagnitude(Player.m_localPlayer.transform.position - position) > radius * radius) return;
             // Remote values are clamped into the WhistleKind range so an unknown kind cannot index
             // a clip that does not exist.
-            Play(position, (WhistleKind)Mathf.Clamp(kind, 0, 5));
+            Play(position, (WhistleKind)Mathf.Clamp(kind, 0, (int)WhistleKind.Unequip));
         }
 
         private void Play(Vector3 position, WhistleKind kind)
@@ -120,6 +120,12 @@ namespace TameMate
                 // Two high bursts with low gaps between them: high for t<0.42 and for 0.55<t<0.9.
                 case WhistleKind.Attack: return t < 0.42f || (t > 0.55f && t < 0.9f) ? 2050f : 850f;
                 case WhistleKind.Regroup: return 1250f + Mathf.Sin(t * Mathf.PI * 6f) * 430f;
+                // One short drop that ends low: a sharp "halt".
+                case WhistleKind.Stop: return t < 0.5f ? 1900f : 700f;
+                // Confirm rises in two steps; Equip sweeps up and Unequip down, both with a light trill.
+                case WhistleKind.Confirm: return t < 0.5f ? 1200f : 1800f;
+                case WhistleKind.Equip: return Mathf.Lerp(900f, 1600f, t) + Mathf.Sin(t * Mathf.PI * 4f) * 120f;
+                case WhistleKind.Unequip: return Mathf.Lerp(1600f, 900f, t) + Mathf.Sin(t * Mathf.PI * 4f) * 120f;
                 default: return 1350f + Mathf.Sin(t * Mathf.PI * 2f) * 180f;
             }
         }

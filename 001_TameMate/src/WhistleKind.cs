@@ -3,7 +3,7 @@ using UnityEngine;
 namespace TameMate
 {
     /// <summary>
-    /// OnWhistle clamps to 0..5, so a kind added after Regroup needs that bound raised.
+    /// OnWhistle clamps to 0..Unequip, so a kind added after Unequip needs that bound raised.
     /// </summary>
     internal enum WhistleKind
     {
@@ -12,6 +12,10 @@ namespace TameMate
         Stay,
         Move,
         Attack,
-        Regroup
+        Regroup,
+        Stop,
+        Confirm,
+        Equip,
+        Unequip
     }
 }

@@ -498,6 +498,7 @@ namespace TameMate.SoldaVia
     }
 }
 
+#if TAMEMATE_SUPERSEDED // RevisionPolicy: equal copy builds in RevisionRuntime.cs (README)
 namespace TameMate.SoldaVia
 {
     public static class RevisionPolicy
@@ -530,3 +531,4 @@ namespace TameMate.SoldaVia
         public static float SpawnInterval(float original,float multiplier){if(original<=0f)return original;return Math.Max(Math.Min(8f,original),original/Math.Max(1f,multiplier));}
     }
 }
+#endif

@@ -56,6 +56,7 @@ public static int Requirement(int raw,int maximum,bool cat,bool undead)=>Math.Ma
 /// </summary>
 public static float Stat(float original,int tier,bool undead,bool tamed,float scale,int kind){if(tier!=9&&!undead)return original;float v=original;if(tier==9){float m=kind==0?(tamed?2.40f:3f):kind==1?(tamed?1.92f:2.40f):kind==2?(tamed?.28f:.35f):(tamed?1.20f:1.25f);v=m;}if(undead){float m=kind==0?v*(tamed?1.35f:1.50f):kind==1?v*(tamed?1.25f:1.35f):kind==2?Math.Min(.70f,v+(tamed?.08f:.10f)):v*(tamed?1.06f:1.08f);v=m;}if(!tamed&&kind<3)v=kind==2?Math.Min(.70f,v*Math.Max(1,scale)):1+(v-1)*Math.Max(1,scale);return v;}}
 
+#if TAMEMATE_SUPERSEDED // older copies of SpecialTierFeature.cs classes, out of the build (README)
 public static class SpecialTiers{
 static readonly int SavedTier=StringExtensionMethods.GetStableHashCode("TM_070_BaseTier");static readonly int SavedEvent=StringExtensionMethods.GetStableHashCode("TM_070_CataclysmEvent");
 static readonly int LegacyOverride=StringExtensionMethods.GetStableHashCode("tm_tier_override");
@@ -277,4 +278,5 @@ internal static class TamedBossHudCreation
         return !TamedBossEncounter.IsCompanionBoss(c);
     }
 }
+#endif
 }

@@ -3,7 +3,7 @@ namespace GP044 { public enum Channel { Combat, Peaceful }
  /// None is zero, so an unset field reads as None.
  /// </summary>
  public enum Transaction { None, Requested, Accepted, Rejected, Confirmed, Reconcile }
- public enum Source { Direct, Projectile, Deferred }
+ public enum Source { Direct, Projectile, Deferred, Melee }
  public struct DecisionEvidence { public Token Token; public bool Accepted; public long CooldownUntil; }
  public struct CommitEvidence { public Token Token; public long Receipt; }
  /// <summary>

@@ -33,7 +33,7 @@ namespace TameMate
             }
 
             var r = def.GetRank(local);
-            if (r < MasteryRank.Master)
+            if (r < MasteryRank.Maestro)
             {
                 if (activeRadarPins.Count > 0) ClearRadarPins();
                 return;
@@ -52,7 +52,7 @@ namespace TameMate
             ClearRadarPins();
 
             // Radar scan radius
-            float radarRadius = (r >= MasteryRank.Legend) ? 50f : 30f;
+            float radarRadius = (r >= MasteryRank.GranMaestro) ? 50f : 30f;
 
             List<Character> chars = Character.GetAllCharacters();
             int count = 0;
@@ -70,7 +70,7 @@ namespace TameMate
                 if (dist > radarRadius) continue;
 
                 string label = c.GetHoverName();
-                if (r >= MasteryRank.Legend)
+                if (r >= MasteryRank.GranMaestro)
                 {
                     // At Legend rank, highlight elite/boss-level (level >= 2) with star mark
                     if (c.GetLevel() >= 2 || c.IsBoss())

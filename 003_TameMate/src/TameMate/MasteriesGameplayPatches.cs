@@ -186,7 +186,7 @@ namespace TameMate
             if (attacker != null && attacker.IsTamed() && MasteriesSystem.HasMastery(local, MasteryId.BeastKing)) {
                 MasteryDefinition bkDef;
                 MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastKing, out bkDef);
-                MasteryRank bkRank = bkDef != null ? bkDef.GetRank(local) : MasteryRank.None;
+                MasteryRank bkRank = bkDef != null ? bkDef.GetRank(local) : MasteryRank.Locked;
 
                 // Any rank not matched below keeps the 1.02 base: Iniciado, or None when the
                 // catalog lacks the entry.
@@ -194,7 +194,7 @@ namespace TameMate
                 if (bkRank == MasteryRank.Veterano) { dmgMult = 1.04f; }
                 else if (bkRank == MasteryRank.Experto) { dmgMult = 1.07f; }
                 else if (bkRank == MasteryRank.Maestro) { dmgMult = 1.10f; }
-                else if (bkRank >= MasteryRank.Gran_Maestro) { dmgMult = 1.15f; }
+                else if (bkRank >= MasteryRank.GranMaestro) { dmgMult = 1.15f; }
 
                 // Only physical types are scaled. The Storm Beasts frost and poison added next are
                 // never multiplied. Example at Maestro: 40 slash becomes 44.
@@ -207,7 +207,7 @@ namespace TameMate
             if (attacker != null && attacker.IsTamed() && MasteriesSystem.HasMastery(local, MasteryId.StormBeasts)) {
                 MasteryDefinition sbDef;
                 MasteriesSystem.Catalog.TryGetValue(MasteryId.StormBeasts, out sbDef);
-                MasteryRank sbRank = sbDef != null ? sbDef.GetRank(local) : MasteryRank.None;
+                MasteryRank sbRank = sbDef != null ? sbDef.GetRank(local) : MasteryRank.Locked;
                 // The flat bonus starts at Maestro. Stagger immunity, further down, needs only the
                 // mastery.
                 if (sbRank >= MasteryRank.Maestro) {
@@ -245,7 +245,7 @@ namespace TameMate
                         if (apexRank == MasteryRank.Veterano) { apexMult = 1.02f; }
                         else if (apexRank == MasteryRank.Experto) { apexMult = 1.03f; }
                         else if (apexRank == MasteryRank.Maestro) { apexMult = 1.05f; }
-                        else if (apexRank >= MasteryRank.Gran_Maestro) { apexMult = 1.07f; }
+                        else if (apexRank >= MasteryRank.GranMaestro) { apexMult = 1.07f; }
 
                         // Example at Maestro: 100 pierce becomes 105. Only physical types are
                         // scaled.
@@ -270,7 +270,7 @@ namespace TameMate
                     
                     MasteryDefinition shamanDef;
                     MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastShaman, out shamanDef);
-                    MasteryRank shamanRank = shamanDef != null ? shamanDef.GetRank(local) : MasteryRank.None;
+                    MasteryRank shamanRank = shamanDef != null ? shamanDef.GetRank(local) : MasteryRank.Locked;
 
                     // Iniciado, or an unmatched rank, gives 1 stamina and no Eitr.
                     float staRecovery = 1f;
@@ -283,7 +283,7 @@ namespace TameMate
                     } else if (shamanRank == MasteryRank.Maestro) {
                         staRecovery = 4f;
                         eitrRecovery = 2f;
-                    } else if (shamanRank >= MasteryRank.Gran_Maestro) {
+                    } else if (shamanRank >= MasteryRank.GranMaestro) {
                         staRecovery = 5f;
                         eitrRecovery = 3f;
                     }
@@ -419,17 +419,17 @@ namespace TameMate
                 {
                     MasteryDefinition fbDef;
                     MasteriesSystem.Catalog.TryGetValue(MasteryId.FeralBastion, out fbDef);
-                    MasteryRank fbRank = fbDef != null ? fbDef.GetRank(local) : MasteryRank.None;
+                    MasteryRank fbRank = fbDef != null ? fbDef.GetRank(local) : MasteryRank.Locked;
 
                     // Iniciado keeps 1.0, so the reduction starts at Veterano.
                     float resistMult = 1.0f;
                     if (fbRank == MasteryRank.Veterano) resistMult = 0.98f;
                     else if (fbRank == MasteryRank.Experto) resistMult = 0.97f;
                     else if (fbRank == MasteryRank.Maestro) resistMult = 0.95f;
-                    else if (fbRank >= MasteryRank.Gran_Maestro) resistMult = 0.93f;
+                    else if (fbRank >= MasteryRank.GranMaestro) resistMult = 0.93f;
 
                     // Gran Maestro 15% extra DR under 30% health
-                    if (fbRank >= MasteryRank.Gran_Maestro && (__instance.GetHealth() / __instance.GetMaxHealth()) < 0.30f)
+                    if (fbRank >= MasteryRank.GranMaestro && (__instance.GetHealth() / __instance.GetMaxHealth()) < 0.30f)
                     {
                         // Together with 0.93 this gives about 0.79: 100 blunt becomes 79. Health
                         // is read before this hit lands.
@@ -466,7 +466,7 @@ namespace TameMate
                             // The player and every companion share one cooldown timestamp, so one
                             // save blocks all others until it expires (600 s at Gran Maestro, 900
                             // s at Maestro).
-                            float cooldownSec = shRank >= MasteryRank.Gran_Maestro ? 10f * 60f : 15f * 60f; // 10 or 15 minutes cooldown
+                            float cooldownSec = shRank >= MasteryRank.GranMaestro ? 10f * 60f : 15f * 60f; // 10 or 15 minutes cooldown
                             float currentHp = __instance.GetHealth();
                             float incomingDmg = hit.GetTotalDamage();
 
@@ -560,12 +560,12 @@ namespace TameMate
                         if (Time.time - bkLastHeal >= 15f) {
                             MasteryDefinition bkDef;
                             MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastKing, out bkDef);
-                            MasteryRank bkRank = bkDef != null ? bkDef.GetRank(local) : MasteryRank.None;
+                            MasteryRank bkRank = bkDef != null ? bkDef.GetRank(local) : MasteryRank.Locked;
 
                             // Iniciado gives 0, and with no heal the cooldown timestamp is left
                             // untouched.
                             float healPct = 0f;
-                            if (bkRank >= MasteryRank.Gran_Maestro) healPct = 0.04f;
+                            if (bkRank >= MasteryRank.GranMaestro) healPct = 0.04f;
                             else if (bkRank >= MasteryRank.Maestro) healPct = 0.03f;
                             else if (bkRank >= MasteryRank.Experto) healPct = 0.02f;
                             else if (bkRank >= MasteryRank.Veterano) healPct = 0.01f;
@@ -829,12 +829,12 @@ namespace TameMate
                 if (MasteriesSystem.HasMastery(__instance, MasteryId.GrandCavalier)) {
                     MasteryDefinition gcDef;
                     MasteriesSystem.Catalog.TryGetValue(MasteryId.GrandCavalier, out gcDef);
-                    MasteryRank gcRank = gcDef != null ? gcDef.GetRank(__instance) : MasteryRank.None;
+                    MasteryRank gcRank = gcDef != null ? gcDef.GetRank(__instance) : MasteryRank.Locked;
                     float reduction = 0.95f;
                     if (gcRank == MasteryRank.Veterano) reduction = 0.90f;
                     else if (gcRank == MasteryRank.Experto) reduction = 0.85f;
                     else if (gcRank == MasteryRank.Maestro) reduction = 0.80f;
-                    else if (gcRank >= MasteryRank.Gran_Maestro) reduction = 0.75f;
+                    else if (gcRank >= MasteryRank.GranMaestro) reduction = 0.75f;
 
                     // Example at Maestro: a 20 stamina cost becomes 16. Iniciado still gets 5%
                     // off.
@@ -853,7 +853,7 @@ namespace TameMate
             {
                 MasteryDefinition gcDef;
                 MasteriesSystem.Catalog.TryGetValue(MasteryId.GrandCavalier, out gcDef);
-                MasteryRank gcRank = gcDef != null ? gcDef.GetRank(__instance) : MasteryRank.None;
+                MasteryRank gcRank = gcDef != null ? gcDef.GetRank(__instance) : MasteryRank.Locked;
                 // From Experto the player is never encumbered while attached, whatever the carried
                 // weight.
                 if (gcRank >= MasteryRank.Experto) {
@@ -873,13 +873,13 @@ namespace TameMate
                 if (MasteriesSystem.HasMastery(local, MasteryId.MasterTamer)) {
                     MasteryDefinition mtDef;
                     MasteriesSystem.Catalog.TryGetValue(MasteryId.MasterTamer, out mtDef);
-                    MasteryRank mtRank = mtDef != null ? mtDef.GetRank(local) : MasteryRank.None;
+                    MasteryRank mtRank = mtDef != null ? mtDef.GetRank(local) : MasteryRank.Locked;
 
                     float mult = 1.03f;
                     if (mtRank == MasteryRank.Veterano) mult = 1.05f;
                     else if (mtRank == MasteryRank.Experto) mult = 1.07f;
                     else if (mtRank == MasteryRank.Maestro) mult = 1.10f;
-                    else if (mtRank >= MasteryRank.Gran_Maestro) mult = 1.12f;
+                    else if (mtRank >= MasteryRank.GranMaestro) mult = 1.12f;
 
                     // Example at Maestro: a 1.0 s tick counts as 1.1 s toward taming.
                     time *= mult;
@@ -1021,7 +1021,7 @@ namespace TameMate
                 {
                     MasteryRank apRank = apexDef.GetRank(__instance);
                     float bonusStealth = 0f;
-                    if (apRank >= MasteryRank.Gran_Maestro) bonusStealth = 0.15f; // 15% Gran Maestro
+                    if (apRank >= MasteryRank.GranMaestro) bonusStealth = 0.15f; // 15% Gran Maestro
                     else if (apRank >= MasteryRank.Maestro) bonusStealth = 0.10f; // 10% Maestro
                     else if (apRank >= MasteryRank.Experto) bonusStealth = 0.08f; // 8% Experto
                     else if (apRank >= MasteryRank.Veterano) bonusStealth = 0.05f; // 5% Veterano
@@ -1053,7 +1053,7 @@ namespace TameMate
                 {
                     MasteryRank apRank = apexDef.GetRank(pChar);
                     float noiseFactor = 0f;
-                    if (apRank >= MasteryRank.Gran_Maestro) noiseFactor = 0.15f;
+                    if (apRank >= MasteryRank.GranMaestro) noiseFactor = 0.15f;
                     else if (apRank >= MasteryRank.Maestro) noiseFactor = 0.10f;
                     else if (apRank >= MasteryRank.Experto) noiseFactor = 0.08f;
                     else if (apRank >= MasteryRank.Veterano) noiseFactor = 0.05f;
@@ -1122,7 +1122,7 @@ namespace TameMate
             if (MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastShaman, out var shamanDef))
             {
                 MasteryRank current = shamanDef.GetRank(local);
-                if (current < MasteryRank.Gran_Maestro)
+                if (current < MasteryRank.GranMaestro)
                 {
                     MasteryRank next = current + 1;
                     // The hint shows only when the next rank is Veterano, Experto or Maestro, that
@@ -1150,7 +1150,7 @@ namespace TameMate
                     MasteryRank current = shamanDef.GetRank(userPlayer);
                     // This also attempts the ritual toward Gran Maestro when the player is at
                     // Maestro.
-                    if (current < MasteryRank.Gran_Maestro)
+                    if (current < MasteryRank.GranMaestro)
                     {
                         MasteryRank next = current + 1;
                         string resultMsg;

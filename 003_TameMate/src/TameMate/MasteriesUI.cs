@@ -667,7 +667,7 @@ namespace TameMate
                 MasteryRankInfo nextInfo = def.GetNextRankInfo(player);
                 int progress = def.GetProgress(player);
                 
-                if (rank == MasteryRank.Desconocido)
+                if (rank == MasteryRank.Locked)
                 {
                     MasteryRankInfo iniciado = def.Ranks.ContainsKey(MasteryRank.Iniciado) ? def.Ranks[MasteryRank.Iniciado] : null;
                     // The target falls back to 25 when the definition has no Iniciado rank entry.

@@ -1,4 +1,3 @@
-using ValheimRPG;
 using System;
 using UnityEngine;
 

@@ -521,7 +521,7 @@ namespace TameMate.Lineages
                 out message,
                 out absoluteBackupPath);
 
-            if (backupStatus != WriteOnceBackupStatus.CreatedNew && backupStatus != WriteOnceBackupStatus.AlreadyExistsVerified)
+            if (backupStatus != WriteOnceBackupStatus.CreatedNewVerified && backupStatus != WriteOnceBackupStatus.AlreadyExistsVerified)
             {
                 statusMessage = "Fallo crítico al crear/verificar el respaldo Write-Once legacy_origin: " + absoluteBackupPath;
                 return false;
@@ -855,8 +855,8 @@ namespace TameMate.Lineages
                 return false;
             }
 
-            // The guarded path ends at RolledBackToLegacy and the synthetic one at RolledBack.
-            journal.State = guardedWriter != null ? RitualJournalState.RolledBackToLegacy : RitualJournalState.RolledBack;
+            // The guarded path ends at RecoveredToLegacy and the synthetic one at RolledBackInMemory.
+            journal.State = guardedWriter != null ? RitualJournalState.RecoveredToLegacy : RitualJournalState.RolledBackInMemory;
             if (guardedWriter != null)
             {
                 journal.PostStateSha256 = restoredSnapshot.ComputeSessionIndependentContentSha256();

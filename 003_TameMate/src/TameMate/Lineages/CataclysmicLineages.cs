@@ -206,8 +206,8 @@ namespace TameMate.Lineages
             // Recovery is the one action still allowed while the session is quarantined.
             if (quarantined && action != RitualOperation.Recovery) { reason = "Sesión en cuarentena; solo diagnóstico/recuperación explícita."; return false; }
             CataclysmicClassification classification = CataclysmicStateReader.Classify(target);
-            if (action == RitualOperation.NewHarmonization && classification != CataclysmicClassification.LegacyAmbiguous && classification != CataclysmicClassification.LegacyAmbiguousUndead) { reason = "La armonización solo acepta LegacyAmbiguous o LegacyAmbiguousUndead."; return false; }
-            if (action == RitualOperation.NewHarmonization && target.GetInt(CataclysmicStateReader.RitualTxStateKey, 0) != 0) { reason = "Existe una transacción pendiente en el ZDO; bloquear y revisar recuperación."; return false; }
+            if (action == RitualOperation.Harmonize && classification != CataclysmicClassification.LegacyAmbiguous && classification != CataclysmicClassification.LegacyAmbiguousUndead) { reason = "La armonización solo acepta LegacyAmbiguous o LegacyAmbiguousUndead."; return false; }
+            if (action == RitualOperation.Harmonize && target.GetInt(CataclysmicStateReader.RitualTxStateKey, 0) != 0) { reason = "Existe una transacción pendiente en el ZDO; bloquear y revisar recuperación."; return false; }
             // Recovery has no classification requirement here. Rollback needs a companion that is
             // already DecoupledCataclysmic.
             if (action == RitualOperation.Rollback && classification != CataclysmicClassification.DecoupledCataclysmic) { reason = "Rollback requiere una armonización existente."; return false; }
@@ -227,10 +227,10 @@ namespace TameMate.Lineages
                 // A journal that fails verification or names another prefab blocks every action,
                 // and it is left untouched on disk.
                 if (existing == null || !existing.VerifyIntegrity() || existing.PrefabHash != context.PrefabHash) { reason = "Journal corrupto o contradictorio; bloqueado sin reemplazarlo."; return false; }
-                if (action == RitualOperation.NewHarmonization) { reason = "Ya existe un journal; revisar persistencia/recuperación antes de otra armonización."; return false; }
+                if (action == RitualOperation.Harmonize) { reason = "Ya existe un journal; revisar persistencia/recuperación antes de otra armonización."; return false; }
                 if (action == RitualOperation.Rollback && existing.State != RitualJournalState.CommittedInMemory) { reason = "Journal interrumpido o no confirmado para rollback; requiere revisión de recuperación."; return false; }
             }
-            else if (action != RitualOperation.NewHarmonization) { reason = "No existe journal de transacción para revertir/recuperar."; return false; }
+            else if (action != RitualOperation.Harmonize) { reason = "No existe journal de transacción para revertir/recuperar."; return false; }
             reason = null; return true;
         }
         internal bool Prepare(RitualOperation action, int tier, out string ticketId, out string reason)
@@ -242,11 +242,11 @@ namespace TameMate.Lineages
             // Tier 9 is the Legacy origin that the backup must prove (see Preconditions), so a
             // harmonization may only move to 1..8 or 10. For example, 9 and 11 are rejected, while
             // 8 and 10 pass.
-            if (action == RitualOperation.NewHarmonization && (tier < 1 || tier > 10 || tier == 9)) { reason = "Tier biológico inválido (1..8 o 10)."; return false; }
+            if (action == RitualOperation.Harmonize && (tier < 1 || tier > 10 || tier == 9)) { reason = "Tier biológico inválido (1..8 o 10)."; return false; }
             // Rollback and Recovery tickets always target tier 9, so their Confirm must pass
             // confirmedTier 9.
-            PendingRitualTicket ticket = CataclysmicHarmonizationRitual.PrepareHarmonizationTicket(target, action == RitualOperation.NewHarmonization ? tier : 9, context.RequestingPlayerId, context.WorldUid, context.PrefabHash, target.NativeBaseHealth, target.HasAuthority);
-            if (action == RitualOperation.NewHarmonization && (ticket == null || !ticket.SimulationReport.IsValid)) { reason = ticket == null ? "Prepare no disponible." : ticket.SimulationReport.ErrorMessage; return false; }
+            PendingRitualTicket ticket = CataclysmicHarmonizationRitual.PrepareHarmonizationTicket(target, action == RitualOperation.Harmonize ? tier : 9, context.RequestingPlayerId, context.WorldUid, context.PrefabHash, target.NativeBaseHealth, target.HasAuthority);
+            if (action == RitualOperation.Harmonize && (ticket == null || !ticket.SimulationReport.IsValid)) { reason = ticket == null ? "Prepare no disponible." : ticket.SimulationReport.ErrorMessage; return false; }
             pending = ticket; operation = action; ticketId = ticket.TicketId; reason = "Preparado sin escrituras. Confirmar explícitamente el ticket y tier antes de 60 s."; return true;
         }
         internal bool Confirm(string ticketId, int confirmedTier, string playerId, bool explicitConfirmation, out string reason)
@@ -279,7 +279,7 @@ namespace TameMate.Lineages
             {
                 transactionWriter.Begin();
                 bool committed;
-                if (operation == RitualOperation.NewHarmonization)
+                if (operation == RitualOperation.Harmonize)
                 {
                     committed = CataclysmicHarmonizationRitual.BackupAndCommit(transactionWriter, ticket, confirmedTier, playerId, context.WorldReaders, context.Scope, true, out reason);
                 }

@@ -753,14 +753,14 @@ namespace TameMate.Lineages
                     ? "Subsystem error: Advanced configurator is disabled due to initialization failure."
                     : "Error de subsistema: El configurador avanzado está deshabilitado por fallo de inicialización.";
                 s_statusType = MessageType.Error;
-                return CoordinatorResult.Fail(CoordinatorStatus.InvalidRequest, s_statusMessage);
+                return CoordinatorResult.Fail(CoordinatorStatus.InvalidRequest, s_statusMessage, null);
             }
 
             if (s_stagedProfile == null)
             {
                 s_statusMessage = ModLanguage.IsEnglish ? "No staged profile to apply." : "No hay perfil preparado para aplicar.";
                 s_statusType = MessageType.Error;
-                return CoordinatorResult.Fail(CoordinatorStatus.InvalidRequest, s_statusMessage);
+                return CoordinatorResult.Fail(CoordinatorStatus.InvalidRequest, s_statusMessage, null);
             }
 
             // Authority is checked again here even though the Apply button is already disabled
@@ -776,7 +776,7 @@ namespace TameMate.Lineages
                 return CoordinatorResult.Fail(CoordinatorStatus.Unauthorized, s_statusMessage, s_resolvedState);
             }
 
-            CoordinatorResult result = DifficultyCoordinator.ApplyConfiguration(s_stagedProfile, applyToLevelSettings: true);
+            CoordinatorResult result = DifficultyCoordinator.ApplyConfiguration(s_stagedProfile, rollbackOnPartialFailure: true);
 
             if (result.Success)
             {
@@ -2183,7 +2183,7 @@ namespace TameMate.Lineages
                 GUI.color = new Color(1.0f, 0.85f, 0.35f);
                 GUILayout.Label(ModLanguage.IsEnglish ? "[Custom]" : "[Personalizado]", s_labelStyle, GUILayout.Width(110f));
             }
-            else if (origin == ValueOrigin.BasePreset)
+            else if (origin == ValueOrigin.InheritedFromPreset)
             {
                 GUI.color = new Color(0.65f, 0.85f, 1.0f);
                 GUILayout.Label(ModLanguage.IsEnglish ? "[Base Preset]" : "[Preset Base]", s_labelStyle, GUILayout.Width(110f));

@@ -182,7 +182,7 @@ namespace TameMate.Lineages
             try
             {
                 DifficultyPreset active = DifficultyCoordinator.GetActivePreset();
-                __result = active;
+                __result = (GameDifficulty)active;
                 return false;
             }
             catch

@@ -965,7 +965,7 @@ namespace TameMate.Lineages
         public static CoordinatorResult ApplyConfiguration(WorldDifficultyProfile profile, bool rollbackOnPartialFailure = true)
         {
             if (profile == null)
-                return CoordinatorResult.Fail(CoordinatorStatus.InvalidRequest, "Perfil nulo");
+                return CoordinatorResult.Fail(CoordinatorStatus.InvalidRequest, "Perfil nulo", null);
 
             if (!VanillaWorldAdapter.HasAuthority() ||
                 !StarLevelSystemAdapter.HasAuthority() ||
@@ -1439,7 +1439,7 @@ namespace TameMate.Lineages
                         else { rbSuccess = false; failureReasons.Add("Fallo al revertir EpicLootAdapter"); }
                     }
 
-                    CoordinatorStatus status = rbSuccess ? CoordinatorStatus.FailureWithRollback : CoordinatorStatus.PartialFailureUnrecovered;
+                    CoordinatorStatus status = rbSuccess ? CoordinatorStatus.PartialFailureRecovered : CoordinatorStatus.PartialFailureUnrecovered;
                     return CoordinatorResult.Fail(
                         status,
                         string.Format("Transacción abortada: {0}", ex.Message),

@@ -256,7 +256,7 @@ namespace TameMate.Lineages
             // Character arguments and return void, so the stack stays balanced after the operand
             // swap.
             MethodInfo adapter = AccessTools.Method(typeof(CompanionSaddlebagsSync),
-                nameof(CompanionSaddlebagsSync.AuthorizedReanimationTransfer));
+                "AuthorizedReanimationTransfer");
             int deliverySites = 0;
             foreach (var code in codes)
             {
@@ -321,11 +321,11 @@ namespace TameMate.Lineages
             // Delivery scope hooks wrap exactly this reanimation attempt;
             // without all three the patch is not installed.
             MethodInfo beginScope = AccessTools.Method(typeof(CompanionSaddlebagsSync),
-                nameof(CompanionSaddlebagsSync.BeginDeliveryReanimationScope));
+                "BeginDeliveryReanimationScope");
             MethodInfo completeScope = AccessTools.Method(typeof(CompanionSaddlebagsSync),
-                nameof(CompanionSaddlebagsSync.CompleteDeliveryReanimationScope));
+                "CompleteDeliveryReanimationScope");
             MethodInfo endScope = AccessTools.Method(typeof(CompanionSaddlebagsSync),
-                nameof(CompanionSaddlebagsSync.EndDeliveryReanimationScope));
+                "EndDeliveryReanimationScope");
             // Unlike the lookups above, this throws to the caller, because the transfer adapter
             // relies on the scope these hooks open and close.
             if (beginScope == null || completeScope == null || endScope == null)

@@ -92,7 +92,7 @@ namespace TameMate.Lineages
             {
                 // If this throws, the badge method and both delegates stay unbound, and the HUD
                 // shows 0% and no time.
-                TameMate.SoldaVia.ChestFoodQuery.Initialize();
+                TameMate.Lineages.ChestFoodQuery.Initialize();
 
                 // Binding reflection caché para métodos del core
                 Type seType = Type.GetType("TameMate.SupremeTierEngine, TameMate");
@@ -305,8 +305,8 @@ namespace TameMate.Lineages
                 ChestFoodName = string.IsNullOrEmpty(chestFoodName)
                     ? (TameMate.SoldaVia.ModLanguage.IsEnglish ? "No food in chests" : "Sin comida en cofres")
                     : chestFoodName,
-                ChestFeedingRange = TameMate.SoldaVia.ChestFoodQuery.Range,
-                ChestFeedingEnabled = TameMate.SoldaVia.ChestFoodQuery.Enabled(c)
+                ChestFeedingRange = TameMate.Lineages.ChestFoodQuery.Range,
+                ChestFeedingEnabled = TameMate.Lineages.ChestFoodQuery.Enabled(c)
             };
         }
 
@@ -322,9 +322,9 @@ namespace TameMate.Lineages
             if (c == null) return;
 
             int cid = c.GetInstanceID();
-            float currentRange = TameMate.SoldaVia.ChestFoodQuery.Range;
-            bool enabled = TameMate.SoldaVia.ChestFoodQuery.Enabled(c);
-            bool onlyFood = TameMate.SoldaVia.ChestFoodQuery.OnlyFoodChests;
+            float currentRange = TameMate.Lineages.ChestFoodQuery.Range;
+            bool enabled = TameMate.Lineages.ChestFoodQuery.Enabled(c);
+            bool onlyFood = TameMate.Lineages.ChestFoodQuery.OnlyFoodChests;
 
             // Si ya escaneamos esta misma criatura hace menos de 2s y no han cambiado configuraciones
             if (cid == s_lastScannedCreatureId && Time.time - s_lastChestScanTime < 2f &&
@@ -344,7 +344,7 @@ namespace TameMate.Lineages
             // Consulta de comida en cofres
             Container unusedContainer;
             ItemDrop.ItemData unusedItem;
-            totalCount = TameMate.SoldaVia.ChestFoodQuery.Find(c, false, out unusedContainer, out unusedItem, out sampleName);
+            totalCount = TameMate.Lineages.ChestFoodQuery.Find(c, false, out unusedContainer, out unusedItem, out sampleName);
 
             // Localizar nombre del item si se encontró comida
             if (!string.IsNullOrEmpty(sampleName) && Localization.instance != null)

@@ -6,7 +6,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using UnityEngine;
-using ValheimRPG;
 
 namespace TameMate.Lineages
 {
@@ -514,7 +513,7 @@ namespace TameMate.Lineages
                     }
                 }
                 string ticket;
-                var operation = sub == "prepare" ? RitualOperation.Wake : sub == "prepare-rollback" ? RitualOperation.Rollback : RitualOperation.Recovery;
+                var operation = sub == "prepare" ? RitualOperation.Harmonize : sub == "prepare-rollback" ? RitualOperation.Rollback : RitualOperation.Recovery;
                 session.Prepare(operation, tier, out ticket, out message);
                 // A null ticket means none was issued, and the session's message is left as is.
                 if (ticket != null) message = message + " Ticket=" + ticket + " Tier=" + tier;

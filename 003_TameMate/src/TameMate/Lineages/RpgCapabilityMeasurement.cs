@@ -33,7 +33,7 @@ namespace TameMate.Lineages
                 RawValue = raw,
                 NormalizedValue = Mathf.Clamp01(normalized),
                 Unit = unit ?? string.Empty,
-                Status = raw == 0f ? CapabilityStatus.ValidZero : CapabilityStatus.Valid,
+                Status = raw == 0f ? CapabilityStatus.Zero : CapabilityStatus.Valid,
                 ProviderId = providerId ?? "Unknown",
                 SourceDetail = detail ?? string.Empty,
                 ErrorMessage = string.Empty

@@ -488,7 +488,7 @@ namespace TameMate.Lineages
                     // FlexibleSpace between them. At 1108 each column is 531.84 pixels.
                     GUILayout.BeginVertical(GUILayout.Width(GetWindowContentWidth() * 0.48f));
                     GUILayout.Label(RpgCodexLocalization.IsSpanish ? "<b>Arquetipo Primario (Líder):</b>" : "<b>Primary Archetype (Lead):</b>", s_labelStyle);
-                    RpgArchetypeId prim = profile != null ? profile.PrimaryArchetype : RpgArchetypeId.Unknown;
+                    RpgArchetypeId prim = profile != null ? profile.PrimaryArchetype : RpgArchetypeId.Neutral;
                     float primAff = profile != null ? profile.PrimaryAffinity : 0f;
                     DrawProgressBar(RpgCodexLocalization.GetArchetypeName(prim), primAff, new Color(0.85f, 0.70f, 0.25f), string.Format("{0:P0}", primAff), 22f);
                     GUILayout.EndVertical();
@@ -497,12 +497,12 @@ namespace TameMate.Lineages
 
                     GUILayout.BeginVertical(GUILayout.Width(GetWindowContentWidth() * 0.48f));
                     GUILayout.Label(RpgCodexLocalization.IsSpanish ? "<b>Arquetipo Secundario:</b>" : "<b>Secondary Archetype:</b>", s_labelStyle);
-                    RpgArchetypeId sec = profile != null ? profile.SecondaryArchetype : RpgArchetypeId.Unknown;
+                    RpgArchetypeId sec = profile != null ? profile.SecondaryArchetype : RpgArchetypeId.Neutral;
                     float secAff = profile != null ? profile.SecondaryAffinity : 0f;
-                    Color secColor = sec != RpgArchetypeId.Unknown ? new Color(0.40f, 0.70f, 0.95f) : new Color(0.45f, 0.45f, 0.45f);
+                    Color secColor = sec != RpgArchetypeId.Neutral ? new Color(0.40f, 0.70f, 0.95f) : new Color(0.45f, 0.45f, 0.45f);
                     // With no secondary archetype the bar is still drawn, in grey, but its text
                     // reads "N/A".
-                    DrawProgressBar(RpgCodexLocalization.GetArchetypeName(sec), secAff, secColor, sec != RpgArchetypeId.Unknown ? string.Format("{0:P0}", secAff) : "N/A", 22f);
+                    DrawProgressBar(RpgCodexLocalization.GetArchetypeName(sec), secAff, secColor, sec != RpgArchetypeId.Neutral ? string.Format("{0:P0}", secAff) : "N/A", 22f);
                     GUILayout.EndVertical();
                 }
                 GUILayout.EndHorizontal();

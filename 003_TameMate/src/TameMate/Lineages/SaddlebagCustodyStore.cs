@@ -41,7 +41,7 @@ namespace TameMate.Lineages {
 		/// </summary>
 		internal SaddlebagCustodyRecovery Initialize(){RequireWorker();if(initialized)return Recovery();if(initializationAttempted)throw new InvalidOperationException("Initialization failed; use a new coordinator for recovery.");initializationAttempted=true;try{return InitializeCore();}catch{if(lease!=null){lease.Dispose();lease=null;}if(pathSession!=null){pathSession.Dispose();pathSession=null;}throw;}}
 		private SaddlebagCustodyRecovery InitializeCore(){if(pathRequest!=null){pathSession=SaddlebagCustodyPathSession.Open(pathRequest,world,unityThread);root=pathSession.WorldDirectory;compactNames=pathSession.Layout==SaddlebagCustodyDirectoryLayout.CompactBase32;readOnly=pathSession.ReadOnly;}
-			SaddlebagCustodyPaths.WorldBudget(root,compactNames?SaddlebagCustodyDirectoryLayout.CompactBase32:SaddlebagCustodyDirectoryLayout.LegacyPreviewCompatibility,readOnly);
+			SaddlebagCustodyPaths.WorldBudget(root,compactNames?SaddlebagCustodyDirectoryLayout.CompactBase32:SaddlebagCustodyDirectoryLayout.LegacyHex,readOnly);
 			// Every existing ancestor is checked for reparse points before the root is created or
 			// used.
 			DirectoryInfo a=new DirectoryInfo(root);while(a!=null){if(a.Exists)NoLink(a.FullName);a=a.Parent;}
@@ -82,7 +82,7 @@ namespace TameMate.Lineages {
 		/// Non-reconciled records are reported here but do not set blocked. The returned array is a
 		/// copy of the current heads.
 		/// </summary>
-		internal SaddlebagCustodyRecovery Recovery(){if(!initialized)throw new InvalidOperationException("Initialize custody first.");var list=new List<string>(issues);foreach(var r in latest.Values)if(r.State!=SaddlebagCustodyState.RECONCILED)list.Add(r.Intent.OperationId+": "+r.State+"; no automatic delivery; reconciliation required.");var all=new SaddlebagCustodyRecord[latest.Count];latest.Values.CopyTo(all,0);return new SaddlebagCustodyRecovery(all,list.ToArray(),blocked,root,compactNames?SaddlebagCustodyDirectoryLayout.CompactBase32:SaddlebagCustodyDirectoryLayout.LegacyPreviewCompatibility,readOnly);}
+		internal SaddlebagCustodyRecovery Recovery(){if(!initialized)throw new InvalidOperationException("Initialize custody first.");var list=new List<string>(issues);foreach(var r in latest.Values)if(r.State!=SaddlebagCustodyState.RECONCILED)list.Add(r.Intent.OperationId+": "+r.State+"; no automatic delivery; reconciliation required.");var all=new SaddlebagCustodyRecord[latest.Count];latest.Values.CopyTo(all,0);return new SaddlebagCustodyRecovery(all,list.ToArray(),blocked,root,compactNames?SaddlebagCustodyDirectoryLayout.CompactBase32:SaddlebagCustodyDirectoryLayout.LegacyHex,readOnly);}
 		/// <summary>
 		/// A repeat Prepare for the same slot and identical intent returns the existing record
 		/// after re-checking it on disk. Any other intent in that slot is refused.
