@@ -13,24 +13,17 @@ namespace UnityEngine
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
     public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
     public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
-    public enum TextClipping { Overflow, Clip }
 
     public sealed class Event
     {
         public static Event current { get; internal set; } = new Event { type = EventType.Repaint };
         public EventType type { get; set; }
-        public EventType rawType => type;
         public KeyCode keyCode { get; set; }
-        public char character { get; set; }
         public Vector2 mousePosition { get; set; }
         public Vector2 delta { get; set; }
         public int button { get; set; }
         public bool shift { get; set; }
         public bool control { get; set; }
-        public bool alt { get; set; }
-        public bool command { get; set; }
-        public bool isKey => type == EventType.KeyDown || type == EventType.KeyUp;
-        public bool isMouse => type == EventType.MouseDown || type == EventType.MouseUp || type == EventType.MouseDrag || type == EventType.MouseMove;
         public void Use() { type = EventType.Used; }
     }
 
@@ -44,41 +37,31 @@ namespace UnityEngine
     [Serializable]
     public class GUIStyle
     {
-        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState(), active = new GUIStyleState(), focused = new GUIStyleState();
-        public GUIStyleState onNormal = new GUIStyleState(), onHover = new GUIStyleState(), onActive = new GUIStyleState(), onFocused = new GUIStyleState();
-        public RectOffset padding = new RectOffset(), margin = new RectOffset(), border = new RectOffset();
+        public GUIStyleState normal = new GUIStyleState(), hover = new GUIStyleState();
+        public RectOffset padding = new RectOffset();
         public Font font;
         public int fontSize;
         public FontStyle fontStyle;
         public TextAnchor alignment;
-        public bool wordWrap, richText = true, stretchWidth = true, stretchHeight;
-        public float fixedWidth, fixedHeight;
-        public TextClipping clipping;
-        public string name = "";
+        public bool wordWrap, richText = true;
 
         public GUIStyle() { }
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            normal = Copy(other.normal); hover = Copy(other.hover); active = Copy(other.active); focused = Copy(other.focused);
-            onNormal = Copy(other.onNormal); onHover = Copy(other.onHover); onActive = Copy(other.onActive); onFocused = Copy(other.onFocused);
+            normal = Copy(other.normal); hover = Copy(other.hover);
             padding = new RectOffset(other.padding.left, other.padding.right, other.padding.top, other.padding.bottom);
-            margin = new RectOffset(other.margin.left, other.margin.right, other.margin.top, other.margin.bottom);
-            border = new RectOffset(other.border.left, other.border.right, other.border.top, other.border.bottom);
             font = other.font; fontSize = other.fontSize; fontStyle = other.fontStyle; alignment = other.alignment;
-            wordWrap = other.wordWrap; richText = other.richText; stretchWidth = other.stretchWidth; stretchHeight = other.stretchHeight;
-            fixedWidth = other.fixedWidth; fixedHeight = other.fixedHeight; clipping = other.clipping; name = other.name;
+            wordWrap = other.wordWrap; richText = other.richText;
         }
         static GUIStyleState Copy(GUIStyleState s) => new GUIStyleState { background = s.background, textColor = s.textColor };
 
         public static GUIStyle none => new GUIStyle();
-        public static implicit operator GUIStyle(string styleName) => GUI.skin.GetStyle(styleName);
 
         float LineHeight => (fontSize > 0 ? fontSize : 13) * 1.3f;
         /// <summary>Height of the content at the given width: lines (wrapped at ~0.55 em per character) times the line height, plus padding.</summary>
         public float CalcHeight(GUIContent content, float width)
         {
-            if (fixedHeight > 0f) return fixedHeight;
             string text = GUI.StripTags(content?.text ?? "");
             float charW = (fontSize > 0 ? fontSize : 13) * 0.55f;
             int perLine = Math.Max(1, (int)((width - padding.horizontal) / charW));
@@ -86,63 +69,30 @@ namespace UnityEngine
             foreach (var l in text.Split('\n')) lines += wordWrap ? Math.Max(1, (l.Length + perLine - 1) / perLine) : 1;
             return Math.Max(1, lines) * LineHeight + padding.vertical;
         }
-        public Vector2 CalcSize(GUIContent content)
-        {
-            string text = GUI.StripTags(content?.text ?? "");
-            int longest = text.Split('\n').Max(l => l.Length);
-            int lines = text.Split('\n').Length;
-            return new Vector2(longest * (fontSize > 0 ? fontSize : 13) * 0.55f + padding.horizontal, lines * LineHeight + padding.vertical);
-        }
     }
 
     [Serializable]
     public class GUIContent
     {
         public string text;
-        public Texture image;
-        public string tooltip;
         public GUIContent() { text = ""; }
         public GUIContent(string text) { this.text = text; }
-        public GUIContent(string text, Texture image) { this.text = text; this.image = image; }
-        public GUIContent(Texture image) { this.image = image; text = ""; }
-        public GUIContent(GUIContent src) { text = src.text; image = src.image; tooltip = src.tooltip; }
         public static GUIContent none => new GUIContent("");
     }
 
     public class GUISkin : ScriptableObject
     {
         public Font font;
-        public GUIStyle box = new GUIStyle { name = "box" };
-        public GUIStyle label = new GUIStyle { name = "label", wordWrap = true };
-        public GUIStyle button = new GUIStyle { name = "button", alignment = TextAnchor.MiddleCenter };
-        public GUIStyle toggle = new GUIStyle { name = "toggle" };
-        public GUIStyle window = new GUIStyle { name = "window" };
-        public GUIStyle textField = new GUIStyle { name = "textfield" };
-        public GUIStyle textArea = new GUIStyle { name = "textarea" };
-        public GUIStyle horizontalSlider = new GUIStyle { name = "horizontalslider" };
-        public GUIStyle horizontalSliderThumb = new GUIStyle { name = "horizontalsliderthumb" };
-        public GUIStyle verticalScrollbar = new GUIStyle { name = "verticalscrollbar" };
-        public GUIStyle scrollView = new GUIStyle { name = "scrollview" };
-        public GUIStyle GetStyle(string styleName)
-        {
-            foreach (var s in new[] { box, label, button, toggle, window, textField, textArea, horizontalSlider, horizontalSliderThumb, verticalScrollbar, scrollView })
-                if (string.Equals(s.name, styleName, StringComparison.OrdinalIgnoreCase)) return s;
-            return new GUIStyle { name = styleName };
-        }
+        public GUIStyle box = new GUIStyle();
+        public GUIStyle label = new GUIStyle { wordWrap = true };
+        public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter };
+        public GUIStyle window = new GUIStyle();
     }
 
     public sealed class GUILayoutOption
     {
         internal readonly string kind; internal readonly float value;
         internal GUILayoutOption(string kind, float value) { this.kind = kind; this.value = value; }
-    }
-
-    public static class GUIUtility
-    {
-        public static int hotControl { get; set; }
-        public static int keyboardControl { get; set; }
-        public static Vector2 GUIToScreenPoint(Vector2 p) => p;
-        public static Vector2 ScreenToGUIPoint(Vector2 p) => p;
     }
 
     public static class GUI
@@ -153,9 +103,7 @@ namespace UnityEngine
         public static GUISkin skin { get => s_skin ?? (s_skin = ScriptableObject.CreateInstance<GUISkin>()); set => s_skin = value; }
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool enabled { get; set; } = true;
-        public static bool changed { get; set; }
         public static int depth { get; set; }
 
         // ---- the recorded screen (stand-in only) ----
@@ -167,7 +115,6 @@ namespace UnityEngine
         static bool s_recording;
         static int s_indent;
         static string s_nextControlName;
-        static readonly Dictionary<string, string> s_typed = new Dictionary<string, string>();
 
         /// <summary>Stand-in only: the lines drawn by the last finished frame.</summary>
         public static IReadOnlyList<string> ScreenLines => s_lines;
@@ -187,8 +134,6 @@ namespace UnityEngine
             s_clickLabel = hit ?? label;
             return hit != null;
         }
-        /// <summary>Stand-in only: the next frame's TextField named (SetNextControlName) `controlName` returns `text`.</summary>
-        public static void Type(string controlName, string text) => s_typed[controlName] = text;
 
         static string Norm(string s) => StripTags(s ?? "").Trim().ToLowerInvariant();
         static readonly Regex s_tags = new Regex("</?(b|i|color|size|material|quad)(=[^>]*)?>", RegexOptions.IgnoreCase);
@@ -213,7 +158,6 @@ namespace UnityEngine
             if (s_clickLabel != null && enabled && Norm(text) == Norm(s_clickLabel))
             {
                 s_clickLabel = null;
-                changed = true;
                 return true;
             }
             return false;
@@ -226,14 +170,13 @@ namespace UnityEngine
             var events = new List<Event>();
             bool shift = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);
             bool ctrl = Input.GetKey(KeyCode.LeftControl) || Input.GetKey(KeyCode.RightControl);
-            bool alt = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt);
             Vector2 mouse = Input.mousePosition;
             foreach (var key in Input.KeysDownThisFrame.ToArray())
                 events.Add(key >= KeyCode.Mouse0
-                    ? new Event { type = EventType.MouseDown, button = key - KeyCode.Mouse0, shift = shift, control = ctrl, alt = alt, mousePosition = mouse }
-                    : new Event { type = EventType.KeyDown, keyCode = key, shift = shift, control = ctrl, alt = alt, mousePosition = mouse });
+                    ? new Event { type = EventType.MouseDown, button = key - KeyCode.Mouse0, shift = shift, control = ctrl, mousePosition = mouse }
+                    : new Event { type = EventType.KeyDown, keyCode = key, shift = shift, control = ctrl, mousePosition = mouse });
             foreach (var key in Input.KeysUpThisFrame.ToArray())
-                if (key >= KeyCode.Mouse0) events.Add(new Event { type = EventType.MouseUp, button = key - KeyCode.Mouse0, shift = shift, control = ctrl, alt = alt, mousePosition = mouse });
+                if (key >= KeyCode.Mouse0) events.Add(new Event { type = EventType.MouseUp, button = key - KeyCode.Mouse0, shift = shift, control = ctrl, mousePosition = mouse });
             if (Input.mouseScrollDelta != Vector2.zero)
             {
                 events.Add(new Event { type = EventType.ScrollWheel, delta = new Vector2(Input.mouseScrollDelta.x, -Input.mouseScrollDelta.y), mousePosition = mouse });
@@ -263,7 +206,6 @@ namespace UnityEngine
                 s_lines = s_current;
                 s_buttonsLast.Clear(); s_buttonsLast.AddRange(s_buttonsCurrent);
                 s_clickLabel = null;
-                s_typed.Clear();
                 Event.current = new Event { type = EventType.Repaint };
             }
         }
@@ -272,7 +214,7 @@ namespace UnityEngine
         {
             if (!mb.isActiveAndEnabled) return;
             s_indent = 0; GUILayout.ResetState();
-            color = Color.white; backgroundColor = Color.white; contentColor = Color.white; enabled = true; changed = false;
+            color = Color.white; backgroundColor = Color.white; enabled = true;
             PlayerLoop.SendMessage(mb, "OnGUI");
         }
 
@@ -289,19 +231,8 @@ namespace UnityEngine
         public static bool Button(Rect position, string text, GUIStyle style) => DoButton(text);
         public static bool Button(Rect position, GUIContent content) => DoButton(content?.text);
         public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(content?.text);
-        public static bool Toggle(Rect position, bool value, string text) { Record((value ? "[x] " : "[ ] ") + text); return value; }
-        public static string TextField(Rect position, string text) => DoTextField(text);
-        public static string TextField(Rect position, string text, GUIStyle style) => DoTextField(text);
-        internal static string DoTextField(string text)
-        {
-            string name = s_nextControlName; s_nextControlName = null;
-            if (name != null && s_typed.TryGetValue(name, out var typed)) { text = typed; changed = true; }
-            Record("[_" + text + "_]");
-            return text;
-        }
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
-        public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode, bool alphaBlend) { }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)
         {
             Record("== " + (text ?? "") + " ==");
@@ -310,14 +241,10 @@ namespace UnityEngine
             finally { s_indent--; }
             return clientRect;
         }
-        public static Rect Window(int id, Rect clientRect, WindowFunction func, string text, GUIStyle style) => Window(id, clientRect, func, text);
         public static void DragWindow(Rect position) { }
-        public static void DragWindow() { }
+        /// <summary>The name is kept for FocusControl; nothing else reads it.</summary>
         public static void SetNextControlName(string name) { s_nextControlName = name; }
-        public static string GetNameOfFocusedControl() => FocusedControl ?? "";
         public static void FocusControl(string name) { FocusedControl = name; }
-        public static void FocusWindow(int windowID) { }
-        public static void BringWindowToFront(int windowID) { }
     }
 
     public static class GUILayout
@@ -327,30 +254,19 @@ namespace UnityEngine
 
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
         public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
-        public static GUILayoutOption MinWidth(float w) => new GUILayoutOption("minwidth", w);
-        public static GUILayoutOption MaxWidth(float w) => new GUILayoutOption("maxwidth", w);
-        public static GUILayoutOption MinHeight(float h) => new GUILayoutOption("minheight", h);
-        public static GUILayoutOption MaxHeight(float h) => new GUILayoutOption("maxheight", h);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandwidth", expand ? 1 : 0);
         public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandheight", expand ? 1 : 0);
 
         public static void BeginArea(Rect screenRect) { s_areaDepth++; }
-        public static void BeginArea(Rect screenRect, GUIStyle style) { s_areaDepth++; }
-        public static void BeginArea(Rect screenRect, string text) { GUI.Record(text); s_areaDepth++; }
-        public static void BeginArea(Rect screenRect, string text, GUIStyle style) { GUI.Record(text); s_areaDepth++; }
         public static void EndArea() { s_areaDepth--; }
         public static void BeginHorizontal(params GUILayoutOption[] options) { }
         public static void BeginHorizontal(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginHorizontal(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
         public static void EndHorizontal() { }
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void BeginVertical(GUIStyle style, params GUILayoutOption[] options) { }
-        public static void BeginVertical(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
         public static void EndVertical() { }
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle style, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, params GUILayoutOption[] options) => scrollPosition;
-        public static Vector2 BeginScrollView(Vector2 scrollPosition, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, params GUILayoutOption[] options) => scrollPosition;
         public static Vector2 BeginScrollView(Vector2 scrollPosition, bool alwaysShowHorizontal, bool alwaysShowVertical, GUIStyle horizontalScrollbar, GUIStyle verticalScrollbar, GUIStyle background, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
@@ -361,7 +277,6 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
         public static void Label(GUIContent content, params GUILayoutOption[] options) => GUI.Record(content?.text);
         public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(content?.text);
-        public static void Label(Texture image, params GUILayoutOption[] options) { }
         public static void Box(string text, params GUILayoutOption[] options) => GUI.Record(text);
         public static void Box(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Record(text);
         public static void Box(GUIContent content, params GUILayoutOption[] options) => GUI.Record(content?.text);
@@ -370,17 +285,11 @@ namespace UnityEngine
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(text);
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => GUI.DoButton(content?.text);
         public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => GUI.DoButton(content?.text);
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) { GUI.Record((value ? "[x] " : "[ ] ") + text); return value; }
-        public static bool Toggle(bool value, string text, GUIStyle style, params GUILayoutOption[] options) => Toggle(value, text, options);
-        public static string TextField(string text, params GUILayoutOption[] options) => GUI.DoTextField(text);
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => GUI.DoTextField(text);
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options)
         {
             GUI.Record("<" + value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + ">");
             return value;
         }
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, params GUILayoutOption[] options) => GUI.Window(id, screenRect, func, text);
-        public static Rect Window(int id, Rect screenRect, GUI.WindowFunction func, string text, GUIStyle style, params GUILayoutOption[] options) => GUI.Window(id, screenRect, func, text);
     }
 
     public static class GUILayoutUtility
@@ -394,8 +303,5 @@ namespace UnityEngine
             foreach (var o in options ?? Array.Empty<GUILayoutOption>()) if (o.kind == "height") h = o.value;
             return new Rect(0, 0, w, h);
         }
-        public static Rect GetRect(float width, float height) => new Rect(0, 0, width, height);
-        public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => new Rect(0, 0, width, height);
-        public static Rect GetLastRect() => new Rect(0, 0, 0, 0);
     }
 }

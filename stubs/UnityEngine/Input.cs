@@ -1,4 +1,4 @@
-// Stand-in for Unity's Input, KeyCode, Cursor, Screen, Debug, SystemInfo and Application (plain: keys are
+// Stand-in for Unity's Input, KeyCode, Cursor, Screen, Debug and SystemInfo (plain: keys are
 // pressed by the host through Input.SetKey, log lines go to stdout).
 using System;
 using System.Collections.Generic;
@@ -35,15 +35,12 @@ namespace UnityEngine
         static readonly List<(KeyCode key, bool hold)> s_pending = new List<(KeyCode, bool)>();
         static readonly List<KeyCode> s_pendingRelease = new List<KeyCode>();
         static readonly HashSet<KeyCode> s_oneFrame = new HashSet<KeyCode>();
-        static readonly Dictionary<string, float> s_axes = new Dictionary<string, float>(StringComparer.OrdinalIgnoreCase);
 
         // ---- stand-in-only API for the host ----
         /// <summary>Presses a key at the start of the next frame; hold=false releases it one frame later, hold=true keeps it down until ReleaseKey.</summary>
         public static void SetKey(KeyCode key, bool hold) { lock (s_pending) s_pending.Add((key, hold)); }
         /// <summary>Releases a held key at the start of the next frame.</summary>
         public static void ReleaseKey(KeyCode key) { lock (s_pending) s_pendingRelease.Add(key); }
-        /// <summary>Sets an axis value (GetAxis) until changed.</summary>
-        public static void SetAxis(string axisName, float value) => s_axes[axisName] = value;
 
         internal static void BeginFrame()
         {
@@ -69,21 +66,10 @@ namespace UnityEngine
         // ---- Unity API ----
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => s_up.Contains(key);
-        public static bool GetKey(string name) => TryKey(name, out var k) && GetKey(k);
-        public static bool GetKeyDown(string name) => TryKey(name, out var k) && GetKeyDown(k);
-        public static bool GetKeyUp(string name) => TryKey(name, out var k) && GetKeyUp(k);
-        static bool TryKey(string name, out KeyCode k) => Enum.TryParse(name?.Replace(" ", ""), true, out k);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => s_axes.TryGetValue(axisName, out var v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
-        public static bool anyKey => s_held.Count > 0;
-        public static bool anyKeyDown => s_down.Count > 0;
         public static Vector3 mousePosition { get; set; }
+        /// <summary>Settable by the host: the next frame's OnGUI gets a ScrollWheel event with it.</summary>
         public static Vector2 mouseScrollDelta { get; set; }
-        public static string inputString => "";
     }
 
     public enum CursorLockMode { None, Locked, Confined }
@@ -98,7 +84,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
     }
 
     public enum LogType { Error, Assert, Warning, Log, Exception }
@@ -116,17 +101,9 @@ namespace UnityEngine
             LogWritten?.Invoke(type, text);
         }
         public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
         public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
         public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
         public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration = 0f) { }
     }
 
     public static class SystemInfo

@@ -18,9 +18,7 @@ namespace UnityEngine
         public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
-        public static float timeSinceLevelLoad => time;
         public static float realtimeSinceStartup => (float)PlayerLoop.s_clock.Elapsed.TotalSeconds + PlayerLoop.s_realOffset;
-        public static double timeAsDouble => time;
         public static int frameCount { get; internal set; }
     }
 
@@ -133,19 +131,6 @@ namespace UnityEngine
             }
         }
     }
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitUntil(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => !m_predicate();
-    }
-    public sealed class WaitWhile : CustomYieldInstruction
-    {
-        readonly Func<bool> m_predicate;
-        public WaitWhile(Func<bool> predicate) { m_predicate = predicate; }
-        public override bool keepWaiting => m_predicate();
-    }
-
     /// <summary>Stand-in for Unity's main-thread SynchronizationContext: Post queues work that the loop runs each frame.</summary>
     public sealed class UnitySynchronizationContext : SynchronizationContext
     {

@@ -96,8 +96,6 @@ namespace UnityEngine
             if (go != null) go.m_dontDestroyOnLoad = true;
         }
 
-        public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-        public static T FindObjectOfType<T>(bool includeInactive) where T : Object => FindObjectsOfType<T>(includeInactive).FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsOfType<T>(false);
         public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
@@ -108,18 +106,6 @@ namespace UnityEngine
                 if (go is T g) { res.Add(g); continue; }
                 foreach (var c in go.m_components)
                     if (c is T tc && !c.m_destroyed) res.Add(tc);
-            }
-            return res.ToArray();
-        }
-        public static Object[] FindObjectsOfType(Type type)
-        {
-            var res = new List<Object>();
-            foreach (var go in GameObject.s_all.ToArray())
-            {
-                if (go.m_destroyed || !go.activeInHierarchy) continue;
-                if (type.IsInstanceOfType(go)) { res.Add(go); continue; }
-                foreach (var c in go.m_components)
-                    if (type.IsInstanceOfType(c) && !c.m_destroyed) res.Add(c);
             }
             return res.ToArray();
         }
@@ -275,8 +261,6 @@ namespace UnityEngine
         public bool activeInHierarchy => !m_destroyed && ActiveChain && !isPrefabAsset;
         // active by activeSelf up the parents (prefab assets included): what GetComponent*InChildren/InParent check
         internal bool ActiveChain => m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.gameObject.ActiveChain);
-        public bool isStatic { get; set; }
-        public UnityEngine.SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public void SetActive(bool value)
         {
@@ -376,15 +360,7 @@ namespace UnityEngine
                 if (!c.m_destroyed && (c.GetType().Name == type || c.GetType().FullName == type)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
         public T[] GetComponents<T>() => m_components.Where(c => !c.m_destroyed && c is T).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => m_components.Where(c => !c.m_destroyed && type.IsInstanceOfType(c)).ToArray();
-
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => (T)(object)GetComponentInChildren(typeof(T), includeInactive);
         public Component GetComponentInChildren(Type type) => GetComponentInChildren(type, false);
@@ -405,14 +381,6 @@ namespace UnityEngine
         {
             var res = new List<T>();
             CollectInChildren(res, includeInactive);
-            return res.ToArray();
-        }
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); CollectInChildren(results, includeInactive); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false)
-        {
-            var res = new List<Component>();
-            CollectInChildren(res, includeInactive, type);
             return res.ToArray();
         }
         void CollectInChildren<T>(List<T> res, bool includeInactive, Type type = null)
@@ -436,47 +404,7 @@ namespace UnityEngine
             }
             return null;
         }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var res = new List<T>();
-            for (var t = m_transform; t != null; t = t.m_parent)
-            {
-                if (!includeInactive && !t.gameObject.ActiveChain) continue;
-                res.AddRange(t.gameObject.GetComponents<T>());
-            }
-            return res.ToArray();
-        }
-
-        public void SendMessage(string methodName) => SendMessage(methodName, null);
-        public void SendMessage(string methodName, object value)
-        {
-            foreach (var c in m_components.ToArray())
-                if (c is MonoBehaviour mb && !mb.m_destroyed) PlayerLoop.SendMessage(mb, methodName, value);
-        }
-
-        public static GameObject Find(string name)
-        {
-            foreach (var go in s_all.ToArray())
-                if (!go.m_destroyed && go.activeInHierarchy && go.name == name) return go;
-            return null;
-        }
-        public static GameObject CreatePrimitive(PrimitiveType type)
-        {
-            var go = new GameObject(type.ToString());
-            switch (type)
-            {
-                case PrimitiveType.Sphere: go.AddComponent<SphereCollider>(); break;
-                case PrimitiveType.Capsule: go.AddComponent<CapsuleCollider>(); break;
-                case PrimitiveType.Cube: go.AddComponent<BoxCollider>(); break;
-                default: go.AddComponent<MeshCollider>(); break;
-            }
-            go.AddComponent<MeshFilter>();
-            go.AddComponent<MeshRenderer>();
-            return go;
-        }
     }
-
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     public class Component : Object
     {
@@ -484,31 +412,17 @@ namespace UnityEngine
         public GameObject gameObject => m_gameObject;
         public Transform transform => m_gameObject?.transform;
         public override string name { get => m_gameObject != null ? m_gameObject.name : base.name; set { if (m_gameObject != null) m_gameObject.name = value; else base.name = value; } }
-        public string tag { get => m_gameObject?.tag; set { if (m_gameObject != null) m_gameObject.tag = value; } }
-        public bool CompareTag(string t) => m_gameObject != null && m_gameObject.tag == t;
 
         public T GetComponent<T>() => m_gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => m_gameObject.GetComponent(type);
         public Component GetComponent(string type) => m_gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => m_gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_gameObject.GetComponents<T>();
-        public void GetComponents<T>(List<T> results) => m_gameObject.GetComponents(results);
-        public Component[] GetComponents(Type type) => m_gameObject.GetComponents(type);
         public T GetComponentInChildren<T>() => m_gameObject.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => m_gameObject.GetComponentInChildren<T>(includeInactive);
-        public Component GetComponentInChildren(Type type) => m_gameObject.GetComponentInChildren(type);
-        public Component GetComponentInChildren(Type type, bool includeInactive) => m_gameObject.GetComponentInChildren(type, includeInactive);
         public T[] GetComponentsInChildren<T>() => m_gameObject.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => m_gameObject.GetComponentsInChildren<T>(includeInactive);
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => m_gameObject.GetComponentsInChildren(includeInactive, results);
-        public void GetComponentsInChildren<T>(List<T> results) => m_gameObject.GetComponentsInChildren(results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => m_gameObject.GetComponentsInChildren(type, includeInactive);
         public T GetComponentInParent<T>() => m_gameObject.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => m_gameObject.GetComponentInParent<T>(includeInactive);
-        public Component GetComponentInParent(Type type) => m_gameObject.GetComponentInParent(type);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_gameObject.GetComponentsInParent<T>(includeInactive);
-        public void SendMessage(string methodName) => m_gameObject.SendMessage(methodName);
-        public void SendMessage(string methodName, object value) => m_gameObject.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component
@@ -557,7 +471,6 @@ namespace UnityEngine
         internal readonly List<Coroutine> m_coroutines = new List<Coroutine>();
         internal readonly List<PlayerLoop.InvokeEntry> m_invokes = new List<PlayerLoop.InvokeEntry>();
 
-        public bool useGUILayout { get; set; } = true;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -572,24 +485,7 @@ namespace UnityEngine
             co.Step();
             return co;
         }
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = PlayerLoop.FindMethod(GetType(), methodName, value == null ? 0 : 1);
-            if (m == null) { Debug.LogError("Coroutine '" + methodName + "' couldn't be started!"); return null; }
-            var co = StartCoroutine((IEnumerator)m.Invoke(this, value == null ? null : new[] { value }));
-            if (co != null) co.m_methodName = methodName;
-            return co;
-        }
         public void StopCoroutine(Coroutine routine) { if (routine != null) { routine.Stop(); m_coroutines.Remove(routine); } }
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (var co in m_coroutines.ToArray()) if (co.m_root == routine) StopCoroutine(co);
-        }
-        public void StopCoroutine(string methodName)
-        {
-            foreach (var co in m_coroutines.ToArray()) if (co.m_methodName == methodName) StopCoroutine(co);
-        }
         public void StopAllCoroutines()
         {
             foreach (var co in m_coroutines.ToArray()) co.Stop();
@@ -600,10 +496,8 @@ namespace UnityEngine
         public void InvokeRepeating(string methodName, float time, float repeatRate) => PlayerLoop.AddInvoke(this, methodName, time, repeatRate);
         public void CancelInvoke() => m_invokes.Clear();
         public void CancelInvoke(string methodName) => m_invokes.RemoveAll(i => i.method == methodName);
-        public bool IsInvoking() => m_invokes.Count > 0;
         public bool IsInvoking(string methodName) => m_invokes.Any(i => i.method == methodName);
 
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class Transform : Component, IEnumerable
@@ -619,16 +513,6 @@ namespace UnityEngine
         public int childCount => m_children.Count;
         public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
-        public int GetSiblingIndex() => m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        public void SetSiblingIndex(int index)
-        {
-            if (m_parent == null) return;
-            m_parent.m_children.Remove(this);
-            m_parent.m_children.Insert(Math.Max(0, Math.Min(index, m_parent.m_children.Count)), this);
-        }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -648,7 +532,6 @@ namespace UnityEngine
         static float Div(float a, float b) => b == 0f ? a : a / b;
         internal void AttachTo(Transform p) { m_parent = p; p.m_children.Add(this); }
         internal void DetachFromParent() { if (m_parent != null) { m_parent.m_children.Remove(this); m_parent = null; } }
-        public void DetachChildren() { foreach (var c in m_children.ToArray()) c.SetParent(null, true); }
         public bool IsChildOf(Transform p)
         {
             for (var t = this; t != null; t = t.m_parent) if (t == p) return true;
@@ -671,7 +554,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
         public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.Normalized(); }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
-        public Vector3 localEulerAngles { get => m_localRotation.eulerAngles; set => m_localRotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 
         public Vector3 position
@@ -686,45 +568,15 @@ namespace UnityEngine
         }
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { m_localPosition = p; localRotation = r; }
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
-        public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
         public Vector3 InverseTransformPoint(Vector3 p)
         {
             var s = lossyScale; var v = Quaternion.Inverse(rotation) * (p - position);
             return new Vector3(Div(v.x, s.x), Div(v.y, s.y), Div(v.z, s.z));
         }
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-        public void Translate(Vector3 t) => Translate(t, Space.Self);
-        public void Translate(Vector3 t, Space relativeTo) { position += relativeTo == Space.Self ? TransformDirection(t) : t; }
-        public void Rotate(Vector3 euler) => Rotate(euler, Space.Self);
-        public void Rotate(Vector3 euler, Space relativeTo)
-        {
-            var q = Quaternion.Euler(euler);
-            if (relativeTo == Space.Self) localRotation = m_localRotation * q; else rotation = q * rotation;
-        }
-        public void Rotate(float x, float y, float z) => Rotate(new Vector3(x, y, z));
-        public void Rotate(Vector3 axis, float angle) => rotation = rotation * Quaternion.AngleAxis(angle, axis);
-        public void RotateAround(Vector3 point, Vector3 axis, float angle)
-        {
-            var q = Quaternion.AngleAxis(angle, axis);
-            position = point + q * (position - point);
-            rotation = q * rotation;
-        }
-        public void LookAt(Transform target) { if (target != null) LookAt(target.position); }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            var d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
     }
-
-    public enum Space { World, Self }
 }

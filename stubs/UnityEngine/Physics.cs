@@ -15,9 +15,6 @@ namespace UnityEngine
         None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64,
         FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126
     }
-    public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
 
     public struct LayerMask
     {
@@ -55,9 +52,6 @@ namespace UnityEngine
     {
         public float staticFriction { get; set; } = 0.6f;
         public float dynamicFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
         public PhysicsMaterial() { }
         public PhysicsMaterial(string name) { this.name = name; }
     }
@@ -89,7 +83,6 @@ namespace UnityEngine
         public GameObject gameObject => collider?.gameObject;
         public Transform transform => collider?.transform;
         public Rigidbody rigidbody => collider?.attachedRigidbody;
-        public Vector3 relativeVelocity { get; set; }
         public int contactCount => m_contacts.Length;
         public ContactPoint[] contacts => (ContactPoint[])m_contacts.Clone();
         public ContactPoint GetContact(int index) => m_contacts[index];
@@ -103,9 +96,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial ?? (sharedMaterial = new PhysicsMaterial()); set => sharedMaterial = value; }
         public Rigidbody attachedRigidbody => gameObject != null ? GetComponentInParent<Rigidbody>(true) : null;
-        public Bounds bounds { get { var c = WorldCenter; float r = WorldRadius; return new Bounds(c, new Vector3(2 * r, 2 * r + 2 * HalfSegment(), 2 * r)); } }
 
         internal bool Live => !m_destroyed && enabled && gameObject != null && gameObject.activeInHierarchy;
         internal virtual Vector3 WorldCenter => transform.position;
@@ -169,17 +160,8 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public Mesh sharedMesh { get; set; }
-        public bool convex { get; set; }
         /// <summary>Stand-in only: a mesh is approximated by a sphere of this radius.</summary>
         public float radius { get; set; } = 0.5f;
-        internal override float WorldRadius => radius * MaxScale;
-    }
-
-    public class CharacterController : Collider
-    {
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
         internal override float WorldRadius => radius * MaxScale;
     }
 
@@ -193,24 +175,9 @@ namespace UnityEngine
         public Vector3 linearVelocity { get => m_velocity; set => m_velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
         public float mass { get; set; } = 1f;
         public float linearDamping { get; set; }
-        public float angularDamping { get; set; } = 0.05f;
-        public float drag { get => linearDamping; set => linearDamping = value; }
-        public float angularDrag { get => angularDamping; set => angularDamping = value; }
-        public float maxAngularVelocity { get; set; } = 7f;
         public RigidbodyConstraints constraints { get; set; }
-        public RigidbodyInterpolation interpolation { get; set; }
-        public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public bool IsSleeping() => m_velocity.sqrMagnitude < 1e-6f;
-        public void WakeUp() { }
-        public void Sleep() { m_velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void MovePosition(Vector3 p) => position = p;
-        public void MoveRotation(Quaternion r) => rotation = r;
-
         public void AddForce(Vector3 force) => AddForce(force, ForceMode.Force);
         public void AddForce(Vector3 force, ForceMode mode)
         {
@@ -224,9 +191,6 @@ namespace UnityEngine
                 case ForceMode.VelocityChange: m_velocity += force; break;
             }
         }
-        public void AddForce(float x, float y, float z) => AddForce(new Vector3(x, y, z));
-        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => m_velocity;
     }
 
     public static class Physics
@@ -235,7 +199,6 @@ namespace UnityEngine
         public const int AllLayers = -1;
         public const int IgnoreRaycastLayer = 4;
         public static bool queriesHitTriggers { get; set; } = true;
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();
         static (int, int) Pair(Collider a, Collider b) { int x = a.GetInstanceID(), y = b.GetInstanceID(); return x < y ? (x, y) : (y, x); }
@@ -367,19 +330,5 @@ namespace UnityEngine
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
             Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        /// <summary>A sphere swept along the ray: colliders grown by the sphere radius.</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var d = direction.normalized;
-            hitInfo = default; float best = float.MaxValue; bool found = false;
-            foreach (var c in Candidates(layerMask, queryTriggerInteraction))
-            {
-                float t = 0f; bool hit = false;
-                for (float s = 0f; s <= Math.Min(maxDistance, 1000f); s += Math.Max(0.05f, radius * 0.5f))
-                    if (c.Distance(origin + d * s) <= radius) { t = s; hit = true; break; }
-                if (hit && t < best) { best = t; found = true; hitInfo = MakeHit(c, origin, d, t); }
-            }
-            return found;
-        }
     }
 }

@@ -19,9 +19,9 @@ namespace UnityEngine
     }
 
     public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum RenderTextureFormat { ARGB32 = 0, Default = 7 }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum RenderTextureFormat { ARGB32 = 0 }
 
     public class Texture : Object
     {
@@ -39,11 +39,10 @@ namespace UnityEngine
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
-            m_width = Math.Max(1, width); m_height = Math.Max(1, height); format = textureFormat;
+            m_width = Math.Max(1, width); m_height = Math.Max(1, height);
             m_pixels = new Color[m_width * m_height];
             for (int i = 0; i < m_pixels.Length; i++) m_pixels[i] = new Color(0.8f, 0.8f, 0.8f, 0.8f);
         }
-        public TextureFormat format { get; private set; }
 
         static Texture2D s_white;
         public static Texture2D whiteTexture
@@ -60,23 +59,9 @@ namespace UnityEngine
             if (x < 0 || y < 0 || x >= m_width || y >= m_height) return;
             m_pixels[y * m_width + x] = color;
         }
-        public Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
+        internal Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
         public void SetPixels(Color[] colors) { if (colors != null) Array.Copy(colors, m_pixels, Math.Min(colors.Length, m_pixels.Length)); }
-        public void SetPixels(int x, int y, int blockWidth, int blockHeight, Color[] colors)
-        {
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) SetPixel(x + i, y + j, colors[j * blockWidth + i]);
-        }
         public Color[] GetPixels() => (Color[])m_pixels.Clone();
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            var res = new Color[blockWidth * blockHeight];
-            for (int j = 0; j < blockHeight; j++)
-                for (int i = 0; i < blockWidth; i++) res[j * blockWidth + i] = GetPixel(x + i, y + j);
-            return res;
-        }
-        public Color32[] GetPixels32() => m_pixels.Select(c => (Color32)c).ToArray();
-        public void SetPixels32(Color32[] colors) { for (int i = 0; i < Math.Min(colors.Length, m_pixels.Length); i++) m_pixels[i] = colors[i]; }
         /// <summary>Copies pixels from RenderTexture.active (its own pixel store).</summary>
         public void ReadPixels(Rect source, int destX, int destY) => ReadPixels(source, destX, destY, false);
         public void ReadPixels(Rect source, int destX, int destY, bool recalculateMipMaps)
@@ -87,13 +72,7 @@ namespace UnityEngine
                     SetPixel(destX + i, destY + j, rt != null ? rt.GetPixel((int)source.x + i, (int)source.y + j) : Color.black);
         }
         public void Apply() { }
-        public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
-        public bool Reinitialize(int width, int height)
-        {
-            m_width = width; m_height = height; m_pixels = new Color[width * height];
-            return true;
-        }
         internal void LoadFrom(int w, int h, Color[] px) { m_width = w; m_height = h; m_pixels = px; }
     }
 
@@ -102,7 +81,6 @@ namespace UnityEngine
         internal Color[] m_pixels;
         public RenderTexture(int width, int height, int depth) { m_width = width; m_height = height; m_pixels = new Color[width * height]; }
         public static RenderTexture active { get; set; }
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => new RenderTexture(width, height, depthBuffer);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => new RenderTexture(width, height, depthBuffer);
         public static void ReleaseTemporary(RenderTexture temp) { }
         internal Color GetPixel(int x, int y) => m_pixels[Mathf.Clamp(y, 0, m_height - 1) * m_width + Mathf.Clamp(x, 0, m_width - 1)];
@@ -111,7 +89,6 @@ namespace UnityEngine
     public static class Graphics
     {
         /// <summary>Copies (nearest sample, scaled and offset in UV space) the source texture's pixels into dest.</summary>
-        public static void Blit(Texture source, RenderTexture dest) => Blit(source, dest, Vector2.one, Vector2.zero);
         public static void Blit(Texture source, RenderTexture dest, Vector2 scale, Vector2 offset)
         {
             if (dest == null) return;
@@ -129,40 +106,112 @@ namespace UnityEngine
 
     public static class ImageConversion
     {
-        /// <summary>No image decoder in the stand-in: fails on empty data; otherwise the texture keeps its size and pixels.</summary>
+        /// <summary>Decodes a PNG (8-bit grey, grey+alpha, RGB, RGBA or palette; not interlaced) into the texture,
+        /// which takes the image's size. Other data (JPG...) is not decoded: false.</summary>
         public static bool LoadImage(Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable) => tex != null && data != null && data.Length > 0;
+        public static bool LoadImage(Texture2D tex, byte[] data, bool markNonReadable)
+        {
+            if (tex == null || data == null) return false;
+            try { return Png.Decode(data, tex); } catch { return false; }
+        }
+    }
+
+    static class Png
+    {
+        static int BE(byte[] d, int o) => (d[o] << 24) | (d[o + 1] << 16) | (d[o + 2] << 8) | d[o + 3];
+
+        public static bool Decode(byte[] d, Texture2D tex)
+        {
+            byte[] sig = { 137, 80, 78, 71, 13, 10, 26, 10 };
+            if (d.Length < 8) return false;
+            for (int i = 0; i < 8; i++) if (d[i] != sig[i]) return false;
+            int w = 0, h = 0, depth = 0, type = 0, interlace = 0;
+            byte[] palette = null, trns = null;
+            var idat = new System.IO.MemoryStream();
+            for (int o = 8; o + 8 <= d.Length;)
+            {
+                int len = BE(d, o); string kind = System.Text.Encoding.ASCII.GetString(d, o + 4, 4); int at = o + 8;
+                if (at + len > d.Length) return false;
+                switch (kind)
+                {
+                    case "IHDR": w = BE(d, at); h = BE(d, at + 4); depth = d[at + 8]; type = d[at + 9]; interlace = d[at + 12]; break;
+                    case "PLTE": palette = new byte[len]; Array.Copy(d, at, palette, 0, len); break;
+                    case "tRNS": trns = new byte[len]; Array.Copy(d, at, trns, 0, len); break;
+                    case "IDAT": idat.Write(d, at, len); break;
+                }
+                if (kind == "IEND") break;
+                o = at + len + 4;
+            }
+            if (w <= 0 || h <= 0 || depth != 8 || interlace != 0) return false;
+            int channels = type == 0 ? 1 : type == 2 ? 3 : type == 3 ? 1 : type == 4 ? 2 : type == 6 ? 4 : 0;
+            if (channels == 0 || (type == 3 && palette == null)) return false;
+            idat.Position = 0;
+            var raw = new System.IO.MemoryStream();
+            using (var z = new System.IO.Compression.ZLibStream(idat, System.IO.Compression.CompressionMode.Decompress)) z.CopyTo(raw);
+            byte[] r = raw.ToArray();
+            int stride = w * channels;
+            if (r.Length < h * (stride + 1)) return false;
+            var cur = new byte[stride]; var prev = new byte[stride];
+            var px = new Color[w * h];
+            for (int y = 0; y < h; y++)
+            {
+                int f = r[y * (stride + 1)], b = y * (stride + 1) + 1;
+                for (int i = 0; i < stride; i++)
+                {
+                    int a = i >= channels ? cur[i - channels] : 0, up = prev[i], c = i >= channels ? prev[i - channels] : 0, x = r[b + i];
+                    switch (f)
+                    {
+                        case 1: x += a; break;
+                        case 2: x += up; break;
+                        case 3: x += (a + up) >> 1; break;
+                        case 4: { int p = a + up - c, pa = Math.Abs(p - a), pb = Math.Abs(p - up), pc = Math.Abs(p - c); x += pa <= pb && pa <= pc ? a : pb <= pc ? up : c; break; }
+                    }
+                    cur[i] = (byte)x;
+                }
+                int row = h - 1 - y; // Unity's row 0 is the bottom
+                for (int i = 0; i < w; i++)
+                {
+                    int k = i * channels;
+                    Color32 c32;
+                    switch (type)
+                    {
+                        case 0: c32 = new Color32(cur[k], cur[k], cur[k], 255); break;
+                        case 4: c32 = new Color32(cur[k], cur[k], cur[k], cur[k + 1]); break;
+                        case 2: c32 = new Color32(cur[k], cur[k + 1], cur[k + 2], 255); break;
+                        case 3:
+                            int pi = cur[k];
+                            c32 = 3 * pi + 2 < palette.Length ? new Color32(palette[3 * pi], palette[3 * pi + 1], palette[3 * pi + 2], trns != null && pi < trns.Length ? trns[pi] : (byte)255) : new Color32(0, 0, 0, 255);
+                            break;
+                        default: c32 = new Color32(cur[k], cur[k + 1], cur[k + 2], cur[k + 3]); break;
+                    }
+                    px[row * w + i] = c32;
+                }
+                (prev, cur) = (cur, prev);
+            }
+            tex.LoadFrom(w, h, px);
+            return true;
+        }
     }
 
     public sealed class Sprite : Object
     {
         public Rect rect { get; private set; }
         public Texture2D texture { get; private set; }
-        public Vector2 pivot { get; private set; }
-        public float pixelsPerUnit { get; private set; } = 100f;
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f);
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) =>
-            new Sprite { texture = texture, rect = rect, pivot = pivot, pixelsPerUnit = pixelsPerUnit, name = texture?.name ?? "" };
+            new Sprite { texture = texture, rect = rect, name = texture?.name ?? "" };
     }
 
     public sealed class Font : Object
     {
-        public string[] fontNames { get; set; }
-        public int fontSize { get; set; }
-        public Font() { }
         public Font(string name) { this.name = name; }
-        public static Font CreateDynamicFontFromOSFont(string fontname, int size) => new Font(fontname) { fontNames = new[] { fontname }, fontSize = size };
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames?.FirstOrDefault() ?? "") { fontNames = fontnames, fontSize = size };
-        public static string[] GetOSInstalledFontNames() => new[] { "Arial" };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new Font(fontnames != null && fontnames.Length > 0 ? fontnames[0] : "");
     }
 
     public class Shader : Object
     {
         internal static readonly Dictionary<string, Color> s_globalColors = new Dictionary<string, Color>();
-        public static Shader Find(string name) => new Shader { name = name };
         public static void SetGlobalColor(string name, Color value) => s_globalColors[name] = value;
-        public static Color GetGlobalColor(string name) => s_globalColors.TryGetValue(name, out var c) ? c : Color.clear;
-        public static int PropertyToID(string name) => name.GetHashCode();
     }
 
     /// <summary>A material: a shader name plus named colours, floats and textures.</summary>
@@ -171,7 +220,7 @@ namespace UnityEngine
         readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
         readonly HashSet<string> m_keywords = new HashSet<string>();
         public Shader shader { get; set; }
-        public Material(Shader shader) { this.shader = shader; m_props["_Color"] = Color.white; m_props["_MainTex"] = null; m_props["_EmissionColor"] = Color.black; }
+        public Material(Shader shader) { this.shader = shader; m_props["_Color"] = Color.white; m_props["_EmissionColor"] = Color.black; }
         public Material(Material source)
         {
             shader = source.shader; name = source.name;
@@ -179,18 +228,11 @@ namespace UnityEngine
             m_keywords.UnionWith(source.m_keywords);
         }
         public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
-        public int renderQueue { get; set; } = 2000;
         public bool HasProperty(string name) => m_props.ContainsKey(name);
         public void SetColor(string name, Color value) => m_props[name] = value;
-        public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : Color.clear;
-        public void SetFloat(string name, float value) => m_props[name] = value;
-        public float GetFloat(string name) => m_props.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetTexture(string name, Texture value) => m_props[name] = value;
-        public Texture GetTexture(string name) => m_props.TryGetValue(name, out var v) ? v as Texture : null;
+        public Color GetColor(string name) => m_props.TryGetValue(name, out var v) && v is Color c ? c : new Color(0, 0, 0, 0);
         public void EnableKeyword(string keyword) => m_keywords.Add(keyword);
         public void DisableKeyword(string keyword) => m_keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => m_keywords.Contains(keyword);
     }
 
     public class Renderer : Component
@@ -215,36 +257,23 @@ namespace UnityEngine
             }
             set { m_shared = value != null ? (Material[])value.Clone() : new Material[0]; m_instanced = true; }
         }
-        public Bounds bounds => new Bounds(transform.position, Vector3.one);
-        public bool isVisible => enabled && gameObject.activeInHierarchy;
     }
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { public Mesh sharedMesh { get; set; } }
-    public class TrailRenderer : Renderer { public float time { get; set; } = 5f; public bool emitting { get; set; } = true; public void Clear() { } }
-    public class LineRenderer : Renderer { }
+    public class TrailRenderer : Renderer { }
     public class ParticleSystemRenderer : Renderer { }
-
-    public sealed class Mesh : Object { }
-    public sealed class MeshFilter : Component { public Mesh mesh { get; set; } public Mesh sharedMesh { get; set; } }
 
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
 
     public sealed class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; } = true;
-        public bool isStopped => !isPlaying;
         public int particleCount { get; private set; }
-        public void Play() => Play(true);
-        public void Play(bool withChildren) { isPlaying = true; if (withChildren) foreach (var c in Children()) c.isPlaying = true; }
-        public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {
             isPlaying = false;
             if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) particleCount = 0;
             if (withChildren) foreach (var c in Children()) c.Stop(false, stopBehavior);
         }
-        public void Clear() => Clear(true);
         public void Clear(bool withChildren) { particleCount = 0; if (withChildren) foreach (var c in Children()) c.particleCount = 0; }
         IEnumerable<ParticleSystem> Children() => GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
     }
@@ -252,7 +281,6 @@ namespace UnityEngine
     public sealed class ParticleSystemForceField : Component
     {
         public float endRange { get; set; } = 2f;
-        public float startRange { get; set; }
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2, Area = 3 }
@@ -265,9 +293,7 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
         public LightRenderMode renderMode { get; set; }
     }
 
@@ -281,40 +307,24 @@ namespace UnityEngine
             {
                 if (s_main != null && s_main.isActiveAndEnabled) return s_main;
                 var all = FindObjectsOfType<Camera>();
-                s_main = all.FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera")) ?? all.FirstOrDefault(c => c.enabled);
+                s_main = all.FirstOrDefault(c => c.enabled && c.gameObject.CompareTag("MainCamera")) ?? all.FirstOrDefault(c => c.enabled);
                 return s_main;
             }
         }
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float aspect => (float)Screen.width / Screen.height;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
-
         /// <summary>A ray from the camera through the viewport point (0..1, 0..1), by the field of view.</summary>
         public Ray ViewportPointToRay(Vector3 pos)
         {
-            float ty = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), tx = ty * aspect;
+            float ty = (float)Math.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), tx = ty * (float)Screen.width / Screen.height;
             var local = new Vector3((pos.x * 2f - 1f) * tx, (pos.y * 2f - 1f) * ty, 1f);
             return new Ray(transform.position, transform.rotation * local);
-        }
-        public Ray ScreenPointToRay(Vector3 pos) => ViewportPointToRay(new Vector3(pos.x / Screen.width, pos.y / Screen.height, pos.z));
-        /// <summary>World point to screen pixels (z = distance along the view).</summary>
-        public Vector3 WorldToScreenPoint(Vector3 p)
-        {
-            var l = transform.InverseTransformPoint(p);
-            float ty = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad), tx = ty * aspect;
-            if (Math.Abs(l.z) < 1e-6f) l.z = 1e-6f;
-            return new Vector3((l.x / l.z / tx + 1f) * 0.5f * Screen.width, (l.y / l.z / ty + 1f) * 0.5f * Screen.height, l.z);
         }
     }
 
     public static class RenderSettings
     {
-        public static Color fogColor { get; set; } = Color.gray;
+        public static Color fogColor { get; set; } = new Color(0.5f, 0.5f, 0.5f, 1f);
         public static float fogDensity { get; set; } = 0.01f;
-        public static bool fog { get; set; }
         public static Color ambientLight { get; set; } = new Color(0.2f, 0.2f, 0.2f, 1f);
     }
 
@@ -324,7 +334,6 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency, m_data = new float[Math.Max(0, lengthSamples * channels)] };
         public bool SetData(float[] data, int offsetSamples)
@@ -336,51 +345,19 @@ namespace UnityEngine
             Array.Copy(data, 0, m_data, start, n);
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || m_data == null) return false;
-            int start = offsetSamples * channels;
-            Array.Copy(m_data, start, data, 0, Math.Max(0, Math.Min(data.Length, m_data.Length - start)));
-            return true;
-        }
     }
 
     /// <summary>Audio source: playing is only recorded (clip and time).</summary>
     public sealed class AudioSource : Behaviour
     {
-        /// <summary>Stand-in only: every clip started (Play, PlayOneShot, PlayClipAtPoint), in order.</summary>
+        /// <summary>Stand-in only: every clip started (PlayOneShot, PlayClipAtPoint), in order.</summary>
         public static readonly List<(string clip, Vector3 position, float volume)> Played = new List<(string, Vector3, float)>();
-        public AudioClip clip { get; set; }
         public bool playOnAwake { get; set; } = true;
         public bool loop { get; set; }
         public float volume { get; set; } = 1f;
-        public float pitch { get; set; } = 1f;
         public float spatialBlend { get; set; }
-        public float minDistance { get; set; } = 1f;
-        public float maxDistance { get; set; } = 500f;
-        public bool mute { get; set; }
-        public bool isPlaying { get; private set; }
-        public void Play() { isPlaying = clip != null; if (clip != null) Played.Add((clip.name, transform.position, volume)); }
-        public void Stop() { isPlaying = false; }
-        public void PlayOneShot(AudioClip c) => PlayOneShot(c, 1f);
         public void PlayOneShot(AudioClip c, float volumeScale) { if (c != null) Played.Add((c.name, transform.position, volume * volumeScale)); }
-        public static void PlayClipAtPoint(AudioClip clip, Vector3 position) => PlayClipAtPoint(clip, position, 1f);
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position, float volume) { if (clip != null) Played.Add((clip.name, position, volume)); }
-    }
-
-    /// <summary>Animator: parameters are held by name.</summary>
-    public sealed class Animator : Behaviour
-    {
-        readonly Dictionary<string, object> m_params = new Dictionary<string, object>();
-        public float speed { get; set; } = 1f;
-        public void SetBool(string name, bool value) => m_params[name] = value;
-        public bool GetBool(string name) => m_params.TryGetValue(name, out var v) && v is bool b && b;
-        public void SetFloat(string name, float value) => m_params[name] = value;
-        public float GetFloat(string name) => m_params.TryGetValue(name, out var v) && v is float f ? f : 0f;
-        public void SetInteger(string name, int value) => m_params[name] = value;
-        public int GetInteger(string name) => m_params.TryGetValue(name, out var v) && v is int i ? i : 0;
-        public void SetTrigger(string name) => m_params[name] = true;
-        public void ResetTrigger(string name) => m_params.Remove(name);
     }
 
     public static class Resources
@@ -397,14 +374,5 @@ namespace UnityEngine
             }
             return (T)o;
         }
-        public static T Load<T>(string path) where T : Object => null;
-        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
-        public static AsyncOperation UnloadUnusedAssets() => new AsyncOperation();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone => true;
-        public float progress => 1f;
     }
 }

@@ -5,15 +5,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class RectTransform : Transform
-    {
-        public Vector2 anchoredPosition { get; set; }
-        public Vector2 sizeDelta { get; set; }
-        public Vector2 anchorMin { get; set; }
-        public Vector2 anchorMax { get; set; }
-        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
-        public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
-    }
+    public class RectTransform : Transform { }
 }
 
 namespace UnityEngine.UI
@@ -21,40 +13,18 @@ namespace UnityEngine.UI
     public abstract class Graphic : MonoBehaviour
     {
         public virtual Color color { get; set; } = Color.white;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
-    public class Image : Graphic
-    {
-        public Sprite sprite { get; set; }
-        public float fillAmount { get; set; } = 1f;
-    }
+    public class Image : Graphic { }
 }
 
 namespace UnityEngine.SceneManagement
 {
+    // Only the namespace is named by the code (an out-of-build file imports it).
     public struct Scene
     {
         public string name { get; internal set; }
-        public int buildIndex { get; internal set; }
-        public bool isLoaded => true;
-        public bool IsValid() => name != null;
     }
-
-    public static class SceneManager
-    {
-        static Scene s_active = new Scene { name = "main", buildIndex = 0 };
-        /// <summary>Stand-in only: the host names the running scene; sceneLoaded listeners are told.</summary>
-        public static void SetActiveSceneName(string name)
-        {
-            s_active = new Scene { name = name, buildIndex = s_active.buildIndex + 1 };
-            sceneLoaded?.Invoke(s_active, LoadSceneMode.Single);
-        }
-        public static Scene GetActiveScene() => s_active;
-        public static event Action<Scene, LoadSceneMode> sceneLoaded;
-    }
-
-    public enum LoadSceneMode { Single, Additive }
 }
 
 namespace TMPro
@@ -67,20 +37,14 @@ namespace TMPro
         public virtual string text { get; set; } = "";
         public float fontSize { get; set; } = 36f;
         public FontStyles fontStyle { get; set; }
-        public bool enableWordWrapping { get; set; } = true;
-        public bool richText { get; set; } = true;
     }
 
     public class TextMeshProUGUI : TMP_Text { }
-    public class TextMeshPro : TMP_Text { }
 
     public class TMP_InputField : UnityEngine.MonoBehaviour
     {
         public string text { get; set; } = "";
-        /// <summary>Stand-in: focus is held as a plain value (set by ActivateInputField / the host).</summary>
+        /// <summary>Stand-in: focus is held as a plain value (set by the game stand-in or the host).</summary>
         public bool isFocused { get; set; }
-        public TMP_Text textComponent { get; set; }
-        public void ActivateInputField() { isFocused = true; }
-        public void DeactivateInputField() { isFocused = false; }
     }
 }

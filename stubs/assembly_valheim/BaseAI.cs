@@ -52,6 +52,12 @@ public class BaseAI : MonoBehaviour
         m_randomMoveTarget = m_spawnPoint;
     }
 
+    private void Start()
+    {
+        if (m_character == null) m_character = GetComponent<Character>();
+        if (m_tamable == null) m_tamable = GetComponent<Tameable>();
+    }
+
     private void OnDestroy()
     {
         s_instances.Remove(this);

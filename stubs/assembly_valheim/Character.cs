@@ -110,7 +110,10 @@ public class Character : MonoBehaviour, IDestructible
         }
     }
 
-    protected virtual void Start() { }
+    protected virtual void Start()
+    {
+        if (m_baseAI == null) m_baseAI = GetComponent<BaseAI>();
+    }
 
     protected virtual void OnDestroy()
     {

@@ -264,7 +264,7 @@ public class Player : Humanoid
         return true;
     }
 
-    public void ClearActionQueue() => m_actionQueue.Clear();
+    public virtual void ClearActionQueue() => m_actionQueue.Clear();
 
     // ---- controls ----
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)

@@ -407,8 +407,8 @@ public class SpawnSystem : MonoBehaviour
             int group = UnityEngine.Random.Range(sd.m_groupSizeMin, sd.m_groupSizeMax + 1);
             for (int i = 0; i < group && alive + i < sd.m_maxSpawned; i++)
             {
-                Vector2 r = UnityEngine.Random.insideUnitCircle.normalized * sd.m_spawnDistance;
-                Spawn(sd, center + new Vector3(r.x, 0f, r.y), eventSpawners);
+                float angle = UnityEngine.Random.Range(0f, Mathf.PI * 2f);
+                Spawn(sd, center + new Vector3(Mathf.Cos(angle), 0f, Mathf.Sin(angle)) * sd.m_spawnDistance, eventSpawners);
             }
         }
     }

@@ -51,6 +51,7 @@ namespace Jotunn.Managers
                 if (scene != null && scene.GetPrefab(item.ItemPrefab.name) != item.ItemPrefab) scene.AddPrefab(item.ItemPrefab);
             }
             if (db == null) return;
+            db.UpdateRegisters();
             foreach (CustomRecipe recipe in recipes)
             {
                 if (recipe.Recipe != null && db.m_recipes.Contains(recipe.Recipe)) continue;
