@@ -5,6 +5,18 @@ public static class StringExtensionMethods
     public static int GetStableHashCode(this string str)
     {
         if (str == null) return 0;
+        int hash = Hash(str);
+        s_names.TryAdd(hash, str);
+        return hash;
+    }
+
+    private static readonly System.Collections.Concurrent.ConcurrentDictionary<int, string> s_names = new System.Collections.Concurrent.ConcurrentDictionary<int, string>();
+
+    /// <summary>Stand-in only: the string that was hashed to this value (null if none was seen), for printing ZDO keys.</summary>
+    public static string NameOfHash(int hash) => s_names.TryGetValue(hash, out var name) ? name : null;
+
+    private static int Hash(string str)
+    {
         unchecked
         {
             int hash1 = 5381;

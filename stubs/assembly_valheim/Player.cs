@@ -307,6 +307,13 @@ public class Player : Humanoid
     public GameObject GetHoverObject() => m_hovering;
     public Character GetHoverCreature() => m_hoveringCreature;
 
+    /// <summary>Stand-in only: the host aims the camera at an object (the game finds it with a ray from the camera).</summary>
+    public void SetHoverObject(GameObject go)
+    {
+        m_hovering = go;
+        m_hoveringCreature = go != null ? go.GetComponentInParent<Character>() : null;
+    }
+
     /// <summary>Keeps the aimed object while it exists and stays within reach.</summary>
     private void UpdateHover()
     {

@@ -119,6 +119,21 @@ public class ZDO
     public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_connections[(int)type] = target; Changed(); }
 
     public override string ToString() => "ZDO " + m_uid;
+
+    /// <summary>Stand-in only: every stored value as (key hash, value), for printing.</summary>
+    public List<KeyValuePair<int, object>> GetAllValues()
+    {
+        var all = new List<KeyValuePair<int, object>>();
+        foreach (var kv in m_ints) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_longs) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_floats) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_strings) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_vec3) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_quats) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_byteArrays) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        foreach (var kv in m_zdoids) all.Add(new KeyValuePair<int, object>(kv.Key, kv.Value));
+        return all;
+    }
 }
 
 public static class ZDOExtraData

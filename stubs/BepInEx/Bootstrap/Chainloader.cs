@@ -60,6 +60,7 @@ namespace BepInEx.Bootstrap
         // Stand-in only: starts the plug-ins found in assemblies that are already loaded.
         public static List<PluginInfo> LoadPlugins(IEnumerable<Assembly> assemblies, string configDir, GameObject manager)
         {
+            HarmonyLib.HarmonyXRuntime.Install();
             Paths.Set(null, configDir);
             Directory.CreateDirectory(Paths.ConfigPath);
 
