@@ -312,7 +312,7 @@ namespace TameMate.Host
             List<ItemDrop.ItemData> items = inv.GetAllItems();
             Say("inventory of " + Name(go) + " '" + inv.GetName() + "' " + items.Count + " item(s)" + (items.Count == 0 ? " (empty)" : string.Empty));
             foreach (ItemDrop.ItemData i in items)
-                System.Console.WriteLine("  " + (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + " x" + i.m_stack + (i.m_equipped ? " (equipped)" : string.Empty));
+                System.Console.WriteLine("  " + Localization.instance.Localize(i.m_shared.m_name) + " (" + (i.m_dropPrefab != null ? i.m_dropPrefab.name : i.m_shared.m_name) + ") x" + i.m_stack + (i.m_equipped ? " (equipped)" : string.Empty));
         }
 
         private static readonly string[] DamageTypes = { "damage", "blunt", "slash", "pierce", "chop", "pickaxe", "fire", "frost", "lightning", "poison", "spirit" };

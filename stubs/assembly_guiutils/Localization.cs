@@ -45,7 +45,8 @@ public class Localization
                 int j = i + 1;
                 while (j < text.Length && (char.IsLetterOrDigit(text[j]) || text[j] == '_')) j++;
                 string key = text.Substring(i + 1, j - i - 1);
-                if (key.Length > 0 && m_translations.TryGetValue(key, out var word)) sb.Append(word);
+                // A word may itself be a token (a skill's name), which is looked up once more.
+                if (key.Length > 0 && m_translations.TryGetValue(key, out var word)) sb.Append(word.StartsWith("$") && word != text ? Localize(word) : word);
                 else sb.Append(text, i, j - i);
                 i = j;
             }

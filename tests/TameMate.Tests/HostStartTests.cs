@@ -91,10 +91,10 @@ namespace TameMate.Tests
             Assert.Contains("hover Greyling(HG)", host.Run("spawn Greyling 1 2 2 as HG") + host.Run("look HG"));
             Assert.Contains("health", host.Run("hit HG 5 from P"));
             Assert.Contains("gave Raspberry x3", host.Run("give Raspberry 3"));
-            Assert.Contains("Raspberry x", host.Run("inv"));
+            Assert.Contains("(Raspberry) x", host.Run("inv"));
             Assert.Contains("dropped Raspberry x1", host.Run("drop Raspberry 1"));
             Assert.Contains("put Raspberry x1 into piece_chest_wood(HC): done", host.Run("spawn piece_chest_wood 1 -2 2 as HC") + host.Run("put HC Raspberry 1"));
-            Assert.Contains("Raspberry x1", host.Run("inv HC"));
+            Assert.Contains("(Raspberry) x1", host.Run("inv HC"));
             host.Run("key F11");
             Assert.Contains("CÓDICE DE TAMEMATE", host.Run("screen"));
             Assert.Contains("clicked", host.Run("click Cerrar"));

@@ -23,6 +23,8 @@ namespace Jotunn.Managers
             if (skills.TryGetValue(type, out existing) && existing.Identifier != skillConfig.Identifier)
                 PrefabManager.Log("Skill " + skillConfig.Identifier + " has the same number as " + existing.Identifier);
             skills[type] = skillConfig;
+            // The game shows a skill as "$skill_<number>"; its word is the skill's own name token.
+            if (!string.IsNullOrEmpty(skillConfig.Name)) Localization.instance.AddWord("skill_" + number, skillConfig.Name);
             return type;
         }
     }
