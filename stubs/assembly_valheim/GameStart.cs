@@ -261,6 +261,15 @@ public static class GameStart
         col.radius = Mathf.Min(0.5f, c.Height * 0.5f);
         col.center = new Vector3(0f, c.Height * 0.5f, 0f);
         go.AddComponent<Rigidbody>();
+        if (c.Kind == "H")
+        {
+            // Humanoids carry their gear on two hand anchors.
+            VisEquipment vis = go.AddComponent<VisEquipment>();
+            vis.m_rightHand = new GameObject("RightHand").transform;
+            vis.m_rightHand.SetParent(go.transform, false);
+            vis.m_leftHand = new GameObject("LeftHand").transform;
+            vis.m_leftHand.SetParent(go.transform, false);
+        }
         Character ch = c.Kind == "H" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
         ch.m_name = c.Token;
         ch.m_faction = c.Faction;

@@ -217,6 +217,9 @@ public class InventoryGui : MonoBehaviour
             CloseContainer();
             m_currentContainer = container;
             container.SetInUse(true);
+            // The container window opens: its title and grid.
+            Inventory inv = container.GetInventory();
+            if (inv != null) System.Console.WriteLine("[InventoryGui] " + Localization.instance.Localize(inv.GetName()) + " (" + inv.GetWidth() + "x" + inv.GetHeight() + ", " + inv.GetAllItems().Count + " item(s))");
         }
     }
 

@@ -1,0 +1,48 @@
+using TameMate.Host;
+using Xunit;
+
+namespace TameMate.Tests
+{
+    // Jobs whose missing pieces were written for the build: the saddlebag open route (003) and
+    // companion equipment (001).
+    [Collection("Host")]
+    public class CompanionJobTests
+    {
+        private readonly HostSession host;
+
+        public CompanionJobTests(HostFixture fixture) { host = fixture.Session; }
+
+        [Fact]
+        public void ShiftEOpensTheSaddlebagsThroughTheAuthorizedRoute()
+        {
+            // J61: with Lineages loaded, only OpenAuthorized opens the bag (it takes the server lock).
+            host.Run("pos 0 0");
+            host.Run("spawn Boar 1 0 3 as SB");
+            host.Run("console tame");
+            host.Run("look SB");
+            Assert.Contains("[InventoryGui] Alforjas de", host.Run("use alt"));
+            Assert.Contains("tm_sb_user = " + GameStart.PlayerID, host.Run("zdo SB"));
+            host.Run("key Escape");
+            host.Run("tick 1");
+        }
+
+        [Fact]
+        public void EquipmentIsRefusedToBeastsAndToLowLevels()
+        {
+            // J89: a beast cannot wear gear; a humanoid below the item's level is refused; the
+            // item stays with the player either way.
+            host.Run("pos 0 0");
+            host.Run("give AxeStone");
+            host.Run("spawn Boar 1 0 3 as EB");
+            host.Run("console tame");
+            Assert.Contains("no admite equipo", host.Run("look EB"));
+            host.Run("spawn Greyling 1 2 2 as EG");
+            host.Run("console tame");
+            Assert.DoesNotContain("no admite equipo", host.Run("look EG"));
+            Assert.Contains("requiere Nivel 2 para equipar AxeStone", host.Run("useitem AxeStone"));
+            Assert.DoesNotContain("tm_eq_right", host.Run("zdo EG"));
+            Assert.Contains("(AxeStone) x1", host.Run("inv"));
+            host.Run("drop AxeStone");
+        }
+    }
+}
