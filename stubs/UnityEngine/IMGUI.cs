@@ -118,8 +118,6 @@ namespace UnityEngine
 
         /// <summary>Stand-in only: the lines drawn by the last finished frame.</summary>
         public static IReadOnlyList<string> ScreenLines => s_lines;
-        /// <summary>Stand-in only: the button labels drawn by the last finished frame.</summary>
-        public static IReadOnlyList<string> ScreenButtons => s_buttonsLast;
         /// <summary>Stand-in only: the name of the control focused with FocusControl.</summary>
         public static string FocusedControl { get; private set; }
 

@@ -28,7 +28,6 @@ namespace UnityEngine
     {
         internal readonly MonoBehaviour m_owner;
         internal readonly IEnumerator m_root;
-        internal string m_methodName;
         readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         internal bool m_done;
         // what the coroutine waits for
@@ -218,7 +217,6 @@ namespace UnityEngine
 
                 // fixed steps
                 s_fixedAccumulator += scaled;
-                float simTime = Time.time;
                 while (s_fixedAccumulator >= Time.fixedDeltaTime && Time.fixedDeltaTime > 0f)
                 {
                     s_fixedAccumulator -= Time.fixedDeltaTime;

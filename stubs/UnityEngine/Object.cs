@@ -510,8 +510,6 @@ namespace UnityEngine
 
         public Transform parent { get => m_parent; set => SetParent(value, true); }
         public Transform root { get { var t = this; while (t.m_parent != null) t = t.m_parent; return t; } }
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -552,7 +550,6 @@ namespace UnityEngine
         }
 
         public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
-        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = value.Normalized(); }
         public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
         public Vector3 lossyScale => m_parent == null ? m_localScale : Vector3.Scale(m_parent.lossyScale, m_localScale);
 

@@ -28,8 +28,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask mask) => mask.m_mask;
         public static implicit operator LayerMask(int mask) => new LayerMask { m_mask = mask };
 
-        /// <summary>Stand-in only: gives a layer its name (the game's layer table).</summary>
-        public static void SetLayerName(int layer, string name) { if (layer >= 0 && layer < 32) s_names[layer] = name; }
         /// <summary>The layer of a name; a name not known yet gets the next free user layer (8..31).</summary>
         public static int NameToLayer(string layerName)
         {
@@ -39,7 +37,6 @@ namespace UnityEngine
             for (int l = 8; l < 32; l++) if (s_names[l] == null) { s_names[l] = layerName; return l; }
             return -1;
         }
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
         public static int GetMask(params string[] layerNames)
         {
             int m = 0;
@@ -71,7 +68,6 @@ namespace UnityEngine
         public Vector3 point { get; internal set; }
         public Vector3 normal { get; internal set; }
         public float separation { get; internal set; }
-        public Collider thisCollider { get; internal set; }
         public Collider otherCollider { get; internal set; }
     }
 
@@ -197,7 +193,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~4;
         public const int AllLayers = -1;
-        public const int IgnoreRaycastLayer = 4;
         public static bool queriesHitTriggers { get; set; } = true;
 
         static readonly HashSet<(int, int)> s_ignored = new HashSet<(int, int)>();

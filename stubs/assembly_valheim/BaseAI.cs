@@ -10,13 +10,11 @@ public class BaseAI : MonoBehaviour
     {
         Damage,
         Building,
-        Theif,
     }
 
     private static readonly List<BaseAI> s_instances = new List<BaseAI>();
 
     public float m_viewRange = 50f;
-    public float m_viewAngle = 90f;
     public float m_hearRange = 9999f;
     public float m_moveMinAngle = 10f;
     public float m_jumpInterval;
@@ -26,7 +24,6 @@ public class BaseAI : MonoBehaviour
     public bool m_afraidOfFire;
     public bool m_smoothMovement = true;
     public bool m_serpentMovement;
-    public bool m_passiveAggresive;
     public Pathfinding.AgentType m_pathAgentType = Pathfinding.AgentType.Humanoid;
 
     protected Character m_character;
@@ -126,7 +123,6 @@ public class BaseAI : MonoBehaviour
         if (aggro) SetAlerted(true);
     }
     public bool IsSleeping() => m_sleeping;
-    public void Wakeup() => m_sleeping = false;
 
     public virtual void OnDamaged(float damage, Character attacker)
     {
@@ -195,7 +191,6 @@ public class BaseAI : MonoBehaviour
     protected bool CanSeeTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= m_viewRange;
     protected bool CanHearTarget(Character target) => target != null && Vector3.Distance(target.transform.position, transform.position) <= Mathf.Min(m_hearRange, target.GetNoiseRange());
 
-    public bool HaveTarget() => GetTargetCreature() != null;
     public Character GetCharacter() => m_character;
 }
 
@@ -212,7 +207,6 @@ public class MonsterAI : BaseAI
     public float m_fleeIfLowHealth;
     public bool m_enableHuntPlayer;
     public bool m_attackPlayerObjects = true;
-    public float m_circulateWhileCharging;
     public Action<ItemDrop> m_onConsumedItem;
 
     private Character m_targetCreature;
@@ -267,7 +261,6 @@ public class MonsterAI : BaseAI
     }
 
     public override Character GetTargetCreature() => m_targetCreature;
-    public StaticTarget GetStaticTarget() => m_targetStatic;
 
     private void SetTarget(Character attacker)
     {
@@ -388,7 +381,6 @@ public class MonsterAI : BaseAI
     public bool DespawnInDay() => m_despawnInDay;
 
     public void SetHuntPlayer(bool hunt) => m_huntPlayer = hunt;
-    public bool HuntPlayer() => m_huntPlayer;
 }
 
 public class AnimalAI : BaseAI
@@ -432,9 +424,6 @@ public class AnimalAI : BaseAI
 // Stand-in for the game's StaticTarget: a non-creature target (a building piece).
 public class StaticTarget : MonoBehaviour
 {
-    public bool m_primaryTarget;
-    public bool m_randomTarget = true;
-    public Vector3 GetCenter() => transform.position;
 }
 
 // Stand-in for the game's Pathfinding (only the agent types are used).
@@ -443,16 +432,7 @@ public class Pathfinding : MonoBehaviour
     public enum AgentType
     {
         Humanoid = 1,
-        TrollSize,
-        HugeSize,
-        HorseSize,
-        HumanoidNoSwim,
-        HumanoidAvoidWater,
         Fish,
-        HumanoidBig,
-        BigFish,
-        GoblinBruteSize,
-        HumanoidBigNoSwim,
         Abomination,
         SeekerQueen,
     }

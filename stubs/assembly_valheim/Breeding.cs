@@ -87,8 +87,6 @@ public class Procreation : MonoBehaviour
         }
     }
 
-    public bool ReadyForProcreation() => m_character != null && m_character.IsTamed() && !IsPregnant() && (m_tameable == null || !m_tameable.IsHungry());
-
     private void MakePregnant() => m_nview.GetZDO().Set(ZDOVars.s_pregnant, ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 1L);
     private void ResetPregnancy() => m_nview.GetZDO().Set(ZDOVars.s_pregnant, 0L);
     public bool IsPregnant() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetLong(ZDOVars.s_pregnant, 0L) != 0L;

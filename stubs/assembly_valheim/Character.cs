@@ -12,15 +12,12 @@ public class Character : MonoBehaviour, IDestructible
         AnimalsVeg,
         ForestMonsters,
         Undead,
-        Demon,
         MountainMonsters,
         SeaMonsters,
         PlainsMonsters,
         Boss,
-        MistlandsMonsters,
         Dverger,
         PlayerSpawned,
-        TrainingDummy,
     }
 
     private static readonly List<Character> s_characters = new List<Character>();
@@ -38,7 +35,6 @@ public class Character : MonoBehaviour, IDestructible
     public float m_speed = 2f;
     public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 4f;
-    public float m_swimSpeed = 2f;
     public float m_flySlowSpeed = 5f;
     public float m_flyFastSpeed = 12f;
     public float m_acceleration = 1f;
@@ -84,7 +80,6 @@ public class Character : MonoBehaviour, IDestructible
     public static bool InInterior(Vector3 position) => position.y > 3000f;
 
     public static void SetTakeInputDelay(float delay) => s_takeInputDelay = delay;
-    public static float GetTakeInputDelay() => s_takeInputDelay;
 
     // ---- lifecycle ----
     protected virtual void Awake()
@@ -144,7 +139,6 @@ public class Character : MonoBehaviour, IDestructible
     public GameObject GetVisual() => m_visual;
     public CapsuleCollider GetCollider() => m_collider;
     public Faction GetFaction() => m_faction;
-    public string GetGroup() => m_group;
 
     public virtual string GetHoverName() => Localization.instance.Localize(m_name);
     public virtual string GetHoverText() => GetHoverName();
@@ -277,8 +271,6 @@ public class Character : MonoBehaviour, IDestructible
         }
     }
 
-    public HitData GetLastHit() => m_lastHit;
-
     private void CheckDeath()
     {
         if (IsDead()) return;
@@ -305,13 +297,11 @@ public class Character : MonoBehaviour, IDestructible
     public Vector3 GetMoveDir() => m_moveDir;
     public void SetMoveDir(Vector3 dir) => m_moveDir = dir;
     public void SetRun(bool run) => m_run = run;
-    public void SetWalk(bool walk) => m_walk = walk;
     public void SetLookDir(Vector3 dir, float turnSpeed = 0f)
     {
         if (dir.sqrMagnitude <= 0.0001f) return;
         m_lookDir = dir.normalized;
     }
-    public Vector3 GetLookDir() => m_lookDir;
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : m_currentVel;
 
     public virtual float GetRunSpeedFactor() => 1f;
@@ -365,7 +355,6 @@ public class Character : MonoBehaviour, IDestructible
     public Vector3 GetTopPoint() => transform.position + Vector3.up * GetHeight();
     public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
     public float GetHeight() => m_collider != null ? Mathf.Max(m_collider.height, m_collider.radius * 2f) : 2f;
-    public Vector3 GetEyePoint() => m_eye != null ? m_eye.position : GetTopPoint();
 
     /// <summary>Moves toward m_moveDir: one velocity write on the ground, an air-control force in the air, and one write for a pending jump.</summary>
     private void UpdateWalking(float dt)

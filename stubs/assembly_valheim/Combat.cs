@@ -13,7 +13,6 @@ public class Attack
         Projectile,
         None,
         Area,
-        TriggerProjectile,
     }
 
     public AttackType m_attackType = AttackType.Horizontal;
@@ -23,10 +22,8 @@ public class Attack
     public float m_forceMultiplier = 1f;
     public float m_staggerMultiplier = 1f;
     public float m_attackRange = 1.5f;
-    public float m_attackAngle = 90f;
     public float m_attackHitTime = 0.3f;
     public float m_attackDuration = 0.8f;
-    public GameObject m_attackProjectile;
 
     private Humanoid m_character;
     private ItemDrop.ItemData m_weapon;
@@ -89,7 +86,6 @@ public class Attack
     }
 
     public Humanoid GetCharacter() => m_character;
-    public ItemDrop.ItemData GetWeapon() => m_weapon;
 }
 
 public class Projectile : MonoBehaviour

@@ -43,8 +43,6 @@ public class MessageHud : MonoBehaviour
         System.Console.WriteLine("[" + type + "] " + text + (amount > 1 ? " x" + amount : string.Empty));
     }
 
-    public string GetLastMessage() => m_messageTimer > 0f ? m_lastMessage : string.Empty;
-
     public void ShowBiomeFoundMsg(string text, bool playStinger)
     {
         System.Console.WriteLine("[Biome] " + Localization.instance.Localize(text));
@@ -127,7 +125,6 @@ public class Console : Terminal
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsVisible() => instance != null && instance.m_visible;
-    public void SetVisible(bool visible) => m_visible = visible;
 
     public void Print(string text) => AddString(text);
 }
@@ -149,7 +146,6 @@ public class Chat : Terminal
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public bool HasFocus() => m_focus;
-    public void SetFocus(bool focus) => m_focus = focus;
 
     /// <summary>Sends the typed line: a "/" line runs as a command, other text is said to everyone.</summary>
     private void InputText()
@@ -235,8 +231,6 @@ public class InventoryGui : MonoBehaviour
         m_currentContainer = null;
     }
 
-    public Container GetCurrentContainer() => m_currentContainer;
-
     private void Update()
     {
         Player player = Player.m_localPlayer;
@@ -294,20 +288,12 @@ public class Minimap : MonoBehaviour
 
     public enum PinType
     {
-        Icon0 = 0,
-        Icon1 = 1,
-        Icon2 = 2,
         Icon3 = 3,
         Death = 4,
         Bed = 5,
-        Icon4 = 6,
-        Shout = 7,
         None = 8,
         Boss = 9,
         Player = 10,
-        RandomEvent = 11,
-        Ping = 12,
-        EventArea = 13,
     }
 
     public class PinData
@@ -333,8 +319,6 @@ public class Minimap : MonoBehaviour
     private void OnDestroy() { if (instance == this) instance = null; }
 
     public static bool IsOpen() => instance != null && instance.m_mode == MapMode.Large;
-
-    public void SetMapMode(MapMode mode) => m_mode = mode;
 
     public List<PinData> GetPins() => m_pins;
 
@@ -434,7 +418,6 @@ public class EnemyHud : MonoBehaviour
         public BaseAI m_ai;
         public GameObject m_gui;
         public TMP_Text m_name;
-        public float m_hoverTimer = 99999f;
     }
 
     public static EnemyHud instance { get; private set; }
@@ -505,7 +488,6 @@ public class GameCamera : MonoBehaviour
     public static GameCamera instance { get; private set; }
 
     public float m_maxDistance = 6f;
-    public float m_maxDistanceBoat = 6f;
     public float m_flyingDistance = 15f;
     public float m_distance = 4f;
 
@@ -612,14 +594,11 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
     public class RavenText
     {
         public bool m_alwaysSpawn = true;
-        public bool m_munin;
         public int m_priority;
         public string m_key = string.Empty;
         public string m_topic = string.Empty;
         public string m_label = string.Empty;
         public string m_text = string.Empty;
-        public bool m_static;
-        public Raven m_guideRaven;
     }
 
     public static bool m_tutorialsEnabled = true;
@@ -631,7 +610,6 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
     public GameObject m_exclamation;
     public string m_name = "$raven_hugin";
     public float m_spawnDistance = 15f;
-    public float m_despawnDistance = 20f;
     public float m_longDialogVisibleTime = 10f;
     public float m_dialogVisibleTime = 7f;
 
@@ -729,7 +707,6 @@ public class DamageText : MonoBehaviour
         Weak,
         Immune,
         Heal,
-        TooHard,
         Blocked,
         Bonus,
     }

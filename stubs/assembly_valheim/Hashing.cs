@@ -55,7 +55,6 @@ public static class ZDOVars
     public static readonly int s_pregnant = "pregnant".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
     public static readonly int s_stamina = "stamina".GetStableHashCode();
-    public static readonly int s_content = "content".GetStableHashCode();
     public static readonly int s_item = "item".GetStableHashCode();
     public static readonly int s_picked = "picked".GetStableHashCode();
     public static readonly int s_state = "state".GetStableHashCode();

@@ -22,7 +22,6 @@ public class HitData
     {
         Blunt = 1,
         Slash = 2,
-        Pierce = 4,
         Chop = 8,
         Pickaxe = 16,
         Fire = 32,
@@ -90,20 +89,14 @@ public class HitData
     public bool m_dodgeable;
     public bool m_blockable;
     public bool m_ranged;
-    public bool m_ignorePVP;
     public short m_toolTier;
     public float m_pushForce;
     public float m_backstabBonus = 1f;
     public float m_staggerMultiplier = 1f;
     public Vector3 m_point = Vector3.zero;
     public Vector3 m_dir = Vector3.zero;
-    public string m_statusEffect = string.Empty;
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
-    public float m_skillLevel;
-    public float m_skillRaiseAmount = 1f;
-    public float m_healthReturn;
-    public Collider m_hitCollider;
     public int m_weakSpot = -1;
 
     public HitData() { }

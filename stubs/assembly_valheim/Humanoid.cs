@@ -6,7 +6,6 @@ public class Humanoid : Character
 {
     public GameObject[] m_defaultItems = new GameObject[0];
     public GameObject[] m_randomWeapon = new GameObject[0];
-    public GameObject[] m_randomArmor = new GameObject[0];
     public ItemDrop m_unarmedWeapon;
 
     protected Inventory m_inventory = new Inventory("Inventory", null, 8, 4);
@@ -17,8 +16,6 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_helmetItem;
     protected ItemDrop.ItemData m_shoulderItem;
     protected ItemDrop.ItemData m_utilityItem;
-    protected ItemDrop.ItemData m_hiddenRightItem;
-    protected ItemDrop.ItemData m_hiddenLeftItem;
     protected Attack m_currentAttack;
     protected VisEquipment m_visEquipment;
     protected float m_lastAttackTime;
@@ -136,11 +133,6 @@ public class Humanoid : Character
         item.m_equipped = false;
     }
 
-    public void UnequipAllItems()
-    {
-        foreach (var it in GetEquippedItems()) UnequipItem(it, false);
-    }
-
     /// <summary>Drops equipment that left the inventory.</summary>
     private void UpdateEquipment(float dt)
     {
@@ -201,7 +193,4 @@ public class Humanoid : Character
     }
 
     public override bool InAttack() => m_currentAttack != null;
-
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 }

@@ -22,7 +22,6 @@ public class Inventory
     }
 
     public string GetName() => m_name;
-    public Sprite GetBkg() => m_bkg;
     public int GetWidth() => m_width;
     public int GetHeight() => m_height;
 
@@ -218,22 +217,6 @@ public class Inventory
         foreach (var it in m_inventory)
             if ((name == null || it.m_shared.m_name == name) && (quality < 0 || it.m_quality == quality)) n += it.m_stack;
         return n;
-    }
-
-    public ItemDrop.ItemData GetItem(string name, int quality = -1, bool isPrefabName = false)
-    {
-        foreach (var it in m_inventory)
-        {
-            string n = isPrefabName ? (it.m_dropPrefab != null ? it.m_dropPrefab.name : string.Empty) : it.m_shared.m_name;
-            if (n == name && (quality < 0 || it.m_quality == quality)) return it;
-        }
-        return null;
-    }
-
-    public void MoveAll(Inventory fromInventory)
-    {
-        foreach (var it in new List<ItemDrop.ItemData>(fromInventory.GetAllItems()))
-            if (AddItem(it.Clone())) fromInventory.RemoveItem(it);
     }
 
     // ---- persistence ----

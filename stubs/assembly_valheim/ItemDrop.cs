@@ -20,9 +20,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Helmet = 6,
             Chest = 7,
             Ammo = 9,
-            Customization = 10,
             Legs = 11,
-            Hands = 12,
             Trophy = 13,
             TwoHandedWeapon = 14,
             Torch = 15,
@@ -30,10 +28,8 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             Shoulder = 17,
             Utility = 18,
             Tool = 19,
-            Attach_Atgeir = 20,
             Fish = 21,
             TwoHandedWeaponLeft = 22,
-            AmmoNonEquipable = 23,
             Trinket = 24,
         }
 
@@ -49,8 +45,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public int m_maxQuality = 1;
             public float m_weight = 1f;
             public int m_value;
-            public bool m_teleportable = true;
-            public int m_variants;
             public float m_food;
             public float m_foodStamina;
             public float m_foodEitr;
@@ -60,28 +54,21 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_maxDurability = 100f;
             public float m_durabilityPerLevel = 50f;
             public float m_durabilityDrain = 1f;
-            public bool m_canBeReparied = true;
             public float m_armor;
             public float m_armorPerLevel = 1f;
             public float m_blockPower;
             public float m_blockPowerPerLevel;
             public int m_toolTier;
             public float m_aiAttackInterval = 2f;
-            public float m_aiAttackRange = 2f;
             public HitData.DamageTypes m_damages;
             public HitData.DamageTypes m_damagesPerLevel;
-            public HitData.DamageModifiers m_damageModifiers;
             public Attack m_attack = new Attack();
             public Attack m_secondaryAttack = new Attack();
-            public StatusEffect m_consumeStatusEffect;
-            public StatusEffect m_equipStatusEffect;
-            public float m_movementModifier;
             public float m_runStaminaModifier;
             public float m_jumpStaminaModifier;
             public float m_swimStaminaModifier;
             public float m_dodgeStaminaModifier;
             public float m_attackStaminaModifier;
-            public bool m_questItem;
 
             public SharedData Clone()
             {
@@ -183,8 +170,6 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
 
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
-    public bool m_autoPickup = true;
-    public bool m_autoDestroy = true;
     public ItemData m_itemData = new ItemData();
 
     private ZNetView m_nview;

@@ -28,11 +28,9 @@ public class Player : Humanoid
     public float m_staminaRegenDelay = 1f;
     public float m_eitrRegen = 2f;
     public float m_stealthFactor = 1f;
-    public float m_autoPickupRange = 2f;
 
     private HashSet<string> m_knownRecipes = new HashSet<string>();
     private HashSet<string> m_knownMaterial = new HashSet<string>();
-    private HashSet<string> m_knownStations = new HashSet<string>();
     private Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
     private HashSet<string> m_shownTutorials = new HashSet<string>();
     private GameObject m_hovering;
@@ -65,7 +63,6 @@ public class Player : Humanoid
     private Ship m_standingOnShip;
     private int m_comfortLevel;
     private readonly List<object> m_actionQueue = new List<object>();
-    private readonly List<Recipe> m_availableRecipes = new List<Recipe>();
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -227,7 +224,6 @@ public class Player : Humanoid
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
     public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
-    public void UseEitr(float v) => m_eitr = Mathf.Max(0f, m_eitr - v);
 
     public float GetBodyArmor()
     {
@@ -293,7 +289,6 @@ public class Player : Humanoid
     public bool InLiquid() => InWater();
     public bool InShelter() => InInterior(transform.position) || m_comfortLevel > 0;
     public int GetComfortLevel() => m_comfortLevel;
-    public void SetComfortLevel(int level) => m_comfortLevel = level;
     public Ship GetStandingOnShip() => m_standingOnShip;
     public bool InCutscene() => m_inCutscene;
     public Heightmap.Biome GetCurrentBiome() => Heightmap.FindBiome(transform.position);
@@ -444,13 +439,6 @@ public class Player : Humanoid
     }
 
     // ---- recipes and knowledge ----
-    public void AddKnownRecipe(Recipe recipe)
-    {
-        if (recipe != null && recipe.m_item != null) m_knownRecipes.Add(recipe.m_item.m_itemData.m_shared.m_name);
-    }
-
-    public bool IsRecipeKnown(string name) => m_knownRecipes.Contains(name);
-
     public void GetAvailableRecipes(ref List<Recipe> available)
     {
         if (available == null) available = new List<Recipe>();
@@ -471,11 +459,6 @@ public class Player : Humanoid
                 if (req.m_resItem != null && !m_knownMaterial.Contains(req.m_resItem.m_itemData.m_shared.m_name)) haveAll = false;
             if (haveAll) m_knownRecipes.Add(r.m_item.m_itemData.m_shared.m_name);
         }
-    }
-
-    public void AddKnownItem(ItemDrop.ItemData item)
-    {
-        if (item != null && m_knownMaterial.Add(item.m_shared.m_name)) UpdateKnownRecipesList();
     }
 
     public void AddKnownText(string label, string text)

@@ -62,12 +62,6 @@ public class Skills : MonoBehaviour
             m_accumulator = 0f;
             return true;
         }
-
-        public float GetLevelPercentage()
-        {
-            float need = Mathf.Pow(m_level + 1f, 1.5f) * 0.5f + 0.5f;
-            return m_level >= 100f ? 0f : Mathf.Clamp01(m_accumulator / need);
-        }
     }
 
     public List<SkillDef> m_skills = new List<SkillDef>();
@@ -100,17 +94,6 @@ public class Skills : MonoBehaviour
         float before = skill.m_level;
         if (skill.Raise(factor) && m_player != null)
             m_player.Message(MessageHud.MessageType.TopLeft, "$msg_skillup $skill_" + type.ToString().ToLowerInvariant() + ": " + (int)skill.m_level, 0, skill.m_info.m_icon);
-    }
-
-    public void CheatRaiseSkill(string name, float value, bool showMessage = true)
-    {
-        foreach (SkillType t in Enum.GetValues(typeof(SkillType)))
-        {
-            if (!string.Equals(t.ToString(), name, StringComparison.OrdinalIgnoreCase)) continue;
-            var s = GetSkill(t);
-            s.m_level = Mathf.Clamp(s.m_level + value, 0f, 100f);
-            return;
-        }
     }
 
     public void OnDeath()

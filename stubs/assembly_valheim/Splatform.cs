@@ -1,4 +1,4 @@
-// Stand-in for the game's Splatform namespace (platform user ids) and the ValheimRPG namespace marker.
+// Stand-in for the game's Splatform namespace (platform user ids).
 namespace Splatform
 {
     public struct PlatformUserID
@@ -15,10 +15,4 @@ namespace Splatform
         public bool IsValid => !string.IsNullOrEmpty(m_userID);
         public override string ToString() => (m_platform ?? string.Empty) + "_" + (m_userID ?? string.Empty);
     }
-}
-
-namespace ValheimRPG
-{
-    /// <summary>Marker so that the ValheimRPG namespace exists.</summary>
-    public static class NamespaceMarker { }
 }

@@ -7,11 +7,8 @@ public class StatusEffect : ScriptableObject
     public string m_name = string.Empty;
     public string m_category = string.Empty;
     public Sprite m_icon;
-    public string m_tooltip = string.Empty;
     public float m_ttl;
     public float m_cooldown;
-    public string m_startMessage = string.Empty;
-    public string m_stopMessage = string.Empty;
 
     public Character m_character;
     protected float m_time;
@@ -33,8 +30,6 @@ public class StatusEffect : ScriptableObject
 
     public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
 
-    public float GetRemaningTime() => m_ttl - m_time;
-
     public virtual void Stop() { }
 
     public virtual void ResetTime() => m_time = 0f;
@@ -44,9 +39,6 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
-    public float m_healthRegenMultiplier = 1f;
-    public float m_staminaRegenMultiplier = 1f;
-    public HitData.DamageModifiers m_mods;
 }
 
 public class SE_Rested : SE_Stats
@@ -138,8 +130,6 @@ public class SEMan
     }
 
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => se != null && RemoveStatusEffect(se.NameHash(), quiet);
-
-    public void RemoveAllStatusEffects(bool quiet = false) => m_statusEffects.Clear();
 }
 
 // Stand-in for the game's EffectList: visual/sound effects spawned at a point (kept as spawned copies of prefabs).
@@ -166,11 +156,5 @@ public class EffectList
             list.Add(go);
         }
         return list.ToArray();
-    }
-
-    public bool HasEffects()
-    {
-        foreach (var e in m_effectPrefabs) if (e != null && e.m_enabled && e.m_prefab != null) return true;
-        return false;
     }
 }

@@ -9,14 +9,11 @@ public class Tameable : MonoBehaviour, Interactable, Hoverable
     public float m_tamingTime = 1800f;
     public bool m_startsTamed;
     public bool m_commandable;
-    public float m_unsummonDistance;
     public EffectList m_tamedEffect = new EffectList();
     public EffectList m_sootheEffect = new EffectList();
-    public EffectList m_petEffect = new EffectList();
     public ItemDrop m_saddleItem;
     public Sadle m_saddle;
     public bool m_dropSaddleOnDeath = true;
-    public float m_levelUpFactor = 1f;
 
     private const float c_tameUpdateInterval = 3f;
 

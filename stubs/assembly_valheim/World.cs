@@ -141,8 +141,6 @@ public class PlayerProfile
     public string GetName() => m_playerName;
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
-    public void SetCustomSpawnPoint(Vector3 point) { m_customSpawnPoint = point; m_haveCustomSpawnPoint = true; }
-    public void ClearCustomSpawnPoint() => m_haveCustomSpawnPoint = false;
     public Vector3 GetHomePoint() => m_homePoint;
     public void SetHomePoint(Vector3 point) => m_homePoint = point;
 }
@@ -219,22 +217,15 @@ public class EnvSetup
     public bool m_isColdAtNight;
     public bool m_alwaysDark;
     public Color m_ambColorNight = Color.white;
-    public Color m_ambColorDay = Color.white;
     public Color m_fogColorNight = Color.white;
-    public Color m_fogColorDay = Color.white;
     public Color m_fogColorSunNight = Color.white;
-    public Color m_fogColorSunDay = Color.white;
     public Color m_sunColorNight = Color.white;
-    public Color m_sunColorDay = Color.white;
     public Color m_ambientOcclusionColor = Color.black;
     public float m_fogDensityNight = 0.01f;
     public float m_fogDensityDay = 0.01f;
     public float m_lightIntensityNight = 0.5f;
     public float m_lightIntensityDay = 1.2f;
     public float m_cloudOpacityNight = 1f;
-    public float m_cloudOpacityDay = 1f;
-    public float m_windMin;
-    public float m_windMax = 1f;
 
     public EnvSetup Clone() => (EnvSetup)MemberwiseClone();
 }
@@ -337,15 +328,6 @@ public class EnvMan : MonoBehaviour
         float f = GetDayFraction();
         return f > 0.7f || f < 0.2f;
     }
-
-    /// <summary>Skips to the next morning (a bed does this).</summary>
-    public void SkipToMorning()
-    {
-        if (ZNet.instance == null) return;
-        double t = ZNet.instance.GetTimeSeconds();
-        double next = (Math.Floor(t / m_dayLengthSec) + 1) * m_dayLengthSec + m_dayLengthSec * 0.25;
-        ZNet.instance.SetNetTime(next);
-    }
 }
 
 public class SpawnSystem : MonoBehaviour
@@ -361,10 +343,7 @@ public class SpawnSystem : MonoBehaviour
         public float m_spawnInterval = 4f;
         public float m_spawnChance = 100f;
         public float m_spawnDistance = 10f;
-        public float m_spawnRadiusMin;
-        public float m_spawnRadiusMax;
         public string m_requiredGlobalKey = string.Empty;
-        public string m_requiredEnvironments = string.Empty;
         public int m_groupSizeMin = 1;
         public int m_groupSizeMax = 1;
         public bool m_spawnAtNight = true;
@@ -519,12 +498,6 @@ public static class Utils
             if (found != null) return found;
         }
         return null;
-    }
-
-    public static float DistanceXZ(Vector3 v0, Vector3 v1)
-    {
-        float dx = v1.x - v0.x, dz = v1.z - v0.z;
-        return Mathf.Sqrt(dx * dx + dz * dz);
     }
 }
 

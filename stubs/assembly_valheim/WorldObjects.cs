@@ -21,7 +21,6 @@ public class Recipe : ScriptableObject
     public int m_amount = 1;
     public bool m_enabled = true;
     public CraftingStation m_craftingStation;
-    public CraftingStation m_repairStation;
     public int m_minStationLevel = 1;
     public bool m_requireOnlyOneIngredient;
     public Requirement[] m_resources = new Requirement[0];
@@ -33,9 +32,6 @@ public class Piece : MonoBehaviour, Hoverable
     {
         Misc = 0,
         Crafting = 1,
-        BuildingWorkbench = 2,
-        BuildingStonecutter = 3,
-        Furniture = 4,
         All = 100,
     }
 
@@ -57,12 +53,6 @@ public class Piece : MonoBehaviour, Hoverable
 
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
-    public void SetCreator(long uid)
-    {
-        m_creator = uid;
-        if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(s_creator, uid);
-    }
-
     public long GetCreator() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(s_creator, m_creator) : m_creator;
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
@@ -74,15 +64,6 @@ public class Piece : MonoBehaviour, Hoverable
 public class CraftingStation : MonoBehaviour
 {
     public string m_name = string.Empty;
-    public float m_rangeBuild = 20f;
-    public float m_useDistance = 2f;
-
-    public static CraftingStation HaveBuildStationInRange(string name, Vector3 point)
-    {
-        foreach (var s in UnityEngine.Object.FindObjectsOfType<CraftingStation>())
-            if (s.m_name == name && Vector3.Distance(s.transform.position, point) <= s.m_rangeBuild) return s;
-        return null;
-    }
 }
 
 public class Bed : MonoBehaviour { }
@@ -112,7 +93,6 @@ public class TombStone : MonoBehaviour
     }
 
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetLong(ZDOVars.s_owner, m_owner) : m_owner;
-    public string GetOwnerName() => m_ownerName;
 }
 
 public class Door : MonoBehaviour, Hoverable, Interactable
@@ -175,7 +155,6 @@ public class Teleport : MonoBehaviour, Hoverable, Interactable
 
 public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
 {
-    public float m_activationRange = 5f;
     public float m_exitDistance = 1f;
 
     private ZNetView m_nview;
@@ -184,18 +163,6 @@ public class TeleportWorld : MonoBehaviour, Hoverable, Interactable
     private void Awake() { m_nview = GetComponent<ZNetView>(); }
 
     public string GetText() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_tag, string.Empty) : string.Empty;
-
-    public void SetText(string text)
-    {
-        if (m_nview == null || !m_nview.IsValid()) return;
-        m_nview.GetZDO().Set(s_tag, text);
-        foreach (var other in UnityEngine.Object.FindObjectsOfType<TeleportWorld>())
-        {
-            if (other == this || other.GetText() != text || other.m_nview == null || !other.m_nview.IsValid()) continue;
-            m_nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_nview.GetZDO().m_uid);
-            other.m_nview.GetZDO().SetConnection(ZDOExtraData.ConnectionType.Portal, m_nview.GetZDO().m_uid);
-        }
-    }
 
     public bool TargetFound()
     {
@@ -227,7 +194,6 @@ public class OfferingBowl : MonoBehaviour, Hoverable, Interactable
     public GameObject m_bossPrefab;
     public string m_setGlobalKey = string.Empty;
     public float m_spawnBossDelay = 5f;
-    public float m_spawnBossMaxDistance = 40f;
 
     public string GetHoverText()
     {
@@ -426,8 +392,6 @@ public class Beehive : MonoBehaviour, Hoverable, Interactable
         m_timer += Time.deltaTime;
         if (m_timer >= m_secPerUnit && m_honey < m_maxHoney) { m_timer = 0f; m_honey++; }
     }
-
-    public int GetHoneyLevel() => m_honey;
 
     public bool Interact(Humanoid character, bool repeat, bool alt)
     {
@@ -679,9 +643,6 @@ public class Ship : MonoBehaviour
     private void Awake() { s_ships.Add(this); }
     private void OnDestroy() { s_ships.Remove(this); }
 
-    public void AddPlayer(Player p) { if (!m_players.Contains(p)) m_players.Add(p); }
-    public void RemovePlayer(Player p) => m_players.Remove(p);
-
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
 
     private Vector3 GetSailForce(float sailSize, float dt)
@@ -721,8 +682,6 @@ public enum LiquidType
 
 public class Floating : MonoBehaviour
 {
-    public float m_waterLevelOffset;
-
     private ZNetView m_nview;
     private bool m_onGround;
 
@@ -753,7 +712,6 @@ public class ZSyncAnimation : MonoBehaviour
 {
     private readonly List<string> m_triggers = new List<string>();
     public void SetTrigger(string name) => m_triggers.Add(name);
-    public void SetBool(string name, bool value) { }
     public void SetFloat(string name, float value) { }
 }
 
@@ -761,7 +719,6 @@ public class VisEquipment : MonoBehaviour
 {
     public Transform m_rightHand;
     public Transform m_leftHand;
-    public Transform m_helmet;
 
     private int m_rightItem;
     private int m_leftItem;
@@ -789,7 +746,6 @@ public class CharacterDrop : MonoBehaviour
         public float m_chance = 1f;
         public bool m_onePerPlayer;
         public bool m_levelMultiplier = true;
-        public bool m_dontScale;
     }
 
     public Vector3 m_spawnOffset = Vector3.zero;
@@ -803,8 +759,6 @@ public class CharacterDrop : MonoBehaviour
         m_character = GetComponent<Character>();
         if (m_character != null) m_character.m_onDeath = (Action)Delegate.Combine(m_character.m_onDeath, new Action(OnDeath));
     }
-
-    public void SetDropsEnabled(bool enabled) => m_dropsEnabled = enabled;
 
     private void OnDeath()
     {

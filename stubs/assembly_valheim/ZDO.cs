@@ -26,7 +26,6 @@ public class ZDO
     public uint DataRevision { get; set; }
     public bool Created { get; set; }
     public bool Persistent { get; set; } = true;
-    public bool Distant { get; set; }
 
     public ZDO() { }
 
@@ -85,10 +84,7 @@ public class ZDO
 
     // ---- removes ----
     public bool RemoveInt(int hash) { bool r = m_ints.Remove(hash); if (r) Changed(); return r; }
-    public bool RemoveLong(int hash) { bool r = m_longs.Remove(hash); if (r) Changed(); return r; }
-    public bool RemoveFloat(int hash) { bool r = m_floats.Remove(hash); if (r) Changed(); return r; }
     public bool RemoveString(int hash) { bool r = m_strings.Remove(hash); if (r) Changed(); return r; }
-    public bool RemoveVec3(int hash) { bool r = m_vec3.Remove(hash); if (r) Changed(); return r; }
     public bool RemoveByteArray(int hash) { bool r = m_byteArrays.Remove(hash); if (r) Changed(); return r; }
 
     // ---- identity, ownership, transform ----
@@ -116,7 +112,6 @@ public class ZDO
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue((int)type, out var v) ? v : ZDOID.None;
-    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_connections[(int)type] = target; Changed(); }
 
     public override string ToString() => "ZDO " + m_uid;
 
@@ -142,7 +137,6 @@ public static class ZDOExtraData
     {
         None = 0,
         Portal = 1,
-        SyncTransform = 2,
         Spawned = 3,
     }
 }

@@ -77,8 +77,6 @@ public class ZDOMan
     }
 
     public int NrOfObjects() => m_objectsByID.Count;
-
-    public List<ZDO> GetAllZDOs() => new List<ZDO>(m_objectsByID.Values);
 }
 
 // Stand-in for the game's short zone coordinate.

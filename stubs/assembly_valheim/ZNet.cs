@@ -50,7 +50,6 @@ public class ZNet : MonoBehaviour
 
     public void SetUID(long uid) => m_uid = uid;
     public void SetWorld(World world) => m_world = world;
-    public void SetAdmin(bool admin) => m_isAdmin = admin;
     public void SetNetTime(double time) => m_netTime = time;
 
     public bool IsServer() => m_isServer;
@@ -65,7 +64,6 @@ public class ZNet : MonoBehaviour
     public string GetWorldName() => m_world != null ? m_world.m_name : string.Empty;
     public World GetWorld() => m_world;
 
-    public void AddPeer(ZNetPeer peer) { if (peer != null && !m_peers.Contains(peer)) m_peers.Add(peer); }
     public ZNetPeer GetPeer(long uid)
     {
         foreach (var p in m_peers) if (p.m_uid == uid) return p;
@@ -87,7 +85,6 @@ public class ZNetPeer
     public long m_playerID;
     public string m_playerName = string.Empty;
     public ZDOID m_characterID = ZDOID.None;
-    public Vector3 m_refPos;
     public bool m_ready = true;
 
     public bool IsReady() => m_ready;
@@ -99,8 +96,6 @@ public class World
     public string m_name;
     public string m_worldName;
     public long m_uid;
-    public string m_seedName = string.Empty;
-    public int m_seed;
 
     public World() { }
 

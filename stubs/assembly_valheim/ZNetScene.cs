@@ -60,7 +60,6 @@ public class ZNetScene : MonoBehaviour
 
     public bool IsAreaReady(Vector3 point) => !m_loading;
     private bool InLoadingScreen() => m_loading;
-    public void SetLoading(bool loading) => m_loading = loading;
 
     public List<ZNetView> GetAllInstances() => new List<ZNetView>(m_instances.Values);
 

@@ -13,8 +13,6 @@ public class ZNetView : MonoBehaviour
     public static bool m_forceDisableInit;
 
     public bool m_persistent = true;
-    public bool m_distant;
-    public bool m_syncInitialScale;
 
     private ZDO m_zdo;
     private Dictionary<int, RoutedMethodBase> m_functions = new Dictionary<int, RoutedMethodBase>();
@@ -54,12 +52,6 @@ public class ZNetView : MonoBehaviour
     public void ClaimOwnership()
     {
         if (IsValid() && !IsOwner()) m_zdo.SetOwner(ZDOMan.GetSessionID());
-    }
-
-    public void SetPersistent(bool persistent)
-    {
-        m_persistent = persistent;
-        if (m_zdo != null) m_zdo.Persistent = persistent;
     }
 
     public void Register(string name, Action<long> f) => m_functions[name.GetStableHashCode()] = new RoutedMethod(f);

@@ -19,8 +19,6 @@ public class ZoneSystem : MonoBehaviour
         public int m_quantity = 1;
         public float m_minDistance;
         public float m_maxDistance = 10000f;
-        public bool m_iconAlways;
-        public bool m_iconPlaced;
 
         public ZoneLocation Clone() => (ZoneLocation)MemberwiseClone();
     }
@@ -166,8 +164,6 @@ public class ZoneSystem : MonoBehaviour
         m_locationInstances.Add(new LocationInstance { m_location = location, m_position = position, m_placed = placed });
     }
 
-    public List<LocationInstance> GetLocationInstances() => new List<LocationInstance>(m_locationInstances);
-
     public bool FindClosestLocation(string name, Vector3 point, out LocationInstance closest)
     {
         closest = default;
@@ -244,5 +240,4 @@ public enum GlobalKeys
     NoCraftCost,
     PassiveMobs,
     Preset,
-    NonServerOption,
 }

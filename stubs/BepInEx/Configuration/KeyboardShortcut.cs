@@ -28,13 +28,6 @@ namespace BepInEx.Configuration
             return main != KeyCode.None && Input.GetKeyDown(main) && Modifiers.All(k => Input.GetKey(k));
         }
 
-        // True while the main key and every modifier are held.
-        public bool IsPressed()
-        {
-            KeyCode main = MainKey;
-            return main != KeyCode.None && Input.GetKey(main) && Modifiers.All(k => Input.GetKey(k));
-        }
-
         // Written as "Main + Modifier + ...", as in the config file.
         public override string ToString()
         {
