@@ -32,10 +32,8 @@ namespace TameMate
         private struct ArmorCacheEntry { public float Value; public float Expiry; }
         private static readonly Dictionary<int, ArmorCacheEntry> s_armorCache = new Dictionary<int, ArmorCacheEntry>(64);
 
-        private static int[] AllKeys
-        {
-            get { return new[] { EquippedRightKey, EquippedLeftKey, EquippedHelmetKey, EquippedChestKey, EquippedLegsKey, EquippedShoulderKey }; }
-        }
+        // Declared after the six keys, so it is filled from their values.
+        private static readonly int[] AllKeys = { EquippedRightKey, EquippedLeftKey, EquippedHelmetKey, EquippedChestKey, EquippedLegsKey, EquippedShoulderKey };
 
         // ---------- CONSULTAS ----------
 
