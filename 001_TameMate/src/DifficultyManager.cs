@@ -502,7 +502,7 @@ namespace TameMate
                 { "AllowEitrWithoutFood", mmoAllowEitrWithoutFood ? "true" : "false" }
             });
 
-            UpdateCfgFileOnDisk("com.taeguk.BiomeLords.cfg", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "ChargesPerTrophy", biomeLordCharges.ToString(System.Globalization.CultureInfo.InvariantCulture) } });
+            UpdateCfgFileOnDisk("TaegukGaming.BiomeLords.cfg", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "ChargesPerTrophy", biomeLordCharges.ToString(System.Globalization.CultureInfo.InvariantCulture) } });
             // Only structure damage is written on disk for this add-on; the cataclysm damage
             // values are applied only to the live config above.
             UpdateCfgFileOnDisk("mitsu.worldcataclysms.cfg", new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase) { { "EnableStructureDamage", "false" } });

@@ -18,13 +18,13 @@ namespace TameMate {
 // =============================================================================
 // Plugin
 [BepInDependency("com.jotunn.jotunn", "2.30.2")]
-[BepInDependency("solrerex.worldcataclysms", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("mitsu.worldcataclysms", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("marc.valheim.crimsonblood", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("WackyMole.EpicMMOSystem", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("WackyMole-WackyEpicMMOSystem", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("RustyMods.Seasonality", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("RustyMods-Seasonality", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("MidnightMods.StarLevelSystem", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("MidnightsFX.StarLevelSystem", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("TheLionCid.SeasonalSLSBridge", BepInDependency.DependencyFlags.SoftDependency)]
 // Módulos opcionales por familia/bioma: leen nombres sin dependencia dura.
 [BepInDependency("Therzie.Warfare", BepInDependency.DependencyFlags.SoftDependency)]

@@ -48,6 +48,8 @@ public class ZNet : MonoBehaviour
         s_singlePlayer = server && !openServer;
     }
 
+    /// <summary>The server's admin list's answer for the local player (a test makes a client that is not on it).</summary>
+    public void SetAdmin(bool admin) => m_isAdmin = admin;
     public void SetUID(long uid) => m_uid = uid;
     public void SetWorld(World world) => m_world = world;
     public void SetNetTime(double time) => m_netTime = time;

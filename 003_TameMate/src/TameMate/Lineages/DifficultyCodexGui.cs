@@ -866,7 +866,7 @@ namespace TameMate.Lineages
                 Type? configType = s_coreAssembly.GetType("TameMate.TameMateConfig");
                 if (configType == null) return;
 
-                FieldInfo? presetField = configType.GetField("DifficultyPreset", BindingFlags.Public | BindingFlags.Static);
+                FieldInfo? presetField = configType.GetField("DifficultyPreset", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static);
                 if (presetField == null) return;
 
                 // The static field holds a wrapper whose Value property carries the preset. A null
