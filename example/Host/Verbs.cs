@@ -358,7 +358,7 @@ namespace TameMate.Host
             if (d == null) throw new HostError(Name(target) + " cannot be hit");
             string name = Name(target);
             bool creature = c != null;
-            d.Damage(hit);
+            PlayerLoop.RunInFrame(() => d.Damage(hit));
             string what = "hit " + name + " " + damage.ToString(CultureInfo.InvariantCulture) + " " + type + (from != null ? " from " + Name(from) : string.Empty);
             if (creature && c != null)
                 Say(what + ": health " + c.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + "/" + c.GetMaxHealth().ToString("0.#", CultureInfo.InvariantCulture) + (c.IsDead() ? " (dead)" : string.Empty));

@@ -240,6 +240,15 @@ namespace UnityEngine
             finally { InFrame = false; }
         }
 
+        /// <summary>Runs game code (a host verb's call) as part of a frame: what it destroys goes when it ends, as at the end of a frame.</summary>
+        public static void RunInFrame(Action action)
+        {
+            if (InFrame) { action(); return; }
+            InFrame = true;
+            try { action(); }
+            finally { InFrame = false; ProcessDestroys(); }
+        }
+
         // the first thread that brings a behaviour to life is taken as the loop thread, until Install/Frame says otherwise
         internal static void Register(MonoBehaviour mb) { if (s_context == null) Install(); if (!mb.m_registered && !mb.m_destroyed) { mb.m_registered = true; s_behaviours.Add(mb); } }
         internal static void Unregister(MonoBehaviour mb) { if (mb.m_registered) { mb.m_registered = false; s_behaviours.Remove(mb); } }
