@@ -81,6 +81,7 @@ namespace TameMate.Host
             PrefabManager.Instance.RaiseVanillaPrefabsAvailable();
             Player = GameStart.SpawnPlayer();
             m_ids["P"] = Player.gameObject;
+            m_ids["Raven"] = GameStart.Raven.gameObject;
             PlayerLoop.Tick();
             StartLog = m_tee.Since(mark);
         }

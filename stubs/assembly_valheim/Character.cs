@@ -282,12 +282,9 @@ public class Character : MonoBehaviour, IDestructible
     {
         m_dead = true;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
-        if (m_lastHit != null)
-        {
-            Character attacker = m_lastHit.GetAttacker();
-            if (attacker != null && attacker.IsPlayer() && !string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
-                ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
-        }
+        // A boss's defeat key is set by its death, whoever dealt the last hit.
+        if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
+            ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         m_onDeath?.Invoke();
         if (ZNetScene.instance != null && m_nview != null && m_nview.GetZDO() != null) ZNetScene.instance.Destroy(gameObject);
         else UnityEngine.Object.Destroy(gameObject);

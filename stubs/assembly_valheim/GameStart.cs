@@ -1,7 +1,7 @@
 // Stand-in for the game's own start (what the game's scenes and asset files hold): the prefabs of
 // creatures, items and pieces (plain GameObjects with the components the game puts on them, no art),
 // the English words of their names, and the world scene: server session (ZNet, ZDOMan, ZRoutedRpc),
-// ZNetScene, ObjectDB, ZoneSystem, EnvMan, Game, the HUDs, a small biome map and the local player.
+// ZNetScene, ObjectDB, ZoneSystem, EnvMan, Game, the HUDs, Hugin the Raven, a zone spawn system, a small biome map and the local player.
 // Stand-in only: the host calls LoadPrefabs (before the plug-ins load, like the game's assets), then
 // StartWorld (the game scene, after the plug-ins' Awake, as when a world is entered).
 using System;
@@ -176,6 +176,7 @@ public static class GameStart
 
     public static GameObject Main { get; private set; }
     public static GameObject PlayerPrefab { get; private set; }
+    public static Raven Raven { get; private set; }
 
     /// <summary>Stand-in only: every prefab the game start made, by name.</summary>
     public static IReadOnlyDictionary<string, GameObject> Prefabs => s_prefabs;
@@ -453,6 +454,13 @@ public static class GameStart
         Main.AddComponent<EnemyHud>();
         Main.AddComponent<DamageText>();
         Main.AddComponent<GameCamera>();
+        // Hugin, who lands by the player with the tutorial texts, and the loaded zone's spawn system with its night list.
+        Raven = new GameObject("Raven").AddComponent<Raven>();
+        new GameObject("_ZoneCtrl").AddComponent<SpawnSystem>().m_spawners.Add(new SpawnSystem.SpawnData
+        {
+            m_name = "Greydwarf", m_prefab = s_prefabs["Greydwarf"], m_biome = Heightmap.Biome.Meadows, m_spawnAtDay = false,
+            m_spawnInterval = 60f, m_spawnChance = 50f, m_spawnDistance = 40f,
+        });
         RegisterCheats();
     }
 

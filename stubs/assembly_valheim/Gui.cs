@@ -639,11 +639,13 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
     {
         Player p = Player.m_localPlayer;
         if (p == null || !m_tutorialsEnabled && (m_currentText == null || !m_currentText.m_alwaysSpawn)) { FlyAway(false); return; }
-        if (m_currentText != null && m_visual.activeSelf) return;
+        if (m_currentText != null && m_visual.activeSelf && !m_hasTalked) return;
         RavenText best = null;
         foreach (var t in m_tempTexts)
             if (!p.HaveSeenTutorial(t.m_key) && (m_tutorialsEnabled || t.m_alwaysSpawn) && (best == null || t.m_priority > best.m_priority)) best = t;
+        // Once he has spoken, Hugin brings the next text or flies away.
         if (best != null) Spawn(best, false);
+        else if (m_hasTalked) FlyAway(false);
     }
 
     private bool Spawn(RavenText text, bool forceTeleport)
