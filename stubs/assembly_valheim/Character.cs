@@ -282,6 +282,7 @@ public class Character : MonoBehaviour, IDestructible
     {
         m_dead = true;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
+        // A boss's defeat key is set by its death, whoever dealt the last hit.
         if (!string.IsNullOrEmpty(m_defeatSetGlobalKey) && ZoneSystem.instance != null)
             ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         m_onDeath?.Invoke();
