@@ -320,7 +320,7 @@ namespace TameMate
         {
             if (player == null) return false;
             Inventory inv = player.GetInventory();
-            return inv != null && inv.HaveItem(MasterCryptKeyPrefab, true);
+            return inv != null && inv.HaveItem(SoldaVia.TrophyTransactions.SharedName(MasterCryptKeyPrefab), true);
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace TameMate
             if (seman != null && seman.HaveStatusEffect(StringExtensionMethods.GetStableHashCode("Wishbone")))
             {
                 Inventory inv = player.GetInventory();
-                return inv != null && inv.HaveItem(SupremeWishbonePrefab, true);
+                return inv != null && inv.HaveItem(SoldaVia.TrophyTransactions.SharedName(SupremeWishbonePrefab), true);
             }
             return false;
         }
@@ -367,14 +367,14 @@ namespace TameMate
         {
             if (player == null) return false;
             Inventory inv = player.GetInventory();
-            return inv != null && inv.HaveItem(MagmaTalismanPrefab, true);
+            return inv != null && inv.HaveItem(SoldaVia.TrophyTransactions.SharedName(MagmaTalismanPrefab), true);
         }
 
         internal static bool HasPolarCrown(Player player)
         {
             if (player == null) return false;
             Inventory inv = player.GetInventory();
-            return inv != null && inv.HaveItem(PolarCrownPrefab, true);
+            return inv != null && inv.HaveItem(SoldaVia.TrophyTransactions.SharedName(PolarCrownPrefab), true);
         }
     }
 
@@ -403,14 +403,14 @@ namespace TameMate
                 if (inv == null) return true;
 
                 // Player has the Master Key? They can enter!
-                if (inv.HaveItem(BiomeProgressionGate.MasterCryptKeyPrefab, true))
+                if (inv.HaveItem(SoldaVia.TrophyTransactions.SharedName(BiomeProgressionGate.MasterCryptKeyPrefab), true))
                 {
                     __result = true;
                     return false; // Skip original
                 }
 
                 // Player has ordinary CryptKey but NOT Master Key? Block and warn!
-                if (inv.HaveItem(__instance.m_keyItem.name, true))
+                if (inv.HaveItem(__instance.m_keyItem.m_itemData.m_shared.m_name, true))
                 {
                     // Time.time keeps running, so the message appears at most once every 2.5
                     // seconds however often HaveKey is called.
