@@ -120,7 +120,7 @@ public static class GameStart
         ("QueenDrop", ItemDrop.ItemData.ItemType.Material, 50, 0.3f, 0f, 0f),
         ("FaderDrop", ItemDrop.ItemData.ItemType.Material, 50, 0.3f, 0f, 0f),
         ("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, 0f, 0f),
-        ("PickaxeAntler", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0f, 0f),
+        ("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f, 0f, 0f),
         ("ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest, 1, 5f, 0f, 0f),
         ("ArmorLeatherLegs", ItemDrop.ItemData.ItemType.Legs, 1, 5f, 0f, 0f),
         ("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0f, 0f),
@@ -173,6 +173,7 @@ public static class GameStart
 
     private static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
     private static readonly List<GameObject> s_itemPrefabs = new List<GameObject>();
+    private static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
 
     public static GameObject Main { get; private set; }
     public static GameObject PlayerPrefab { get; private set; }
@@ -199,6 +200,7 @@ public static class GameStart
         foreach (var w in s_words) Localization.instance.AddWord(w.token, w.english);
         foreach (var i in s_items) MakeItem(i.prefab, i.type, i.stack, i.weight, i.food, i.stamina);
         MakeItem("Fish1", ItemDrop.ItemData.ItemType.Fish, 20, 1f, 0f, 0f).GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$animal_fish1";
+        MakeWisp();
         foreach (var c in s_creatures) MakeCreature(c);
         MakePieces();
         MakePlayerPrefab();
@@ -236,12 +238,12 @@ public static class GameStart
         s.m_foodBurnTime = food > 0f ? 1200f : 0f;
         s.m_foodRegen = food > 0f ? 1f : 0f;
         bool armour = type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs || type == ItemDrop.ItemData.ItemType.Helmet;
-        bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.Tool;
+        bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
         if (armour) { s.m_armor = 2f; s.m_useDurability = true; }
         if (weapon)
         {
             s.m_useDurability = true;
-            s.m_skillType = type == ItemDrop.ItemData.ItemType.Tool ? Skills.SkillType.Pickaxes : Skills.SkillType.Axes;
+            s.m_skillType = type == ItemDrop.ItemData.ItemType.TwoHandedWeapon ? Skills.SkillType.Pickaxes : Skills.SkillType.Axes;
             s.m_damages.m_slash = 10f;
             s.m_damages.m_chop = 15f;
             s.m_attack.m_attackAnimation = "swing_axe";
@@ -396,6 +398,26 @@ public static class GameStart
         tomb.AddComponent<TombStone>();
     }
 
+    /// <summary>The Demister item's equip effect "Demister" brings a wisp ball: a Demister whose force field clears the mist,
+    /// with a light in a child.</summary>
+    private static void MakeWisp()
+    {
+        GameObject ball = GameObject.CreatePrefab("demister_ball");
+        ParticleSystemForceField field = ball.AddComponent<ParticleSystemForceField>();
+        field.endRange = 6f;
+        ball.AddComponent<Demister>().m_forceField = field;
+        GameObject light = new GameObject("Point light");
+        light.transform.SetParent(ball.transform, false);
+        light.AddComponent<Light>().range = 6f;
+        SE_Demister se = ScriptableObject.CreateInstance<SE_Demister>();
+        se.name = "Demister";
+        se.m_name = "$se_demister_name";
+        se.m_ballPrefab = ball;
+        Localization.instance.AddWord(se.m_name, "Wisp");
+        Item("Demister").m_itemData.m_shared.m_equipStatusEffect = se;
+        s_statusEffects.Add(se);
+    }
+
     private static void MakePlayerPrefab()
     {
         GameObject go = Prefab("Player");
@@ -406,6 +428,7 @@ public static class GameStart
         go.AddComponent<Rigidbody>();
         go.AddComponent<Player>();
         go.AddComponent<Skills>();
+        go.AddComponent<PlayerController>();
         PlayerPrefab = go;
     }
 
@@ -433,6 +456,7 @@ public static class GameStart
         ObjectDB db = Main.AddComponent<ObjectDB>();
         db.m_items.AddRange(s_itemPrefabs);
         foreach (ItemStand stand in StandsWithPowers()) db.m_StatusEffects.Add(stand.m_guardianPower);
+        db.m_StatusEffects.AddRange(s_statusEffects);
         db.UpdateRegisters();
 
         Main.AddComponent<ZoneSystem>();

@@ -117,6 +117,7 @@ public class Humanoid : Character
             default: return false;
         }
         item.m_equipped = true;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.AddStatusEffect(item.m_shared.m_equipStatusEffect);
         return true;
     }
 
@@ -131,6 +132,7 @@ public class Humanoid : Character
         if (m_shoulderItem == item) m_shoulderItem = null;
         if (m_utilityItem == item) m_utilityItem = null;
         item.m_equipped = false;
+        if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect);
     }
 
     /// <summary>Drops equipment that left the inventory.</summary>

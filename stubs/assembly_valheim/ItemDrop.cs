@@ -69,6 +69,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_swimStaminaModifier;
             public float m_dodgeStaminaModifier;
             public float m_attackStaminaModifier;
+            public StatusEffect m_equipStatusEffect;
 
             public SharedData Clone()
             {

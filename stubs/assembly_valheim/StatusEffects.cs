@@ -1,4 +1,4 @@
-// Stand-in for the game's StatusEffect, SE_Rested and SEMan: timed effects on a Character.
+// Stand-in for the game's StatusEffect, SE_Rested, SE_Demister and SEMan: timed effects on a Character.
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -39,6 +39,30 @@ public class StatusEffect : ScriptableObject
 
 public class SE_Stats : StatusEffect
 {
+}
+
+/// <summary>The wisp: while the effect lasts, a ball with the Demister follows the character.</summary>
+public class SE_Demister : StatusEffect
+{
+    public GameObject m_ballPrefab;
+    private GameObject m_ball;
+
+    public override void Setup(Character character)
+    {
+        base.Setup(character);
+        if (m_ballPrefab != null) m_ball = Instantiate(m_ballPrefab, character.transform.position + Vector3.up * 2f, Quaternion.identity);
+    }
+
+    public override void UpdateStatusEffect(float dt)
+    {
+        base.UpdateStatusEffect(dt);
+        if (m_ball != null) m_ball.transform.position = m_character.transform.position + Vector3.up * 2f;
+    }
+
+    public override void Stop()
+    {
+        if (m_ball != null) Destroy(m_ball);
+    }
 }
 
 public class SE_Rested : SE_Stats
