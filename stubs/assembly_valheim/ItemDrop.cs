@@ -171,6 +171,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
     private static readonly List<ItemDrop> s_instances = new List<ItemDrop>();
 
     public ItemData m_itemData = new ItemData();
+    public bool m_autoPickup = true;
 
     private ZNetView m_nview;
     private float m_spawnTime;
@@ -182,8 +183,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         s_instances.Add(this);
         m_nview = GetComponent<ZNetView>();
         m_spawnTime = Time.time;
-        if (m_itemData.m_dropPrefab == null && ObjectDB.instance != null)
-            m_itemData.m_dropPrefab = ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject));
+        // The item of a world copy names its prefab, not the copy (which is gone once picked up).
+        GameObject prefab = (m_itemData.m_dropPrefab == null || m_itemData.m_dropPrefab == gameObject) && ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(Utils.GetPrefabName(gameObject)) : null;
+        if (prefab != null) m_itemData.m_dropPrefab = prefab;
         if (m_nview != null && m_nview.IsValid())
         {
             ZDO zdo = m_nview.GetZDO();
@@ -203,6 +205,9 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
         m_nview.GetZDO().Set("stack".GetStableHashCode(), m_itemData.m_stack);
         m_nview.GetZDO().Set("quality".GetStableHashCode(), m_itemData.m_quality);
     }
+
+    /// <summary>An item the player drops is not picked up again automatically.</summary>
+    public void OnPlayerDrop() => m_autoPickup = false;
 
     public bool CanPickup(bool autoPickupDelay = true)
     {

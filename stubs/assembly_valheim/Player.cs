@@ -1,5 +1,5 @@
 // Stand-in for the game's Player: the local player character (skills, food, stamina, eitr, hover,
-// teleport, guardian power, known recipes) with text messages written to stdout.
+// automatic pickup, teleport, guardian power, known recipes) with text messages written to stdout.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -28,6 +28,8 @@ public class Player : Humanoid
     public float m_staminaRegenDelay = 1f;
     public float m_eitrRegen = 2f;
     public float m_stealthFactor = 1f;
+    public float m_autoPickupRange = 2f;
+    public bool m_enableAutoPickup = true;
 
     private HashSet<string> m_knownRecipes = new HashSet<string>();
     private HashSet<string> m_knownMaterial = new HashSet<string>();
@@ -130,6 +132,7 @@ public class Player : Humanoid
         UpdateFood(dt, false);
         UpdateStats(dt);
         UpdateHover();
+        AutoPickup(dt);
         if (m_dodgeTimer > 0f) { m_dodgeTimer -= dt; if (m_dodgeTimer <= 0f) { m_inDodge = false; m_dodgeInvincible = false; } }
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
     }
@@ -341,6 +344,20 @@ public class Player : Humanoid
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(go); else UnityEngine.Object.Destroy(go);
         if (autoequip && item.IsEquipable() && GetCurrentWeapon() == (m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null) && item.IsWeapon()) EquipItem(item);
         return true;
+    }
+
+    /// <summary>Picks up the items lying within m_autoPickupRange of the player's centre; an item the player
+    /// dropped (ItemDrop.m_autoPickup false) stays on the ground.</summary>
+    private void AutoPickup(float dt)
+    {
+        if (this != m_localPlayer || IsTeleporting() || !m_enableAutoPickup) return;
+        Vector3 center = transform.position + Vector3.up;
+        foreach (var drop in ItemDrop.GetAllInstances().ToArray())
+        {
+            if (drop == null || !drop.m_autoPickup || !drop.CanPickup(true)) continue;
+            if (Vector3.Distance(drop.transform.position, center) > m_autoPickupRange) continue;
+            Pickup(drop.gameObject, true, true);
+        }
     }
 
     public void UseHotbarItem(int index)
