@@ -163,11 +163,17 @@ namespace TameMate.Host
             if (w.Length < n) throw new HostError("usage: " + usage);
         }
 
-        /// <summary>The object of an id: P (the player), a number or a name given with spawn ... as NAME.</summary>
+        /// <summary>The object of an id: P (the player), a number or a name given with spawn ... as NAME, or else
+        /// a prefab name (the live object of that prefab nearest to the player, e.g. one the game spawned).</summary>
         public GameObject Find(string id)
         {
             GameObject go;
-            if (!m_ids.TryGetValue(id, out go)) throw new HostError("no object with id '" + id + "'");
+            if (!m_ids.TryGetValue(id, out go))
+            {
+                go = ZNetScene.instance.GetAllInstances().Where(v => v != null && Utils.GetPrefabName(v.gameObject).Equals(id, StringComparison.OrdinalIgnoreCase))
+                    .OrderBy(v => Vector3.Distance(v.transform.position, Player.transform.position)).Select(v => v.gameObject).FirstOrDefault();
+                if (go == null) throw new HostError("no object with id '" + id + "'");
+            }
             if (go == null) throw new HostError("object '" + id + "' is gone");
             return go;
         }
@@ -200,6 +206,8 @@ namespace TameMate.Host
             if (c != null && level > 1) c.SetLevel(level);
             string id = alias ?? (m_nextId++).ToString(CultureInfo.InvariantCulture);
             m_ids[id] = go;
+            // It appears in the next frame drawn (its Start runs then), before the player can act on it.
+            PlayerLoop.Tick();
             Say("spawned " + Utils.GetPrefabName(go) + " id=" + id + (c != null ? " level=" + c.GetLevel() : string.Empty) + " at " + V(at));
         }
 
@@ -295,6 +303,7 @@ namespace TameMate.Host
                 dropped = ItemDrop.DropItem(ItemPrefab(w[1]).GetComponent<ItemDrop>().m_itemData, n, at, Quaternion.identity);
             }
             if (dropped == null) throw new HostError("could not drop " + w[1]);
+            dropped.OnPlayerDrop();
             string id = (m_nextId++).ToString(CultureInfo.InvariantCulture);
             m_ids[id] = dropped.gameObject;
             Say("dropped " + Utils.GetPrefabName(dropped.gameObject) + " x" + dropped.m_itemData.m_stack + " id=" + id + " at " + V(dropped.transform.position));
