@@ -210,7 +210,7 @@ namespace UnityEngine
                 Time.unscaledTime += dt;
                 Time.deltaTime = scaled;
                 Time.time += scaled;
-                if (Time.unscaledTime > Time.realtimeSinceStartup) s_realOffset += Time.unscaledTime - Time.realtimeSinceStartup;
+                s_realOffset += dt; // the frame's dt passes in real time too
 
                 Input.BeginFrame();
                 RunStarts();

@@ -1,5 +1,5 @@
 // Stand-in for the game's Character: a creature or player with health, level, faction, taming flag,
-// movement input and death (plain: damage lowers health and death comes at 0).
+// movement input, swimming and death (plain: damage lowers health and death comes at 0).
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -30,6 +30,8 @@ public class Character : MonoBehaviour, IDestructible
     public string m_defeatSetGlobalKey = string.Empty;
     public float m_health = 10f;
     public bool m_flying;
+    public bool m_canSwim = true;
+    public float m_swimDepth = 2f;
     public Transform m_eye;
 
     public float m_speed = 2f;
@@ -124,7 +126,18 @@ public class Character : MonoBehaviour, IDestructible
         if (m_staggerTimer > 0f) m_staggerTimer -= dt;
         if (m_seman != null) m_seman.Update(dt);
         if (!IsDead() && CanMove()) UpdateWalking(dt);
+        if (!IsDead()) UpdateSwimming();
         CheckDeath();
+    }
+
+    /// <summary>In water deeper than m_swimDepth a character swims with its feet m_swimDepth under the surface.</summary>
+    private void UpdateSwimming()
+    {
+        if (m_flying || !m_canSwim || ZoneSystem.instance == null) return;
+        Vector3 p = transform.position;
+        float swimLevel = ZoneSystem.instance.m_waterLevel - m_swimDepth;
+        if (ZoneSystem.instance.GetGroundHeight(p) < swimLevel && Mathf.Abs(p.y - swimLevel) > 0.001f)
+            transform.position = new Vector3(p.x, swimLevel, p.z);
     }
 
     // ---- identity ----
