@@ -505,9 +505,9 @@ namespace TameMate
 
             if (count < needed)
             {
-                // Localizes the trophy's shared name with a "$" prefix. Without a Localization
+                // Localizes the trophy's shared name (already a "$" token). Without a Localization
                 // instance, the prefab name is shown instead.
-                string trophyDisplayName = Localization.instance?.Localize("$" + TrophyTransactions.SharedName(GetPrimaryTrophyPrefab(bossKey))) ?? GetPrimaryTrophyPrefab(bossKey);
+                string trophyDisplayName = Localization.instance?.Localize(TrophyTransactions.SharedName(GetPrimaryTrophyPrefab(bossKey))) ?? GetPrimaryTrophyPrefab(bossKey);
                 player.Message(MessageHud.MessageType.Center,
                     string.Format(
                         ModLanguage.Text("<color=#FF7777>Requiere {0}x {1} para consagrar Rango {2}/3 (Tienes {3}).</color>"),
