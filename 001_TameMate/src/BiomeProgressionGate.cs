@@ -320,7 +320,7 @@ namespace TameMate
         {
             if (player == null) return false;
             Inventory inv = player.GetInventory();
-            return inv != null && inv.HaveItem(MasterCryptKeyPrefab, true);
+            return inv != null && inv.GetAllItems().Exists(i => i.m_dropPrefab != null && i.m_dropPrefab.name == MasterCryptKeyPrefab);
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace TameMate
             if (seman != null && seman.HaveStatusEffect(StringExtensionMethods.GetStableHashCode("Wishbone")))
             {
                 Inventory inv = player.GetInventory();
-                return inv != null && inv.HaveItem(SupremeWishbonePrefab, true);
+                return inv != null && inv.GetAllItems().Exists(i => i.m_dropPrefab != null && i.m_dropPrefab.name == SupremeWishbonePrefab);
             }
             return false;
         }
@@ -367,14 +367,14 @@ namespace TameMate
         {
             if (player == null) return false;
             Inventory inv = player.GetInventory();
-            return inv != null && inv.HaveItem(MagmaTalismanPrefab, true);
+            return inv != null && inv.GetAllItems().Exists(i => i.m_dropPrefab != null && i.m_dropPrefab.name == MagmaTalismanPrefab);
         }
 
         internal static bool HasPolarCrown(Player player)
         {
             if (player == null) return false;
             Inventory inv = player.GetInventory();
-            return inv != null && inv.HaveItem(PolarCrownPrefab, true);
+            return inv != null && inv.GetAllItems().Exists(i => i.m_dropPrefab != null && i.m_dropPrefab.name == PolarCrownPrefab);
         }
     }
 
