@@ -341,7 +341,7 @@ public static class GameStart
             bowl.m_bossItem = Item(item);
             bowl.m_bossItems = count;
             bowl.m_bossPrefab = s_prefabs[boss];
-            bowl.m_setGlobalKey = "";
+            bowl.m_setGlobalKey = key;
         }
         foreach (var (stone, power, english) in new[] { ("BossStone_Eikthyr", "GP_Eikthyr", "Eikthyr"), ("BossStone_TheElder", "GP_TheElder", "The Elder"), ("BossStone_Bonemass", "GP_Bonemass", "Bonemass") })
         {

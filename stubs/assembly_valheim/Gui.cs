@@ -358,6 +358,16 @@ public class Hud : MonoBehaviour
     {
         instance = this;
         if (m_radialMenu == null) { m_radialMenu = new GameObject("RadialMenu"); m_radialMenu.SetActive(false); }
+        if (m_gpRoot == null)
+        {
+            // The guardian power panel: the power's name and its cooldown (or ready) label.
+            GameObject gp = new GameObject("GuardianPower");
+            m_gpRoot = gp.AddComponent<RectTransform>();
+            m_gpName = gp.AddComponent<TextMeshProUGUI>();
+            m_gpCooldown = new GameObject("Cooldown").AddComponent<TextMeshProUGUI>();
+            m_gpCooldown.transform.SetParent(gp.transform, false);
+            gp.SetActive(false);
+        }
     }
 
     private void OnDestroy() { if (instance == this) instance = null; }

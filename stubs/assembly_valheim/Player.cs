@@ -132,6 +132,8 @@ public class Player : Humanoid
         UpdateHover();
         if (m_dodgeTimer > 0f) { m_dodgeTimer -= dt; if (m_dodgeTimer <= 0f) { m_inDodge = false; m_dodgeInvincible = false; } }
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown = Mathf.Max(0f, m_guardianPowerCooldown - dt);
+        // The power key (F).
+        if (TakeInput() && Input.GetKeyDown(KeyCode.F)) StartGuardianPower();
     }
 
     private bool TakeInput()
