@@ -627,7 +627,7 @@ namespace TameMate.Lineages
                     // A null tier from GetTier is read as 1.
                     if (getTierMethod != null) RuntimeBindings.GetTierFunc = (c) => { object r = getTierMethod.Invoke(null, new object[] { c }); return r == null ? 1 : Convert.ToInt32(r); };
 
-                    var healthMethod = AccessTools.Method(supremeTierEngineType, "GetHealthMultiplier", new[] { typeof(Character) });
+                    var healthMethod = AccessTools.Method(supremeTierEngineType, "GetTierHealthMultiplier", new[] { typeof(Character) });
                     if (healthMethod != null) 
                         RuntimeBindings.GetHealthMultiplierFunc = (Func<Character, float>)Delegate.CreateDelegate(typeof(Func<Character, float>), healthMethod);
                     
