@@ -608,6 +608,12 @@ namespace TameMate
             SupremeTierEngine.InvalidateTier(c);
         }
 
+        /// <summary>Reaplica el aspecto No-Muerto del aura (tinte necrótico y ojos verdes).</summary>
+        internal static void ApplyUndeadVisuals(Character c)
+        {
+            if (IsUndead(c)) TierVisualAura.Ensure(c)?.RefreshVisuals();
+        }
+
         /// <summary>Reanima a una criatura derrotada convirtiéndola en un Guerrero Esqueleto.</summary>
         internal static Character TryReanimateDefeated(Character victim, bool wasTamed = false, long ownerId = 0, int group = 0)
         {
