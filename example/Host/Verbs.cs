@@ -210,7 +210,8 @@ namespace TameMate.Host
             Player.SetHoverObject(go);
             Hoverable h = go.GetComponentInParent<Hoverable>();
             Character c = go.GetComponentInParent<Character>();
-            string name = h != null ? h.GetHoverName() : c != null ? c.GetHoverName() : go.name;
+            // A creature's name is the one the game shows over it (the enemy HUD): Character.GetHoverName.
+            string name = c != null ? c.GetHoverName() : h != null ? h.GetHoverName() : go.name;
             string text = h != null ? h.GetHoverText() : c != null ? c.GetHoverText() : string.Empty;
             Say("hover " + Name(go) + ": " + name);
             if (!string.IsNullOrEmpty(text)) System.Console.WriteLine(text);
