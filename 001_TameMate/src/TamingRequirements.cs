@@ -120,7 +120,7 @@ namespace TameMate
             {
                 // Applied after difficulty scaling, so its result is not scaled, and the floor of
                 // 1 above does not cover it.
-                reqLevel = RevisionRuntime.SpecialRequirement(reqLevel, player);
+                reqLevel = RevisionRuntime.SpecialRequirement(reqLevel, c);
                 int playerLvl = EpicMMOBridge.PlayerLevel;
                 if (playerLvl < reqLevel)
                 {

@@ -218,7 +218,7 @@ namespace TameMate.Lineages
         /// <summary>
         /// Transpiler on the core CanTame. Every call to the DifficultyManager scale getter is
         /// redirected to CurrentScale. The value loaded just before the call to
-        /// RevisionRuntime.SpecialRequirement is switched from argument 0 to argument 1. It expects
+        /// RevisionRuntime.SpecialRequirement must be argument 1, the creature. It expects
         /// exactly one of each; any other count throws, so a changed body stops Install instead of
         /// running half-patched.
         /// </summary>
@@ -226,9 +226,9 @@ namespace TameMate.Lineages
         {
             var code=new List<CodeInstruction>(source);int native=0,scale=0;
             foreach(var i in code)if(i.operand is MethodInfo m){if(m.Name=="get_TamingRequirementScale"&&m.DeclaringType.FullName=="TameMate.DifficultyManager"){i.opcode=OpCodes.Call;i.operand=Method(typeof(TamingRules0740),"CurrentScale");scale++;}}
-            // Only an ldarg.0 directly in front of the call is accepted. Anything else there
+            // Only an ldarg.1 directly in front of the call is accepted. Anything else there
             // throws rather than guessing which value feeds SpecialRequirement.
-            for(int i=1;i<code.Count;i++)if(code[i].operand is MethodInfo m&&m.DeclaringType==typeof(RevisionRuntime)&&m.Name=="SpecialRequirement"){if(code[i-1].opcode!=OpCodes.Ldarg_0)throw new NotSupportedException("Creature requirement argument changed");code[i-1].opcode=OpCodes.Ldarg_1;native++;}
+            for(int i=1;i<code.Count;i++)if(code[i].operand is MethodInfo m&&m.DeclaringType==typeof(RevisionRuntime)&&m.Name=="SpecialRequirement"){if(code[i-1].opcode!=OpCodes.Ldarg_1)throw new NotSupportedException("Creature requirement argument changed");native++;}
             if(native!=1||scale!=1)throw new NotSupportedException("Expected one special requirement and one scale call");
             return code;
         }
