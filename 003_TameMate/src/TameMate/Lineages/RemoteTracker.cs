@@ -100,7 +100,7 @@ namespace TameMate.Lineages
                 // badge is shown.
                 if (seType != null)
                 {
-                    s_getTierBadgeMethod = seType.GetMethod("GetTierBadge", new Type[] { typeof(Character) });
+                    s_getTierBadgeMethod = seType.GetMethod("GetTierBadge", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[] { typeof(Character) }, null);
                 }
 
                 MethodInfo getTamenessInfo = AccessTools.Method(typeof(Tameable), "GetTameness");
