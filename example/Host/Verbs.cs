@@ -198,6 +198,9 @@ namespace TameMate.Host
             GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
             Character c = go.GetComponent<Character>();
             if (c != null && level > 1) c.SetLevel(level);
+            // A piece is built by the player: the game's placement stamps the player as its creator.
+            Piece piece = go.GetComponent<Piece>();
+            if (piece != null) piece.SetCreator(Player.GetPlayerID());
             string id = alias ?? (m_nextId++).ToString(CultureInfo.InvariantCulture);
             m_ids[id] = go;
             Say("spawned " + Utils.GetPrefabName(go) + " id=" + id + (c != null ? " level=" + c.GetLevel() : string.Empty) + " at " + V(at));
@@ -210,6 +213,15 @@ namespace TameMate.Host
             Player.SetHoverObject(go);
             Hoverable h = go.GetComponentInParent<Hoverable>();
             Character c = go.GetComponentInParent<Character>();
+            if (Player.GetHoverObject() == null)
+            {
+                // Beyond reach there is no hover text: the crosshair shows what the HUD drew in the frame.
+                PlayerLoop.Tick();
+                Say("aim " + Name(go) + " (beyond reach): " + (Player.GetHoverCreature() != null ? "creature" : "nothing"));
+                string crosshair = Hud.instance != null ? Hud.instance.GetHoverText() : string.Empty;
+                if (!string.IsNullOrEmpty(crosshair)) System.Console.WriteLine(crosshair);
+                return;
+            }
             string name = h != null ? h.GetHoverName() : c != null ? c.GetHoverName() : go.name;
             string text = h != null ? h.GetHoverText() : c != null ? c.GetHoverText() : string.Empty;
             Say("hover " + Name(go) + ": " + name);

@@ -449,7 +449,9 @@ public static class GameStart
         Main.AddComponent<Chat>();
         Main.AddComponent<InventoryGui>();
         Main.AddComponent<Minimap>();
-        Main.AddComponent<Hud>();
+        Hud hud = Main.AddComponent<Hud>();
+        hud.m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
+        hud.m_crosshair = new GameObject("Crosshair").AddComponent<UnityEngine.UI.Image>();
         Main.AddComponent<EnemyHud>();
         Main.AddComponent<DamageText>();
         Main.AddComponent<GameCamera>();

@@ -33,6 +33,8 @@ public class Player : Humanoid
     private HashSet<string> m_knownMaterial = new HashSet<string>();
     private Dictionary<string, string> m_knownTexts = new Dictionary<string, string>();
     private HashSet<string> m_shownTutorials = new HashSet<string>();
+    private const float c_hoverRayLength = 50f;
+    private GameObject m_aimed;
     private GameObject m_hovering;
     private Character m_hoveringCreature;
     private float m_maxInteractDistance = 5f;
@@ -305,20 +307,18 @@ public class Player : Humanoid
     /// <summary>Stand-in only: the host aims the camera at an object (the game finds it with a ray from the camera).</summary>
     public void SetHoverObject(GameObject go)
     {
-        m_hovering = go;
-        m_hoveringCreature = go != null ? go.GetComponentInParent<Character>() : null;
+        m_aimed = go;
+        UpdateHover();
     }
 
-    /// <summary>Keeps the aimed object while it exists and stays within reach.</summary>
+    /// <summary>The camera's ray: a creature on it is the hover creature up to the ray's length; the object
+    /// is hovered only within reach. The aim is dropped when neither holds.</summary>
     private void UpdateHover()
     {
-        if (m_hovering == null || Vector3.Distance(m_hovering.transform.position, transform.position) > m_maxInteractDistance + 10f)
-        {
-            m_hovering = null;
-            m_hoveringCreature = null;
-            return;
-        }
-        m_hoveringCreature = m_hovering.GetComponentInParent<Character>();
+        float distance = m_aimed != null ? Vector3.Distance(m_aimed.transform.position, transform.position) : float.MaxValue;
+        m_hovering = distance <= m_maxInteractDistance + 10f ? m_aimed : null;
+        m_hoveringCreature = distance <= c_hoverRayLength ? m_aimed.GetComponentInParent<Character>() : null;
+        if (m_hovering == null && m_hoveringCreature == null) m_aimed = null;
     }
 
     public bool Interact(GameObject go, bool hold, bool alt)

@@ -57,6 +57,13 @@ public class Piece : MonoBehaviour, Hoverable
 
     public bool IsPlacedByPlayer() => GetCreator() != 0L;
 
+    /// <summary>The player's id, set when the player places the piece.</summary>
+    public void SetCreator(long uid)
+    {
+        m_creator = uid;
+        if (m_nview != null && m_nview.IsValid() && m_nview.IsOwner()) m_nview.GetZDO().Set(s_creator, uid);
+    }
+
     public string GetHoverName() => Localization.instance.Localize(m_name);
     public string GetHoverText() => GetHoverName();
 }
