@@ -179,6 +179,8 @@ namespace TameMate.Tests
             host.Run("spawn Eikthyr 1 3 0 as BE");
             Character boss = Get<Character>("BE");
             object[] args = { host.Player, boss, null };
+            bool keyed = ZoneSystem.instance.GetGlobalKey("defeated_eikthyr");
+            host.Run("console removekey defeated_eikthyr");
             try
             {
                 Assert.False((bool)canTame.Invoke(null, args));
@@ -188,6 +190,7 @@ namespace TameMate.Tests
             }
             finally
             {
+                if (keyed) host.Run("console setkey defeated_eikthyr");
                 host.Player.GetInventory().RemoveItem("$item_trophyeikthyr", 1);
                 ZNetScene.instance.Destroy(boss.gameObject);
                 host.Run("pos 0 0");
