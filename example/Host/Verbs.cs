@@ -205,6 +205,9 @@ namespace TameMate.Host
             GameObject go = Object.Instantiate(prefab, at, Quaternion.identity);
             Character c = go.GetComponent<Character>();
             if (c != null && level > 1) c.SetLevel(level);
+            // A piece is built by the player: the game's placement stamps the player as its creator.
+            Piece piece = go.GetComponent<Piece>();
+            if (piece != null) piece.SetCreator(Player.GetPlayerID());
             string id = alias ?? (m_nextId++).ToString(CultureInfo.InvariantCulture);
             m_ids[id] = go;
             // It appears in the next frame drawn (its Start runs then), before the player can act on it.
@@ -219,6 +222,15 @@ namespace TameMate.Host
             Player.SetHoverObject(go);
             Hoverable h = go.GetComponentInParent<Hoverable>();
             Character c = go.GetComponentInParent<Character>();
+            if (Player.GetHoverObject() == null)
+            {
+                // Beyond reach there is no hover text: the crosshair shows what the HUD drew in the frame.
+                PlayerLoop.Tick();
+                Say("aim " + Name(go) + " (beyond reach): " + (Player.GetHoverCreature() != null ? "creature" : "nothing"));
+                string crosshair = Hud.instance != null ? Hud.instance.GetHoverText() : string.Empty;
+                if (!string.IsNullOrEmpty(crosshair)) System.Console.WriteLine(crosshair);
+                return;
+            }
             // A creature's name is the one the game shows over it (the enemy HUD): Character.GetHoverName.
             string name = c != null ? c.GetHoverName() : h != null ? h.GetHoverName() : go.name;
             string text = h != null ? h.GetHoverText() : c != null ? c.GetHoverText() : string.Empty;
