@@ -35,7 +35,10 @@ namespace TameMate.Tests
             Assert.True(Get<Tameable>("UG").m_commandable);
             Assert.NotEmpty(Get<MonsterAI>("UG").m_consumeItems);
             Assert.NotNull(Get<Tameable>("UD"));
+            // The Greyling is alerted by the player close by: the full readout needs Shift.
+            host.Run("key LeftShift hold");
             Assert.Contains("📖 Dieta:</color> RawMeat", host.Run("look UG"));
+            host.Run("key LeftShift release");
             try
             {
                 host.Run("config \"8 - Universal Taming\" \"Enable universal taming\" false");
@@ -79,7 +82,9 @@ namespace TameMate.Tests
             // shows the reason in the centre. A Greyling there may be tamed: E shows nothing.
             host.Run("teleport 300 0");
             host.Run("spawn Troll 1 3 0 as WT");
+            host.Run("key LeftShift hold");
             Assert.Contains("🔒 [DOMA BLOQUEADA]", host.Run("look WT"));
+            host.Run("key LeftShift release");
             string refused = host.Run("use");
             Assert.Contains("[Center] Debes derrotar", refused);
             Assert.Contains("nothing happened", refused);
