@@ -407,8 +407,8 @@ namespace TameMate.Lineages {
                 // Confirm the TombStone ZDO actually carries persisted item bytes; otherwise abort
                 // instead of leaving an empty grave.
                 ZDO tombZdo = netView.GetZDO();
-                // This checks only that the items array exists, not what it contains.
-                if (tombZdo == null || tombZdo.GetByteArray(ZDOVars.s_items, null) == null) {
+                // This checks only that the items string exists, not what it contains.
+                if (tombZdo == null || string.IsNullOrEmpty(tombZdo.GetString(ZDOVars.s_items, string.Empty))) {
                     Log.LogError("[CompanionGraveRecovery] Grave container failed to persist items to ZDO! Rolling back.");
                     UnityEngine.Object.Destroy(instance);
                     return false;

@@ -362,7 +362,7 @@ namespace TameMate.Lineages {
              Container current3 = to.GetComponent<Container>(); if ((current3 != null && current3.IsInUse()) || ContainerLoadingField == null) throw new InvalidOperationException("Destination unavailable for safe application.");
              permit.State = DeliveryPermitState.Bound; operation.MayHaveApplied = true; Container container = Ensure(to); if (container == null || container.GetInventory() == null) throw new InvalidOperationException("Destination container missing."); SaddlebagSemanticInventory.Require(SaddlebagSemanticInventory.Manifest(current.GetAllItems()), container.GetInventory().GetAllItems());
              zdo = CheckDeliveryDestination(frame); bool loading = (bool)ContainerLoadingField.GetValue(container); try { ContainerLoadingField.SetValue(container, true); container.GetInventory().Load(new ZPackage(after)); } finally { ContainerLoadingField.SetValue(container, loading); }
-             SaddlebagSemanticInventory.Require(frame.Expected, container.GetInventory().GetAllItems()); zdo = CheckDeliveryDestination(frame); zdo.Set(ZDOVars.s_items, after); zdo = CheckDeliveryDestination(frame); zdo.Set(BackupSaddlebagsKey, after); zdo.RemoveString(ZDOVars.s_items); zdo.RemoveString(BackupSaddlebagsKey); VerifyAuthorizedOutput(frame);
+             SaddlebagSemanticInventory.Require(frame.Expected, container.GetInventory().GetAllItems()); zdo = CheckDeliveryDestination(frame); zdo.Set(ZDOVars.s_items, Convert.ToBase64String(after)); zdo = CheckDeliveryDestination(frame); zdo.Set(BackupSaddlebagsKey, Convert.ToBase64String(after)); zdo.RemoveByteArray(ZDOVars.s_items); zdo.RemoveByteArray(BackupSaddlebagsKey); VerifyAuthorizedOutput(frame);
              foreach (var metadata in permit.Integers) { zdo = CheckDeliveryDestination(frame); zdo.Set(metadata.Key, metadata.Value, false); }
              foreach (var metadata in permit.Strings) { if (!string.IsNullOrEmpty(metadata.Value)) { zdo = CheckDeliveryDestination(frame); zdo.Set(metadata.Key, metadata.Value); } }
              RefreshVisual(to); VerifyAuthorizedOutput(frame); frame.Applied = true;
@@ -764,18 +764,25 @@ namespace TameMate.Lineages {
         public static byte[] GetSaddlebagBytes(ZDO zdo, out bool migrated) {
             migrated = false;
             if (zdo == null) return null;
+            // The game's Container.Save keeps the items as a Base64 string; byte arrays are a legacy form.
             byte[] bytes = zdo.GetByteArray(ZDOVars.s_items, null);
-            if (bytes != null && bytes.Length > 0) return bytes;
-
-            byte[] backupBytes = zdo.GetByteArray(BackupSaddlebagsKey, null);
-            if (backupBytes != null && backupBytes.Length > 0) {
-                zdo.Set(ZDOVars.s_items, backupBytes);
-                LogDiagnostic("[Sync] Restored " + backupBytes.Length + " saddlebag bytes from backup key.");
-                return backupBytes;
+            if (bytes == null || bytes.Length == 0) bytes = zdo.GetByteArray(BackupSaddlebagsKey, null);
+            if (bytes != null) {
+                zdo.RemoveByteArray(ZDOVars.s_items);
+                zdo.RemoveByteArray(BackupSaddlebagsKey);
+                if (bytes.Length > 0 && string.IsNullOrEmpty(zdo.GetString(ZDOVars.s_items, string.Empty))) {
+                    string converted = Convert.ToBase64String(bytes);
+                    zdo.Set(ZDOVars.s_items, converted);
+                    zdo.Set(BackupSaddlebagsKey, converted);
+                    migrated = true;
+                    LogDiagnostic("[Sync] Migrated legacy byte[] (" + bytes.Length + " bytes) to Base64 string (" + converted.Length + " chars).");
+                    return bytes;
+                }
             }
 
             string str = zdo.GetString(ZDOVars.s_items, string.Empty);
-            if (string.IsNullOrEmpty(str)) {
+            bool restore = string.IsNullOrEmpty(str);
+            if (restore) {
                 str = zdo.GetString(BackupSaddlebagsKey, string.Empty);
             }
 
@@ -783,12 +790,10 @@ namespace TameMate.Lineages {
                 try {
                     byte[] converted = Convert.FromBase64String(str);
                     if (converted != null && converted.Length > 0) {
-                        zdo.Set(ZDOVars.s_items, converted);
-                        zdo.Set(BackupSaddlebagsKey, converted);
-                        zdo.RemoveString(ZDOVars.s_items);
-                        zdo.RemoveString(BackupSaddlebagsKey);
-                        migrated = true;
-                        LogDiagnostic("[Sync] Migrated legacy Base64 string (" + str.Length + " chars) to byte[] (" + converted.Length + " bytes).");
+                        if (restore) {
+                            zdo.Set(ZDOVars.s_items, str);
+                            LogDiagnostic("[Sync] Restored " + converted.Length + " saddlebag bytes from backup key.");
+                        }
                         return converted;
                     }
                 } catch (FormatException ex) {
@@ -908,9 +913,9 @@ namespace TameMate.Lineages {
             }
 
             if (bytes != null && bytes.Length > 0) {
-                byte[] existingBackup = zdo.GetByteArray(BackupSaddlebagsKey, null);
-                if (existingBackup == null || existingBackup.Length != bytes.Length) {
-                    zdo.Set(BackupSaddlebagsKey, bytes);
+                string data = Convert.ToBase64String(bytes);
+                if (zdo.GetString(BackupSaddlebagsKey, string.Empty).Length != data.Length) {
+                    zdo.Set(BackupSaddlebagsKey, data);
                 }
             }
             s_loadedContainers.Add(container.GetInstanceID());
@@ -1535,7 +1540,7 @@ namespace TameMate.Lineages {
                         var pkg = new ZPackage();
                         container.GetInventory().Save(pkg);
                         byte[] serialized = pkg.GetArray();
-                        zdo.Set(ZDOVars.s_items, serialized);
+                        zdo.Set(ZDOVars.s_items, Convert.ToBase64String(serialized));
                         rawBytes = serialized;
                         snap.SerializedBytes = (byte[])serialized.Clone();
                         snap.InventoryDigest = DeliveryHash(serialized);
@@ -1620,10 +1625,10 @@ namespace TameMate.Lineages {
                     if (playerId == 0L || user != playerId) return;
                 }
 
-                byte[] bytes = zdo.GetByteArray(ZDOVars.s_items, null);
+                string data = zdo.GetString(ZDOVars.s_items, string.Empty);
                 Inventory inv = __instance.GetInventory();
-                if (bytes != null && bytes.Length > 0) {
-                    zdo.Set(BackupSaddlebagsKey, bytes);
+                if (!string.IsNullOrEmpty(data)) {
+                    zdo.Set(BackupSaddlebagsKey, data);
                 } else if (inv != null && inv.NrOfItems() == 0 && IsContainerLoaded(__instance)) {
                     zdo.RemoveByteArray(BackupSaddlebagsKey);
                     zdo.RemoveString(BackupSaddlebagsKey);

@@ -586,13 +586,13 @@ namespace TameMate.Lineages
         {
             if (zdo == null || string.IsNullOrEmpty(elixirPrefab)) return false;
 
-            byte[] invContents = zdo.GetByteArray(ZDOVars.s_items, null);
-            if (invContents == null || invContents.Length == 0)
+            string invContents = zdo.GetString(ZDOVars.s_items, string.Empty);
+            if (string.IsNullOrEmpty(invContents))
             {
-                invContents = zdo.GetByteArray(CompanionSaddlebagsSync.BackupSaddlebagsKey, null);
+                invContents = zdo.GetString(CompanionSaddlebagsSync.BackupSaddlebagsKey, string.Empty);
             }
 
-            if (invContents == null || invContents.Length == 0) return false;
+            if (string.IsNullOrEmpty(invContents)) return false;
 
             try
             {
@@ -668,13 +668,13 @@ namespace TameMate.Lineages
                     zdo.SetOwner(ZDOMan.instance != null ? ZDOMan.GetSessionID() : 0L);
             }
 
-            byte[] invContents = zdo.GetByteArray(ZDOVars.s_items, null);
-            if (invContents == null || invContents.Length == 0)
+            string invContents = zdo.GetString(ZDOVars.s_items, string.Empty);
+            if (string.IsNullOrEmpty(invContents))
             {
-                invContents = zdo.GetByteArray(CompanionSaddlebagsSync.BackupSaddlebagsKey, null);
+                invContents = zdo.GetString(CompanionSaddlebagsSync.BackupSaddlebagsKey, string.Empty);
             }
 
-            if (invContents == null || invContents.Length == 0)
+            if (string.IsNullOrEmpty(invContents))
                 return new ServerSaddlebagAscensionResult { Success = false, Reason = "saddlebag_empty" };
 
             Inventory inv = new Inventory("ServerSaddlebagTx", null, 10, 10);
@@ -703,7 +703,7 @@ namespace TameMate.Lineages
             if (targetElixir == null) return new ServerSaddlebagAscensionResult { Success = false, Reason = "elixir_not_found" };
 
             // Snapshot original state for transaction rollback
-            byte[] origInvContents = (byte[])invContents.Clone();
+            string origInvContents = invContents;
             int origTierOverride = currentTier;
             int origPoints = zdo.GetInt("tm_points", 0);
             int origTotal = zdo.GetInt("TM_TotalPointsEarned", 0);
@@ -712,7 +712,7 @@ namespace TameMate.Lineages
 
             // Update user state & transaction state to Pending
             zdo.Set(CompanionSaddlebagsSync.KeySaddlebagUser, -1L); // Authoritative server
-            zdo.Set(CompanionSaddlebagsSync.KeySaddlebagTime, Now);
+            zdo.Set(CompanionSaddlebagsSync.KeySaddlebagTime, DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond);
             zdo.Set(KeyAscensionTxState, (int)AscensionTxState.Pending);
             zdo.Set(KeyAscensionTxId, nonce);
             zdo.Set(KeyAscensionTxTier, recipeTo);
@@ -725,7 +725,7 @@ namespace TameMate.Lineages
 
                 ZPackage savePkg = new ZPackage();
                 inv.Save(savePkg);
-                byte[] updatedContents = savePkg.GetArray();
+                string updatedContents = savePkg.GetBase64();
                 zdo.Set(ZDOVars.s_items, updatedContents);
                 zdo.Set(CompanionSaddlebagsSync.BackupSaddlebagsKey, updatedContents);
 
