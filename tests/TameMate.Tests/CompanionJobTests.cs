@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using TameMate.Host;
 using Xunit;
 
@@ -24,6 +25,20 @@ namespace TameMate.Tests
             Assert.Contains("tm_sb_user = " + GameStart.PlayerID, host.Run("zdo SB"));
             host.Run("key Escape");
             host.Run("tick 1");
+            // What is put in stays with the creature, in the game's own encoding, through a reopening.
+            host.Run("give Wood 5");
+            host.Run("put SB Wood 5");
+            host.Run("look SB");
+            Assert.Contains("(3x2, 1 item(s))", host.Run("use alt"));
+            host.Run("key Escape");
+            host.Run("tick 1");
+            host.Run("give Stone 3");
+            host.Run("put SB Stone 3");
+            string zdo = host.Run("zdo SB");
+            string items = Regex.Match(zdo, @"^\s*items = (\S+)", RegexOptions.Multiline).Groups[1].Value;
+            Assert.Contains("tm_saddlebags = " + items, zdo);
+            Assert.DoesNotContain("byte[", zdo);
+            Assert.Contains("Stone (Stone) x3", host.Run("inv SB"));
         }
 
         [Fact]
