@@ -316,7 +316,7 @@ namespace TameMate.Lineages
 
                 // Validate tier progression
                 int expectedCurrentTier = zdo.GetInt("tm_tier_override", 0);
-                if (expectedCurrentTier == 0) expectedCurrentTier = zdo.GetInt("tm_tier", 1);
+                if (expectedCurrentTier == 0) expectedCurrentTier = zdo.GetInt("tm_natural_tier", 1);
 
                 if (expectedCurrentTier != fromTier)
                 {
@@ -653,7 +653,7 @@ namespace TameMate.Lineages
                 return new ServerSaddlebagAscensionResult { Success = false, Reason = "not_owner" };
 
             int currentTier = zdo.GetInt("tm_tier_override", 0);
-            if (currentTier == 0) currentTier = zdo.GetInt("tm_tier", 1);
+            if (currentTier == 0) currentTier = zdo.GetInt("tm_natural_tier", 1);
             if (currentTier != recipeFrom) return new ServerSaddlebagAscensionResult { Success = false, Reason = "tier_mismatch" };
 
             if (CompanionSaddlebagsSync.IsInUseNetwork(zdo, 0L))
