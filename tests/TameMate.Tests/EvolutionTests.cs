@@ -176,7 +176,7 @@ namespace TameMate.Tests
                     inv.AddItem(ObjectDB.instance.GetItemPrefab("TM_Elixir_Apex"), 1);
                     var pkg = new ZPackage();
                     inv.Save(pkg);
-                    zdo.Set(ZDOVars.s_items, pkg.GetArray());
+                    zdo.Set(ZDOVars.s_items, pkg.GetBase64());
                 }
                 return zdo;
             }
