@@ -115,7 +115,7 @@ internal sealed class TameMateCommand : ConsoleCommand
             // The message shows the group clamped to 0..8, so 12 prints as 8.
             Print(string.Format(ModLanguage.Text("Grupo {0} asignado."), Mathf.Clamp(group, 0, 8)));
         }
-        else if (action == "order" && args.Length > 1 && Enum.TryParse(args[1], true, out CompanionOrder order))
+        else if (action == "order" && args.Length > 1 && Enum.TryParse(args[1].Equals("move", StringComparison.OrdinalIgnoreCase) ? nameof(CompanionOrder.MoveTo) : args[1], true, out CompanionOrder order))
         {
             // Follow targets the creature's own position. Every other order targets the point the
             // camera is aimed at.
