@@ -415,7 +415,7 @@ namespace TameMate
         private static void DeathPostfix(Character __instance)
         {
             SoldaVia.BiomeProgression.RecordDeath(__instance);
-            if (__instance == null || __instance.IsPlayer()) return;
+            if (__instance == null || __instance.IsPlayer() || !__instance.IsDead()) return;
 
             int id = __instance.GetInstanceID();
             s_startedCharacters.Remove(id);
