@@ -67,7 +67,8 @@ namespace UnityEngine
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static Vector3 mousePosition { get; set; }
+        /// <summary>The pointer rests at the screen centre, where the game keeps its locked cursor.</summary>
+        public static Vector3 mousePosition { get; set; } = new Vector3(Screen.width / 2f, Screen.height / 2f, 0f);
         /// <summary>Settable by the host: the next frame's OnGUI gets a ScrollWheel event with it.</summary>
         public static Vector2 mouseScrollDelta { get; set; }
     }

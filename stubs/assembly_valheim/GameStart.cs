@@ -405,6 +405,7 @@ public static class GameStart
         col.center = new Vector3(0f, 0.9f, 0f);
         go.AddComponent<Rigidbody>();
         go.AddComponent<Player>();
+        go.AddComponent<PlayerController>();
         go.AddComponent<Skills>();
         PlayerPrefab = go;
     }
@@ -450,6 +451,7 @@ public static class GameStart
         Main.AddComponent<InventoryGui>();
         Main.AddComponent<Minimap>();
         Main.AddComponent<Hud>();
+        Main.AddComponent<HotkeyBar>();
         Main.AddComponent<EnemyHud>();
         Main.AddComponent<DamageText>();
         Main.AddComponent<GameCamera>();
