@@ -132,7 +132,8 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public bool IsBoss() => m_boss;
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
-    public virtual bool IsDead() => m_dead;
+    // Dead at 0 health, so OnDeath's prefixes already see it dead; a prefix that cancels the death and heals it brings it back.
+    public virtual bool IsDead() => m_dead || GetHealth() <= 0f;
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
@@ -225,7 +226,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Heal(float hp, bool showText = true)
     {
-        if (hp <= 0f || IsDead()) return;
+        if (hp <= 0f || m_dead) return;
         SetHealth(GetHealth() + hp);
         if (showText && DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Heal, GetTopPoint(), hp, IsPlayer());
     }
@@ -273,7 +274,7 @@ public class Character : MonoBehaviour, IDestructible
 
     private void CheckDeath()
     {
-        if (IsDead()) return;
+        if (m_dead) return;
         if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner()) return;
         if (GetHealth() <= 0f) OnDeath();
     }
