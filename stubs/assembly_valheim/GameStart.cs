@@ -428,8 +428,8 @@ public static class GameStart
         col.center = new Vector3(0f, 0.9f, 0f);
         go.AddComponent<Rigidbody>();
         go.AddComponent<Player>();
-        go.AddComponent<Skills>();
         go.AddComponent<PlayerController>();
+        go.AddComponent<Skills>();
         PlayerPrefab = go;
     }
 
@@ -477,6 +477,7 @@ public static class GameStart
         Hud hud = Main.AddComponent<Hud>();
         hud.m_hoverName = new GameObject("HoverName").AddComponent<TMPro.TextMeshProUGUI>();
         hud.m_crosshair = new GameObject("Crosshair").AddComponent<UnityEngine.UI.Image>();
+        Main.AddComponent<HotkeyBar>();
         Main.AddComponent<EnemyHud>();
         Main.AddComponent<DamageText>();
         Main.AddComponent<GameCamera>();
