@@ -81,6 +81,8 @@ namespace TameMate.Tests
                 // J19: Fader (+5 % damage, +80 carry, +5 % speed), Bonemass (-8 % physical taken),
                 // Eikthyr (+4 % speed) at rank 1; the Polar Crown takes all frost.
                 Player p = host.Player;
+                // Away from the companions other tests leave by the start (their pack strike adds to hits).
+                host.Run("pos -100 80");
                 host.Run("spawn Troll 1 0 3 as PT");
                 Character troll = host.Find("PT").GetComponent<Character>();
                 float Dealt() { float h = troll.GetHealth(); host.Run("hit PT 10 blunt from P"); return h - troll.GetHealth(); }
@@ -103,6 +105,7 @@ namespace TameMate.Tests
                 host.Run("give TM_PolarCrown");
                 Assert.Equal(0f, Taken("frost"));
                 host.Run("kill PT");
+                host.Run("pos 0 0");
 
                 // A Greydwarf-lord pact (stored in the player's save) heals 0.5 a second.
                 p.m_customData["TM_BossRank_GreydwarfLord"] = "1";
