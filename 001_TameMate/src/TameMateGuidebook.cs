@@ -82,7 +82,7 @@ namespace TameMate
             // The hotkey is checked before the IsOpen test, so it works both to open and to close.
             // It is ignored while the player is typing or another UI is active. The return stops
             // the same key press from reaching the shortcuts below.
-            if (Input.GetKeyDown(KeyCode.F11) && !CommandWheel.IsTypingOrUiActive()) { Toggle(); return; }
+            if (Input.GetKeyDown(KeyCode.F11) && (IsOpen || !CommandWheel.IsTypingOrUiActive())) { Toggle(); return; }
             if (!IsOpen) return;
 
             // Block game input while reading codex
