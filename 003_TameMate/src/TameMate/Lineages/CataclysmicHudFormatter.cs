@@ -1652,8 +1652,8 @@ public static class CataclysmicHudFormatter
         var activeBuffs = new List<string>();
         try
         {
-            // A season value of 1 is shown as the winter buff.
-            if (s_getCurrentSeason != null && s_getCurrentSeason.Invoke() == 1)
+            // A season value of 4 (WorldSeason.Winter) is shown as the winter buff.
+            if (s_getCurrentSeason != null && s_getCurrentSeason.Invoke() == 4)
             {
                 activeBuffs.Add(isEn ? $"{s_snowflakeGlyph} Winter (Vetrbarn)" : $"{s_snowflakeGlyph} Invierno (Vetrbarn)");
             }
@@ -1677,21 +1677,20 @@ public static class CataclysmicHudFormatter
 
         try
         {
-            // Milliseconds since 0001-01-01 UTC, not Unix time, so tm_recover_until must be
-            // written on the same base or the comparison is meaningless. Example: 4,500 ms left
-            // gives CeilToInt(4.5) = 5 s.
-            long nowMs = DateTime.UtcNow.Ticks / TimeSpan.TicksPerMillisecond;
+            // Milliseconds of the game's network time, the base tm_recover_until and the buff
+            // expiries are written on. Example: 4,500 ms left gives CeilToInt(4.5) = 5 s.
+            long nowMs = ZNet.instance ? (long)(ZNet.instance.GetTimeSeconds() * 1000.0) : (long)(Time.realtimeSinceStartup * 1000f);
             long recoverUntil = zdo != null ? zdo.GetLong(s_recoverUntilKey, 0L) : 0L;
             if (recoverUntil > nowMs)
             {
                 int secLeft = Mathf.CeilToInt((recoverUntil - nowMs) / 1000f);
                 activeBuffs.Add(string.Format(ModLanguage.IsEnglish ? "<color=#FFDD88>Recovering: {0} s</color>" : "<color=#FFDD88>Recuperándose: {0} s</color>", secLeft));
             }
-            if (zdo != null && zdo.GetBool(s_necroFuryKey, false))
+            if (zdo != null && zdo.GetLong(s_necroFuryKey, 0L) > nowMs)
             {
                 activeBuffs.Add(ModLanguage.IsEnglish ? "<color=#FF7700>Necrotic Fury active (+25% Damage)</color>" : "<color=#FF7700>Furia Necrótica activa (+25% Daño)</color>");
             }
-            if (zdo != null && zdo.GetBool(s_spectralVeilKey, false))
+            if (zdo != null && zdo.GetLong(s_spectralVeilKey, 0L) > nowMs)
             {
                 activeBuffs.Add(ModLanguage.IsEnglish ? "<color=#00FFAA>Spectral Veil active (+35% Evasion)</color>" : "<color=#00FFAA>Velo Espectral activo (+35% Evasión)</color>");
             }
@@ -1841,8 +1840,8 @@ public static class CataclysmicHudFormatter
         bool isEn = ModLanguage.IsEnglish;
         switch (order)
         {
-            case 0: return isEn ? "Follow" : "Seguir";
-            case 1: return isEn ? "Stay" : "Quédate";
+            case 0: return isEn ? "Stay" : "Quédate";
+            case 1: return isEn ? "Follow" : "Seguir";
             case 2: return isEn ? "Go To" : "Ir allí";
             case 3: return isEn ? "Protect" : "Proteger";
             case 4: return isEn ? "Patrol" : "Patrullar";
