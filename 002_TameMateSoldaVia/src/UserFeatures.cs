@@ -13,10 +13,10 @@ namespace TameMate.SoldaVia
     {
         public const String BloodMoonKey = "tamemate_bloodmoon_guide";
         /// <summary>
-        /// A fixed opening sentence in either language is stripped, then leading line breaks and
-        /// spaces. Null becomes an empty string.
+        /// One of the fixed opening sentences (Nora, Marta, Brisa) in either language is stripped,
+        /// then leading line breaks and spaces. Null becomes an empty string.
         /// </summary>
-        public static String Clean(String text) { if (text == null) return ""; if (text.StartsWith("Por si eres como la Nora toda olvidadisa aqui estoy yo para ensarte!", StringComparison.Ordinal)) text = text.Substring("Por si eres como la Nora toda olvidadisa aqui estoy yo para ensarte!".Length); else if (text.StartsWith("In case you're as forgetful as Nora, I'm here to teach you!", StringComparison.Ordinal)) text = text.Substring("In case you're as forgetful as Nora, I'm here to teach you!".Length); return text.TrimStart('\r', '\n', ' '); }
+        public static String Clean(String text) { if (text == null) return ""; foreach (String name in new String[] { "Nora", "Marta", "Brisa" }) { String es = "Por si eres como la " + name + " toda olvidadisa aqui estoy yo para ensarte!", en = "In case you're as forgetful as " + name + ", I'm here to teach you!"; if (text.StartsWith(es, StringComparison.Ordinal)) { text = text.Substring(es.Length); break; } if (text.StartsWith(en, StringComparison.Ordinal)) { text = text.Substring(en.Length); break; } } return text.TrimStart('\r', '\n', ' '); }
         /// <summary>
         /// Nothing is queued unless the moon is active, announcing is requested and a local player
         /// exists.

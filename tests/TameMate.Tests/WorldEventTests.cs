@@ -6,14 +6,14 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J9 Blood Moon: a host of its own, so the Raven's queue holds only the start-up tips.
+    // J9 Blood Moon: a host of its own, so the Raven's queue holds only the start-up tips (seven, the spawn tips first).
     public class BloodMoonJobTests
     {
         [Fact]
         public void TheFifthNightRisesReportsBringsTheRavenTipAndEndsAtDawn()
         {
             var script = new System.Text.StringBuilder("day 5 night\ntick 2\nconsole listkeys\ntick 31\n");
-            for (int i = 0; i < 6; i++) script.Append("look Raven\nuse\ntick 8\n");
+            for (int i = 0; i < 10; i++) script.Append("look Raven\nuse\ntick 8\n");
             script.Append("day 6\ntick 2\nconsole listkeys\nquit\n");
             string o = HostProcess.Play(script.ToString(), HostProcess.NewFolder("config"));
             int dawn = o.IndexOf("> day 6");

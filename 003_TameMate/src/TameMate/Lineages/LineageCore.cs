@@ -91,6 +91,7 @@ namespace TameMate.Lineages
                 {
                     CataclysmicHudFormatter.EnsureLiveStateSynchronized(__instance);
                     ApplyIncomingCataclysmicEffects(__instance, hit);
+                    ContextualAdviceEngine.OnCompanionDamaged(__instance);
                 }
                 else if (CataclysmicStateReader.IsActiveWildCataclysm(__instance))
                 {

@@ -25,6 +25,7 @@ namespace TameMate.Lineages
 
         public static void Spawned(Player __instance)
         {
+            if (TamingActive) TamingRules0740.Advice(__instance);
         }
     }
 }
