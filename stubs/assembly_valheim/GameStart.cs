@@ -154,7 +154,8 @@ public static class GameStart
         ("hud_tamedone", "is now tame"), ("hud_tamestay", "stay"), ("hud_tamefollow", "follow"), ("hud_tame", "Tame"), ("hud_pet", "Pet"),
         ("hud_tamehungry", "Hungry"), ("hud_tamehappy", "Happy"), ("hud_tameness", "Tameness"), ("hud_follow", "Follow"), ("hud_stay", "Stay"),
         ("hud_rename", "Rename"), ("hud_saddle", "Saddle"), ("hud_ride", "Ride"), ("msg_crafted", "Crafted"), ("raven_interact", "Talk"),
-        ("se_eikthyr_name", "Eikthyr"), ("hud_ready", "Ready"),
+        ("se_eikthyr_name", "Eikthyr"), ("hud_ready", "Ready"), ("raven_hugin", "Hugin"),
+        ("KEY_Use", "E"), // the name of the key bound to Use, which the game puts for $KEY_Use
     };
 
     // ---- the biome map: areas of 200 m around the start (later areas win; the rings lie beyond) ----

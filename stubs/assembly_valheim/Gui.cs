@@ -729,6 +729,7 @@ public class DamageText : MonoBehaviour
         public GameObject m_gui;
         public float m_timer;
         public TMP_Text m_textField;
+        public bool m_shown;
     }
 
     public static DamageText instance { get; private set; }
@@ -742,6 +743,16 @@ public class DamageText : MonoBehaviour
 
     private void LateUpdate()
     {
+        // A new text is drawn from the next frame on: written once, with its size, style and colour.
+        foreach (WorldTextInstance t in m_worldTexts)
+        {
+            if (t.m_shown || t.m_textField == null) continue;
+            t.m_shown = true;
+            Color c = t.m_textField.color;
+            System.Console.WriteLine("[DamageText] " + t.m_textField.text + " size " + t.m_textField.fontSize.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                + (t.m_textField.fontStyle == FontStyles.Bold ? " bold" : string.Empty)
+                + " #" + Mathf.RoundToInt(c.r * 255f).ToString("X2") + Mathf.RoundToInt(c.g * 255f).ToString("X2") + Mathf.RoundToInt(c.b * 255f).ToString("X2"));
+        }
         for (int i = m_worldTexts.Count - 1; i >= 0; i--)
         {
             m_worldTexts[i].m_timer += Time.deltaTime;
