@@ -145,7 +145,8 @@ public class Character : MonoBehaviour, IDestructible
     public bool IsOwner() => m_nview != null && m_nview.IsOwner();
     public bool IsBoss() => m_boss;
     public long GetOwner() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetOwner() : 0L;
-    public virtual bool IsDead() => m_dead;
+    /// <summary>Dead once its health is gone (already while its death runs), and after it died.</summary>
+    public virtual bool IsDead() => m_dead || GetHealth() <= 0f;
     public ZDOID GetZDOID() => m_nview != null && m_nview.GetZDO() != null ? m_nview.GetZDO().m_uid : ZDOID.None;
     public BaseAI GetBaseAI() => m_baseAI;
     public SEMan GetSEMan() => m_seman;
@@ -238,7 +239,7 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Heal(float hp, bool showText = true)
     {
-        if (hp <= 0f || IsDead()) return;
+        if (hp <= 0f || m_dead) return;
         SetHealth(GetHealth() + hp);
         if (showText && DamageText.instance != null) DamageText.instance.ShowText(DamageText.TextType.Heal, GetTopPoint(), hp, IsPlayer());
     }
@@ -286,7 +287,7 @@ public class Character : MonoBehaviour, IDestructible
 
     private void CheckDeath()
     {
-        if (IsDead()) return;
+        if (m_dead) return;
         if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsOwner()) return;
         if (GetHealth() <= 0f) OnDeath();
     }

@@ -15,22 +15,23 @@ public static class GameStart
     public const string PlayerName = "Player";
 
     // ---- the data: creatures ----
-    // prefab, name token, English name, kind (C = Character, H = Humanoid), AI (M = MonsterAI, A = AnimalAI),
-    // faction, health, height, tameable, boss defeat key ("" = not a boss), flying, eats, drops
+    // prefab, name token, English name, kind (C = Character, H = Humanoid, B = Humanoid beast without hands),
+    // AI (M = MonsterAI, A = AnimalAI), faction, health, height, tameable, boss defeat key ("" = not a boss), flying, eats, drops,
+    // attack (slash damage of its melee attack item, "<prefab>_attack", 0 = none)
     private sealed class Creature
     {
         public string Prefab, Token, English, Kind, AI, DefeatKey;
         public Character.Faction Faction;
-        public float Health, Height;
+        public float Health, Height, Attack;
         public bool Tameable, Flying, Procreates;
         public string[] Eats, Drops;
     }
 
     private static Creature C(string prefab, string token, string english, string kind, string ai, Character.Faction faction, float health, float height,
-        bool tameable = false, string defeatKey = "", bool flying = false, bool procreates = false, string eats = "", string drops = "")
+        bool tameable = false, string defeatKey = "", bool flying = false, bool procreates = false, string eats = "", string drops = "", float attack = 0f)
         => new Creature
         {
-            Prefab = prefab, Token = token, English = english, Kind = kind, AI = ai, Faction = faction, Health = health, Height = height,
+            Prefab = prefab, Token = token, English = english, Kind = kind, AI = ai, Faction = faction, Health = health, Height = height, Attack = attack,
             Tameable = tameable, DefeatKey = defeatKey, Flying = flying, Procreates = procreates,
             Eats = eats.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), Drops = drops.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
         };
@@ -43,7 +44,7 @@ public static class GameStart
         C("Skeleton", "$enemy_skeleton", "Skeleton", "H", "M", Character.Faction.Undead, 40f, 1.8f, drops: "BoneFragments TrophySkeleton"),
         C("Wolf", "$enemy_wolf", "Wolf", "C", "M", Character.Faction.MountainMonsters, 80f, 1.1f, tameable: true, procreates: true, eats: "RawMeat DeerMeat", drops: "WolfPelt TrophyWolf"),
         C("Deer", "$enemy_deer", "Deer", "C", "A", Character.Faction.AnimalsVeg, 10f, 1.6f, drops: "DeerMeat DeerHide TrophyDeer"),
-        C("Neck", "$enemy_neck", "Neck", "C", "M", Character.Faction.AnimalsVeg, 5f, 0.6f, drops: "NeckTail TrophyNeck"),
+        C("Neck", "$enemy_neck", "Neck", "B", "M", Character.Faction.AnimalsVeg, 5f, 0.6f, drops: "NeckTail TrophyNeck", attack: 6f),
         C("Troll", "$enemy_troll", "Troll", "H", "M", Character.Faction.ForestMonsters, 600f, 4.0f, drops: "TrollHide TrophyTroll"),
         C("Lox", "$enemy_lox", "Lox", "C", "M", Character.Faction.PlainsMonsters, 1000f, 3.0f, tameable: true, procreates: true, eats: "Cloudberry Barley Flax", drops: "LoxMeat LoxPelt"),
         C("Hatchling", "$enemy_thehatchling", "Drake", "C", "M", Character.Faction.MountainMonsters, 100f, 1.2f, tameable: true, flying: true, eats: "RawMeat", drops: "FreezeGland"),
@@ -264,6 +265,7 @@ public static class GameStart
         col.radius = Mathf.Min(0.5f, c.Height * 0.5f);
         col.center = new Vector3(0f, c.Height * 0.5f, 0f);
         go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
         if (c.Kind == "H")
         {
             // Humanoids carry their gear on two hand anchors.
@@ -273,7 +275,16 @@ public static class GameStart
             vis.m_leftHand = new GameObject("LeftHand").transform;
             vis.m_leftHand.SetParent(go.transform, false);
         }
-        Character ch = c.Kind == "H" ? go.AddComponent<Humanoid>() : go.AddComponent<Character>();
+        Character ch = c.Kind == "C" ? go.AddComponent<Character>() : go.AddComponent<Humanoid>();
+        if (c.Attack > 0f)
+        {
+            // Its attack is an item it carries and wields (its default item).
+            GameObject attack = MakeItem(c.Prefab + "_attack", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, 0f, 0f);
+            ItemDrop.ItemData.SharedData a = attack.GetComponent<ItemDrop>().m_itemData.m_shared;
+            a.m_damages = new HitData.DamageTypes { m_slash = c.Attack };
+            a.m_useDurability = false;
+            ((Humanoid)ch).m_defaultItems = new[] { attack };
+        }
         ch.m_name = c.Token;
         ch.m_faction = c.Faction;
         ch.m_health = c.Health;
@@ -427,6 +438,7 @@ public static class GameStart
         col.radius = 0.4f;
         col.center = new Vector3(0f, 0.9f, 0f);
         go.AddComponent<Rigidbody>();
+        go.AddComponent<ZSyncTransform>();
         go.AddComponent<Player>();
         go.AddComponent<Skills>();
         go.AddComponent<PlayerController>();

@@ -389,10 +389,13 @@ public class Player : Humanoid
     // ---- teleport ----
     public bool IsTeleporting() => m_teleporting;
 
+    /// <summary>The player is put at the target at once; a distant teleport then waits there (2 s at least)
+    /// until the area around the target is loaded.</summary>
     public override bool TeleportTo(Vector3 pos, Quaternion rot, bool distantTeleport)
     {
         if (IsTeleporting()) return false;
-        if (!distantTeleport) return base.TeleportTo(pos, rot, false);
+        bool moved = base.TeleportTo(pos, rot, distantTeleport);
+        if (!moved || !distantTeleport) return moved;
         m_teleporting = true;
         m_distantTeleport = distantTeleport;
         m_teleportTimer = 0f;
@@ -407,7 +410,6 @@ public class Player : Humanoid
         m_teleportTimer += dt;
         if (m_teleportTimer < 2f) return;
         if (ZNetScene.instance != null && !ZNetScene.instance.IsAreaReady(m_teleportTargetPos)) return;
-        base.TeleportTo(m_teleportTargetPos, m_teleportTargetRot, m_distantTeleport);
         m_teleporting = false;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's world services: Game (rates, respawn, location discovery), PlayerProfile,
+// Stand-in for the game's world services: Game (rates, respawn, location discovery, portal pairing), PlayerProfile,
 // WorldGenerator/Heightmap (biome map), EnvMan (day/night and weather), SpawnSystem, ObjectDB, Utils.
 using System;
 using System.Collections.Generic;
@@ -27,6 +27,8 @@ public class Game : MonoBehaviour
     private bool m_requestRespawn;
     private float m_respawnWait;
     private PlayerProfile m_playerProfile = new PlayerProfile("player", "Player");
+    private float m_connectPortalsTimer;
+    private static readonly int s_tag = "tag".GetStableHashCode();
 
     private void Awake() { instance = this; }
 
@@ -42,6 +44,35 @@ public class Game : MonoBehaviour
     private void Update()
     {
         UpdateRespawn(Time.deltaTime);
+        m_connectPortalsTimer += Time.deltaTime;
+        if (m_connectPortalsTimer >= 1f && ZNet.instance != null && ZNet.instance.IsServer())
+        {
+            m_connectPortalsTimer = 0f;
+            ConnectPortals();
+        }
+    }
+
+    /// <summary>The server pairs portals by their tag: a portal whose partner is gone or has another tag
+    /// is linked to an unlinked portal with the same tag, both ways.</summary>
+    private void ConnectPortals()
+    {
+        if (ZDOMan.instance == null) return;
+        List<ZDO> portals = ZDOMan.instance.GetPortals();
+        foreach (ZDO portal in portals)
+        {
+            string tag = portal.GetString(s_tag, string.Empty);
+            ZDO target = ZDOMan.instance.GetZDO(portal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
+            if (target != null && target.GetString(s_tag, string.Empty) == tag && target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == portal.m_uid) continue;
+            if (!portal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone()) portal.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
+            foreach (ZDO other in portals)
+            {
+                if (other == portal || other.GetString(s_tag, string.Empty) != tag) continue;
+                if (ZDOMan.instance.GetZDO(other.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)) != null) continue;
+                portal.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid);
+                other.SetConnection(ZDOExtraData.ConnectionType.Portal, portal.m_uid);
+                break;
+            }
+        }
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;

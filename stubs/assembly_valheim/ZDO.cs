@@ -112,6 +112,7 @@ public class ZDO
     public bool IsValid() => ZDOMan.instance != null && ZDOMan.instance.GetZDO(m_uid) == this;
 
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) => m_connections.TryGetValue((int)type, out var v) ? v : ZDOID.None;
+    public void SetConnection(ZDOExtraData.ConnectionType type, ZDOID target) { m_connections[(int)type] = target; Changed(); }
 
     public override string ToString() => "ZDO " + m_uid;
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZDOMan: owns every ZDO of the world, by id.
+// Stand-in for the game's ZDOMan: owns every ZDO of the world, by id (and keeps the list of portals).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -10,6 +10,7 @@ public class ZDOMan
     private Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     private int m_currentSaveState;
     private List<ZDOID> m_destroySendList = new List<ZDOID>();
+    private readonly List<ZDO> m_portalObjects = new List<ZDO>();
     private uint m_nextUid = 1u;
 
     public static ZDOMan instance => s_instance;
@@ -51,10 +52,18 @@ public class ZDOMan
         if (!m_objectsByID.TryGetValue(uid, out var zdo)) return;
         var view = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(zdo) : null;
         m_objectsByID.Remove(uid);
+        m_portalObjects.Remove(zdo);
         if (view != null && ZNetScene.instance != null) ZNetScene.instance.Destroy(view.gameObject);
     }
 
-    private void AddIfPortal(ZDO zdo) { }
+    /// <summary>Portals (prefabs with a TeleportWorld) are kept in a list, so the game can pair them by tag.</summary>
+    private void AddIfPortal(ZDO zdo)
+    {
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(zdo.GetPrefab()) : null;
+        if (prefab != null && prefab.GetComponent<TeleportWorld>() != null) m_portalObjects.Add(zdo);
+    }
+
+    public List<ZDO> GetPortals() => m_portalObjects;
 
     public void ForceSendZDO(ZDOID id) { }
     public void ForceSendZDO(long peerID, ZDOID id) { }
