@@ -41,7 +41,8 @@ namespace TameMate
 
         internal static void TransitCompanions(Player player, Vector3 targetPos, Quaternion targetRot, Vector3? customOrigin = null)
         {
-            if (!player || !TameMateConfig.PortalTeleportCompanions.Value) return;
+            // During a portal teleport 002's PortalRunner0737 moves the companions instead.
+            if (!player || !TameMateConfig.PortalTeleportCompanions.Value || !TameMate.SoldaVia.PortalHooks0737.AllowLegacy()) return;
             // A second call within 0.25 s is dropped, so when several hooks fire for one teleport
             // (Interact, then the player's own TeleportTo), only the first one gathers companions.
             // The timestamp is set only when at least one record was found.

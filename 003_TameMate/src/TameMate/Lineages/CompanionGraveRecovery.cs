@@ -404,11 +404,11 @@ namespace TameMate.Lineages {
                     ContainerSaveMethod.Invoke(container, null);
                 }
 
-                // Confirm the TombStone ZDO actually carries persisted item bytes; otherwise abort
+                // Confirm the TombStone ZDO actually carries persisted item data; otherwise abort
                 // instead of leaving an empty grave.
                 ZDO tombZdo = netView.GetZDO();
-                // This checks only that the items array exists, not what it contains.
-                if (tombZdo == null || tombZdo.GetByteArray(ZDOVars.s_items, null) == null) {
+                // This checks only that the container's saved items text exists, not what it contains.
+                if (tombZdo == null || string.IsNullOrEmpty(tombZdo.GetString(ZDOVars.s_items, string.Empty))) {
                     Log.LogError("[CompanionGraveRecovery] Grave container failed to persist items to ZDO! Rolling back.");
                     UnityEngine.Object.Destroy(instance);
                     return false;
