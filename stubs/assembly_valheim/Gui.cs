@@ -235,6 +235,8 @@ public class InventoryGui : MonoBehaviour
     {
         Player player = Player.m_localPlayer;
         if (!m_visible || player == null) return;
+        // Escape closes the window.
+        if (Input.GetKeyDown(KeyCode.Escape)) { Hide(); return; }
         UpdateContainer(player);
     }
 
