@@ -41,8 +41,6 @@ public class Player : Humanoid
     private bool m_teleporting;
     private float m_teleportTimer;
     private Vector3 m_teleportTargetPos;
-    private Quaternion m_teleportTargetRot = Quaternion.identity;
-    private bool m_distantTeleport;
     private bool m_isLoading;
     private long m_playerID;
     private string m_playerName = "Player";
@@ -397,10 +395,8 @@ public class Player : Humanoid
         bool moved = base.TeleportTo(pos, rot, distantTeleport);
         if (!moved || !distantTeleport) return moved;
         m_teleporting = true;
-        m_distantTeleport = distantTeleport;
         m_teleportTimer = 0f;
         m_teleportTargetPos = pos;
-        m_teleportTargetRot = rot;
         return true;
     }
 

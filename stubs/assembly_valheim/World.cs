@@ -58,20 +58,17 @@ public class Game : MonoBehaviour
     {
         if (ZDOMan.instance == null) return;
         List<ZDO> portals = ZDOMan.instance.GetPortals();
+        const ZDOExtraData.ConnectionType link = ZDOExtraData.ConnectionType.Portal;
         foreach (ZDO portal in portals)
         {
             string tag = portal.GetString(s_tag, string.Empty);
-            ZDO target = ZDOMan.instance.GetZDO(portal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
-            if (target != null && target.GetString(s_tag, string.Empty) == tag && target.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) == portal.m_uid) continue;
-            if (!portal.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal).IsNone()) portal.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
-            foreach (ZDO other in portals)
-            {
-                if (other == portal || other.GetString(s_tag, string.Empty) != tag) continue;
-                if (ZDOMan.instance.GetZDO(other.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal)) != null) continue;
-                portal.SetConnection(ZDOExtraData.ConnectionType.Portal, other.m_uid);
-                other.SetConnection(ZDOExtraData.ConnectionType.Portal, portal.m_uid);
-                break;
-            }
+            ZDO target = ZDOMan.instance.GetZDO(portal.GetConnectionZDOID(link));
+            if (target != null && target.GetString(s_tag, string.Empty) == tag && target.GetConnectionZDOID(link) == portal.m_uid) continue;
+            portal.SetConnection(link, ZDOID.None);
+            ZDO other = portals.Find(o => o != portal && o.GetString(s_tag, string.Empty) == tag && ZDOMan.instance.GetZDO(o.GetConnectionZDOID(link)) == null);
+            if (other == null) continue;
+            portal.SetConnection(link, other.m_uid);
+            other.SetConnection(link, portal.m_uid);
         }
     }
 
