@@ -1,4 +1,4 @@
-// Stand-in for the game's world services: Game (rates, respawn, location discovery), PlayerProfile,
+// Stand-in for the game's world services: Game (rates, respawn, location discovery, portal pairing), PlayerProfile,
 // WorldGenerator/Heightmap (biome map), EnvMan (day/night and weather), SpawnSystem, ObjectDB, Utils.
 using System;
 using System.Collections.Generic;
@@ -27,6 +27,8 @@ public class Game : MonoBehaviour
     private bool m_requestRespawn;
     private float m_respawnWait;
     private PlayerProfile m_playerProfile = new PlayerProfile("player", "Player");
+    private float m_connectPortalsTimer;
+    private static readonly int s_tag = "tag".GetStableHashCode();
 
     private void Awake() { instance = this; }
 
@@ -42,6 +44,32 @@ public class Game : MonoBehaviour
     private void Update()
     {
         UpdateRespawn(Time.deltaTime);
+        m_connectPortalsTimer += Time.deltaTime;
+        if (m_connectPortalsTimer >= 1f && ZNet.instance != null && ZNet.instance.IsServer())
+        {
+            m_connectPortalsTimer = 0f;
+            ConnectPortals();
+        }
+    }
+
+    /// <summary>The server pairs portals by their tag: a portal whose partner is gone or has another tag
+    /// is linked to an unlinked portal with the same tag, both ways.</summary>
+    private void ConnectPortals()
+    {
+        if (ZDOMan.instance == null) return;
+        List<ZDO> portals = ZDOMan.instance.GetPortals();
+        const ZDOExtraData.ConnectionType link = ZDOExtraData.ConnectionType.Portal;
+        foreach (ZDO portal in portals)
+        {
+            string tag = portal.GetString(s_tag, string.Empty);
+            ZDO target = ZDOMan.instance.GetZDO(portal.GetConnectionZDOID(link));
+            if (target != null && target.GetString(s_tag, string.Empty) == tag && target.GetConnectionZDOID(link) == portal.m_uid) continue;
+            portal.SetConnection(link, ZDOID.None);
+            ZDO other = portals.Find(o => o != portal && o.GetString(s_tag, string.Empty) == tag && ZDOMan.instance.GetZDO(o.GetConnectionZDOID(link)) == null);
+            if (other == null) continue;
+            portal.SetConnection(link, other.m_uid);
+            other.SetConnection(link, portal.m_uid);
+        }
     }
 
     public PlayerProfile GetPlayerProfile() => m_playerProfile;
