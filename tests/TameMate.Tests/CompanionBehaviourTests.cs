@@ -48,6 +48,8 @@ namespace TameMate.Tests
             // J38, with a Neck (it bites): Stay holds the point, Follow keeps up and is brought back
             // past 35 m, an attack on the owner is answered and Follow comes back, an Attack order
             // fights and returns to Follow, and E toggles the game's own follow in step.
+            // The companions other tests leave would share the formation: they go first.
+            foreach (Character c in Character.GetAllCharacters().ToArray()) if (c.IsTamed()) ZNetScene.instance.Destroy(c.gameObject);
             host.Run("pos 0 0");
             host.Run("spawn Neck 1 0 3 as ON");
             host.Run("console tame");
@@ -204,13 +206,14 @@ namespace TameMate.Tests
 
             host.Run("spawn dungeon_entrance 1 0 3 as TD");
             host.Run("look TD");
-            host.Run("use");
-            host.Run("tick 5");
+            // The tip is queued, or dropped with its own warning when the long session's queue is full.
+            string entered = host.Run("use") + host.Run("tick 5");
             Assert.True(host.Player.transform.position.y > 1500f);
             Assert.True(At("TB").y < 1500f);
             string tip = AdvicePolicy.Key("tamemate_dungeon_wait_0732");
             IList pending = (IList)AccessTools.Field(typeof(AdviceFeature), "pending").GetValue(AccessTools.Field(typeof(AdviceFeature), "instance").GetValue(null));
-            Assert.True(host.Player.HaveSeenTutorial(tip) || pending.Cast<object>().Any(a => Traverse.Create(a).Field("Key").GetValue<string>() == tip));
+            Assert.True(host.Player.HaveSeenTutorial(tip) || pending.Cast<object>().Any(a => Traverse.Create(a).Field("Key").GetValue<string>() == tip)
+                || entered.Contains("tip not accepted: tamemate_dungeon_wait_0732"));
             host.Run("key U");
             Assert.Contains("compañero(s) rescatados", host.Run("key Alpha7"));
             Assert.True(At("TB").y > 1500f);
