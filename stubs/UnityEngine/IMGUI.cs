@@ -1,7 +1,7 @@
 // Stand-in for Unity's immediate-mode GUI (GUI, GUILayout, GUIStyle, GUIContent, GUISkin, Event...).
 // Nothing is drawn: each label, box, button, slider and window title drawn in a frame is kept as one line of
 // text (GUI.ScreenLines = the last finished frame), and GUI.Click(label) makes the next frame's button with
-// that label return true.
+// that label return true (a button drawn without a label is named by the labels drawn over it, as a card).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -112,6 +112,8 @@ namespace UnityEngine
         static readonly List<string> s_buttonsLast = new List<string>();
         static readonly List<string> s_buttonsCurrent = new List<string>();
         static string s_clickLabel;
+        static int s_clickIndex = -1;
+        static readonly List<KeyValuePair<int, Rect>> s_blankButtons = new List<KeyValuePair<int, Rect>>();
         static bool s_recording;
         static int s_indent;
         static string s_nextControlName;
@@ -127,9 +129,11 @@ namespace UnityEngine
         public static bool Click(string label)
         {
             string want = Norm(label);
-            string hit = s_buttonsLast.FirstOrDefault(b => Norm(b) == want)
-                      ?? s_buttonsLast.FirstOrDefault(b => Norm(b).Contains(want));
+            int at = s_buttonsLast.FindIndex(b => Norm(b) == want);
+            if (at < 0) at = s_buttonsLast.FindIndex(b => Norm(b).Contains(want));
+            string hit = at >= 0 ? s_buttonsLast[at] : null;
             s_clickLabel = hit ?? label;
+            s_clickIndex = at;
             return hit != null;
         }
 
@@ -147,13 +151,30 @@ namespace UnityEngine
                 if (!string.IsNullOrWhiteSpace(l)) s_current.Add(pad + l.TrimEnd());
         }
 
-        internal static bool DoButton(string label)
+        /// <summary>A label drawn over a button that has none names that button.</summary>
+        static void RecordIn(Rect position, string text)
+        {
+            Record(text);
+            if (!s_recording || string.IsNullOrWhiteSpace(StripTags(text))) return;
+            for (int i = s_blankButtons.Count - 1; i >= 0; i--)
+                if (s_blankButtons[i].Value.Contains(position.center))
+                {
+                    int at = s_blankButtons[i].Key;
+                    s_buttonsCurrent[at] = (s_buttonsCurrent[at] + " " + StripTags(text).Replace("\n", " ")).Trim();
+                    return;
+                }
+        }
+
+        internal static bool DoButton(string label, Rect? position = null)
         {
             string text = label ?? "";
             Record("[" + text.Trim() + "]");
             if (!s_recording) return false;
+            int index = s_buttonsCurrent.Count;
             s_buttonsCurrent.Add(text);
-            if (s_clickLabel != null && enabled && Norm(text) == Norm(s_clickLabel))
+            bool blank = text.Trim().Length == 0;
+            if (blank && position.HasValue) s_blankButtons.Add(new KeyValuePair<int, Rect>(index, position.Value));
+            if (s_clickLabel != null && enabled && (blank ? index == s_clickIndex : Norm(text) == Norm(s_clickLabel)))
             {
                 s_clickLabel = null;
                 return true;
@@ -204,6 +225,7 @@ namespace UnityEngine
                 s_lines = s_current;
                 s_buttonsLast.Clear(); s_buttonsLast.AddRange(s_buttonsCurrent);
                 s_clickLabel = null;
+                s_clickIndex = -1;
                 Event.current = new Event { type = EventType.Repaint };
             }
         }
@@ -211,24 +233,24 @@ namespace UnityEngine
         static void CallOnGUI(MonoBehaviour mb)
         {
             if (!mb.isActiveAndEnabled) return;
-            s_indent = 0; GUILayout.ResetState();
+            s_indent = 0; GUILayout.ResetState(); s_blankButtons.Clear();
             color = Color.white; backgroundColor = Color.white; enabled = true;
             PlayerLoop.SendMessage(mb, "OnGUI");
         }
 
         // ---- controls ----
-        public static void Label(Rect position, string text) => Record(text);
-        public static void Label(Rect position, string text, GUIStyle style) => Record(text);
-        public static void Label(Rect position, GUIContent content) => Record(content?.text);
-        public static void Label(Rect position, GUIContent content, GUIStyle style) => Record(content?.text);
-        public static void Box(Rect position, string text) => Record(text);
-        public static void Box(Rect position, string text, GUIStyle style) => Record(text);
-        public static void Box(Rect position, GUIContent content) => Record(content?.text);
-        public static void Box(Rect position, GUIContent content, GUIStyle style) => Record(content?.text);
-        public static bool Button(Rect position, string text) => DoButton(text);
-        public static bool Button(Rect position, string text, GUIStyle style) => DoButton(text);
-        public static bool Button(Rect position, GUIContent content) => DoButton(content?.text);
-        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(content?.text);
+        public static void Label(Rect position, string text) => RecordIn(position, text);
+        public static void Label(Rect position, string text, GUIStyle style) => RecordIn(position, text);
+        public static void Label(Rect position, GUIContent content) => RecordIn(position, content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => RecordIn(position, content?.text);
+        public static void Box(Rect position, string text) => RecordIn(position, text);
+        public static void Box(Rect position, string text, GUIStyle style) => RecordIn(position, text);
+        public static void Box(Rect position, GUIContent content) => RecordIn(position, content?.text);
+        public static void Box(Rect position, GUIContent content, GUIStyle style) => RecordIn(position, content?.text);
+        public static bool Button(Rect position, string text) => DoButton(text, position);
+        public static bool Button(Rect position, string text, GUIStyle style) => DoButton(text, position);
+        public static bool Button(Rect position, GUIContent content) => DoButton(content?.text, position);
+        public static bool Button(Rect position, GUIContent content, GUIStyle style) => DoButton(content?.text, position);
         public static void DrawTexture(Rect position, Texture image) { }
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode) { }
         public static Rect Window(int id, Rect clientRect, WindowFunction func, string text)

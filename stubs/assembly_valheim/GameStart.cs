@@ -305,12 +305,14 @@ public static class GameStart
     {
         GameObject go = Prefab(prefab);
         go.AddComponent<BoxCollider>().size = new Vector3(1f, height, 1f);
+        // The piece's own hoverable (a stand, a chest) comes first: it gives the hover text.
+        T t = go.AddComponent<T>();
         if (piece)
         {
             Piece p = go.AddComponent<Piece>();
             p.m_name = token;
         }
-        return go.AddComponent<T>();
+        return t;
     }
 
     private static void MakePieces()
