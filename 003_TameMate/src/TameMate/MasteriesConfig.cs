@@ -192,13 +192,14 @@ namespace TameMate
             string unlockKey = "TM_Unlocked_" + Id;
             string progKey = "TM_Progress_" + Id;
 
+            // An equipped slot holding this mastery is blanked to "" rather than removed. This is
+            // read while the mastery is still unlocked, as GetSlotMastery needs.
+            if (MasteriesSystem.GetSlotMastery(player, 1) == Id) player.m_customData[MasteriesSystem.KeySlot1] = "";
+            if (MasteriesSystem.GetSlotMastery(player, 2) == Id) player.m_customData[MasteriesSystem.KeySlot2] = "";
+
             player.m_customData.Remove(key);
             player.m_customData.Remove(unlockKey);
             player.m_customData.Remove(progKey);
-
-            // An equipped slot holding this mastery is blanked to "" rather than removed.
-            if (MasteriesSystem.GetSlotMastery(player, 1) == Id) player.m_customData["TM_MasterySlot_1"] = "";
-            if (MasteriesSystem.GetSlotMastery(player, 2) == Id) player.m_customData["TM_MasterySlot_2"] = "";
         }
 
         /// <summary>

@@ -532,8 +532,8 @@ namespace TameMate
         }
 
         /// <summary>
-        /// An id not in the catalog is ignored. Equipped slots are not cleared here, but
-        /// GetSlotMastery hides the mastery once it is locked again.
+        /// An id not in the catalog is ignored. The definition's Reset also blanks a slot that
+        /// holds the mastery.
         /// </summary>
         public static void ResetMastery(global::Player player, MasteryId id)
         {
