@@ -70,6 +70,12 @@ namespace TameMate
             return false;
         }
 
+        /// <summary>
+        /// The clock of the cooldown stamps saved in the player's custom data: the world's network
+        /// time, which goes on across sessions (Time.time restarts at 0 each session).
+        /// </summary>
+        internal static float SavedClock => ZNet.instance != null ? (float)ZNet.instance.GetTimeSeconds() : Time.time;
+
         // --- GUIDEBOOK REFLECTION FIELDS --- //
         private static readonly System.Reflection.FieldInfo s_fGuidebookCurrentChapter = AccessTools.Field(typeof(TameMateGuidebook), "currentChapter");
         /// <summary>
@@ -260,13 +266,13 @@ namespace TameMate
             if (attacker != null && attacker.IsTamed() && !attacker.IsPlayer() &&
                 MasteriesSystem.HasMastery(local, MasteryId.BeastShaman) && !__instance.IsTamed() && !__instance.IsPlayer())
             {
-                // Timestamps are Time.time values stored as strings in the player's custom data.
+                // Timestamps are SavedClock values stored as strings in the player's custom data.
                 // The -100 default lets the first hit qualify. At most one recovery happens per 5
                 // s, however many companions hit.
                 float lastRecovery = local.m_customData.ContainsKey("TM_LastShamanRecovery") ? float.Parse(local.m_customData["TM_LastShamanRecovery"]) : -100f;
-                if (Time.time - lastRecovery >= 5f)
+                if (SavedClock - lastRecovery >= 5f)
                 {
-                    local.m_customData["TM_LastShamanRecovery"] = Time.time.ToString();
+                    local.m_customData["TM_LastShamanRecovery"] = SavedClock.ToString();
                     
                     MasteryDefinition shamanDef;
                     MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastShaman, out shamanDef);
@@ -362,6 +368,13 @@ namespace TameMate
                 // This reads the local player's crouch state even when someone else made the hit.
                 record.IsSneak = hit.m_backstabBonus > 1f || local.IsSneaking();
                 record.Time = Time.time;
+
+                // Grand Cavalier: the player's hits on enemies while mounted.
+                if (isPlayerAttacker && local.IsAttached() && MasteriesSystem.Catalog.TryGetValue(MasteryId.GrandCavalier, out var gcDef)) {
+                    int gcHits = MasteryDefinition.GetCustomInt(local, "TM_GC_MountedHits") + 1;
+                    local.m_customData["TM_GC_MountedHits"] = gcHits.ToString();
+                    if (gcHits >= 10) gcDef.SetSpecialFeat(local, "mounted_10_hits");
+                }
             }
 
             // -- FERAL BASTION (Defensa Feral - Victim) & DAMAGE TRACKING --
@@ -475,11 +488,11 @@ namespace TameMate
                             if (currentHp - incomingDmg <= 0f)
                             {
                                 // The -2000 default is larger than either cooldown, so the first
-                                // fatal blow in a session always triggers.
+                                // fatal blow always triggers.
                                 float lastTriggerTime = local.m_customData.ContainsKey("TM_LastPactTime") ? float.Parse(local.m_customData["TM_LastPactTime"]) : -2000f;
-                                if (Time.time - lastTriggerTime >= cooldownSec)
+                                if (SavedClock - lastTriggerTime >= cooldownSec)
                                 {
-                                    local.m_customData["TM_LastPactTime"] = Time.time.ToString();
+                                    local.m_customData["TM_LastPactTime"] = SavedClock.ToString();
                                     local.m_customData["TM_Shaman_PactTriggered"] = "true";
 
                                     // Nullify damage and set health to 30%
@@ -557,7 +570,7 @@ namespace TameMate
                         // heals and starts the 15 s cooldown, so the rest of the list is skipped
                         // for this death.
                         float bkLastHeal = local.m_customData.ContainsKey("TM_LastBKHealTime") ? float.Parse(local.m_customData["TM_LastBKHealTime"]) : -100f;
-                        if (Time.time - bkLastHeal >= 15f) {
+                        if (SavedClock - bkLastHeal >= 15f) {
                             MasteryDefinition bkDef;
                             MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastKing, out bkDef);
                             MasteryRank bkRank = bkDef != null ? bkDef.GetRank(local) : MasteryRank.Locked;
@@ -571,7 +584,7 @@ namespace TameMate
                             else if (bkRank >= MasteryRank.Veterano) healPct = 0.01f;
 
                             if (healPct > 0f) {
-                                local.m_customData["TM_LastBKHealTime"] = Time.time.ToString();
+                                local.m_customData["TM_LastBKHealTime"] = SavedClock.ToString();
                                 // Example at Maestro: a companion with 600 max HP heals 18.
                                 float healAmt = c.GetMaxHealth() * healPct;
                                 c.Heal(healAmt, true);
@@ -635,7 +648,30 @@ namespace TameMate
                 bool isStormOrRain = (EnvMan.instance != null && (EnvMan.IsFreezing() || EnvMan.IsWet()));
                 if (isStormOrRain && MasteriesSystem.Catalog.TryGetValue(MasteryId.StormBeasts, out var sbDef)) {
                     sbDef.AddProgress(local, 1);
+
+                    // Each weather kind counts once. Advanced (1★+) foes and bosses killed in it
+                    // give the later feats.
+                    string sbWeatherKey = "TM_SB_Weather_" + (EnvMan.instance.GetCurrentEnvironment() != null ? EnvMan.instance.GetCurrentEnvironment().m_name : "");
+                    if (!local.m_customData.ContainsKey(sbWeatherKey)) {
+                        local.m_customData[sbWeatherKey] = "true";
+                        int weatherCount = MasteryDefinition.GetCustomInt(local, "TM_SB_WeatherCount") + 1;
+                        local.m_customData["TM_SB_WeatherCount"] = weatherCount.ToString();
+                        if (weatherCount >= 2) sbDef.SetSpecialFeat(local, "weather_2_types");
+                    }
+                    if (__instance.GetLevel() >= 2) sbDef.SetSpecialFeat(local, "storm_danger_kills");
+                    if (__instance.IsBoss()) sbDef.SetSpecialFeat(local, "storm_boss_feat");
                 }
+            }
+
+            // Track GrandCavalier kills landed by the player while mounted
+            Character gcKiller = ___m_lastHit != null ? ___m_lastHit.GetAttacker() : null;
+            if (gcKiller == local && local.IsAttached() && !__instance.IsTamed() && MasteriesSystem.Catalog.TryGetValue(MasteryId.GrandCavalier, out var gcDef)) {
+                int gcKills = MasteryDefinition.GetCustomInt(local, "TM_GC_MountedKills") + 1;
+                local.m_customData["TM_GC_MountedKills"] = gcKills.ToString();
+                if (gcKills >= 10) gcDef.SetSpecialFeat(local, "mounted_10_kills");
+                // Elite means level 3 or higher, as for taming.
+                if (__instance.GetLevel() >= 3) gcDef.SetSpecialFeat(local, "mounted_elite_kill");
+                if (__instance.IsBoss()) gcDef.SetSpecialFeat(local, "mounted_boss_kill");
             }
 
             // -- APEX TRACKER PROGRESION --
@@ -918,9 +954,9 @@ namespace TameMate
                 // count, and the same one counts at most once every 8 s.
                 string cooldownKey = "TM_LastFed_" + character.GetZDOID().ToString();
                 float lastFeedTime = local.m_customData.ContainsKey(cooldownKey) ? float.Parse(local.m_customData[cooldownKey]) : -100f;
-                if (Time.time - lastFeedTime >= 8f)
+                if (SavedClock - lastFeedTime >= 8f)
                 {
-                    local.m_customData[cooldownKey] = Time.time.ToString();
+                    local.m_customData[cooldownKey] = SavedClock.ToString();
                     if (MasteriesSystem.Catalog.TryGetValue(MasteryId.BeastShaman, out var shamanDef))
                     {
                         shamanDef.AddProgress(local, 1);
@@ -984,6 +1020,17 @@ namespace TameMate
                 // Progress is added even without Alpha Bloodline equipped. The level bonus below
                 // requires it.
                 alphaDef.AddProgress(local, 1);
+
+                // Each bred species counts once; a newborn with 2 stars (level 3) is the lineage feat.
+                string abSpeciesKey = "TM_AB_Species_" + global::Utils.GetPrefabName(parent.gameObject).Replace("(Clone)", "");
+                if (!local.m_customData.ContainsKey(abSpeciesKey)) {
+                    local.m_customData[abSpeciesKey] = "true";
+                    int speciesCount = MasteryDefinition.GetCustomInt(local, "TM_AB_SpeciesCount") + 1;
+                    local.m_customData["TM_AB_SpeciesCount"] = speciesCount.ToString();
+                    if (speciesCount >= 2) alphaDef.SetSpecialFeat(local, "breed_2_species");
+                    if (speciesCount >= 3) alphaDef.SetSpecialFeat(local, "breed_3_species");
+                }
+                if (newlySpawned.Exists(b => b != null && b.GetLevel() >= 3)) alphaDef.SetSpecialFeat(local, "breed_2star_lineage");
             }
 
             if (MasteriesSystem.HasMastery(local, MasteryId.AlphaBloodline))

@@ -741,7 +741,7 @@ namespace TameMate
                     // The cooldown is 600 s from rank 5 upward and 900 s below it. A pact at t=100
                     // viewed at t=400 on rank 3 shows 900-300 = 600s CD.
                     float cooldownMax = (int)rank >= 5 ? 600f : 900f;
-                    float remaining = Mathf.Max(0f, cooldownMax - (Time.time - lastPactTime));
+                    float remaining = Mathf.Max(0f, cooldownMax - (MasteriesGameplayPatches.SavedClock - lastPactTime));
                     string cdStr = remaining > 0 ? $"{remaining:F0}s CD" : (isEs ? "Listo" : "Ready");
                     
                     string extra = string.Format(isEs ? "\n<color=#80D8FF>🌿 Ofrenda: {0}  |  Consagración: {1}  |  Ritual Protección: {2}  |  Pacto de Vida: {3}</color>"
