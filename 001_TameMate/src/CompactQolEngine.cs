@@ -373,18 +373,6 @@ namespace TameMate
                 }
             }
         }
-
-        [HarmonyPatch(typeof(CookingStation), "RPC_RemoveDoneItem")]
-        internal static class CookingStationRemoveDonePatch
-        {
-            private static void Postfix(CookingStation __instance, long sender)
-            {
-                if (Player.m_localPlayer)
-                {
-                    CompactQolEngine.OnDishCooked(Player.m_localPlayer);
-                }
-            }
-        }
         
         [HarmonyPatch(typeof(Player), "UpdateFood")]
         internal static class PlayerUpdateFoodPatch
