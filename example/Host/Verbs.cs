@@ -251,7 +251,9 @@ namespace TameMate.Host
                 PlayerLoop.Tick();
             }
             string name = Name(go);
-            bool done = Player.Interact(go, hold, alt);
+            // The game handles the key inside a frame: what the interaction destroys goes at the frame's end.
+            bool done = false;
+            PlayerLoop.RunInFrame(() => done = Player.Interact(go, hold, alt));
             Say("use " + name + (alt ? " (alt)" : string.Empty) + (hold ? " (hold)" : string.Empty) + ": " + (done ? "done" : "nothing happened"));
         }
 

@@ -66,6 +66,7 @@ namespace UnityEngine
         // ---- Unity API ----
         public static bool GetKey(KeyCode key) => s_held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => s_down.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
         public static Vector3 mousePosition { get; set; }
         /// <summary>Settable by the host: the next frame's OnGUI gets a ScrollWheel event with it.</summary>

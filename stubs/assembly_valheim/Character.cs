@@ -252,6 +252,7 @@ public class Character : MonoBehaviour, IDestructible
         if (m_nview != null && m_nview.GetZDO() != null && !m_nview.IsValid()) return;
         Character attacker = hit.GetAttacker();
         if (attacker != null && m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
+        if (hit.m_blockable && IsBlocking()) BlockAttack(hit, attacker);
         ApplyDamage(hit, true, true, HitData.DamageModifier.Normal);
         if (hit.m_staggerMultiplier > 0f) AddStaggerDamage(hit.GetTotalDamage() * hit.m_staggerMultiplier, hit.m_dir, hit);
     }
@@ -273,6 +274,8 @@ public class Character : MonoBehaviour, IDestructible
     }
 
     protected virtual void OnDamaged(HitData hit) { }
+
+    protected virtual bool BlockAttack(HitData hit, Character attacker) => false;
 
     protected void AddStaggerDamage(float damage, Vector3 forceDirection, HitData hit)
     {

@@ -121,6 +121,7 @@ public static class GameStart
         ("FaderDrop", ItemDrop.ItemData.ItemType.Material, 50, 0.3f, 0f, 0f),
         ("AxeStone", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 2f, 0f, 0f),
         ("PickaxeAntler", ItemDrop.ItemData.ItemType.TwoHandedWeapon, 1, 2f, 0f, 0f),
+        ("Hammer", ItemDrop.ItemData.ItemType.Tool, 1, 2f, 0f, 0f),
         ("ArmorLeatherChest", ItemDrop.ItemData.ItemType.Chest, 1, 5f, 0f, 0f),
         ("ArmorLeatherLegs", ItemDrop.ItemData.ItemType.Legs, 1, 5f, 0f, 0f),
         ("HelmetLeather", ItemDrop.ItemData.ItemType.Helmet, 1, 1f, 0f, 0f),
@@ -149,7 +150,7 @@ public static class GameStart
         ("piece_workbench", "Workbench"), ("piece_cauldron", "Cauldron"), ("piece_cookingstation", "Cooking station"),
         ("piece_chestwood", "Chest"), ("piece_portal", "Portal"), ("piece_itemstand", "Item stand"), ("piece_offerbowl", "Offering bowl"),
         ("piece_guardstone", "Sacrificial stone"), ("piece_door", "Door"), ("piece_sunkencrypt_gate", "Crypt gate"), ("piece_vegvisir", "Vegvisir"),
-        ("prop_beech", "Beech"), ("item_pickable_mushroom", "Mushroom"), ("ship_karve", "Karve"), ("location_enter", "Enter"), ("location_exit", "Exit"),
+        ("prop_beech", "Beech"), ("piece_shipcontrols", "Steer"), ("piece_bed", "Bed"), ("piece_bed_setspawn", "Set spawn"), ("msg_spawnpointset", "Spawn point set"), ("item_pickable_mushroom", "Mushroom"), ("ship_karve", "Karve"), ("location_enter", "Enter"), ("location_exit", "Exit"),
         ("animal_fish1", "Perch"), ("inventory_pickup", "Pick up"), ("piece_container_empty", "Empty"), ("piece_container_open", "Open"),
         ("hud_tamedone", "is now tame"), ("hud_tamestay", "stay"), ("hud_tamefollow", "follow"), ("hud_tame", "Tame"), ("hud_pet", "Pet"),
         ("hud_tamehungry", "Hungry"), ("hud_tamehappy", "Happy"), ("hud_tameness", "Tameness"), ("hud_follow", "Follow"), ("hud_stay", "Stay"),
@@ -174,6 +175,8 @@ public static class GameStart
     private static readonly Dictionary<string, GameObject> s_prefabs = new Dictionary<string, GameObject>();
     private static readonly List<GameObject> s_itemPrefabs = new List<GameObject>();
     private static readonly List<StatusEffect> s_statusEffects = new List<StatusEffect>();
+    // Effects (particles in the game, plain objects here): prefabs without a ZNetView.
+    private static readonly List<GameObject> s_effects = new List<GameObject>();
 
     public static GameObject Main { get; private set; }
     public static GameObject PlayerPrefab { get; private set; }
@@ -200,11 +203,12 @@ public static class GameStart
         if (s_prefabs.Count > 0) return;
         foreach (var w in s_words) Localization.instance.AddWord(w.token, w.english);
         foreach (var i in s_items) MakeItem(i.prefab, i.type, i.stack, i.weight, i.food, i.stamina);
-        MakeItem("Fish1", ItemDrop.ItemData.ItemType.Fish, 20, 1f, 0f, 0f).GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$animal_fish1";
+        MakeItem("Fish1", ItemDrop.ItemData.ItemType.Fish, 20, 1f, 0f, 0f, typeof(Fish)).GetComponent<ItemDrop>().m_itemData.m_shared.m_name = "$animal_fish1";
         MakeWisp();
         foreach (var c in s_creatures) MakeCreature(c);
         MakePieces();
         MakePlayerPrefab();
+        foreach (string fx in new[] { "vfx_blood_large", "vfx_meat_hit", "vfx_corpse_destruction_large" }) s_effects.Add(GameObject.CreatePrefab(fx));
     }
 
     private static GameObject Prefab(string name)
@@ -222,9 +226,11 @@ public static class GameStart
         return go.GetComponent<ItemDrop>();
     }
 
-    private static GameObject MakeItem(string name, ItemDrop.ItemData.ItemType type, int stack, float weight, float food, float stamina)
+    private static GameObject MakeItem(string name, ItemDrop.ItemData.ItemType type, int stack, float weight, float food, float stamina, Type live = null)
     {
         GameObject go = Prefab(name);
+        // A live item (a fish) has its own component before the ItemDrop: hovering and using reach it first.
+        if (live != null) go.AddComponent(live);
         go.AddComponent<SphereCollider>().radius = 0.2f;
         go.AddComponent<Rigidbody>();
         ItemDrop drop = go.AddComponent<ItemDrop>();
@@ -240,7 +246,7 @@ public static class GameStart
         s.m_foodRegen = food > 0f ? 1f : 0f;
         bool armour = type == ItemDrop.ItemData.ItemType.Chest || type == ItemDrop.ItemData.ItemType.Legs || type == ItemDrop.ItemData.ItemType.Helmet;
         bool weapon = type == ItemDrop.ItemData.ItemType.OneHandedWeapon || type == ItemDrop.ItemData.ItemType.TwoHandedWeapon;
-        if (armour) { s.m_armor = 2f; s.m_useDurability = true; }
+        if (armour) { s.m_armor = 2f; s.m_useDurability = true; s.m_equipDuration = 1f; }
         if (weapon)
         {
             s.m_useDurability = true;
@@ -317,6 +323,7 @@ public static class GameStart
     {
         Piece<CraftingStation>("piece_workbench", "$piece_workbench").m_name = "$piece_workbench";
         Piece<CraftingStation>("piece_cauldron", "$piece_cauldron").m_name = "$piece_cauldron";
+        Piece<Bed>("bed", "$piece_bed", 0.5f);
         CookingStation cooking = Piece<CookingStation>("piece_cookingstation", "$piece_cookingstation");
         cooking.m_name = "$piece_cookingstation";
         cooking.m_conversion.Add(new CookingStation.ItemConversion { m_from = Item("RawMeat"), m_to = Item("CookedMeat"), m_cookTime = 25f });
@@ -385,12 +392,11 @@ public static class GameStart
         raspberry.m_itemPrefab = Item("Raspberry").gameObject;
         GameObject karve = Piece<Ship>("Karve", "$ship_karve", 1.5f).gameObject;
         karve.AddComponent<Rigidbody>();
-        Sadle helm = karve.AddComponent<Sadle>();
-        helm.m_hoverText = "$ship_karve";
+        karve.AddComponent<ShipControlls>();
 
         // A fish is a live creature-like item.
         GameObject fish = Item("Fish1").gameObject;
-        Fish f = fish.AddComponent<Fish>();
+        Fish f = fish.GetComponent<Fish>();
         f.m_name = "$animal_fish1";
         f.m_pickupItem = fish;
 
@@ -454,6 +460,8 @@ public static class GameStart
 
         ZNetScene scene = Main.AddComponent<ZNetScene>();
         foreach (GameObject p in s_prefabs.Values) scene.AddPrefab(p);
+        scene.m_nonNetViewPrefabs.AddRange(s_effects);
+        foreach (GameObject fx in s_effects) scene.AddPrefab(fx);
         ObjectDB db = Main.AddComponent<ObjectDB>();
         db.m_items.AddRange(s_itemPrefabs);
         foreach (ItemStand stand in StandsWithPowers()) db.m_StatusEffects.Add(stand.m_guardianPower);

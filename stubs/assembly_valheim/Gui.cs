@@ -558,7 +558,8 @@ public class PlayerController : MonoBehaviour
         bool attack = Input.GetMouseButtonDown(0);
         bool jump = Input.GetKeyDown(KeyCode.Space);
         bool run = Input.GetKey(KeyCode.LeftShift);
-        m_character.SetControls(move, attack, attack, false, false, false, false, jump, false, run, m_character.m_autoRun, false);
+        bool block = Input.GetMouseButton(1);
+        m_character.SetControls(move, attack, attack, false, false, block, block, jump, false, run, m_character.m_autoRun, false);
     }
 
     public bool TakeInput(bool look = false)

@@ -17,6 +17,8 @@ public class Humanoid : Character
     protected ItemDrop.ItemData m_shoulderItem;
     protected ItemDrop.ItemData m_utilityItem;
     protected Attack m_currentAttack;
+    /// <summary>Seconds since the block was raised (-1 while not blocking).</summary>
+    protected float m_blockTimer = -1f;
     protected VisEquipment m_visEquipment;
     protected float m_lastAttackTime;
 
@@ -121,6 +123,12 @@ public class Humanoid : Character
         return true;
     }
 
+    public void HideHandItems()
+    {
+        UnequipItem(m_rightItem, false);
+        UnequipItem(m_leftItem, false);
+    }
+
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {
         if (item == null) return;
@@ -135,9 +143,10 @@ public class Humanoid : Character
         if (item.m_shared.m_equipStatusEffect != null) m_seman.RemoveStatusEffect(item.m_shared.m_equipStatusEffect);
     }
 
-    /// <summary>Drops equipment that left the inventory.</summary>
+    /// <summary>Puts the hand items away while swimming; drops equipment that left the inventory.</summary>
     private void UpdateEquipment(float dt)
     {
+        if (IsSwimming()) HideHandItems();
         foreach (var it in GetEquippedItems())
             if (!m_inventory.ContainsItem(it) && (m_unarmedWeapon == null || it != m_unarmedWeapon.m_itemData)) UnequipItem(it, false);
     }
@@ -161,15 +170,18 @@ public class Humanoid : Character
         if (item.IsEquipable())
         {
             if (IsItemEquiped(item)) UnequipItem(item, true);
+            else if (this is Player player && item.m_shared.m_equipDuration > 0f) player.QueueEquipAction(item);
             else EquipItem(item, true);
         }
     }
 
-    protected virtual bool BlockAttack(HitData hit, Character attacker)
+    /// <summary>A block raised less than 0.25 s before the hit is a parry: the attacker staggers.</summary>
+    protected override bool BlockAttack(HitData hit, Character attacker)
     {
         if (!IsBlocking()) return false;
         var shield = m_leftItem ?? m_rightItem;
         if (shield == null) return false;
+        if (m_blockTimer >= 0f && m_blockTimer < 0.25f && attacker != null) attacker.Stagger(-hit.m_dir);
         float power = shield.GetBlockPower(1f);
         float total = hit.GetTotalDamage();
         if (total <= power)

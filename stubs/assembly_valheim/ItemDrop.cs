@@ -55,6 +55,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
             public float m_durabilityPerLevel = 50f;
             public float m_durabilityDrain = 1f;
             public float m_armor;
+            public float m_equipDuration;
             public float m_armorPerLevel = 1f;
             public float m_blockPower;
             public float m_blockPowerPerLevel;
@@ -142,6 +143,7 @@ public class ItemDrop : MonoBehaviour, Hoverable, Interactable
                 case ItemType.TwoHandedWeaponLeft:
                 case ItemType.Bow:
                 case ItemType.Torch:
+                case ItemType.Tool:
                     return true;
                 default:
                     return false;

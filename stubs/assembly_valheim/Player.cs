@@ -1,5 +1,5 @@
 // Stand-in for the game's Player: the local player character (skills, food, stamina, eitr, hover,
-// automatic pickup, teleport, guardian power, known recipes) with text messages written to stdout.
+// automatic pickup, blocking, the equip queue, teleport, guardian power, known recipes) with text messages written to stdout.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -14,6 +14,14 @@ public class Player : Humanoid
         public float m_health;
         public float m_stamina;
         public float m_eitr;
+    }
+
+    /// <summary>A queued action: an item being put on over its equip time.</summary>
+    public class MinorActionData
+    {
+        public ItemDrop.ItemData m_item;
+        public float m_duration;
+        public float m_time;
     }
 
     public static Player m_localPlayer;
@@ -65,8 +73,9 @@ public class Player : Humanoid
     private bool m_dodgeInvincible;
     private bool m_inCutscene;
     private Ship m_standingOnShip;
+    private float m_foodUpdateTimer;
     private int m_comfortLevel;
-    private readonly List<object> m_actionQueue = new List<object>();
+    private readonly List<MinorActionData> m_actionQueue = new List<MinorActionData>();
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -133,6 +142,8 @@ public class Player : Humanoid
         if (IsDead()) return;
         UpdateFood(dt, false);
         UpdateStats(dt);
+        if (m_blockTimer >= 0f) m_blockTimer += dt;
+        UpdateActionQueue(dt);
         UpdateHover();
         AutoPickup(dt);
         if (m_dodgeTimer > 0f) { m_dodgeTimer -= dt; if (m_dodgeTimer <= 0f) { m_inDodge = false; m_dodgeInvincible = false; } }
@@ -197,7 +208,9 @@ public class Player : Humanoid
         }
         float hp = m_baseHP, stamina = m_baseStamina, eitr = 0f;
         foreach (var f in m_foods) { hp += f.m_health; stamina += f.m_stamina; eitr += f.m_eitr; }
-        if (forceUpdate || Mathf.Abs(hp - GetMaxHealth()) > 0.01f) SetMaxHealth(hp);
+        // The game sets the maximum health from the food once a second.
+        m_foodUpdateTimer += dt;
+        if (forceUpdate || m_foodUpdateTimer >= 1f) { m_foodUpdateTimer = 0f; SetMaxHealth(hp); }
         m_maxStamina = stamina;
         m_maxEitr = eitr;
         if (m_stamina > m_maxStamina) m_stamina = m_maxStamina;
@@ -269,6 +282,22 @@ public class Player : Humanoid
 
     public virtual void ClearActionQueue() => m_actionQueue.Clear();
 
+    public void QueueEquipAction(ItemDrop.ItemData item)
+    {
+        if (item != null) m_actionQueue.Add(new MinorActionData { m_item = item, m_duration = item.m_shared.m_equipDuration });
+    }
+
+    /// <summary>The first queued action runs its time, then the item is equipped.</summary>
+    private void UpdateActionQueue(float dt)
+    {
+        if (m_actionQueue.Count == 0) return;
+        MinorActionData action = m_actionQueue[0];
+        action.m_time += dt;
+        if (action.m_time < action.m_duration) return;
+        m_actionQueue.RemoveAt(0);
+        if (m_inventory.ContainsItem(action.m_item)) EquipItem(action.m_item);
+    }
+
     // ---- controls ----
     public void SetControls(Vector3 movedir, bool attack, bool attackHold, bool secondaryAttack, bool secondaryAttackHold, bool block, bool blockHold, bool jump, bool crouch, bool run, bool autoRun, bool dodge)
     {
@@ -280,7 +309,9 @@ public class Player : Humanoid
         m_autoRun = autoRun;
         m_moveDir = movedir;
         m_run = CheckRun(movedir, Time.deltaTime) || run && movedir.sqrMagnitude < 0.01f;
-        m_blocking = block || blockHold;
+        bool blocking = block || blockHold;
+        if (blocking != m_blocking) m_blockTimer = blocking ? 0f : -1f;
+        m_blocking = blocking;
         if (crouch) m_crouchToggled = !m_crouchToggled;
         if (jump) Jump();
         if (dodge && !m_inDodge) { m_inDodge = true; m_dodgeInvincible = true; m_dodgeTimer = 0.5f; }

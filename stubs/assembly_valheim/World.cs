@@ -141,6 +141,8 @@ public class PlayerProfile
     public string GetName() => m_playerName;
     public bool HaveCustomSpawnPoint() => m_haveCustomSpawnPoint;
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
+    public void SetCustomSpawnPoint(Vector3 point) { m_haveCustomSpawnPoint = true; m_customSpawnPoint = point; }
+    public void ClearCustomSpawnPoint() { m_haveCustomSpawnPoint = false; m_customSpawnPoint = Vector3.zero; }
     public Vector3 GetHomePoint() => m_homePoint;
     public void SetHomePoint(Vector3 point) => m_homePoint = point;
 }

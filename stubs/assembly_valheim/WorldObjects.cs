@@ -1,7 +1,7 @@
 // Stand-in for the game's world objects: Recipe, Piece, CraftingStation, Bed, Trader, TombStone, Door,
 // Teleport, TeleportWorld, OfferingBowl, ItemStand, Vegvisir, Pickable, PickableItem, Beehive, Fermenter,
 // CookingStation, Fish, MineRock, MineRock5, Destructible, TreeBase, TreeLog, WearNTear, Demister, Ship,
-// Ragdoll, Tail, Floating, ZSyncAnimation, VisEquipment, CharacterDrop. Plain behaviour, no physics.
+// ShipControlls, Ragdoll, Tail, Floating, ZSyncAnimation, VisEquipment, CharacterDrop. Plain behaviour, no physics.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -73,7 +73,23 @@ public class CraftingStation : MonoBehaviour
     public string m_name = string.Empty;
 }
 
-public class Bed : MonoBehaviour { }
+/// <summary>A bed: using it makes it the player's spawn point.</summary>
+public class Bed : MonoBehaviour, Hoverable, Interactable
+{
+    public string GetHoverName() => Localization.instance.Localize("$piece_bed");
+    public string GetHoverText() => Localization.instance.Localize("$piece_bed\n[E] $piece_bed_setspawn");
+
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player player = user as Player;
+        if (hold || player == null || Game.instance == null) return false;
+        Game.instance.GetPlayerProfile().SetCustomSpawnPoint(transform.position);
+        player.Message(MessageHud.MessageType.Center, "$msg_spawnpointset");
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+}
 
 public class Trader : MonoBehaviour
 {
@@ -642,20 +658,115 @@ public class Demister : MonoBehaviour
 
 public class Ship : MonoBehaviour
 {
+    public enum Speed
+    {
+        Stop,
+        Back,
+        Slow,
+        Half,
+        Full,
+    }
+
     public float m_sailForceFactor = 0.1f;
+    public float m_deckRadius = 2f;
 
     private static readonly List<Ship> s_ships = new List<Ship>();
     private readonly List<Player> m_players = new List<Player>();
+    private ZNetView m_nview;
+    private Rigidbody m_body;
+    private Speed m_speed;
+    private bool m_forwardPressed;
+    private bool m_backwardPressed;
 
-    private void Awake() { s_ships.Add(this); }
+    private void Awake()
+    {
+        s_ships.Add(this);
+        m_nview = GetComponent<ZNetView>();
+        m_body = GetComponent<Rigidbody>();
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register("Forward", RPC_Forward);
+            m_nview.Register("Backward", RPC_Backward);
+        }
+    }
+
     private void OnDestroy() { s_ships.Remove(this); }
 
     public bool IsPlayerInBoat(Player player) => m_players.Contains(player);
+
+    /// <summary>The players on deck (the game's trigger volume), then the sail's push at Half or Full speed.</summary>
+    private void FixedUpdate()
+    {
+        m_players.Clear();
+        foreach (Player p in Player.GetAllPlayers())
+            if (p != null && Vector3.Distance(p.transform.position, transform.position) <= m_deckRadius) m_players.Add(p);
+        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner()) return;
+        float sailSize = m_speed == Speed.Full ? 1f : m_speed == Speed.Half ? 0.5f : 0f;
+        Vector3 sailForce = GetSailForce(sailSize, Time.fixedDeltaTime);
+        if (m_body != null) m_body.AddForce(sailForce, ForceMode.VelocityChange);
+    }
+
+    /// <summary>Forward raises the speed setting one step a press, backward lowers it.</summary>
+    public void ApplyControlls(Vector3 dir)
+    {
+        bool forward = dir.z > 0.5f, backward = dir.z < -0.5f;
+        if (forward && !m_forwardPressed) m_nview.InvokeRPC("Forward");
+        if (backward && !m_backwardPressed) m_nview.InvokeRPC("Backward");
+        m_forwardPressed = forward;
+        m_backwardPressed = backward;
+    }
+
+    private void RPC_Forward(long sender)
+    {
+        m_speed = m_speed == Speed.Back ? Speed.Stop : m_speed == Speed.Stop ? Speed.Slow : m_speed == Speed.Slow ? Speed.Half : Speed.Full;
+    }
+
+    private void RPC_Backward(long sender)
+    {
+        m_speed = m_speed == Speed.Full ? Speed.Half : m_speed == Speed.Half ? Speed.Slow : m_speed == Speed.Slow ? Speed.Stop : Speed.Back;
+    }
 
     private Vector3 GetSailForce(float sailSize, float dt)
     {
         return transform.forward * (sailSize * m_sailForceFactor);
     }
+}
+
+/// <summary>The ship's helm: the player takes the controls and the forward/backward keys set the speed.</summary>
+public class ShipControlls : MonoBehaviour, Interactable, Hoverable, IDoodadController
+{
+    public string m_hoverText = "$piece_shipcontrols";
+    public float m_maxUseRange = 10f;
+    public Transform m_attachPoint;
+
+    private Ship m_ship;
+
+    private void Awake()
+    {
+        m_ship = GetComponentInParent<Ship>();
+        if (m_attachPoint == null) m_attachPoint = transform;
+    }
+
+    public string GetHoverName() => Localization.instance.Localize(m_hoverText);
+    public string GetHoverText() => Localization.instance.Localize("[E] " + m_hoverText);
+
+    public bool Interact(Humanoid character, bool repeat, bool alt)
+    {
+        Player player = character as Player;
+        if (repeat || player == null || player.IsAttached() || player.IsDead()) return false;
+        if (Vector3.Distance(player.transform.position, m_attachPoint.position) > m_maxUseRange) return false;
+        player.StartDoodadControl(this);
+        return true;
+    }
+
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+
+    public void OnUseStart(Player player) { player.transform.position = m_attachPoint.position; }
+    public void OnUseStop(Player player) { player.transform.position = m_attachPoint.position + Vector3.up * 0.5f; }
+    public void ApplyControlls(Vector3 moveDir, Vector3 lookDir, bool run, bool autoRun, bool block) => m_ship.ApplyControlls(moveDir);
+    public Component GetControlledComponent() => m_ship;
+    public Vector3 GetPosition() => transform.position;
+    public bool IsValid() => this != null && m_ship != null;
 }
 
 public class Ragdoll : MonoBehaviour
