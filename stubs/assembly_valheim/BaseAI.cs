@@ -1,5 +1,6 @@
 // Stand-in for the game's BaseAI, MonsterAI and AnimalAI: plain creature brains (targets, following,
-// eating dropped food, attacking) that steer their Character through SetMoveDir/SetRun.
+// eating dropped food, attacking) that steer their Character through SetMoveDir/SetRun, and their alert
+// and sleep RPCs.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -47,7 +48,17 @@ public class BaseAI : MonoBehaviour
         m_tamable = GetComponent<Tameable>();
         m_spawnPoint = transform.position;
         m_randomMoveTarget = m_spawnPoint;
+        if (m_nview != null && m_nview.IsValid())
+        {
+            m_nview.Register("Alert", RPC_Alert);
+            m_nview.Register<Vector3, float>("OnNearProjectileHit", RPC_OnNearProjectileHit);
+            m_nview.Register<bool, int>("SetAggravated", RPC_SetAggravated);
+        }
     }
+
+    private void RPC_Alert(long sender) { if (m_nview.IsOwner()) SetAlerted(true); }
+    private void RPC_OnNearProjectileHit(long sender, Vector3 center, float range) { if (m_nview.IsOwner()) SetAlerted(true); }
+    private void RPC_SetAggravated(long sender, bool aggro, int reason) { if (m_nview.IsOwner()) SetAggravated(aggro, (AggravatedReason)reason); }
 
     private void Start()
     {
@@ -226,8 +237,13 @@ public class MonsterAI : BaseAI
         if (m_nview != null && m_nview.IsValid())
         {
             m_despawnInDay = m_nview.GetZDO().GetBool(ZDOVars.s_despawnInDay, m_despawnInDay);
+            m_nview.Register("RPC_Wakeup", RPC_Wakeup);
+            m_nview.Register("RPC_Sleep", RPC_Sleep);
         }
     }
+
+    private void RPC_Wakeup(long sender) { if (m_nview.IsOwner()) m_sleeping = false; }
+    private void RPC_Sleep(long sender) { if (m_nview.IsOwner()) m_sleeping = true; }
 
     public override bool UpdateAI(float dt)
     {
