@@ -524,12 +524,16 @@ namespace TameMate.Lineages
                 if (tameMateConfigType != null)
                 {
                     var mutChanceField = AccessTools.Field(tameMateConfigType, "MutationChance");
-                    // A null config field yields 0, which disables mutation. A missing Value
-                    // property or any read error yields the 0.2 default instead.
+                    var mutEnabledField = AccessTools.Field(tameMateConfigType, "BreedingMutationsEnabled");
+                    // A null config field, or the core's mutation toggle turned off, yields 0, which
+                    // disables mutation. A missing Value property or any read error yields the 0.2
+                    // default instead.
                     if (mutChanceField != null) RuntimeBindings.GetMutationChanceFunc = () =>
                     {
                         try
                         {
+                            object on = mutEnabledField != null ? mutEnabledField.GetValue(null) : null;
+                            if (on != null && false.Equals(on.GetType().GetProperty("Value")?.GetValue(on, null))) return 0f;
                             object mut = mutChanceField.GetValue(null);
                             if (mut == null) return 0f;
                             var valProp = mut.GetType().GetProperty("Value");
@@ -1905,22 +1909,24 @@ namespace TameMate.Lineages
 
         /// <summary>
         /// Replaces the breeding mutation postfix: rolls a mutation for the first unchecked,
-        /// tamed newborn of the current Procreate call.
+        /// tamed newborn of the current Procreate call. __0 is the postfix's own Procreation
+        /// argument; the postfix is static, so Harmony would give __instance as null.
         /// </summary>
-        public static bool BreedingMutationPatch_Prefix(global::Procreation __instance)
+        public static bool BreedingMutationPatch_Prefix(global::Procreation __0)
         {
             // Returning false skips the original BreedingMutationPatch.Postfix on every path, so
             // this method fully replaces its behaviour.
-            if (__instance == null) return false;
+            if (__0 == null) return false;
 
             try
             {
                 // The base chance is 0.2 when the config could not be bound. A zero or negative
-                // configured chance disables mutation before any newborn is examined.
+                // configured chance, or the core's toggle off, disables mutation before any newborn
+                // is examined.
                 float baseChance = RuntimeBindings.GetMutationChanceFunc != null ? RuntimeBindings.GetMutationChanceFunc() : 0.2f;
                 if (baseChance <= 0.0f) return false;
 
-                var confirmedNewborns = GetConfirmedNewbornsForCurrentProcreate(__instance);
+                var confirmedNewborns = GetConfirmedNewbornsForCurrentProcreate(__0);
                 if (confirmedNewborns == null || confirmedNewborns.Count == 0) return false;
 
                 for (int i = 0; i < confirmedNewborns.Count; i++)
@@ -1941,7 +1947,7 @@ namespace TameMate.Lineages
                     if (candidateZdo.GetInt(MutationCheckedHash, 0) != 0) continue;
 
                     {
-                        var closestPlayer = global::Player.GetClosestPlayer(__instance.transform.position, 30.0f);
+                        var closestPlayer = global::Player.GetClosestPlayer(__0.transform.position, 30.0f);
                         // The skill bonus is added before the multipliers. For example, 0.2 plus a
                         // 0.05 bonus gives 0.25, a blood moon makes it 0.55, and an active
                         // cataclysm makes it 0.825.
