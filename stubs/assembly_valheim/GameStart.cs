@@ -394,6 +394,9 @@ public static class GameStart
         // Graves.
         GameObject tomb = Piece<Container>("Player_tombstone", "$piece_tombstone", 1f, false).gameObject;
         tomb.AddComponent<TombStone>();
+
+        // Hugin, the raven that lands by the player to give tips.
+        Piece<Raven>("Raven", "$raven_hugin", 1f, false);
     }
 
     private static void MakePlayerPrefab()
