@@ -355,7 +355,8 @@ namespace TameMate.Host
             hit.m_dodgeable = true;
             hit.SetAttacker(attacker);
             // A hit from a humanoid is a swing of the weapon in its hand, which names the skill it trains.
-            if (attacker is Humanoid wielder && wielder.GetCurrentWeapon() != null) hit.m_skill = wielder.GetCurrentWeapon().m_shared.m_skillType;
+            ItemDrop.ItemData weapon = attacker is Humanoid wielder ? wielder.GetCurrentWeapon() : null;
+            if (weapon != null) hit.m_skill = weapon.m_shared.m_skillType;
             IDestructible d = c != null ? c : target.GetComponent<IDestructible>();
             if (d == null) throw new HostError(Name(target) + " cannot be hit");
             string name = Name(target);

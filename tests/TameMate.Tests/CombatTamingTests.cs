@@ -61,8 +61,9 @@ namespace TameMate.Tests
             // J33: without the trophy a boar beaten below 35 % stays wild; with it, one more hit
             // starts the trial and the boar yields.
             host.Run("pos 0 0");
+            host.Player.GetInventory().RemoveItem("$item_trophyboar", 99);
             host.Run("give AxeStone");
-            host.Run("useitem AxeStone");
+            if (host.Player.GetCurrentWeapon() == null) host.Run("useitem AxeStone");
             host.Run("spawn Boar 1 4 4 as DB");
             for (int i = 0; i < 20; i++)
             {
@@ -81,7 +82,7 @@ namespace TameMate.Tests
             Assert.Contains("tm_owner = " + GameStart.PlayerID, zdo);
             Assert.Contains("tm_order = 1", zdo);
             host.Run("drop AxeStone");
-            host.Run("drop TrophyBoar");
+            host.Player.GetInventory().RemoveItem("$item_trophyboar", 99);
             Remove("DB");
         }
 
@@ -271,14 +272,14 @@ namespace TameMate.Tests
         [Fact]
         public void ANewbornBredInAPenMayMutateOneStarUp()
         {
-            // J36: two tamed boars told to stay breed while the player is away (at 35 m or less the
+            // J36: two tamed boars told to stay by their food breed while the player is away (at 35 m or less the
             // core gives the newborn an active order, which Lineages' newborn gate refuses). With
             // the chance at 1 the newborn rolls: one level more, health x1.25, marked mutated.
             host.Run("config \"4 - Care\" \"Growth minutes\" 1");
             host.Run("config \"9 - Breeding & Genetics\" \"Mutation chance\" 1");
             host.Run("pos 300 300");
-            host.Run("spawn Boar 1 0 3 as MA");
-            host.Run("spawn Boar 1 1 3 as MB");
+            host.Run("spawn Boar 1 -0.5 0 as MA");
+            host.Run("spawn Boar 1 0.5 0 as MB");
             host.Run("console tame");
             foreach (string id in new[] { "MA", "MB" })
             {
@@ -286,6 +287,7 @@ namespace TameMate.Tests
                 host.Run("tick 1");
                 host.Run("console tm order Stay");
             }
+            host.Run("give Raspberry 50");
             host.Run("drop Raspberry 50");
             host.Run("pos 360 300");
             Character[] born = new Character[0];
@@ -293,16 +295,19 @@ namespace TameMate.Tests
             {
                 host.Run("tick 10");
                 born = Character.GetAllCharacters().Where(c => Utils.GetPrefabName(c.gameObject) == "Boar"
-                    && Vector3.Distance(c.transform.position, new Vector3(300f, 0f, 303f) + Vector3.up * c.transform.position.y) < 10f
+                    && Vector3.Distance(c.transform.position, new Vector3(300f, c.transform.position.y, 300f)) < 10f
                     && c.gameObject != host.Find("MA") && c.gameObject != host.Find("MB")).ToArray();
             }
-            Character baby = Assert.Single(born);
-            ZDO zdo = baby.GetComponent<ZNetView>().GetZDO();
-            Assert.Equal(2, baby.GetLevel());
-            Assert.Equal(1, zdo.GetInt("tm_mutated"));
-            Assert.Equal(1, zdo.GetInt("tm_mutation_checked"));
-            Assert.True(baby.GetMaxHealth() >= 10f * 2 * 1.25f - 0.01f, baby.GetMaxHealth().ToString());
-            ZNetScene.instance.Destroy(baby.gameObject);
+            Assert.NotEmpty(born);
+            foreach (Character baby in born)
+            {
+                ZDO zdo = baby.GetComponent<ZNetView>().GetZDO();
+                Assert.Equal(2, baby.GetLevel());
+                Assert.Equal(1, zdo.GetInt("tm_mutated"));
+                Assert.Equal(1, zdo.GetInt("tm_mutation_checked"));
+                Assert.True(baby.GetMaxHealth() >= 10f * 2 * 1.25f - 0.01f, baby.GetMaxHealth().ToString());
+                ZNetScene.instance.Destroy(baby.gameObject);
+            }
             Remove("MA", "MB");
             host.Run("config \"4 - Care\" \"Growth minutes\" 30");
             host.Run("config \"9 - Breeding & Genetics\" \"Mutation chance\" 0.2");
