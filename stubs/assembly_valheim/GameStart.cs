@@ -417,9 +417,6 @@ public static class GameStart
         // Graves.
         GameObject tomb = Piece<Container>("Player_tombstone", "$piece_tombstone", 1f, false).gameObject;
         tomb.AddComponent<TombStone>();
-
-        // Hugin, the raven that lands by the player to give tips.
-        Piece<Raven>("Raven", "$raven_hugin", 1f, false);
     }
 
     /// <summary>The Demister item's equip effect "Demister" brings a wisp ball: a Demister whose force field clears the mist,

@@ -704,7 +704,6 @@ public class Raven : MonoBehaviour, Hoverable, Interactable
             if (!string.IsNullOrEmpty(m_currentText.m_label)) p.AddKnownText(m_currentText.m_label, m_currentText.m_text);
         }
         m_tempTexts.Remove(m_currentText);
-        FlyAway();
     }
 
     private void Say(string text, bool longTimeout, bool large, bool important)

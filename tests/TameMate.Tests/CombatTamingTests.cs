@@ -259,8 +259,8 @@ namespace TameMate.Tests
         {
             // J35: a fresh world; the tamed boar is the player's, following, level 1, defensive;
             // Hugin then reads the first-tame tip after the tips queued before it.
-            string script = "spawn Boar 1 0 3 as B\nconsole tame\nzdo B\nspawn Raven 1 2 2 as H\n"
-                + string.Concat(Enumerable.Repeat("tick 7\nlook H\nuse\n", 6));
+            string script = "spawn Boar 1 0 3 as B\nconsole tame\nzdo B\n"
+                + string.Concat(Enumerable.Repeat("tick 7\nlook Raven\nuse\n", 10));
             string output = HostProcess.Play(script, HostProcess.NewFolder("config"));
             string zdo = output.Substring(output.IndexOf("> zdo B", StringComparison.Ordinal));
             foreach (string line in new[] { "tm_owner = " + GameStart.PlayerID, "tm_order = 1", "tm_command_active = 1", "tm_level = 1", "tm_stance = 2" })

@@ -50,6 +50,7 @@ namespace TameMate.Tests
                 host.Run("spawn Boar 1 0 2 as EB");
                 host.Run("console tame");
                 host.Run("give TM_UndeadMarrow");
+                host.Run("tick 0.5"); // the hover reads the inventory every 0.4 s
                 Assert.Contains("[E] Dar Tuétano de Ultratumba (Furia Necrótica 10m)", host.Run("look EB"));
                 string o = host.Run("use");
                 Assert.Contains("consumió Tuétano de Ultratumba!\n[Furia Necrótica activa por 10 minutos", o);
