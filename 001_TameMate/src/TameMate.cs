@@ -25,7 +25,7 @@ namespace TameMate {
 [BepInDependency("RustyMods.Seasonality", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("RustyMods-Seasonality", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("MidnightsFX.StarLevelSystem", BepInDependency.DependencyFlags.SoftDependency)]
-[BepInDependency("TheLionCid.SeasonalSLSBridge", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency("BrameRio.SeasonalSLSBridge", BepInDependency.DependencyFlags.SoftDependency)]
 // Módulos opcionales por familia/bioma: leen nombres sin dependencia dura.
 [BepInDependency("Therzie.Warfare", BepInDependency.DependencyFlags.SoftDependency)]
 [BepInDependency("Therzie.Armory", BepInDependency.DependencyFlags.SoftDependency)]
@@ -133,7 +133,7 @@ internal static class PortablePalsIntegration {
             // Estadísticas y evolución.
             "tm_stat_health", "tm_stat_stamina", "tm_stat_damage", "tm_stat_defense",
             "tm_stat_speed", "tm_stat_food", "tm_tier_override",
-            "TM_IsUndead", "tm_necro_fury", "tm_spectral_veil",
+            "TM_IsUndead", "tm_buff_necro_fury", "tm_buff_spectral_veil",
             // Inventario.
             "items", "addedDefaultItems", "tm_saddlebags",
             // Equipment slots.

@@ -23,7 +23,7 @@ namespace TameMate.Lineages
     public sealed class LineagesPlugin : BaseUnityPlugin
     {
         private GP045.NativeAdapters gp04;
-        private Harmony harmony, taming, advice, floating, mountedAttack, passiveGen, masteries, remoteTaming, evolution, contextualAdvice, saddlebags, difficultyCodex, rpgCodex, bossAddBridge, autonomousBalance, floatingDamage;
+        private Harmony harmony, taming, advice, floating, mountedAttack, passiveGen, masteries, remoteTaming, evolution, contextualAdvice, saddlebags, difficultyCodex, rpgCodex, bossAddBridge, autonomousBalance, floatingDamage, monstrum;
 
         private void Awake()
         {
@@ -70,6 +70,18 @@ namespace TameMate.Lineages
                 TamingRules0740.Uninstall();
                 Logger.LogError("Taming rules inactive; no partial rule patch retained: " + ex.GetBaseException().Message);
                 return;
+            }
+
+            try
+            {
+                monstrum = new Harmony("solrerex.tamemate.monstrum0741");
+                MonstrumTaming.Install(monstrum, ocPlugin.Instance.GetType().Assembly, typeof(TameMate.SoldaVia.GlobalBalance).Assembly);
+                Logger.LogInfo("0.7.41 Monstrum Fire and Ice taming active: 24 creatures and 4 bosses tameable and mountable, realm conquest requirements and calibrated seats.");
+            }
+            catch (Exception ex)
+            {
+                if (monstrum != null) monstrum.UnpatchSelf();
+                Logger.LogError("Monstrum taming inactive: " + ex.GetBaseException().Message);
             }
 
             try
@@ -397,6 +409,7 @@ namespace TameMate.Lineages
             }
             if (floatingDamage != null) floatingDamage.UnpatchSelf();
             FloatingCombatDamage.Uninstall();
+            if (monstrum != null) monstrum.UnpatchSelf();
             if (autonomousBalance != null) autonomousBalance.UnpatchSelf();
             AutonomousDifficultyBalance.Uninstall();
             if (bossAddBridge != null) bossAddBridge.UnpatchSelf();

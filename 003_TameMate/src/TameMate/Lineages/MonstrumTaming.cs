@@ -97,7 +97,7 @@ namespace TameMate.Lineages
             var QuadrupedType = soldaVia.GetType("TameMate.SoldaVia.QuadrupedControls0737", true);
             var MountType = soldaVia.GetType("TameMate.SoldaVia.BjornMount0739", true);
 
-            var requirementsMethod = AccessTools.Method(TameableType, "CheckBossConquest", new Type[] { typeof(Character), typeof(string).MakeByRefType() });
+            var requirementsMethod = AccessTools.Method(TameableType, "CheckBossConquest", new Type[] { typeof(Player), typeof(Character), typeof(string), typeof(string), typeof(string).MakeByRefType() });
             var dietMethod = AccessTools.Method(StatusType, "AssignDiet", new Type[] { typeof(MonsterAI), typeof(string) });
             var supportedMethod = AccessTools.Method(QuadrupedType, "Supported", new Type[] { typeof(int) });
             var observesMethod = AccessTools.Method(MountType, "Observes", new Type[] { typeof(int) });
@@ -118,6 +118,7 @@ namespace TameMate.Lineages
                 h.Patch(adjustSeatMethod, postfix: new HarmonyMethod(typeof(MonstrumTaming), "AdjustSeatPostfix"));
             if (guideMethod != null)
                 h.Patch(guideMethod, postfix: new HarmonyMethod(typeof(MonstrumTaming), "GuidePostfix"));
+            TamingRules0740.CustomRequirementsHook = ApplyRequirements;
         }
 
         /// <summary>
@@ -204,7 +205,7 @@ namespace TameMate.Lineages
         /// Returning false skips the original method and this prefix's __result stands. Returning
         /// true, for null or non-boss characters, lets the original decide.
         /// </summary>
-        public static bool CheckBossConquestPrefix(Character c, ref string reason, ref bool __result)
+        public static bool CheckBossConquestPrefix(Character c, ref string failReason, ref bool __result)
         {
             if (!c) return true;
 
@@ -225,7 +226,7 @@ namespace TameMate.Lineages
             // rather than blocked.
             if (ZoneSystem.instance == null)
             {
-                reason = null;
+                failReason = null;
                 __result = true;
                 return false;
             }
@@ -249,14 +250,14 @@ namespace TameMate.Lineages
 
             if (defeated || hasTrophy)
             {
-                reason = null;
+                failReason = null;
                 __result = true;
                 return false;
             }
 
             // The refusal message is built from the Spanish text passed through ModLanguage.Text,
             // with the creature's hover name appended.
-            reason = ModLanguage.Text("<color=#FF5555>Voluntad inquebrantable:</color> Debes derrotar al jefe de este reino antes de poder someter el espíritu de ") + c.GetHoverName() + ".";
+            failReason = ModLanguage.Text("<color=#FF5555>Voluntad inquebrantable:</color> Debes derrotar al jefe de este reino antes de poder someter el espíritu de ") + c.GetHoverName() + ".";
             __result = false;
             return false;
         }

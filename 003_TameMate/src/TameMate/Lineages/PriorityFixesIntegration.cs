@@ -724,7 +724,7 @@ namespace TameMate.Lineages
                 if (pelroliaBridgeType != null)
                 {
                     RuntimeBindings.GodShieldDictField = AccessTools.Field(pelroliaBridgeType, "s_companionGodShieldUntil");
-                    RuntimeBindings.RavenAdviceMethod = AccessTools.Method(pelroliaBridgeType, "TriggerPelroliaSynergyAdvice", new[] { typeof(Player), typeof(string), typeof(string) });
+                    RuntimeBindings.RavenAdviceMethod = AccessTools.Method(coreAssembly.GetType("TameMate.TameMateRavenAdvice"), "TriggerAdvice", new[] { typeof(string), typeof(string), typeof(string), typeof(string) });
                     rescueRoutineMethod = AccessTools.Method(pelroliaBridgeType, "RescueCompanionsAtCorpseRoutine", new[] { typeof(Player) });
                 }
 
@@ -2352,14 +2352,14 @@ namespace TameMate.Lineages
                 string chatMsg = string.Format(ModLanguage.Text("Pelrolia ha reagrupado y bendecido a {0} compañero(s) cerca de tu tumba."), rescuedCount);
                 ((global::Character)jugador).Message(MessageHud.MessageType.TopLeft, chatMsg, 0, null);
                 
-                // The advice method is found by name and reflection with a (Player, string,
-                // string) signature. An invocation failure is swallowed, so the toast and chat
-                // messages still appear.
+                // The Raven's TriggerAdvice(key, topic, text, label) is found by name and
+                // reflection; a null topic shows as "TameMate". An invocation failure is
+                // swallowed, so the toast and chat messages still appear.
                 if (RuntimeBindings.RavenAdviceMethod != null)
                 {
                     try {
                         string advice = ModLanguage.Text("<color=#FFD700>Pelrolia — Rescate Sagrado:</color> Tus compañeros han sido reagrupados y bendecidos con un <color=#87CEFA>Escudo Divino de 15 segundos</color>.");
-                        RuntimeBindings.RavenAdviceMethod.Invoke(null, new object[] { jugador, "companion_rescue", advice });
+                        RuntimeBindings.RavenAdviceMethod.Invoke(null, new object[] { "tamemate_companion_rescue", null, advice, "tamemate_guide" });
                     } catch { }
                 }
             }
