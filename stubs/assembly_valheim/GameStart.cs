@@ -55,6 +55,9 @@ public static class GameStart
         C("GoblinKing", "$enemy_goblinking", "Yagluth", "H", "M", Character.Faction.Boss, 10000f, 5.0f, defeatKey: "defeated_goblinking", drops: "YagluthDrop TrophyGoblinKing"),
         C("SeekerQueen", "$enemy_seekerqueen", "The Queen", "C", "M", Character.Faction.Boss, 12500f, 5.0f, defeatKey: "defeated_queen", drops: "QueenDrop TrophySeekerQueen"),
         C("Fader", "$enemy_fader", "Fader", "H", "M", Character.Faction.Boss, 20000f, 8.0f, defeatKey: "defeated_fader", drops: "FaderDrop TrophyFader"),
+        // Two creatures of the Monstrum content mod (Therzie.Monstrum), as its assets add them to the game's prefabs.
+        C("ArcticWolf_TW", "$enemy_arcticwolf_tw", "Arctic Wolf", "C", "M", Character.Faction.MountainMonsters, 150f, 1.3f, drops: "WolfPelt"),
+        C("BossGorr_TW", "$enemy_bossgorr_tw", "Gorr", "H", "M", Character.Faction.Boss, 8000f, 5.0f),
     };
 
     // ---- the data: items ----
@@ -397,6 +400,9 @@ public static class GameStart
         // Graves.
         GameObject tomb = Piece<Container>("Player_tombstone", "$piece_tombstone", 1f, false).gameObject;
         tomb.AddComponent<TombStone>();
+
+        // Effects: a local visual, not a network object.
+        s_prefabs["vfx_corpse_destruction_large"] = GameObject.CreatePrefab("vfx_corpse_destruction_large");
     }
 
     /// <summary>The Demister item's equip effect "Demister" brings a wisp ball: a Demister whose force field clears the mist,

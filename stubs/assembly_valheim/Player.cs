@@ -420,7 +420,11 @@ public class Player : Humanoid
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_dead, true);
         m_onDeath?.Invoke();
         m_foods.Clear();
-        if (this == m_localPlayer && Game.instance != null) Game.instance.RequestRespawn(10f);
+        if (this == m_localPlayer && Game.instance != null)
+        {
+            Game.instance.GetPlayerProfile().SetDeathPoint(transform.position);
+            Game.instance.RequestRespawn(10f);
+        }
     }
 
     /// <summary>Brings a dead player back at a point with full health.</summary>

@@ -130,6 +130,8 @@ public class PlayerProfile
     private bool m_haveCustomSpawnPoint;
     private Vector3 m_customSpawnPoint;
     private Vector3 m_homePoint;
+    private bool m_haveDeathPoint;
+    private Vector3 m_deathPoint;
 
     public PlayerProfile(string filename, string playerName)
     {
@@ -143,6 +145,9 @@ public class PlayerProfile
     public Vector3 GetCustomSpawnPoint() => m_customSpawnPoint;
     public Vector3 GetHomePoint() => m_homePoint;
     public void SetHomePoint(Vector3 point) => m_homePoint = point;
+    public bool HaveDeathPoint() => m_haveDeathPoint;
+    public Vector3 GetDeathPoint() => m_deathPoint;
+    public void SetDeathPoint(Vector3 point) { m_deathPoint = point; m_haveDeathPoint = true; }
 }
 
 public class Heightmap : MonoBehaviour

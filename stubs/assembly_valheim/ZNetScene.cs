@@ -58,7 +58,18 @@ public class ZNetScene : MonoBehaviour
         return view != null ? view.gameObject : null;
     }
 
-    public bool IsAreaReady(Vector3 point) => !m_loading;
+    /// <summary>An area is ready when every object that the scene counts as built (its ZDO Created) in the
+    /// point's zone and the zones around it has its live object; one whose object is gone keeps it loading.</summary>
+    public bool IsAreaReady(Vector3 point)
+    {
+        if (m_loading) return false;
+        if (ZDOMan.instance == null) return true;
+        var near = new List<ZDO>();
+        ZDOMan.instance.FindSectorObjects(ZoneSystem.GetZone(point), new SimulationDistance(1, 0, false), near, null);
+        foreach (var zdo in near)
+            if (zdo.Created && FindInstance(zdo) == null) return false;
+        return true;
+    }
     private bool InLoadingScreen() => m_loading;
 
     public List<ZNetView> GetAllInstances() => new List<ZNetView>(m_instances.Values);
