@@ -154,7 +154,7 @@ public class BaseAI : MonoBehaviour
     public void MoveTowards(Vector3 dir, bool run)
     {
         if (m_character == null) return;
-        dir.y = 0f;
+        if (!m_character.IsFlying()) dir.y = 0f;
         m_character.SetMoveDir(dir.sqrMagnitude > 0.0001f ? dir.normalized : Vector3.zero);
         m_character.SetRun(run);
         if (dir.sqrMagnitude > 0.0001f) m_character.SetLookDir(dir);

@@ -370,7 +370,7 @@ public class Character : MonoBehaviour, IDestructible
     public float GetRadius() => m_collider != null ? m_collider.radius : 0.5f;
     public float GetHeight() => m_collider != null ? Mathf.Max(m_collider.height, m_collider.radius * 2f) : 2f;
 
-    /// <summary>Moves toward m_moveDir: one velocity write on the ground, an air-control force in the air, and one write for a pending jump.</summary>
+    /// <summary>Moves toward m_moveDir (a flyer also up and down): one velocity write on the ground, an air-control force in the air, and one write for a pending jump.</summary>
     private void UpdateWalking(float dt)
     {
         float speed = m_run ? m_runSpeed * GetRunSpeedFactor() : (m_walk ? m_walkSpeed : m_speed * GetJogSpeedFactor());
@@ -390,7 +390,7 @@ public class Character : MonoBehaviour, IDestructible
         }
         m_jumpRequested = false;
         if (m_moveDir.sqrMagnitude > 0.0001f) m_lookDir = m_moveDir.normalized;
-        if (velocity.sqrMagnitude > 0.000001f) transform.position = transform.position + new Vector3(velocity.x, 0f, velocity.z) * dt;
+        if (velocity.sqrMagnitude > 0.000001f) transform.position = transform.position + new Vector3(velocity.x, m_flying ? velocity.y : 0f, velocity.z) * dt;
     }
 
     public virtual bool StartAttack(Character target, bool secondaryAttack) => false;

@@ -17,21 +17,23 @@ public static class GameStart
     // ---- the data: creatures ----
     // prefab, name token, English name, kind (C = Character, H = Humanoid, B = Humanoid beast without hands),
     // AI (M = MonsterAI, A = AnimalAI), faction, health, height, tameable, boss defeat key ("" = not a boss), flying, eats, drops,
-    // attack (slash damage of its melee attack item, "<prefab>_attack", 0 = none)
+    // attack (slash damage of its melee attack item, "<prefab>_attack", 0 = none), attacks (how many such items:
+    // "<prefab>_attack", "<prefab>_attack2", ...)
     private sealed class Creature
     {
         public string Prefab, Token, English, Kind, AI, DefeatKey;
         public Character.Faction Faction;
         public float Health, Height, Attack;
+        public int Attacks;
         public bool Tameable, Flying, Procreates;
         public string[] Eats, Drops;
     }
 
     private static Creature C(string prefab, string token, string english, string kind, string ai, Character.Faction faction, float health, float height,
-        bool tameable = false, string defeatKey = "", bool flying = false, bool procreates = false, string eats = "", string drops = "", float attack = 0f)
+        bool tameable = false, string defeatKey = "", bool flying = false, bool procreates = false, string eats = "", string drops = "", float attack = 0f, int attacks = 1)
         => new Creature
         {
-            Prefab = prefab, Token = token, English = english, Kind = kind, AI = ai, Faction = faction, Health = health, Height = height, Attack = attack,
+            Prefab = prefab, Token = token, English = english, Kind = kind, AI = ai, Faction = faction, Health = health, Height = height, Attack = attack, Attacks = attacks,
             Tameable = tameable, DefeatKey = defeatKey, Flying = flying, Procreates = procreates,
             Eats = eats.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries), Drops = drops.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries),
         };
@@ -43,6 +45,7 @@ public static class GameStart
         C("Greydwarf", "$enemy_greydwarf", "Greydwarf", "H", "M", Character.Faction.ForestMonsters, 40f, 1.6f, drops: "Stone Wood TrophyGreydwarf"),
         C("Skeleton", "$enemy_skeleton", "Skeleton", "H", "M", Character.Faction.Undead, 40f, 1.8f, drops: "BoneFragments TrophySkeleton"),
         C("Wolf", "$enemy_wolf", "Wolf", "C", "M", Character.Faction.MountainMonsters, 80f, 1.1f, tameable: true, procreates: true, eats: "RawMeat DeerMeat", drops: "WolfPelt TrophyWolf"),
+        C("Bjorn", "$enemy_bjorn", "Bjorn", "B", "M", Character.Faction.ForestMonsters, 600f, 2.4f, drops: "TrophyBjorn", attack: 20f, attacks: 3),
         C("Deer", "$enemy_deer", "Deer", "C", "A", Character.Faction.AnimalsVeg, 10f, 1.6f, drops: "DeerMeat DeerHide TrophyDeer"),
         C("Neck", "$enemy_neck", "Neck", "B", "M", Character.Faction.AnimalsVeg, 5f, 0.6f, drops: "NeckTail TrophyNeck", attack: 6f),
         C("Troll", "$enemy_troll", "Troll", "H", "M", Character.Faction.ForestMonsters, 600f, 4.0f, drops: "TrollHide TrophyTroll"),
@@ -135,6 +138,7 @@ public static class GameStart
         ("TrophySkeleton", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
         ("TrophyWolf", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
         ("TrophyTroll", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
+        ("TrophyBjorn", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
         ("TrophySerpent", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
         ("TrophyEikthyr", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
         ("TrophyTheElder", ItemDrop.ItemData.ItemType.Trophy, 20, 2f, 0f, 0f),
@@ -231,6 +235,7 @@ public static class GameStart
     private static GameObject MakeItem(string name, ItemDrop.ItemData.ItemType type, int stack, float weight, float food, float stamina, Type live = null)
     {
         GameObject go = Prefab(name);
+        go.layer = LayerMask.NameToLayer("item");
         // A live item (a fish) has its own component before the ItemDrop: hovering and using reach it first.
         if (live != null) go.AddComponent(live);
         go.AddComponent<SphereCollider>().radius = 0.2f;
@@ -285,12 +290,16 @@ public static class GameStart
         Character ch = c.Kind == "C" ? go.AddComponent<Character>() : go.AddComponent<Humanoid>();
         if (c.Attack > 0f)
         {
-            // Its attack is an item it carries and wields (its default item).
-            GameObject attack = MakeItem(c.Prefab + "_attack", ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, 0f, 0f);
-            ItemDrop.ItemData.SharedData a = attack.GetComponent<ItemDrop>().m_itemData.m_shared;
-            a.m_damages = new HitData.DamageTypes { m_slash = c.Attack };
-            a.m_useDurability = false;
-            ((Humanoid)ch).m_defaultItems = new[] { attack };
+            // Its attacks are items it carries and wields (its default items).
+            GameObject[] attacks = new GameObject[c.Attacks];
+            for (int i = 0; i < attacks.Length; i++)
+            {
+                attacks[i] = MakeItem(c.Prefab + "_attack" + (i > 0 ? (i + 1).ToString() : ""), ItemDrop.ItemData.ItemType.OneHandedWeapon, 1, 0f, 0f, 0f);
+                ItemDrop.ItemData.SharedData a = attacks[i].GetComponent<ItemDrop>().m_itemData.m_shared;
+                a.m_damages = new HitData.DamageTypes { m_slash = c.Attack };
+                a.m_useDurability = false;
+            }
+            ((Humanoid)ch).m_defaultItems = attacks;
         }
         ch.m_name = c.Token;
         ch.m_faction = c.Faction;

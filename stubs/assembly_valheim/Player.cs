@@ -65,6 +65,7 @@ public class Player : Humanoid
     private StatusEffect m_guardianSE;
     private float m_guardianPowerCooldown;
     private IDoodadController m_doodadController;
+    private Transform m_attachPoint;
     private bool m_crouchToggled;
     private bool m_inDodge;
     private float m_dodgeTimer;
@@ -138,6 +139,7 @@ public class Player : Humanoid
         float dt = Time.deltaTime;
         UpdateTeleport(dt);
         if (IsDead()) return;
+        UpdateAttach();
         UpdateFood(dt, false);
         UpdateStats(dt);
         if (m_blockTimer >= 0f) m_blockTimer += dt;
@@ -406,6 +408,7 @@ public class Player : Humanoid
     }
     public void StopDoodadControl()
     {
+        m_attachPoint = null;
         if (m_doodadController != null)
         {
             var c = m_doodadController;
@@ -414,6 +417,18 @@ public class Player : Humanoid
         }
     }
     public void AttachStop() => StopDoodadControl();
+    /// <summary>The player sits on the attach point and moves with it until AttachStop.</summary>
+    public void AttachStart(Transform attachPoint)
+    {
+        m_attachPoint = attachPoint;
+        transform.position = attachPoint.position;
+    }
+    /// <summary>A controller that is gone (its creature died) lets the player go.</summary>
+    private void UpdateAttach()
+    {
+        if (m_doodadController != null && !m_doodadController.IsValid()) StopDoodadControl();
+        if (m_attachPoint != null) transform.position = m_attachPoint.position;
+    }
     public bool IsRiding() => m_doodadController != null && m_doodadController.IsValid() && m_doodadController is Sadle;
     public override bool IsAttached() => m_doodadController != null;
 

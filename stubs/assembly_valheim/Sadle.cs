@@ -136,7 +136,7 @@ public class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadController
 
     public void OnUseStart(Player player)
     {
-        player.transform.position = m_attachPoint.position;
+        player.AttachStart(m_attachPoint);
     }
 
     public void OnUseStop(Player player)
