@@ -5,7 +5,7 @@ using CreatureTier = TameMate.CreatureTier;
 namespace TameMate
 {
     // Mounted attacks cost configurable saddle stamina and respect cooldowns.
-    // Also handles aim mode, mounted jumping and distance-based XP (every 100m ridden).
+    // Also handles aim mode and distance-based XP (every 100m ridden).
     internal sealed class MountedCombat : MonoBehaviour
     {
         private float nextAttack;
@@ -106,24 +106,7 @@ namespace TameMate
             }
             Sadle saddle = cachedMountTameable ? cachedMountTameable.m_saddle : null;
 
-            if (TameMateConfig.MountedJump.Value && !mount.IsFlying() && Input.GetKeyDown(KeyCode.Space) && saddle && mount.IsOnGround())
-            {
-                // Riding stamina discount
-                float jCost = TameMateConfig.JumpStaminaCost.Value;
-                float discount = SkillsEngine.GetRidingStaminaDiscount(Player.m_localPlayer);
-                // Clamp01 keeps the multiplier in 0..1: a discount of 0.25 turns a cost of 20 into
-                // 15, and any discount of 1 or more makes it free.
-                jCost *= Mathf.Clamp01(1f - discount);
-                if (HasStamina(saddle, jCost))
-                {
-                    mount.Jump(applyForce: true);
-                    // Stamina is spent after the jump call and only when the check passed; Jump's
-                    // outcome is not checked.
-                    SpendStamina(saddle, jCost);
-                }
-            }
-
-            // The cooldown gates all mouse actions below but not the jump above.
+            // The cooldown gates all mouse actions below.
             if (Time.time < nextAttack) { return; }
 
             if (CompanionEquipment.IsHumanoid(mount))
