@@ -29,7 +29,7 @@ namespace TameMate.Tests
             // J46: the wolf (10/80) stayed by the respawn point, 40 m from where the player died; F9 takes
             // the player back, and Lineages' routine brings the wolf, heals it by a quarter and shields it.
             string o = Play("RegresoAlCadaver", new[] { "spawn Wolf 1 0 3 as W", "console tame", "hit W 70", "teleport 40 0", "kill P", "tick 11",
-                "key F9", "tick 1", "zdo W", "hit W 10" }.Concat(Enumerable.Repeat("tick 50\nlook Raven\nuse", 6)).ToArray());
+                "key F9", "tick 1", "zdo W", "hit W 10" }.Concat(Enumerable.Repeat("tick 50\nlook Raven\nuse", 11)).ToArray());
             Assert.Contains("[PelroliaBridge] Mod 'RegresoAlCadaver' conectado con éxito", o);
             Assert.Contains("✦ RESCATE SAGRADO DE PELROLIA ✦</color>\n<color=#87CEFA>1 compañero(s) protegido(s) con Escudo Divino (15s)", o);
             Assert.Matches(@"zdo Wolf\(W\) \S+ owner=\S+ at \((3[6-9]|4[0-4])\.", o);
