@@ -676,7 +676,14 @@ public class Tail : MonoBehaviour
 
     private void LateUpdate() => CustomLateUpdate(Time.deltaTime);
 
-    public void CustomLateUpdate(float dt) => m_time += dt;
+    /// <summary>Moves the tail; a ground-checking tail stays above the terrain.</summary>
+    public void CustomLateUpdate(float dt)
+    {
+        m_time += dt;
+        if (!m_groundCheck) return;
+        float ground = ZoneSystem.instance.GetGroundHeight(transform.position);
+        if (transform.position.y < ground) transform.position = new Vector3(transform.position.x, ground, transform.position.z);
+    }
 }
 
 // Stand-in for the game's LiquidType.

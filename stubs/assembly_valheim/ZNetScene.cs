@@ -87,7 +87,7 @@ public class ZNetScene : MonoBehaviour
     {
         var stale = new List<ZDO>();
         foreach (var kv in m_instances)
-            if (!kv.Key.IsValid() || kv.Value == null) stale.Add(kv.Key);
+            if (!kv.Value.GetZDO().IsValid()) stale.Add(kv.Key);
         foreach (var zdo in stale)
         {
             var view = m_instances[zdo];
