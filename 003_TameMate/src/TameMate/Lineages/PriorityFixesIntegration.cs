@@ -555,8 +555,8 @@ namespace TameMate.Lineages
                 if (bloodMoonManagerType != null)
                 {
                     var isActiveProp = AccessTools.Property(bloodMoonManagerType, "IsActive");
-                    if (isActiveProp != null && isActiveProp.GetGetMethod() != null)
-                        RuntimeBindings.IsBloodMoonActiveFunc = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), isActiveProp.GetGetMethod());
+                    if (isActiveProp != null && isActiveProp.GetGetMethod(true) != null)
+                        RuntimeBindings.IsBloodMoonActiveFunc = (Func<bool>)Delegate.CreateDelegate(typeof(Func<bool>), isActiveProp.GetGetMethod(true));
                 }
 
                 if (cataclysmIntegrationType != null)

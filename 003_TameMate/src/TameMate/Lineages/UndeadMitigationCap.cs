@@ -55,8 +55,8 @@ namespace TameMate.Lineages
                 if (mmoType != null)
                 {
                     var pi = AccessTools.Property(mmoType, "CompanionDefenseBonus");
-                    if (pi != null && pi.GetGetMethod() != null)
-                        s_getMmoDefenseBonusFunc = (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), pi.GetGetMethod());
+                    if (pi != null && pi.GetGetMethod(true) != null)
+                        s_getMmoDefenseBonusFunc = (Func<float>)Delegate.CreateDelegate(typeof(Func<float>), pi.GetGetMethod(true));
                 }
 
                 // Harmony patch for Character.Damage
