@@ -12,6 +12,7 @@ namespace TameMate.SoldaVia
     /// player is told why, so equipping is refused instead of silently doing nothing.
     /// </summary>
     [HarmonyPatch]
+    [HarmonyPriority(Priority.First)] // ahead of Lineages' TryEquip prefix, which is patched earlier and replaces the original
     internal static class EquipmentManualGate
     {
         [HarmonyTargetMethod]
