@@ -213,6 +213,8 @@ namespace TameMate.Lineages {
                         }
                     }
                 }
+                // The gear read in the OnDeath prefix drops with the bags: DropEquippedOnDeath runs once the view is detached and finds no record.
+                DyingTameInventorySnapshot gearSnap; if (s_dyingSnapshots.TryGetValue(source.GetInstanceID(), out gearSnap) && gearSnap != null && gearSnap.CachedEquippedItems.Count > 0) { expected.AddRange(SaddlebagSemanticInventory.Copy(gearSnap.CachedEquippedItems)); expectedManifest = SaddlebagSemanticInventory.Manifest(expected); }
                 ZNetScene scene = ZNetScene.instance; if (scene == null || !FiniteDropPosition(permit.DropPosition)) throw new InvalidOperationException("World cannot create verifiable drops."); HashSet<ZDOID> acceptedIds = new HashSet<ZDOID>();
                 foreach (ItemDrop.ItemData source2 in expected) { GameObject prefab = scene.GetPrefab(source2.m_dropPrefab.name); if (prefab == null || prefab.GetComponent<ItemDrop>() == null || prefab.GetComponent<ZNetView>() == null) throw new InvalidOperationException("Drop prefab is not registered in the current world."); }
                 foreach (ItemDrop.ItemData item in expected) {
