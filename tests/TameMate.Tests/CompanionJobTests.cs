@@ -51,6 +51,10 @@ namespace TameMate.Tests
             host.Run("spawn Boar 1 0 3 as EB");
             host.Run("console tame");
             Assert.Contains("no admite equipo", host.Run("look EB"));
+            host.Run("give HelmetLeather");
+            Assert.Contains("no admite equipo", host.Run("useitem HelmetLeather"));
+            Assert.DoesNotContain("tm_eq_helm", host.Run("zdo EB"));
+            host.Run("useitem HelmetLeather"); // refused again, the player takes off what the game put on him
             host.Run("spawn Greyling 1 2 2 as EG");
             host.Run("console tame");
             Assert.DoesNotContain("no admite equipo", host.Run("look EG"));
@@ -58,6 +62,7 @@ namespace TameMate.Tests
             Assert.DoesNotContain("tm_eq_right", host.Run("zdo EG"));
             Assert.Contains("(AxeStone) x1", host.Run("inv"));
             host.Run("drop AxeStone");
+            host.Run("drop HelmetLeather");
         }
     }
 }
