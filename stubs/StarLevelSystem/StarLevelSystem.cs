@@ -4,6 +4,7 @@
 // is invalidated. A creature whose CreatureConfiguration lists "Modifiers: Summoner" summons a wave of two
 // Skeletons every 20 s while it lives. The other settings (health, damage, modifiers, multiplayer) are held as set.
 using System.Collections.Generic;
+using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
@@ -46,7 +47,7 @@ namespace StarLevelSystem
         // New creatures are set up in the frame after they appear.
         private void Update()
         {
-            foreach (Character c in new List<Character>(Character.GetAllCharacters()))
+            foreach (Character c in Character.GetAllCharacters().ToArray())
                 if (c && !c.IsPlayer() && !CreatureSetupControl.IsSetUp(c)) CreatureSetupControl.RunCharacterSetup(c);
         }
     }

@@ -25,17 +25,24 @@ namespace StarLevelSystem.common
 
         internal void Load()
         {
-            string error, text = File.ReadAllText(Path);
-            ValidationReport report = DryRun(text, out error);
-            LastLoadFailed = error != null || report.HasErrors;
+            string error;
+            Dictionary<string, object> root;
+            ValidationReport report = Read(File.ReadAllText(Path), out root, out error);
+            LastLoadFailed = report == null || report.HasErrors;
             LastError = error ?? string.Join("; ", report.Errors);
-            m_root = LastLoadFailed ? new Dictionary<string, object>() : Parse(text, out error);
+            m_root = LastLoadFailed ? new Dictionary<string, object>() : root;
         }
 
         /// <summary>Parses and checks a text; error is set (and null returned) when it is not YAML this file reads.</summary>
         public ValidationReport DryRun(string text, out string error)
         {
-            Dictionary<string, object> root = Parse(text, out error);
+            Dictionary<string, object> root;
+            return Read(text, out root, out error);
+        }
+
+        private ValidationReport Read(string text, out Dictionary<string, object> root, out string error)
+        {
+            root = Parse(text, out error);
             if (root == null) return null;
             ValidationReport report = new ValidationReport();
             Check(root, report);
@@ -202,7 +209,6 @@ namespace StarLevelSystem.common
         {
             file.Load();
             if (file.LastLoadFailed) StarLevelSystem.Log.LogError("Could not load " + file.Path + ": " + file.LastError + "; the defaults stay in force.");
-            else StarLevelSystem.Log.LogInfo("Loaded " + file.Path);
         }
 
         /// <summary>Writes an edited text after checking it, keeping the old file as .bak.</summary>

@@ -14,7 +14,7 @@ namespace TameMate.Tests
     // header (J8), a summoner Greydwarf (J85) and no stars for the creatures played.
     public sealed class StandInModsRun
     {
-        public static readonly string Bosses = string.Concat(new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing",
+        private static readonly string Bosses = string.Concat(new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing",
             "SeekerQueen", "Fader", "FrozenKing", "Monstrum_FrozenKing", "Lord_DeepNorth" }.Select(b => "  " + b + ":\n    CreatureMaxLevelOverride: 3\n"));
         public static readonly string Yaml = "# CreatureConfiguration:\n" + Bosses +
             "DefaultLevelupGenerators:\n- MinLevel: 1\n  MaxLevel: 6\n  LevelUpChance: 0.2\n" +
