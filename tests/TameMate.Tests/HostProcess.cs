@@ -16,11 +16,15 @@ namespace TameMate.Tests
             return dir;
         }
 
-        /// <summary>A plug-ins folder holding these assemblies from beside the tests.</summary>
+        /// <summary>A plug-ins folder holding these assemblies from beside the tests (or, for a stand-in mod, from standins/).</summary>
         public static string Plugins(params string[] files)
         {
             string dir = NewFolder("plugins");
-            foreach (string f in files) File.Copy(Path.Combine(AppContext.BaseDirectory, f), Path.Combine(dir, f));
+            foreach (string f in files)
+            {
+                string from = Path.Combine(AppContext.BaseDirectory, f);
+                File.Copy(File.Exists(from) ? from : Path.Combine(AppContext.BaseDirectory, "standins", f), Path.Combine(dir, f));
+            }
             return dir;
         }
 
