@@ -81,7 +81,8 @@ namespace TameMate.Tests
                 // J19: Fader (+5 % damage, +80 carry, +5 % speed), Bonemass (-8 % physical taken),
                 // Eikthyr (+4 % speed) at rank 1; the Polar Crown takes all frost.
                 Player p = host.Player;
-                // Away from the companions other tests leave by the start (their pack strike adds to hits).
+                // Without the companions other tests leave (their pack strike adds to hits).
+                HostFixture.RemoveCompanions(host);
                 host.Run("pos -100 80");
                 host.Run("spawn Troll 1 0 3 as PT");
                 Character troll = host.Find("PT").GetComponent<Character>();
@@ -105,14 +106,14 @@ namespace TameMate.Tests
                 host.Run("give TM_PolarCrown");
                 Assert.Equal(0f, Taken("frost"));
                 host.Run("kill PT");
-                host.Run("pos 0 0");
 
                 // A Greydwarf-lord pact (stored in the player's save) heals 0.5 a second.
                 p.m_customData["TM_BossRank_GreydwarfLord"] = "1";
                 BossPassiveEngine.InvalidateCache();
                 p.SetHealth(10f);
-                host.Run("tick 2.05");
-                Assert.InRange(p.GetHealth(), 10.9f, 11.6f);
+                // One heal a second of game time (ticks ~1.03 s apart at 30 frames a second): 2 to 4 in 3.1 s.
+                host.Run("tick 3.1");
+                Assert.InRange(p.GetHealth(), 10.9f, 12.1f);
             }
             finally { Clear(); }
         }

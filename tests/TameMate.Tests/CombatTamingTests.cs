@@ -60,6 +60,7 @@ namespace TameMate.Tests
         {
             // J33: without the trophy a boar beaten below 35 % stays wild; with it, one more hit
             // starts the trial and the boar yields.
+            HostFixture.RemoveCompanions(host);
             host.Run("pos 0 0");
             host.Player.GetInventory().RemoveItem("$item_trophyboar", 99);
             host.Run("give AxeStone");

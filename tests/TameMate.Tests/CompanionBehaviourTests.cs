@@ -49,7 +49,7 @@ namespace TameMate.Tests
             // past 35 m, an attack on the owner is answered and Follow comes back, an Attack order
             // fights and returns to Follow, and E toggles the game's own follow in step.
             // The companions other tests leave would share the formation: they go first.
-            foreach (Character c in Character.GetAllCharacters().ToArray()) if (c.IsTamed()) ZNetScene.instance.Destroy(c.gameObject);
+            HostFixture.RemoveCompanions(host);
             host.Run("pos 0 0");
             host.Run("spawn Neck 1 0 3 as ON");
             host.Run("console tame");

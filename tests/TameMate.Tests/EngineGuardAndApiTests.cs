@@ -88,6 +88,7 @@ namespace TameMate.Tests
         private string Codex()
         {
             host.Run("key F10");
+            host.Run("click Identidad"); // the codex keeps the tab it was last closed on
             string screen = host.Run("screen");
             host.Run("key Escape");
             return screen;

@@ -22,6 +22,7 @@ namespace TameMate.Tests
         [Fact]
         public void AHumanoidCompanionWearsFightsWithAndDropsItsGear()
         {
+            HostFixture.RemoveCompanions(host);
             host.Run("pos 0 0");
             host.Run("spawn Greyling 1 0 2 as EQ");
             host.Run("console tame");
@@ -63,9 +64,17 @@ namespace TameMate.Tests
             host.Run("kill EQ");
             protect.BoxedValue = was;
             host.Run("tick 1");
+            if (!host.Run("inv").Contains("(ArmorLeatherChest) x1"))
+            {
+                // Dropped beyond the 2 m pickup range: the player walks onto it.
+                Vector3 at = host.Find("ArmorLeatherChest").transform.position;
+                host.Run(string.Format(System.Globalization.CultureInfo.InvariantCulture, "pos {0} {1}", at.x, at.z));
+                host.Run("tick 1");
+            }
             Assert.Contains("(ArmorLeatherChest) x1", host.Run("inv"));
             host.Run("drop AxeStone");
             host.Run("drop ArmorLeatherChest");
+            host.Run("pos 0 0");
         }
 
         [Fact]

@@ -35,6 +35,7 @@ namespace TameMate.Tests
         [Fact]
         public void EssencesDropMarrowGivesItsBuffAndRetiredElixirsAreKept()
         {
+            HostFixture.RemoveCompanions(host);
             host.Run("pos -70 70");
             try
             {

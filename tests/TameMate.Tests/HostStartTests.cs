@@ -15,6 +15,13 @@ namespace TameMate.Tests
     public sealed class HostFixture
     {
         public HostSession Session { get; } = HostSession.Start(output: TextWriter.Null);
+
+        /// <summary>Takes out the companions earlier tests left: they follow the player and join its fights.</summary>
+        public static void RemoveCompanions(HostSession host)
+        {
+            foreach (Character c in Character.GetAllCharacters().ToArray()) if (c.IsTamed()) ZNetScene.instance.Destroy(c.gameObject);
+            host.Run("tick 1");
+        }
     }
 
     [CollectionDefinition("Host")]
@@ -100,6 +107,7 @@ namespace TameMate.Tests
             Assert.Contains("clicked", host.Run("click Cerrar"));
             Assert.DoesNotContain("CÓDICE DE TAMEMATE", host.Run("screen"));
             Assert.Contains("= True", host.Run("config 4 - Care Recovery instead of death true"));
+            host.Run("config 4 - Care Recovery instead of death false");
             Assert.Contains("environment: Rain", host.Run("env Rain"));
             Assert.Contains("environment: none", host.Run("env none").Replace("Clear", "none"));
             Assert.Contains("(night)", host.Run("day 3 night"));

@@ -146,7 +146,7 @@ namespace TameMate.Tests
         public void TheCharacterCodexShowsTheArchetypeStatsAndAbsentProviders()
         {
             // J80: F10 shows the archetype, the live stats, and EpicMMO and EpicLoot as not present.
-            string identity = host.Run("key F10") + host.Run("screen");
+            string identity = host.Run("key F10") + host.Run("click Identidad") + host.Run("screen"); // the codex keeps its last tab
             Assert.Contains("Códice del Personaje | Adaptive RPG Archetypes (v0.8.4)", identity);
             Assert.Contains("Arquetipo Primario (Líder):", identity);
             Assert.Contains("TameMate 0.8.5 — Adaptive RPG Archetypes", identity);

@@ -33,7 +33,7 @@ namespace TameMate.Tests
                 "console tame", "tick 21", "zdo B", "console epicmmo", "tick 1", "look B",
                 "console cataclysm Blizzard", "tick 5", "look B", "spawn Greydwarf 1 0 -10 as W", "look W", "hit P 5 from W",
                 "console cataclysm stop", "tick 2", "hit P 5 from W",
-                "give ArmorLeatherChest", "useitem ArmorLeatherChest", "console enchant Rare",
+                "give ArmorLeatherChest", "useitem ArmorLeatherChest", "tick 1.5", "console enchant Rare",
                 "key F10", "tick 1", "click Atributos", "screen", "click Proveedores", "screen", "key Escape", "quit"),
                 Config, WithStandIns(HostProcess.Plugins("TameMate.SoldaVia.dll", "TameMate.dll", "TameMate.Lineages.dll"),
                     "EpicMMOSystem", "StarLevelSystem", "EpicLoot", "WorldCataclysms"));
@@ -87,7 +87,7 @@ namespace TameMate.Tests
             this.core = core;
         }
 
-        private static float Health(string hit) => float.Parse(Regex.Match(hit, @"health ([\d.]+)/").Groups[1].Value, CultureInfo.InvariantCulture);
+        private static float Health(string hit, int group = 1) => float.Parse(Regex.Match(hit, @"health ([\d.]+)/([\d.]+)").Groups[group].Value, CultureInfo.InvariantCulture);
 
         [Fact]
         public void ThePresetIsPushedIntoTheModsLiveSettings()
@@ -119,7 +119,7 @@ namespace TameMate.Tests
             // J25: the Blizzard shows on the tame's hover; a wild creature's hit does more in it than in calm.
             Assert.DoesNotContain("Ventisca", run.After("look B"));
             Assert.Contains("Ventisca: frío y movimiento reducido", run.After("look B", 1));
-            float inEvent = 25f - Health(run.After("hit P 5 from W"));
+            float inEvent = Health(run.After("hit P 5 from W"), 2) - Health(run.After("hit P 5 from W")); // from full health
             float calm = Health(run.After("hit P 5 from W")) - Health(run.After("hit P 5 from W", 1));
             Assert.True(inEvent > calm * 1.02f, inEvent + " vs " + calm);
             // Without the mod there is no event to start.

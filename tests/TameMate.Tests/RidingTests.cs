@@ -38,6 +38,7 @@ namespace TameMate.Tests
         private string Leave(string id)
         {
             string o = host.Run("kill " + id) + host.Run("tick 1");
+            if (host.Player.IsAttached()) host.Player.AttachStop(); // a knocked-out mount (recovery on) still carries the rider
             host.Run("pos 0 0");
             return o;
         }
