@@ -76,6 +76,10 @@ namespace TameMate.Tests
         public void PactRanksAndGearActOnThePlayer()
         {
             Clear();
+            // The loot other tests left is set aside: its weight could make the player encumbered
+            // before Fader's +80 carry weight and not after, which changes the run speed by itself.
+            var carried = host.Player.GetInventory().GetAllItems().ToList();
+            host.Player.GetInventory().GetAllItems().Clear();
             try
             {
                 // J19: Fader (+5 % damage, +80 carry, +5 % speed), Bonemass (-8 % physical taken),
@@ -115,7 +119,7 @@ namespace TameMate.Tests
                 host.Run("tick 3.1");
                 Assert.InRange(p.GetHealth(), 10.9f, 12.1f);
             }
-            finally { Clear(); }
+            finally { Clear(); host.Player.GetInventory().GetAllItems().AddRange(carried); }
         }
 
         [Fact]

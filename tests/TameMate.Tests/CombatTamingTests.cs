@@ -22,12 +22,6 @@ namespace TameMate.Tests
 
         public CombatTamingTests(HostFixture fixture) { host = fixture.Session; }
 
-        private void Remove(params string[] ids)
-        {
-            foreach (string id in ids) ZNetScene.instance.Destroy(host.Find(id));
-            host.Run("tick 1");
-        }
-
         /// <summary>Steers the next Random.value into the wanted range, as a seed would.</summary>
         private static void NextRoll(Func<float, bool> wanted)
         {
@@ -52,7 +46,7 @@ namespace TameMate.Tests
             host.Run("look FD");
             host.Run("tick 1");
             Assert.Contains("Esta criatura es demasiado delicada para ser montada.", host.Run("console tm mount"));
-            Remove("FD");
+            HostFixture.Remove(host, "FD");
         }
 
         [Fact]
@@ -84,7 +78,7 @@ namespace TameMate.Tests
             Assert.Contains("tm_order = 1", zdo);
             host.Run("drop AxeStone");
             host.Player.GetInventory().RemoveItem("$item_trophyboar", 99);
-            Remove("DB");
+            HostFixture.Remove(host, "DB");
         }
 
         [Fact]
@@ -113,7 +107,7 @@ namespace TameMate.Tests
             Assert.True(RevisionRuntime.Attempt(boar, host.Player));
             Assert.Equal(0, zdo.GetInt("TM_070_RejectCount"));
             Assert.Equal(health, boar.GetMaxHealth(), 2);
-            Remove("UB");
+            HostFixture.Remove(host, "UB");
         }
 
         [Fact]
@@ -309,7 +303,7 @@ namespace TameMate.Tests
                 Assert.True(baby.GetMaxHealth() >= 10f * 2 * 1.25f - 0.01f, baby.GetMaxHealth().ToString());
                 ZNetScene.instance.Destroy(baby.gameObject);
             }
-            Remove("MA", "MB");
+            HostFixture.Remove(host, "MA", "MB");
             host.Run("config \"4 - Care\" \"Growth minutes\" 30");
             host.Run("config \"9 - Breeding & Genetics\" \"Mutation chance\" 0.2");
             host.Run("pos 0 0");

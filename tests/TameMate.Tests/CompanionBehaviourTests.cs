@@ -27,18 +27,6 @@ namespace TameMate.Tests
 
         private float ToPlayer(string id) => Vector3.Distance(At(id), host.Player.transform.position);
 
-        // Takes the test's creatures and objects out of the shared world without a death (no drops).
-        private void Remove(params string[] ids)
-        {
-            foreach (string id in ids)
-            {
-                GameObject go;
-                try { go = host.Find(id); } catch { continue; }
-                if (go != null) ZNetScene.instance.Destroy(go);
-            }
-            host.Run("tick 1");
-        }
-
         private static ConfigEntryBase Setting(string guid, string section, string key)
             => Chainloader.PluginInfos[guid].Instance.Config[new ConfigDefinition(section, key)];
 
@@ -83,9 +71,11 @@ namespace TameMate.Tests
             host.Run("look ON");
             host.Run("tick 1");
             host.Run("console tm order attack");
-            host.Run("tick 20");
+            // 40 s: a creature the night spawner brings may be fought first.
+            host.Run("tick 40");
             Assert.Contains("is gone", host.Run("zdo OG2"));
-            Assert.Contains("tm_order = 1", host.Run("zdo ON"));
+            string after = host.Run("zdo ON");
+            Assert.True(after.Contains("tm_order = 1"), after + string.Join(", ", Character.GetAllCharacters().Select(c => c.name + " " + c.transform.position)));
 
             // E: the game's follow takes the player (the order's own anchor was no player), then stays.
             host.Run("look ON");
@@ -93,7 +83,7 @@ namespace TameMate.Tests
             Assert.Contains("follow = Player", host.Run("zdo ON"));
             host.Run("use");
             Assert.Contains("tm_order = 0", host.Run("zdo ON"));
-            Remove("ON");
+            HostFixture.Remove(host, "ON");
             host.Run("pos 0 0");
         }
 
@@ -112,14 +102,14 @@ namespace TameMate.Tests
             Assert.Contains("health 1/", host.Run("hit KB 9999 from KG"));
             Assert.Contains("tm_recover_until = ", host.Run("zdo KB"));
             Assert.Contains("health 1/", host.Run("hit KB 50 from KG"));
-            Remove("KG");
+            HostFixture.Remove(host, "KG");
             host.Run("tick 61");
             string zdo = host.Run("zdo KB");
             Assert.Contains("tm_recover_until = 0", zdo);
             Character kb = host.Find("KB").GetComponent<Character>();
             Assert.Equal(kb.GetMaxHealth(), kb.GetHealth());
             protect.BoxedValue = was;
-            Remove("KB");
+            HostFixture.Remove(host, "KB");
         }
 
         [Fact]
@@ -142,7 +132,7 @@ namespace TameMate.Tests
             Assert.True(level > 1);
             Assert.Equal(18f * (1f + (level - 1) * 0.005f), sn.GetMaxHealth(), 2);
             Assert.Equal(sn.GetMaxHealth(), sn.GetHealth());
-            Remove("SN");
+            HostFixture.Remove(host, "SN");
         }
 
         [Fact]
@@ -176,7 +166,7 @@ namespace TameMate.Tests
             Assert.Contains("[CompanionGraveRecovery] Successfully created TombStone", host.Run("kill DB2"));
             Assert.Contains("(Resin) x3", host.Run("inv Player_tombstone"));
             Assert.Equal(resin, looseResin());
-            Remove("Player_tombstone");
+            HostFixture.Remove(host, "Player_tombstone");
             foreach (ItemDrop loot in ItemDrop.GetAllInstances().Where(d => d != null && Vector3.Distance(d.transform.position, died) < 2f).ToList())
                 ZNetScene.instance.Destroy(loot.gameObject);
             protect.BoxedValue = wasProtect;
@@ -217,7 +207,7 @@ namespace TameMate.Tests
             host.Run("key U");
             Assert.Contains("compañero(s) rescatados", host.Run("key Alpha7"));
             Assert.True(At("TB").y > 1500f);
-            Remove("TB", "PA", "PZ", "TD");
+            HostFixture.Remove(host, "TB", "PA", "PZ", "TD");
             // Out again, Regroup brings the other tests' companions back out of the dungeon too.
             host.Run("pos 0 0");
             host.Run("key U");
@@ -240,7 +230,7 @@ namespace TameMate.Tests
             Assert.True(boss.IsTamed());
             Assert.False(huds.Contains(boss));
             Assert.NotSame(boss, EnemyHud.instance.GetActiveBoss());
-            Remove("TE");
+            HostFixture.Remove(host, "TE");
         }
 
         [Fact]

@@ -24,12 +24,6 @@ namespace TameMate.Tests
             foreach (var item in inv.GetAllItems().Where(i => i.m_dropPrefab != null && prefabs.Contains(i.m_dropPrefab.name)).ToList()) inv.RemoveItem(item);
         }
 
-        private void Destroy(params string[] ids)
-        {
-            foreach (string id in ids) { GameObject go = host.Find(id); if (go) ZNetScene.instance.Destroy(go); }
-            host.Run("tick");
-        }
-
         private ZDO Zdo(string id) => host.Find(id).GetComponent<ZNetView>().GetZDO();
 
         [Fact]
@@ -50,12 +44,13 @@ namespace TameMate.Tests
 
                 host.Run("spawn Boar 1 0 2 as EB");
                 host.Run("console tame");
+                int marrow = Count("TM_UndeadMarrow"); // the Greylings may have dropped some
                 host.Run("give TM_UndeadMarrow");
                 host.Run("tick 0.5"); // the hover reads the inventory every 0.4 s
                 Assert.Contains("[E] Dar Tuétano de Ultratumba (Furia Necrótica 10m)", host.Run("look EB"));
                 string o = host.Run("use");
                 Assert.Contains("consumió Tuétano de Ultratumba!\n[Furia Necrótica activa por 10 minutos", o);
-                Assert.Equal(0, Count("TM_UndeadMarrow"));
+                Assert.Equal(marrow, Count("TM_UndeadMarrow"));
                 long left = Zdo("EB").GetLong("tm_buff_necro_fury", 0L) - (long)(ZNet.instance.GetTimeSeconds() * 1000.0);
                 Assert.InRange(left, 600000L, 700000L);
 
@@ -69,7 +64,7 @@ namespace TameMate.Tests
             }
             finally
             {
-                Destroy("EB");
+                HostFixture.Remove(host, "EB");
                 Remove("TM_AlphaBlood", "TM_UndeadMarrow", "TM_Elixir_Elemental", "TM_Elixir_Undead", "Resin");
                 host.Run("pos 0 0");
             }
@@ -129,7 +124,7 @@ namespace TameMate.Tests
             {
                 EvolutionAscensionEngine.CloseModal();
                 if (InventoryGui.IsVisible()) InventoryGui.instance.Hide();
-                Destroy("AB", "AG");
+                HostFixture.Remove(host, "AB", "AG");
                 Remove("TM_Elixir_Alpha", "TM_Elixir_Apex");
                 host.Run("pos 0 0");
             }
@@ -156,7 +151,7 @@ namespace TameMate.Tests
             finally
             {
                 EvolutionAscensionEngine.CloseModal();
-                Destroy("RB");
+                HostFixture.Remove(host, "RB");
                 Remove("TM_Elixir_Alpha", "TM_Elixir_Apex");
                 host.Run("pos 0 0");
             }

@@ -21,7 +21,6 @@ namespace TameMate.Tests
 
         public GuideAndAdviceTests(HostFixture fixture) { host = fixture.Session; }
 
-        private void Remove(params string[] ids) { foreach (string id in ids) ZNetScene.instance.Destroy(host.Find(id)); }
 
         [Fact]
         public void TheCompanionPanelShowsItsLinesAndIsBlankWhileTheWheelIsOpen()
@@ -41,7 +40,7 @@ namespace TameMate.Tests
             Assert.DoesNotContain("Nv. RPG", host.Run("look HP"));
             host.Run("key U");
             Assert.Contains("Nv. RPG", host.Run("look HP"));
-            Remove("HP");
+            HostFixture.Remove(host, "HP");
             host.Run("pos 0 0");
         }
 
@@ -63,7 +62,7 @@ namespace TameMate.Tests
             Assert.Contains("[DamageText] 3 size 72 bold #44FF44", shown);
             Assert.Matches(@"\[DamageText\] \d+ size 72 bold #FFFFFF", shown);
             Assert.Contains("[DamageText] 1 size 72 bold #FFD700", shown);
-            Remove("DB", "DG");
+            HostFixture.Remove(host, "DB", "DG");
             host.Run("pos 0 0");
         }
 
@@ -131,7 +130,7 @@ namespace TameMate.Tests
             Type order = typeof(Plugin).Assembly.GetType("TameMate.CompanionOrder");
             Assert.Equal("Quédate", CataclysmicHudFormatter.FormatOrderName((int)Enum.Parse(order, "Stay")));
             Assert.Equal("Seguir", CataclysmicHudFormatter.FormatOrderName((int)Enum.Parse(order, "Follow")));
-            Remove("HV");
+            HostFixture.Remove(host, "HV");
             host.Run("pos 0 0");
         }
 

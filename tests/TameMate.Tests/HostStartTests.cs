@@ -16,6 +16,18 @@ namespace TameMate.Tests
     {
         public HostSession Session { get; } = HostSession.Start(output: TextWriter.Null);
 
+        /// <summary>Takes the test's creatures and objects out of the shared world without a death (no drops); an id that is gone already is skipped.</summary>
+        public static void Remove(HostSession host, params string[] ids)
+        {
+            foreach (string id in ids)
+            {
+                UnityEngine.GameObject go;
+                try { go = host.Find(id); } catch (Exception) { continue; }
+                if (go != null) ZNetScene.instance.Destroy(go);
+            }
+            host.Run("tick 1");
+        }
+
         /// <summary>Takes out the companions earlier tests left: they follow the player and join its fights.</summary>
         public static void RemoveCompanions(HostSession host)
         {

@@ -23,7 +23,6 @@ namespace TameMate.Tests
         private static Skills.SkillType Skill(string name) =>
             (Skills.SkillType)AccessTools.Property(typeof(Plugin).Assembly.GetType("TameMate.SkillsEngine"), name).GetValue(null);
 
-        private void Remove(params string[] ids) { foreach (string id in ids) ZNetScene.instance.Destroy(host.Find(id)); }
 
         private Inventory Inv => host.Player.GetInventory();
 
@@ -77,7 +76,7 @@ namespace TameMate.Tests
             Assert.Equal(10f / 1.002f, before - food.m_time, 2);
             p.GetFoods().Clear();
             p.m_customData.Remove("TM_CookedDishes");
-            Remove("CK");
+            HostFixture.Remove(host, "CK");
         }
 
         [Fact]
@@ -111,7 +110,7 @@ namespace TameMate.Tests
             Assert.True(p.GetMaxHealth() >= 40f, "max health " + p.GetMaxHealth());
             Assert.True(p.GetMaxCarryWeight() >= 325f);
             p.SetHealth(p.GetMaxHealth());
-            Remove("HG");
+            HostFixture.Remove(host, "HG");
             // Sailing: at the helm, two presses forward set the sail (half speed).
             host.Run("spawn Karve 1 0 1 as HS");
             host.Run("look HS");
@@ -122,7 +121,7 @@ namespace TameMate.Tests
             host.Run("tick 4");
             p.StopDoodadControl();
             Assert.True(Xp("Sailing") > sailing);
-            Remove("HS");
+            HostFixture.Remove(host, "HS");
             host.Run("pos 0 0");
         }
 
@@ -158,7 +157,7 @@ namespace TameMate.Tests
             Inv.RemoveItem("$item_hammer", 1);
             host.Run("tick 1");
             Game.instance.GetPlayerProfile().ClearCustomSpawnPoint();
-            Remove("HBd");
+            HostFixture.Remove(host, "HBd");
         }
 
         [Fact]
@@ -191,7 +190,7 @@ namespace TameMate.Tests
             Assert.Contains("¡DEBILIDAD ELEMENTAL EXPLOTADA!", host.Run("hit SE 10 pierce from P"));
             Assert.True(Xp("ApexInstinct") > apex);
             Inv.RemoveItem("$item_axestone", 1);
-            Remove("SG", "SB", "ST", "SE");
+            HostFixture.Remove(host, "SG", "SB", "ST", "SE");
             host.Run("pos 0 0");
         }
 
@@ -331,7 +330,7 @@ namespace TameMate.Tests
             Core("SoulsCombatEngine", "OnPlayerParry", troll);
             host.Run("tick 4");
             Assert.DoesNotContain("¡CONTRAGOLPE VISCERAL!", host.Run("hit RT 1 from P"));
-            Remove("RT");
+            HostFixture.Remove(host, "RT");
             host.Run("pos 0 0");
         }
     }

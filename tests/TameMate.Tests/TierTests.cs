@@ -27,7 +27,6 @@ namespace TameMate.Tests
         private Character C(string id) => host.Find(id).GetComponent<Character>();
 
         // Takes the test's creatures out of the shared world (no death, so nothing rises again).
-        private void Remove(params string[] ids) { foreach (string id in ids) ZNetScene.instance.Destroy(host.Find(id)); }
 
         [Fact]
         public void ATierScalesTheCreatureAndItsDamageStaysWithinTheBudget()
@@ -54,7 +53,7 @@ namespace TameMate.Tests
             float byFeral = Hit("TF"), byAlpha = Hit("TA");
             p.SetHealth(p.GetMaxHealth());
             Assert.InRange(byAlpha / byFeral, 1.01f, 1.14f);
-            Remove("TA", "TF");
+            HostFixture.Remove(host, "TA", "TF");
             host.Run("pos 0 0");
         }
 
@@ -76,7 +75,7 @@ namespace TameMate.Tests
             host.Run("spawn Wolf 1 0 -4 as TB");
             host.Run("tick 1");
             Assert.Contains("[Alpha]</color> Wolf", host.Run("look TB"));
-            Remove("TB", "TW");
+            HostFixture.Remove(host, "TB", "TW");
             // The mutation of a newborn reads the tier health multiplier through this binding.
             Assert.NotNull(PriorityFixesIntegration.RuntimeBindings.GetHealthMultiplierFunc);
             host.Run("pos 0 0");
@@ -101,7 +100,7 @@ namespace TameMate.Tests
             zdo = host.Run("zdo TU");
             foreach (string key in new[] { "TM_070_BaseTier = ", "TM_070_CataclysmEvent = ", "TM_070_SpecialProfile = 111", "tm_tier_override = " })
                 Assert.Contains(key, zdo);
-            Remove("TU");
+            HostFixture.Remove(host, "TU");
             var pending = Traverse.Create(typeof(AdviceFeature)).Field("instance").Field("pending").GetValue<System.Collections.IEnumerable>();
             Assert.Contains(pending.Cast<object>(), a => Traverse.Create(a).Field("Key").GetValue<string>() == "tamemate_special_companion_070");
             host.Run("pos 0 0");
@@ -124,7 +123,7 @@ namespace TameMate.Tests
             host.Run("console tame");
             host.Run("look TD");
             Assert.NotNull(host.Find("TD").GetComponentsInChildren<Light>(true).FirstOrDefault(l => l.gameObject.name == "TM_UndeadEyes"));
-            Remove("TV", "TD");
+            HostFixture.Remove(host, "TV", "TD");
             host.Run("pos 0 0");
         }
 
