@@ -59,10 +59,14 @@ namespace TameMate.Tests
             host.Run("useitem ArmorLeatherChest");
             Assert.DoesNotContain("ArmorLeatherChest", host.Run("inv"));
             ConfigEntryBase protect = Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config[new ConfigDefinition("4 - Care", "Recovery instead of death")];
-            object was = protect.BoxedValue;
+            // Nor may it rise undead (a 10 % roll): the reanimation moves no gear (J43, left).
+            ConfigEntryBase rise = Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config[new ConfigDefinition("12 - Undead System", "Enable undead reanimation")];
+            object was = protect.BoxedValue, wasRise = rise.BoxedValue;
             protect.BoxedValue = false;
+            rise.BoxedValue = false;
             host.Run("kill EQ");
             protect.BoxedValue = was;
+            rise.BoxedValue = wasRise;
             host.Run("tick 1");
             if (!host.Run("inv").Contains("(ArmorLeatherChest) x1"))
             {
