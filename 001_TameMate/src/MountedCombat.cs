@@ -5,7 +5,7 @@ using CreatureTier = TameMate.CreatureTier;
 namespace TameMate
 {
     // Mounted attacks cost configurable saddle stamina and respect cooldowns.
-    // Also handles aim mode and distance-based XP (every 100m ridden).
+    // Also handles aim mode, mounted jumping and distance-based XP (every 100m ridden).
     internal sealed class MountedCombat : MonoBehaviour
     {
         private float nextAttack;
@@ -106,7 +106,25 @@ namespace TameMate
             }
             Sadle saddle = cachedMountTameable ? cachedMountTameable.m_saddle : null;
 
-            // The cooldown gates all mouse actions below.
+            // With Lineages loaded its MountedJumpPriority owns Space, so the jump is made and paid once.
+            if (TameMateConfig.MountedJump.Value && !BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("solrerex.tamemate.lineages") && !mount.IsFlying() && Input.GetKeyDown(KeyCode.Space) && saddle && mount.IsOnGround())
+            {
+                // Riding stamina discount
+                float jCost = TameMateConfig.JumpStaminaCost.Value;
+                float discount = SkillsEngine.GetRidingStaminaDiscount(Player.m_localPlayer);
+                // Clamp01 keeps the multiplier in 0..1: a discount of 0.25 turns a cost of 20 into
+                // 15, and any discount of 1 or more makes it free.
+                jCost *= Mathf.Clamp01(1f - discount);
+                if (HasStamina(saddle, jCost))
+                {
+                    mount.Jump(applyForce: true);
+                    // Stamina is spent after the jump call and only when the check passed; Jump's
+                    // outcome is not checked.
+                    SpendStamina(saddle, jCost);
+                }
+            }
+
+            // The cooldown gates all mouse actions below but not the jump above.
             if (Time.time < nextAttack) { return; }
 
             if (CompanionEquipment.IsHumanoid(mount))

@@ -754,9 +754,8 @@ namespace TameMate
         [HarmonyPatch(typeof(Sadle), "GetMaxStamina")]
         private static void MountStaminaPostfix(Sadle __instance, ref float __result)
         {
-            Character creature = __instance ? __instance.GetCharacter() : null;
-            if (creature && creature.IsTamed())
-                __result *= 1f + CompanionState.Stat(creature, CompanionStat.Stamina) * 0.05f;
+            // SoldaVia builds the maximum from body size, tier, level and Stamina points.
+            __result = TameMate.SoldaVia.CreatureStamina.ForSaddle(__instance, __result);
         }
 
         // ------------------------------------------------------------------

@@ -133,6 +133,8 @@ namespace TameMate.Tests
             Ride("Bjorn", "RJ", 130, 130);
             try
             {
+                // J52: the saddle's maximum is SoldaVia's, the 140 the hover promised.
+                Assert.Contains("⚡</color> 140 / 140", host.Run("look RJ"));
                 float full = Saddle("RJ").GetStamina();
                 host.Run("key Mouse0");
                 Assert.True(Saddle("RJ").GetStamina() < full);
@@ -144,6 +146,22 @@ namespace TameMate.Tests
                 host.Run("key LeftAlt release");
             }
             finally { Leave("RJ"); }
+        }
+
+        [Fact]
+        public void TheCoreAloneJumpsFromItsOwnSetting()
+        {
+            // J55, core alone: Space jumps and pays "Jump stamina cost" less the riding discount
+            // (not the wolf's own cost); with "Mounted jump" off Space does nothing.
+            string o = HostProcess.Play(string.Join("\n", "spawn Wolf 1 0 3 as W", "console tame", "look W", "tick 1",
+                "console tm mount", "tick 1", "config \"3 - Riding\" \"Jump stamina cost\" 18", "key Space", "zdo W",
+                "config \"3 - Riding\" \"Mounted jump\" false", "key Space", "zdo W", "quit"),
+                HostProcess.NewFolder("config"), HostProcess.Plugins("TameMate.dll", "TameMate.SoldaVia.dll"));
+            var stamina = System.Text.RegularExpressions.Regex.Matches(o, @"stamina = ([\d.]+)");
+            Assert.Equal(2, stamina.Count);
+            float paid = 100f - float.Parse(stamina[0].Groups[1].Value, CultureInfo.InvariantCulture);
+            Assert.InRange(paid, 18f * 0.6f, 18f);
+            Assert.Equal(stamina[0].Value, stamina[1].Value);
         }
 
         [Fact]
