@@ -35,6 +35,10 @@ namespace TameMate
         // Declared after the six keys, so it is filled from their values.
         private static readonly int[] AllKeys = { EquippedRightKey, EquippedLeftKey, EquippedHelmetKey, EquippedChestKey, EquippedLegsKey, EquippedShoulderKey };
 
+        // What a dying companion wears, in AllKeys order, read by the death prefix on the owner:
+        // the game detaches the view before the OnDeath postfix drops the gear.
+        private static readonly Dictionary<int, string[]> s_wornAtDeath = new Dictionary<int, string[]>();
+
         // ---------- CONSULTAS ----------
 
         /// <summary>Companeras con cuerpo humanoide (Greyling, Greydwarf, Draugr...), nunca jugadores.</summary>
@@ -529,15 +533,16 @@ namespace TameMate
         {
             if (!c) return;
             ZNetView nv = CompanionState.NetView(c);
-            if (!nv || !nv.IsValid() || !nv.IsOwner()) return;
-            ZDO zdo = nv.GetZDO();
-            if (zdo == null) return;
+            ZDO zdo = nv && nv.IsValid() && nv.IsOwner() ? nv.GetZDO() : null;
+            string[] worn = null;
+            if (zdo == null && !s_wornAtDeath.TryGetValue(c.GetInstanceID(), out worn)) return;
+            s_wornAtDeath.Remove(c.GetInstanceID());
             Vector3 pos = c.transform.position + Vector3.up * 0.5f;
-            foreach (int key in AllKeys)
+            for (int i = 0; i < AllKeys.Length; i++)
             {
-                string name = zdo.GetString(key, string.Empty);
+                string name = zdo != null ? zdo.GetString(AllKeys[i], string.Empty) : worn[i];
                 if (string.IsNullOrEmpty(name)) continue;
-                zdo.Set(key, string.Empty);
+                if (zdo != null) zdo.Set(AllKeys[i], string.Empty);
                 ItemDrop.ItemData item = CreateItem(name);
                 if (item != null) ItemDrop.DropItem(item, item.m_stack, pos + UnityEngine.Random.insideUnitSphere * 0.4f, Quaternion.identity);
             }
@@ -545,9 +550,16 @@ namespace TameMate
             InvalidateArmorCache(c);
         }
 
+        internal static void RememberWorn(Character c)
+        {
+            ZNetView nv = CompanionState.NetView(c);
+            if (nv && nv.IsValid() && nv.IsOwner()) s_wornAtDeath[c.GetInstanceID()] = Array.ConvertAll(AllKeys, key => nv.GetZDO().GetString(key, string.Empty));
+        }
+
         internal static void OnCharacterDestroyed(int id)
         {
             s_armorCache.Remove(id);
+            s_wornAtDeath.Remove(id);
         }
     }
 }

@@ -395,6 +395,7 @@ namespace TameMate
                 // reanimate or attribute the companion.
                 TamedDyingInstances.Add(id);
                 TamedDyingData[id] = new DyingTameData { OwnerId = CompanionState.Owner(__instance), Group = CompanionState.Group(__instance) };
+                CompanionEquipment.RememberWorn(__instance);
 
                 // Try to revive the companion as undead instead of letting it die.
                 if (UndeadSystem.TryReviveCompanionAsUndead(__instance))

@@ -59,7 +59,7 @@ namespace TameMate.Tests
             host.Run("useitem ArmorLeatherChest");
             Assert.DoesNotContain("ArmorLeatherChest", host.Run("inv"));
             ConfigEntryBase protect = Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config[new ConfigDefinition("4 - Care", "Recovery instead of death")];
-            // Nor may it rise undead (a 10 % roll): the reanimation moves no gear (J43, left).
+            // Nor may it rise undead (a 10 % roll): the risen one would keep the gear (next test).
             ConfigEntryBase rise = Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config[new ConfigDefinition("12 - Undead System", "Enable undead reanimation")];
             object was = protect.BoxedValue, wasRise = rise.BoxedValue;
             protect.BoxedValue = false;
@@ -79,6 +79,63 @@ namespace TameMate.Tests
             host.Run("drop AxeStone");
             host.Run("drop ArmorLeatherChest");
             host.Run("pos 0 0");
+        }
+
+        [Fact]
+        public void ACompanionThatRisesUndeadKeepsItsGearRecords()
+        {
+            // J43 with J89: a Greyling with an axe dies in a blood moon until it rises as the
+            // player's undead; the axe's record comes along, so Alt+E gives the axe back.
+            HostFixture.RemoveCompanions(host);
+            host.Run("pos -40 -40");
+            ConfigEntryBase protect = Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config[new ConfigDefinition("4 - Care", "Recovery instead of death")];
+            object was = protect.BoxedValue;
+            protect.BoxedValue = false;
+            host.Run("console tm bloodmoon start");
+            Character risen = null;
+            try
+            {
+                for (int i = 0; i < 600 && risen == null; i++)
+                {
+                    host.Run($"spawn Greyling 1 0 2 as UQ{i}");
+                    host.Run("console tame");
+                    host.Run($"look UQ{i}");
+                    host.Run("tick 0.2");
+                    host.Run("console tm xp 2000");
+                    host.Run("give AxeStone");
+                    host.Run($"look UQ{i}");
+                    host.Run("useitem AxeStone");
+                    if (host.Run($"kill UQ{i}").Contains("ha renacido como tu Compañero No-Muerto"))
+                        risen = Character.GetAllCharacters().Last(c => c.name.StartsWith("Greyling") && c.IsTamed());
+                }
+            }
+            finally
+            {
+                host.Run("console tm bloodmoon stop");
+                protect.BoxedValue = was;
+            }
+            Assert.NotNull(risen);
+            Assert.Contains("tm_eq_right_data_v1 = byte[", host.Run("zdo Greyling"));
+            Assert.Contains("Daño de arma +25", host.Run("look Greyling"));
+            host.Run("key LeftAlt hold");
+            Assert.Contains("Recuperado: AxeStone", host.Run("use"));
+            host.Run("key LeftAlt release");
+            ZNetScene.instance.Destroy(risen.gameObject);
+            Inventory inv = host.Player.GetInventory();
+            inv.RemoveItem("$item_axestone", inv.CountItems("$item_axestone"));
+            host.Run("pos 0 0");
+        }
+
+        [Fact]
+        public void TheCoreAloneDropsADeadCompanionsGear()
+        {
+            // J89, core alone: the chest a companion wore lies where it died and is picked up.
+            string o = HostProcess.Play(string.Join("\n", "config \"4 - Care\" \"Recovery instead of death\" false",
+                "config \"12 - Undead System\" \"Enable undead reanimation\" false", "spawn Greyling 1 0 2 as G", "console tame", "look G",
+                "tick 1", "console tm xp 500", "give ArmorLeatherChest", "look G", "useitem ArmorLeatherChest", "kill G", "tick 2", "inv", "quit"),
+                HostProcess.NewFolder("config"), HostProcess.Plugins("TameMate.dll", "TameMate.SoldaVia.dll"));
+            Assert.Contains("se equipa ArmorLeatherChest", o);
+            Assert.Contains("(ArmorLeatherChest) x1", o.Substring(o.LastIndexOf("> inv")));
         }
 
         [Fact]

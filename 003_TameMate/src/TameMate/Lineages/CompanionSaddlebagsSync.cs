@@ -338,6 +338,9 @@ namespace TameMate.Lineages {
                     }
                 }
                 }
+                // The detached source has no records left to move: the ones read before death go to the risen companion.
+                DyingTameInventorySnapshot gear; ZDO risen = CompanionEquipmentData.GetZdo(to);
+                if (from != null && risen != null && s_dyingSnapshots.TryGetValue(from.GetInstanceID(), out gear) && gear != null) foreach (var record in gear.EquipmentRecords) risen.Set(record.Key, (byte[])record.Value.Clone());
                 TransferToReanimated(from, to); CompanionEquipmentData.TransferEquipmentToReanimated(from, to);
             } finally { frame.CallSite = false; } }
         private static void CheckDeliveryPermission(DeliveryFrame frame) {
@@ -586,6 +589,7 @@ namespace TameMate.Lineages {
             public byte[] SerializedBytes;
             public List<ItemDrop.ItemData> CachedItems = new List<ItemDrop.ItemData>();
             public List<ItemDrop.ItemData> CachedEquippedItems = new List<ItemDrop.ItemData>();
+            public Dictionary<int, byte[]> EquipmentRecords = new Dictionary<int, byte[]>();
             public long SourcePlayerId;
             public bool IsOwner;
             public DateTime CreatedAt = DateTime.UtcNow;
@@ -1529,6 +1533,7 @@ namespace TameMate.Lineages {
                         byte[] raw = zdo.GetByteArray(dKey, null);
                         string legacy = zdo.GetString(lKey, string.Empty);
                         if (raw != null && raw.Length > 0) {
+                            snap.EquipmentRecords[dKey] = (byte[])raw.Clone();
                             var item = CompanionEquipmentData.DeserializeItem(raw, legacy);
                             if (item != null && item.m_dropPrefab != null) {
                                 snap.CachedEquippedItems.Add(item);
