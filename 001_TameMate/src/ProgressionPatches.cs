@@ -672,10 +672,11 @@ namespace TameMate
                 // Force update SetMaxHealth with the supreme boosted value
                 __instance.SetMaxHealth(targetMax);
                 
-                // If HP was reset to base, set it to the new supreme max
+                // If HP was reset to base, set it to the new supreme max (as read, with what other
+                // patches add to it)
                 if (__instance.GetHealth() >= baseMaxHealth * 0.95f)
                 {
-                    __instance.SetHealth(targetMax);
+                    __instance.SetHealth(__instance.GetMaxHealth());
                 }
             }
         }

@@ -785,9 +785,10 @@ namespace TameMate
                     float targetMax = baseSingleMax * hpMul;
                     float oldCur = c.GetHealth();
                     c.SetMaxHealth(targetMax);
-                    // If at or near full health, ensure full health is maintained
+                    // If at or near full health, ensure full health is maintained (the maximum as
+                    // read, with what other patches add to it)
                     if (oldCur >= baseSingleMax * 0.95f)
-                        c.SetHealth(targetMax);
+                        c.SetHealth(c.GetMaxHealth());
                 }
             }
             TameMate.SoldaVia.SpecialTiers.NormalizeHealth(c);

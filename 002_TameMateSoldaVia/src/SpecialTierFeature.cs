@@ -134,9 +134,9 @@ namespace TameMate.SoldaVia
             // is not applied.
             ZDO data = Data(c,true);
             if (data==null) return;
-            // Stored tiers are 1..10. The event name is kept only for tier 9 and cleared
-            // otherwise.
-            value = Mathf.Clamp(value,1,10);
+            // Stored tiers are 1..10; 11 (undead, which combines with any tier) keeps the stored
+            // base tier. The event name is kept only for tier 9 and cleared otherwise.
+            value = Mathf.Clamp(NormalizeOverride(value,c),1,10);
             data.Set(SavedTier,value,false);
             data.Set(SavedEvent,value==9 ? (variant ?? "") : "");
             setTier(c,value);

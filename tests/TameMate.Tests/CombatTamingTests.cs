@@ -267,9 +267,9 @@ namespace TameMate.Tests
         [Fact]
         public void ANewbornBredInAPenMayMutateOneStarUp()
         {
-            // J36: two tamed boars told to stay by their food breed while the player is away (at 35 m or less the
-            // core gives the newborn an active order, which Lineages' newborn gate refuses). With
-            // the chance at 1 the newborn rolls: one level more, health x1.25, marked mutated.
+            // J36: two tamed boars told to stay by their food breed with the player by the pen (the
+            // core gives the newborn its first owner and order). With the chance at 1 the newborn
+            // rolls: one level more, health x1.25, marked mutated, and the player is told.
             host.Run("config \"4 - Care\" \"Growth minutes\" 1");
             host.Run("config \"9 - Breeding & Genetics\" \"Mutation chance\" 1");
             host.Run("pos 300 300");
@@ -284,7 +284,7 @@ namespace TameMate.Tests
             }
             host.Run("give Raspberry 50");
             host.Run("drop Raspberry 50");
-            host.Run("pos 360 300");
+            int mark = host.Transcript.Length;
             Character[] born = new Character[0];
             for (int i = 0; i < 40 && born.Length == 0; i++)
             {
@@ -294,6 +294,7 @@ namespace TameMate.Tests
                     && c.gameObject != host.Find("MA") && c.gameObject != host.Find("MB")).ToArray();
             }
             Assert.NotEmpty(born);
+            Assert.Contains("¡MUTACIÓN GENÉTICA! (+1 Estrella: Boar)", host.Transcript.Substring(mark));
             foreach (Character baby in born)
             {
                 ZDO zdo = baby.GetComponent<ZNetView>().GetZDO();

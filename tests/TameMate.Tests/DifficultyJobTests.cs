@@ -93,10 +93,18 @@ namespace TameMate.Tests
             Assert.Contains("[TameMate] Dificultad global aplicada: Dificil", again);
             Assert.Contains("Combat rates applied: Player x0.85", again);
 
-            // J7: on Difícil a wild creature's max health is 1.25 times its own; a tame's is not.
+            // J7: on Difícil a wild creature's max health is 1.25 times its own and it starts at
+            // full health (a level-3 one too, whose tier sets its health); a tame's is not raised.
             host.Run("spawn Greyling 1 3 3 as DG");
+            host.Run("spawn Greyling 3 -3 3 as DG3");
             Character g = host.Find("DG").GetComponent<Character>();
             Assert.Equal(g.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_maxHealth) * 1.25f, g.GetMaxHealth(), 3);
+            foreach (Character wild in new[] { g, host.Find("DG3").GetComponent<Character>() })
+            {
+                host.Run("hit " + host.IdOf(wild.gameObject) + " 1");
+                Assert.InRange(wild.GetHealth(), wild.GetMaxHealth() - 1f, wild.GetMaxHealth() - 0.9f); // its tier may take a little off the hit
+            }
+            HostFixture.Remove(host, "DG3");
             g.SetTamed(true);
             Assert.Equal(g.GetComponent<ZNetView>().GetZDO().GetFloat(ZDOVars.s_maxHealth), g.GetMaxHealth(), 3);
 

@@ -85,7 +85,8 @@ namespace TameMate.Tests
         public void AnUndeadCreatureIsNotTamedByFoodAndKeepsItsProfileWhenTamed()
         {
             // J23: an undead boar (made so by the core's own UndeadSystem.SetUndead) eats, but
-            // makes no taming progress; tamed, its tier profile is stored and the Raven has a tip.
+            // makes no taming progress; tamed, its tier profile is stored with its base tier (undead
+            // combines with any tier) and the Raven has a tip.
             host.Run("pos -60 60");
             host.Run("spawn Boar 1 0 3 as TU");
             host.Run("tick 1");
@@ -98,8 +99,9 @@ namespace TameMate.Tests
             Assert.DoesNotContain("TameTimeLeft", zdo);
             host.Run("console tame");
             zdo = host.Run("zdo TU");
-            foreach (string key in new[] { "TM_070_BaseTier = ", "TM_070_CataclysmEvent = ", "TM_070_SpecialProfile = 111", "tm_tier_override = " })
+            foreach (string key in new[] { "TM_070_BaseTier = 1\n", "TM_070_CataclysmEvent = ", "TM_070_SpecialProfile = 111", "tm_tier_override = 1\n" })
                 Assert.Contains(key, zdo);
+            Assert.Contains("[Undead • Feral]", host.Run("look TU"));
             HostFixture.Remove(host, "TU");
             var pending = Traverse.Create(typeof(AdviceFeature)).Field("instance").Field("pending").GetValue<System.Collections.IEnumerable>();
             Assert.Contains(pending.Cast<object>(), a => Traverse.Create(a).Field("Key").GetValue<string>() == "tamemate_special_companion_070");

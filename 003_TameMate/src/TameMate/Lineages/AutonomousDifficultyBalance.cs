@@ -25,6 +25,13 @@ namespace TameMate.Lineages
         private static volatile bool s_isScalingActive = false;
 
         /// <summary>
+        /// True while the game's SetMaxHealth runs: it compares the health (which defaults to the
+        /// maximum) with the value it sets, so the maximum is not raised then and a new wild
+        /// creature starts at its full, raised health.
+        /// </summary>
+        private static bool s_gameSetsMaxHealth = false;
+
+        /// <summary>
         /// When true, qualifying creatures report 1.25 times their max health, e.g. 200 becomes
         /// 250. Only the value returned by GetMaxHealth changes.
         /// </summary>
@@ -62,6 +69,8 @@ namespace TameMate.Lineages
                 }
                 var getMaxHealthPostfix = AccessTools.Method(typeof(AutonomousDifficultyBalance), nameof(GetMaxHealthPostfix));
                 harmony.Patch(getMaxHealthMethod, null, new HarmonyMethod(getMaxHealthPostfix));
+                harmony.Patch(AccessTools.Method(charType, "SetMaxHealth"), new HarmonyMethod(typeof(AutonomousDifficultyBalance), nameof(SetMaxHealthPrefix)),
+                    finalizer: new HarmonyMethod(typeof(AutonomousDifficultyBalance), nameof(SetMaxHealthFinalizer)));
 
                 // 2. Pre-emptively cache scaling state on world enter
                 var znetType = typeof(ZNet);
@@ -252,6 +261,10 @@ namespace TameMate.Lineages
         /// Near-zero CPU overhead: checks a single cached bool and a few character flags.
         /// Excludes players, bosses, tamed creatures and the player faction.
         /// </summary>
+        public static void SetMaxHealthPrefix() { s_gameSetsMaxHealth = true; }
+
+        public static void SetMaxHealthFinalizer() { s_gameSetsMaxHealth = false; }
+
         public static void GetMaxHealthPostfix(Character __instance, ref float __result)
         {
             // Guard 1: Cached state check (O(1), no scanning/polling)
@@ -261,8 +274,8 @@ namespace TameMate.Lineages
                 return;
             }
 
-            // Guard 2: Null guard
-            if (__instance == null)
+            // Guard 2: Null guard, and no raise while the game itself sets the maximum
+            if (__instance == null || s_gameSetsMaxHealth)
             {
                 return;
             }

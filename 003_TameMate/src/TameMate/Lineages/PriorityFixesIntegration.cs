@@ -1866,7 +1866,9 @@ namespace TameMate.Lineages
                     }
 
                     // The existedBefore and isParent flags are passed as false because the loop
-                    // already filtered out both cases above.
+                    // already filtered out both cases above. So is the active order: a creature
+                    // the player commanded existed before the call, and a newborn's order is the
+                    // one the core gives every creature it tames near a player.
                     bool isEligible = PriorityFixesIntegration.EvaluateNewbornDescendantEligibility(
                         existedBeforeProcreateCall: false,
                         isParentItself: false,
@@ -1876,7 +1878,7 @@ namespace TameMate.Lineages
                         alreadyMutationChecked: candidateZdo.GetInt(MutationCheckedHash, 0) != 0,
                         alreadyMutated: candidateZdo.GetInt(MutatedHash, 0) != 0,
                         hasAdultCompanionProgression: IsCharacterAdultCompanionWithProgression(candidateZdo),
-                        hasActivePlayerOrder: candidateZdo.GetInt(CommandActiveHash, 0) != 0,
+                        hasActivePlayerOrder: false,
                         hasGrowupComponent: hasGrowup,
                         matchesOffspringOrParentSpecies: matchesPrefab);
 
