@@ -29,11 +29,11 @@ internal sealed class TameMateCommand : ConsoleCommand
             if (args.Length > 1 && DifficultyManager.TryParseDifficulty(args[1], out GameDifficulty difficulty))
             {
                 DifficultyManager.SetDifficulty(difficulty, notifyPlayer: true);
-                Print(ModLanguage.Text("Dificultad global cambiada a: ") + DifficultyManager.GetDisplayName(difficulty, false) + " — " + DifficultyManager.GetSummaryDescription(difficulty, false));
+                Print(ModLanguage.Text("Dificultad global cambiada a: ") + DifficultyManager.GetDisplayName(difficulty, ModLanguage.IsEnglish) + " — " + DifficultyManager.GetSummaryDescription(difficulty, ModLanguage.IsEnglish));
             }
             else
             {
-                Print(ModLanguage.Text("Dificultad actual: ") + DifficultyManager.GetDisplayName(DifficultyManager.Current, false) + " (" + DifficultyManager.GetSummaryDescription(DifficultyManager.Current, false) + ModLanguage.Text("). Uso: tm difficulty <facil|normal|dificil|supreme>"));
+                Print(ModLanguage.Text("Dificultad actual: ") + DifficultyManager.GetDisplayName(DifficultyManager.Current, ModLanguage.IsEnglish) + " (" + DifficultyManager.GetSummaryDescription(DifficultyManager.Current, ModLanguage.IsEnglish) + ModLanguage.Text("). Uso: tm difficulty <facil|normal|dificil|supreme>"));
             }
             return;
         }

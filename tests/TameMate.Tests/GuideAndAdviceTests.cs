@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
@@ -170,6 +171,15 @@ namespace TameMate.Tests
             Assert.Single(Regex.Matches(o, "¡Saludos, noble guerrero!"));
             Assert.Contains("[Raven 45s] Tus compañeros pueden defenderse: Las domas ordinarias frágiles", o);
             Assert.DoesNotContain("olvidadisa", o);
+        }
+
+        [Fact]
+        public void TheEnglishWelcomeNamesTheF10AndF7Codices()
+        {
+            string config = HostProcess.NewFolder("config");
+            File.WriteAllText(Path.Combine(config, "solrerex.tamemate.cfg"), "[0 - Language]\nLanguage = English\n");
+            string o = HostProcess.Play("tick 1\ntick 5\nquit\n", config);
+            Assert.Contains("Welcome to TameMate 0.8.5!</color>\n<size=15>Press <color=#55FF88>[F11]</color> for Difficulty, <color=#55FF88>[F10]</color> for RPG Archetypes or <color=#55FF88>[F7]</color> for Masteries.", o);
         }
     }
 }

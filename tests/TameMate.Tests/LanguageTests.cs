@@ -24,6 +24,8 @@ namespace TameMate.Tests
                 Assert.Contains("Order:", host.Run("look LB"));
                 host.Run("tick 1");
                 Assert.Contains("level=", host.Run("console tm status"));
+                // The difficulty line names the preset in the mod's language.
+                Assert.Contains("Current difficulty: " + DifficultyManager.GetDisplayName(DifficultyManager.Current, true) + " (" + DifficultyManager.GetSummaryDescription(DifficultyManager.Current, true), host.Run("console tm difficulty"));
                 // A token: the elixir's $tm071_text_N name.
                 host.Run("give TM_Elixir_Alpha");
                 Assert.Contains("Alpha Ascension Elixir (TM_Elixir_Alpha)", host.Run("inv"));
