@@ -93,6 +93,7 @@ namespace TameMate.Tests
             protect.BoxedValue = false;
             host.Run("console tm bloodmoon start");
             Character risen = null;
+            Inventory inv = host.Player.GetInventory();
             try
             {
                 for (int i = 0; i < 600 && risen == null; i++)
@@ -102,6 +103,7 @@ namespace TameMate.Tests
                     host.Run($"look UQ{i}");
                     host.Run("tick 0.2");
                     host.Run("console tm xp 2000");
+                    inv.RemoveItem("$item_axestone", inv.CountItems("$item_axestone")); // the axes of the ones that stayed dead
                     host.Run("give AxeStone");
                     host.Run($"look UQ{i}");
                     host.Run("useitem AxeStone");
@@ -114,16 +116,21 @@ namespace TameMate.Tests
                 host.Run("console tm bloodmoon stop");
                 protect.BoxedValue = was;
             }
-            Assert.NotNull(risen);
-            Assert.Contains("tm_eq_right_data_v1 = byte[", host.Run("zdo Greyling"));
-            Assert.Contains("Daño de arma +25", host.Run("look Greyling"));
-            host.Run("key LeftAlt hold");
-            Assert.Contains("Recuperado: AxeStone", host.Run("use"));
-            host.Run("key LeftAlt release");
-            ZNetScene.instance.Destroy(risen.gameObject);
-            Inventory inv = host.Player.GetInventory();
-            inv.RemoveItem("$item_axestone", inv.CountItems("$item_axestone"));
-            host.Run("pos 0 0");
+            try
+            {
+                Assert.NotNull(risen);
+                Assert.Contains("tm_eq_right_data_v1 = byte[", host.Run("zdo Greyling"));
+                Assert.Contains("Daño de arma +25", host.Run("look Greyling"));
+                host.Run("key LeftAlt hold");
+                Assert.Contains("Recuperado: AxeStone", host.Run("use"));
+            }
+            finally
+            {
+                host.Run("key LeftAlt release");
+                if (risen) ZNetScene.instance.Destroy(risen.gameObject);
+                inv.RemoveItem("$item_axestone", inv.CountItems("$item_axestone"));
+                host.Run("pos 0 0");
+            }
         }
 
         [Fact]

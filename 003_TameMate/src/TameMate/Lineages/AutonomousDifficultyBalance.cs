@@ -256,15 +256,15 @@ namespace TameMate.Lineages
             return false;
         }
 
+        public static void SetMaxHealthPrefix() { s_gameSetsMaxHealth = true; }
+
+        public static void SetMaxHealthFinalizer() { s_gameSetsMaxHealth = false; }
+
         /// <summary>
         /// Harmony Postfix for Character.GetMaxHealth. Executes only when cached state is Active.
         /// Near-zero CPU overhead: checks a single cached bool and a few character flags.
         /// Excludes players, bosses, tamed creatures and the player faction.
         /// </summary>
-        public static void SetMaxHealthPrefix() { s_gameSetsMaxHealth = true; }
-
-        public static void SetMaxHealthFinalizer() { s_gameSetsMaxHealth = false; }
-
         public static void GetMaxHealthPostfix(Character __instance, ref float __result)
         {
             // Guard 1: Cached state check (O(1), no scanning/polling)
