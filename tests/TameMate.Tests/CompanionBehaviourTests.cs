@@ -59,6 +59,9 @@ namespace TameMate.Tests
             host.Run("tick 2");
             Assert.True(ToPlayer("ON") < 15f, "brought back: " + ToPlayer("ON"));
 
+            // Wild creatures other tests left around would be fought as well: they go too.
+            foreach (Character c in Character.GetAllCharacters().ToArray())
+                if (!c.IsPlayer() && !c.IsTamed() && Vector3.Distance(c.transform.position, host.Player.transform.position) < 60f) ZNetScene.instance.Destroy(c.gameObject);
             host.Run("spawn Greyling 1 6 6 as OG");
             host.Run("hit P 5 from OG");
             host.Run("tick 20");
