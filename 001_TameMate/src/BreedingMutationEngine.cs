@@ -10,13 +10,23 @@ namespace TameMate
         [HarmonyPatch(typeof(Procreation), "Procreate")]
         internal static class BreedingMutationPatch
         {
+            // Whether the parent was pregnant when the current Procreate call began. The Postfix
+            // keeps its one-argument form, which Lineages looks up to replace it.
+            private static bool s_wasPregnant;
+
+            private static void Prefix(Procreation __instance)
+            {
+                s_wasPregnant = __instance != null && Traverse.Create(__instance).Method("IsPregnant").GetValue<bool>();
+            }
+
             /// <summary>
-            /// Runs after every Procreate call. Tamed non-player creatures within 5 m of the parent
-            /// are candidates, and at most one of them mutates per call.
+            /// Runs after every Procreate call that ends a pregnancy. Tamed offspring within 5 m of
+            /// the parent are candidates, and at most one of them mutates per call.
             /// </summary>
             private static void Postfix(Procreation __instance)
             {
-                if (__instance == null || !TameMateConfig.BreedingMutationsEnabled.Value) return;
+                if (__instance == null || !s_wasPregnant || !TameMateConfig.BreedingMutationsEnabled.Value) return;
+                if (__instance.m_offspring == null || Traverse.Create(__instance).Method("IsPregnant").GetValue<bool>()) return;
 
                 Vector3 pos = __instance.transform.position;
                 Collider[] hits = Physics.OverlapSphere(pos, 5.0f);
@@ -28,6 +38,7 @@ namespace TameMate
                     if (!col) continue;
                     Character ch = col.GetComponentInParent<Character>();
                     if (ch == null || !ch.IsTamed() || ch.IsPlayer()) continue;
+                    if (ch.gameObject == __instance.gameObject || Utils.GetPrefabName(ch.gameObject) != Utils.GetPrefabName(__instance.m_offspring)) continue;
 
                     ZNetView zn = ch.GetComponent<ZNetView>();
                     if (zn == null || !zn.IsValid() || !zn.IsOwner()) continue;

@@ -311,6 +311,20 @@ namespace TameMate.Tests
         }
 
         [Fact]
+        public void TheCoreAloneRollsNoAdultWhileNoNewbornComes()
+        {
+            // J36, core alone: the breeding calls before a birth roll nobody, so the two tamed
+            // adults by the pen keep their level and stay unchecked.
+            string o = HostProcess.Play(string.Join("\n", "config \"9 - Breeding & Genetics\" \"Mutation chance\" 1",
+                "spawn Boar 1 -0.5 2 as MA", "spawn Boar 1 0.5 2 as MB", "console tame", "look MA", "tick 1", "console tm order Stay",
+                "look MB", "tick 1", "console tm order Stay", "give Raspberry 20", "drop Raspberry 20", "tick 30", "zdo MA", "zdo MB", "quit"),
+                HostProcess.NewFolder("config"), HostProcess.Plugins("TameMate.dll", "TameMate.SoldaVia.dll"));
+            Assert.Contains("> zdo MB", o);
+            Assert.DoesNotContain("tm_mutation_checked", o);
+            Assert.DoesNotContain("MUTACIÓN GENÉTICA", o);
+        }
+
+        [Fact]
         public void MutationsFollowTheCoreToggleAndRollOncePerNewborn()
         {
             // J36 rules: Lineages' roll reads the core's "Enable genetic mutations" (off gives a
