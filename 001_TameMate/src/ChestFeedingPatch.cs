@@ -77,6 +77,7 @@ namespace TameMate
                 }
             }
             if (!container || selected == null || selected.m_dropPrefab == null) return;
+            if (container.IsInUse()) return;
             ZNetView zn = container.GetComponent<ZNetView>();
             // Ownership is claimed before the inventory is touched. If the claim has not taken
             // effect yet, this call gives up and a later search can retry.
@@ -143,8 +144,6 @@ namespace TameMate
             Tameable tameable = __instance.GetComponent<Tameable>();
             if (!creature || !tameable || !creature.IsOwner() || !tameable.IsHungry() || !ChestFeedingPatch.ChestFeedingEnabled(creature)) return;
 
-            // Set before the search, so a search that finds nothing also waits 3 seconds.
-            nextCheck = Time.time + 3.0f;
             float searchRange = TameMateConfig.ChestFeedingRange.Value;
             float closest = searchRange * searchRange;
             Container selectedContainer = null;
@@ -167,9 +166,10 @@ namespace TameMate
                     if (item == null || item.m_dropPrefab == null || item.m_shared == null) continue;
                     string name = item.m_shared.m_name;
                     if (string.IsNullOrEmpty(name)) continue;
+                    if (name.IndexOf("seed", StringComparison.OrdinalIgnoreCase) >= 0) continue;
 
                     // Case-insensitive substring match, so any item name containing one of these
-                    // words qualifies.
+                    // words qualifies, except seeds.
                     if (name.IndexOf("rasp", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         name.IndexOf("blue", StringComparison.OrdinalIgnoreCase) >= 0 ||
                         name.IndexOf("cloud", StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -188,6 +188,10 @@ namespace TameMate
             }
 
             if (!selectedContainer || selectedItem == null) return;
+            // Set only once a stocked chest is found, so an animal with none in range does not use
+            // up the shared 3 seconds.
+            nextCheck = Time.time + 3.0f;
+            if (selectedContainer.IsInUse()) return;
             ZNetView zn = selectedContainer.GetComponent<ZNetView>();
             if (zn && zn.IsValid() && !zn.IsOwner()) zn.ClaimOwnership();
             if (zn && zn.IsValid() && !zn.IsOwner()) return;
