@@ -149,7 +149,7 @@ internal sealed class CompanionMotor : MonoBehaviour
         // the target it just chose.
         if(order==CompanionOrder.Attack)return;
         if(stance==CompanionStance.Passive || stance==CompanionStance.Defensive && !ValidEnemy(attackTarget)) ClearTargets();
-        else if(stance==CompanionStance.Flee){var enemy=ai.GetTargetCreature();if(enemy)ai.MoveTowards((transform.position-enemy.transform.position).normalized,true);}
+        else if(stance==CompanionStance.Flee){var enemy=CompanionRuntime.FindHostileTarget(character, transform.position, ai.m_alertRange);if(ValidEnemy(enemy))ai.MoveTowards((transform.position-enemy.transform.position).normalized,true);}
         else if(stance==CompanionStance.Aggressive) ai.Alert();
         if(stance==CompanionStance.Aggressive) AcquireAggressiveTarget();
     }
