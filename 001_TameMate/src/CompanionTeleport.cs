@@ -126,6 +126,7 @@ namespace TameMate
             // There is one 10 s budget for both waits below. If it runs out, companions are placed
             // anyway at wherever the player stands.
             float timeout = Time.time + 10f;
+            yield return null;
             while (player != null && player.IsTeleporting() && Time.time < timeout) yield return null;
 
             while (Time.time < timeout)
