@@ -81,7 +81,7 @@ namespace TameMate
                     if (foodLog != null && foodLog.m_item == item)
                     {
                         // Increase duration
-                        foodLog.m_time += item.m_shared.m_food * durationMult;
+                        foodLog.m_time += item.m_shared.m_foodBurnTime * durationMult;
 
                         // Increase food stats
                         foodLog.m_health *= (1f + statMult);
