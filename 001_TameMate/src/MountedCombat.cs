@@ -414,6 +414,7 @@ namespace TameMate
             {
                 Collider col = s_harvestColliders[i]; s_harvestColliders[i] = null;
                 if (!col) continue;
+                hit.m_hitCollider = col;
 
                 // Ignore self/other characters
                 if (col.GetComponentInParent<Character>()) continue;

@@ -98,6 +98,7 @@ public class HitData
     public ZDOID m_attacker = ZDOID.None;
     public Skills.SkillType m_skill;
     public int m_weakSpot = -1;
+    public Collider m_hitCollider;
 
     public HitData() { }
 
