@@ -106,8 +106,12 @@ namespace TameMate
                         // Ownership is claimed before Destroy, so the networked removal is allowed
                         // to propagate.
                         view.ClaimOwnership();
+                        ZNetScene.instance.Destroy(drop.gameObject);
                     }
-                    Destroy(drop.gameObject);
+                    else
+                    {
+                        Destroy(drop.gameObject);
+                    }
                 }
             }
 
@@ -120,8 +124,7 @@ namespace TameMate
         }
 
         /// <summary>
-        /// One-off sweep with the same rules as Update, but no interval, no config toggle and no
-        /// duplicate filtering.
+        /// One-off sweep with the same rules as Update, but no interval and no config toggle.
         /// </summary>
         internal static void CollectNow(Character mount, Player player)
         {
@@ -140,6 +143,7 @@ namespace TameMate
             float radius = Mathf.Max(TameMateConfig.MountedPickupRadius.Value, mount.GetRadius() + 3.5f) * SeasonBridge.LootRadiusMultiplier;
             int hitCount = Physics.OverlapSphereNonAlloc(center, radius, Hits, GetItemMask(), QueryTriggerInteraction.Collide);
 
+            Seen.Clear();
             int collected = 0;
             for (int i = 0; i < hitCount && collected < 16; i++)
             {
@@ -151,7 +155,7 @@ namespace TameMate
                 }
 
                 ItemDrop drop = hitCollider.GetComponentInParent<ItemDrop>();
-                if (!drop || !drop.CanPickup(true) || drop.m_itemData == null)
+                if (!drop || !Seen.Add(drop.GetInstanceID()) || !drop.CanPickup(true) || drop.m_itemData == null)
                 {
                     continue;
                 }
@@ -174,8 +178,12 @@ namespace TameMate
                     if (view && view.IsValid())
                     {
                         view.ClaimOwnership();
+                        ZNetScene.instance.Destroy(drop.gameObject);
                     }
-                    Object.Destroy(drop.gameObject);
+                    else
+                    {
+                        Object.Destroy(drop.gameObject);
+                    }
                 }
             }
 

@@ -180,9 +180,12 @@ namespace TameMate.Tests
                 Assert.Contains("is gone", host.Run("zdo RGT"));
                 Assert.True(inv.CountItems("$item_wood") > wood);
                 host.Run("give Stone 2000");
-                host.Run("drop Wood 1");
+                string id = System.Text.RegularExpressions.Regex.Match(host.Run("drop Wood 1"), @"id=(\d+)").Groups[1].Value;
+                ZDOID dropped = host.Find(id).GetComponent<ZNetView>().GetZDO().m_uid;
                 host.Run("tick 1");
                 Assert.Contains("Wood (Wood) x1", host.Run("inv RG"));
+                // The drop leaves the world with its stored record, so it cannot come back.
+                Assert.Null(ZDOMan.instance.GetZDO(dropped));
             }
             finally
             {
