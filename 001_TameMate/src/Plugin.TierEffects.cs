@@ -282,6 +282,7 @@ namespace TameMate
                 float r = Mathf.Max(0.6f, character.GetRadius() * 0.9f);
                 lGo.transform.localPosition = Vector3.up * r;
                 auraLight = lGo.AddComponent<UnityEngine.Light>();
+                auraLight.enabled = false; // Starts off so SetLightActive applies the global budget
                 auraLight.type = UnityEngine.LightType.Point;
                 auraLight.shadows = UnityEngine.LightShadows.None;
                 // ForceVertex lights are computed per vertex, trading lighting detail for lower
