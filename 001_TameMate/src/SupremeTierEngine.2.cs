@@ -930,7 +930,9 @@ namespace TameMate
             if (!attacker || hit == null) return;
 
             // Get/compute tier for this attacker (cached, 45s TTL)
-            TierCacheEntry attackerTier = GetOrComputeTierEntry(attacker);
+            TierCacheEntry attackerTier = (attacker.IsPlayer() || attacker.IsBoss())
+                ? new TierCacheEntry { Tier = GetTier(attacker), DamageMultiplier = GetTierDamageMultiplier(attacker), AscensionMultiplier = 1f }
+                : GetOrComputeTierEntry(attacker);
             CreatureTier tier = attackerTier.Tier;
 
             // ── Pre-computed damage scaling from cache ──
