@@ -752,8 +752,9 @@ namespace TameMate
                 float scale = GetTierScaleMultiplier(c);
                 if (scale > 1.001f)
                 {
-                    // Scaling happens only while the x scale lies within 0.25 of 1.
-                    bool isDefault = Mathf.Abs(visual.transform.localScale.x - 1.0f) < 0.25f;
+                    // Scaling happens only while the x scale lies within 0.25 of 1 and does not
+                    // already match the tier scale.
+                    bool isDefault = Mathf.Abs(visual.transform.localScale.x - 1.0f) < 0.25f && Mathf.Abs(visual.transform.localScale.x - scale) > 0.01f;
                     if (isDefault) visual.transform.localScale *= scale;
                 }
 
@@ -833,12 +834,13 @@ namespace TameMate
                 TameMate.SoldaVia.CombatBudgetRuntime0738.Rebalance(attacker, target, hit, budgetBaseline);
                 return;
             }
-            var entry = GetOrComputeTierEntry(attacker);
-            CreatureTier tier = entry.Tier;
+            var entry = (attacker.IsPlayer() || attacker.IsBoss()) ? default(TierCacheEntry) : GetOrComputeTierEntry(attacker);
+            CreatureTier tier = GetTier(attacker);
 
             // The multiplier is applied before reading the total, so elemental bonuses are a share
             // of the boosted damage: 100 base at Frostborn 1.75 becomes 175, then adds 35 frost.
-            if (entry.DamageMultiplier > 1.001f) hit.ApplyModifier(entry.DamageMultiplier);
+            float tierDmgMult = GetTierDamageMultiplier(attacker);
+            if (tierDmgMult > 1.001f) hit.ApplyModifier(tierDmgMult);
 
             float dmg = hit.GetTotalDamage();
             if (dmg > 0f)
