@@ -103,7 +103,7 @@ namespace TameMate
             try
             {
                 float f = Mathf.Clamp01(player.GetSkillFactor(skill));
-                if (player == Player.m_localPlayer) s_skillCache[skill] = new SkillCacheEntry { Factor = f, Expiry = now + 1.0f };
+                if (player == Player.m_localPlayer) { s_skillCache.TryGetValue(skill, out SkillCacheEntry c); c.Factor = f; c.Expiry = now + 1.0f; s_skillCache[skill] = c; }
                 return f;
             }
             catch { return 0f; }
