@@ -97,7 +97,7 @@ internal static class CompanionSelfFeedingPatch {
     /// <summary>
     /// There are three accepts, checked in order: the creature's own consume list matched by item
     /// name, any consumable with food value, and finally a substring match on the lowercased item
-    /// name token.
+    /// name token of a consumable, material or fish that is not a seed.
     /// </summary>
     internal static bool IsItemEdibleForCompanion(MonsterAI ai, ItemDrop.ItemData item) {
         if (item == null || item.m_shared == null) return false;
@@ -116,7 +116,11 @@ internal static class CompanionSelfFeedingPatch {
             return true;
         }
 
+        if (item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Consumable &&
+            item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Material &&
+            item.m_shared.m_itemType != ItemDrop.ItemData.ItemType.Fish) return false;
         string nameLower = item.m_shared.m_name.ToLowerInvariant();
+        if (nameLower.Contains("seed")) return false;
         return nameLower.Contains("meat") || nameLower.Contains("berry") || nameLower.Contains("fish") ||
                nameLower.Contains("mushroom") || nameLower.Contains("carrot") || nameLower.Contains("turnip") ||
                nameLower.Contains("honey") || nameLower.Contains("bread") || nameLower.Contains("stew");
