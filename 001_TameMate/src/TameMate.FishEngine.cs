@@ -189,10 +189,11 @@ namespace TameMate
                     UnityEngine.Object.Destroy(glow.gameObject);
                 }
                 ZNetView nv = fish.GetComponent<ZNetView>();
-                // Only the network owner destroys through ZNetScene; other clients destroy just
-                // their local object.
-                if (nv && nv.IsValid() && nv.IsOwner())
+                // A networked fish is claimed by this client if needed and destroyed through
+                // ZNetScene; a fish without a valid view is destroyed only as a local object.
+                if (nv && nv.IsValid())
                 {
+                    if (!nv.IsOwner()) nv.ClaimOwnership();
                     ZNetScene.instance?.Destroy(fish.gameObject);
                 }
                 else
