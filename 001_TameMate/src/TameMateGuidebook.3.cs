@@ -300,6 +300,7 @@ namespace TameMate
                 {
                     currentChapter = i;
                     scrollPos = Vector2.zero;
+                    GUIUtility.ExitGUI();
                 }
             }
             GUI.backgroundColor = oldBg;
@@ -361,6 +362,7 @@ namespace TameMate
                     {
                         currentChapter--;
                         scrollPos = Vector2.zero;
+                        GUIUtility.ExitGUI();
                     }
                 }
                 // Next is hidden on chapter 7, the last page, so these buttons never move past the
