@@ -247,6 +247,7 @@ namespace TameMate
                 {
                     currentChapter = i;
                     scrollPos = Vector2.zero;
+                    GUIUtility.ExitGUI();
                 }
             }
             GUI.backgroundColor = oldBg;
@@ -300,6 +301,7 @@ namespace TameMate
                     {
                         currentChapter--;
                         scrollPos = Vector2.zero;
+                        GUIUtility.ExitGUI();
                     }
                 }
                 if (currentChapter < 7)

@@ -312,6 +312,14 @@ namespace UnityEngine
         }
     }
 
+    /// <summary>Thrown by GUIUtility.ExitGUI: the frame loop drops the rest of that OnGUI call without logging it.</summary>
+    public sealed class ExitGUIException : Exception { }
+
+    public static class GUIUtility
+    {
+        public static void ExitGUI() => throw new ExitGUIException();
+    }
+
     public static class GUILayoutUtility
     {
         /// <summary>A rectangle as tall as the content at the given (or a 300 px) width.</summary>

@@ -347,7 +347,8 @@ namespace UnityEngine
                 if (r is IEnumerator e && (message == "Start" || message == "Awake") && mb.m_gameObject != null && mb.m_gameObject.activeInHierarchy)
                     mb.StartCoroutine(e);
             }
-            catch (TargetInvocationException e) { Debug.LogException(e.InnerException ?? e); }
+            catch (TargetInvocationException e) when (!(e.InnerException is ExitGUIException)) { Debug.LogException(e.InnerException ?? e); }
+            catch (TargetInvocationException) { }
         }
     }
 }
