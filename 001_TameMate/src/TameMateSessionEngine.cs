@@ -28,7 +28,7 @@ namespace TameMate
                     if (!col) continue;
 
                     Character pet = col.GetComponentInParent<Character>();
-                    if (pet == null || !pet.IsTamed() || pet.IsPlayer()) continue;
+                    if (pet == null || !pet.IsTamed() || pet.IsPlayer() || pet.GetComponent<Growup>() == null) continue;
 
                     ZNetView view = pet.GetComponent<ZNetView>();
                     // Only the ZDO owner may write the flag and level. The "tm_mutation_checked"
