@@ -144,9 +144,8 @@ namespace TameMate
             Tameable tameable = __instance.GetComponent<Tameable>();
             if (!character || !tameable || !character.IsOwner() || !tameable.IsHungry() || !ChestFeedingPatch.ChestFeedingEnabled(character)) return;
 
-            // The timer is only armed after the gates pass, so animals that are not hungry do not
-            // use up the slot.
-            nextCheck = Time.time + 3f;
+            // The timer is only armed once a stocked chest is found, so animals that are not hungry
+            // or have no stocked chest in range do not use up the slot.
             float range = TameMateConfig.ChestFeedingRange.Value;
             float bestSqrDist = range * range;
             Container bestChest = null;
@@ -172,9 +171,10 @@ namespace TameMate
                     if (item == null || item.m_dropPrefab == null || item.m_shared == null) continue;
                     string itemName = item.m_shared.m_name;
                     if (string.IsNullOrEmpty(itemName)) continue;
+                    if (itemName.IndexOf("seed", System.StringComparison.OrdinalIgnoreCase) >= 0) continue;
 
                     // For animals, edibility is decided by substring matches on the item name, not
-                    // by m_consumeItems. Any name containing these fragments counts.
+                    // by m_consumeItems. Any name containing these fragments counts, except seeds.
                     if (itemName.IndexOf("rasp", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                         itemName.IndexOf("blue", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
                         itemName.IndexOf("cloud", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
@@ -192,6 +192,7 @@ namespace TameMate
             }
 
             if (!bestChest || bestItem == null) return;
+            nextCheck = Time.time + 3f;
 
             ZNetView chestView = bestChest.GetComponent<ZNetView>();
             if (chestView && chestView.IsValid() && !chestView.IsOwner()) {
