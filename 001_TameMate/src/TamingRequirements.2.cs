@@ -50,6 +50,8 @@ namespace TameMate
             // Undead creatures are never treated as peaceful here, whatever their name.
             if (UndeadSystem.IsUndead(c)) return SoldaVia.SpecialTiers.Peaceful(false, c);
             string prefab = Utils.GetPrefabName(c.gameObject);
+            // Lords are never treated as peaceful here either, so they still face the conquest gate.
+            if (prefab.ToLowerInvariant().Contains("lord")) return SoldaVia.SpecialTiers.Peaceful(false, c);
             string eng = SupremeTierEngine.GetCleanName(c);
             // The prefab name, the cleaned name and the tier engine's own flag are all consulted.
             // Any one of them is enough.
