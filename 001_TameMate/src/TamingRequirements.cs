@@ -39,12 +39,13 @@ namespace TameMate
             // lowercased and searched by substring, so variants such as "boar_piggy" still match.
             // The Spanish words cover localized hover names.
             string fullId = (c.name + " " + c.GetHoverName()).ToLowerInvariant();
-            if (fullId.Contains("boar") || fullId.Contains("jabali") || fullId.Contains(ModLanguage.Text("jabalí")) || 
+            // Names containing "lord" are mini-bosses and are left to the boss checks in CanTame.
+            if (!fullId.Contains("lord") && (fullId.Contains("boar") || fullId.Contains("jabali") || fullId.Contains(ModLanguage.Text("jabalí")) || 
                 fullId.Contains("pig") || fullId.Contains("cerdo") || 
                 fullId.Contains("deer") || fullId.Contains("ciervo") || 
                 fullId.Contains("neck") || fullId.Contains("cuello") || 
                 fullId.Contains("hare") || fullId.Contains("liebre") || 
-                fullId.Contains("chicken") || fullId.Contains("gallina") || fullId.Contains("hen"))
+                fullId.Contains("chicken") || fullId.Contains("gallina") || fullId.Contains("hen")))
             {
                 return SpecialTiers.Peaceful(true, c);
             }
