@@ -542,7 +542,10 @@ namespace TameMate
             bool bossOrTier10 = character.IsBoss() || (int)SupremeTierEngine.GetTier(character) >= 10;
             float effectiveThreshold = bossOrTier10 ? Mathf.Min(0.25f, subduedThreshold) : RevisionPolicy.CombatThreshold(0.35f, subduedThreshold);
 
-            if (character.GetHealthPercentage() <= effectiveThreshold)
+            // Non-peaceful creatures still need their trophy, as in the duel tick.
+            if (character.GetHealthPercentage() <= effectiveThreshold &&
+                (character.GetMaxHealth() <= 60f || TamingRequirements.IsPeacefulTameOnly(character) ||
+                 UniversalTamingEngine.PlayerHasTrophyForCreature(player, character, out _)))
             {
                 CompleteTaming(player);
             }
