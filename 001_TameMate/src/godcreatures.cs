@@ -359,7 +359,7 @@ namespace TameMate
                     bowl.m_useItemText = "Despertar a Jörmungandr (Ofrendar 2x Trofeo de Serpiente Marina)";
                     bowl.m_bossItems = 2;
                     bowl.m_spawnBossDelay = 3f;
-                    bowl.m_setGlobalKey = "defeated_oceanboss";
+                    bowl.m_setGlobalKey = "";
 
                     ItemDrop serpentTrophy = PrefabManager.Instance.GetPrefab("TrophySerpent")?.GetComponent<ItemDrop>();
                     if (serpentTrophy)
