@@ -81,9 +81,8 @@ namespace GP044 {
    if (!Live) return false;
    // While a request is open, only the confirmation deadline applies, counted from requestTime.
    // During a cooldown, activity is refreshed so the idle timeout cannot fire.
-   if ((Status == Transaction.Requested || Status == Transaction.Accepted) &&
-    now - requestTime >= confirmationTimeout) {
-    End("confirmation-timeout");
+   if (Status == Transaction.Requested || Status == Transaction.Accepted) {
+    if (now - requestTime >= confirmationTimeout) End("confirmation-timeout");
    } else if (now < CooldownUntil) lastActivity = now;
    else if (now - lastActivity >= rules.IdleTimeout)
     End("expired");
