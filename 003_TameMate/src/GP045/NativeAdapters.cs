@@ -710,7 +710,7 @@ namespace GP045
                 if (actorId == 0L || actorZdoid.IsNone()) return;
 
                 // Active 15000 ms protection window of request message
-                if (clientNowTicks > 0L && Math.Abs(Now - clientNowTicks) > 15000L)
+                if (clientNowTicks > 0L && Math.Abs(ZNet.instance.GetTime().Ticks - clientNowTicks) > 15000L * 10000L)
                 {
                     SendAck(sender, targetUid, actorId, nonce, false, CombatRejectReason.TimeoutExpired, 0L, 0L);
                     return;
@@ -904,7 +904,7 @@ namespace GP045
                         {
                             SafeLog(targetSession, "REMOTE_REJECTED", 0L, "reason=" + reasonCode);
                             targetSession.Cooling = true;
-                            targetSession.UntilTo(Now + (cd > 0L ? cd : 30000L));
+                            targetSession.UntilTo(ZNet.instance.GetTime().Ticks + (cd > 0L ? cd : 30000L) * 10000L);
                             Show(targetSession, GP04.Presentation.NoticeKind.Rejected);
                             Show(targetSession, GP04.Presentation.NoticeKind.Cooldown);
                         }
@@ -1064,7 +1064,7 @@ namespace GP045
                     ZPackage pkg = new ZPackage();
                     pkg.Write(z.m_uid);
                     pkg.Write(n);
-                    pkg.Write(Now);
+                    pkg.Write(ZNet.instance.GetTime().Ticks);
                     pkg.Write(tr);
                     pkg.Write(currentDif);
                     pkg.Write(p.GetZDOID());
@@ -1371,7 +1371,8 @@ namespace GP045
                 else if (!s.Broken && s.Coordinator.Status == GP044.Transaction.Rejected && s.Effects != null && s.Effects.Done && s.Creature.GetHealth() > 0f)
                 {
                     s.ResolvedAction = __state.Origin.Action;
-                    long cd = s.Until > Now ? s.Until - Now : 30000L;
+                    long worldTicks = ZNet.instance.GetTime().Ticks;
+                    long cd = s.Until > worldTicks ? (s.Until - worldTicks) / 10000L : 30000L;
                     if (s.Zdo != null)
                     {
                         CombatTamingNetworkProtocol.ApplyResolution(s.Zdo.Set, s.Zdo.Set, s.Zdo.Set, s.ActorId, false, cd, Now);
