@@ -419,6 +419,11 @@ namespace TameMate.Lineages
             }
 
             // 4. Validar tier confirmado
+            if (ticket.SimulationReport != null && !ticket.SimulationReport.IsValid)
+            {
+                statusMessage = "Fallo de confirmación: la simulación del ticket no es válida: " + ticket.SimulationReport.ErrorMessage;
+                return false;
+            }
             if (confirmedTargetTier != ticket.TargetBiologicalTier)
             {
                 statusMessage = $"Discrepancia de tier: el tier confirmado ({confirmedTargetTier}) difiere del tier preparado en el ticket ({ticket.TargetBiologicalTier}).";
