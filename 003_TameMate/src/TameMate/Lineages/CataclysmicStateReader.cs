@@ -244,7 +244,11 @@ namespace TameMate.Lineages
             var netView = c.GetComponent<ZNetView>();
             // A missing or invalid net view yields no ZDO, and the result is false.
             var zdo = netView != null && netView.IsValid() ? netView.GetZDO() : null;
-            return zdo != null && IsCataclysmic(zdo);
+            if (zdo == null) return false;
+            var classification = Classify(zdo);
+            return classification == CataclysmicClassification.LegacyAmbiguous
+                || classification == CataclysmicClassification.LegacyAmbiguousUndead
+                || classification == CataclysmicClassification.DecoupledCataclysmic;
         }
 
         public static bool IsUndead(IZdoPropertyReader reader)
