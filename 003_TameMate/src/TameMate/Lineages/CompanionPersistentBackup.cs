@@ -969,10 +969,20 @@ namespace TameMate.Lineages
         private static string UnescapeJson(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
-            return s.Replace("\\\"", "\"")
-                    .Replace("\\\\", "\\")
-                    .Replace("\\n", "\n")
-                    .Replace("\\r", "\r");
+            StringBuilder sb = new StringBuilder(s.Length);
+            for (int i = 0; i < s.Length; i++)
+            {
+                char c = s[i];
+                if (c == '\\' && i + 1 < s.Length)
+                {
+                    char n = s[i + 1];
+                    if (n == 'n') { sb.Append('\n'); i++; continue; }
+                    if (n == 'r') { sb.Append('\r'); i++; continue; }
+                    if (n == '"' || n == '\\') { sb.Append(n); i++; continue; }
+                }
+                sb.Append(c);
+            }
+            return sb.ToString();
         }
 
         /// <summary>
