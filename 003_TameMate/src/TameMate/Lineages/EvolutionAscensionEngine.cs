@@ -112,6 +112,7 @@ namespace TameMate.Lineages
         private static Action<Character> s_refreshVisualAura;
 
         private static bool s_rpcsRegistered = false;
+        private static ZRoutedRpc s_rpcsRegisteredOn;
 
         private static long Now => (long)(DateTime.UtcNow - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
 
@@ -229,7 +230,7 @@ namespace TameMate.Lineages
 
         public static void EnsureRpcsRegistered()
         {
-            if (s_rpcsRegistered || ZRoutedRpc.instance == null) return;
+            if (ZRoutedRpc.instance == null || (s_rpcsRegistered && s_rpcsRegisteredOn == ZRoutedRpc.instance)) return;
             try
             {
                 ZRoutedRpc.instance.Register<ZPackage>(RpcRequestAscensionLock, RPC_RequestAscensionLock);
@@ -240,6 +241,7 @@ namespace TameMate.Lineages
                 ZRoutedRpc.instance.Register<ZPackage>(RpcRequestSaddlebagAscension, RPC_RequestSaddlebagAscension);
                 ZRoutedRpc.instance.Register<ZPackage>(RpcAckSaddlebagAscension, RPC_AckSaddlebagAscension);
                 s_rpcsRegistered = true;
+                s_rpcsRegisteredOn = ZRoutedRpc.instance;
             }
             catch { }
         }
