@@ -1003,7 +1003,7 @@ namespace TameMate.Lineages
                 s_badgeStyle.normal.textColor = textC;
             }
 
-            GUI.color = textC;
+            GUI.color = Color.white;
             // If the badge style is missing, this falls back to the button style.
             GUILayout.Box("<b> " + text + " </b>", s_badgeStyle ?? s_buttonStyle, GUILayout.Height(20f));
             // Both colours are restored so the caller's tint carries on after the badge.
