@@ -205,8 +205,8 @@ namespace TameMate.Lineages
                 float multiplier=undead?1.15f:1f;
                 __6=Math.Max(__6,(int)Math.Ceiling(minimum*multiplier));
                 __7=Math.Max(__7,(int)Math.Ceiling(agi*multiplier));
-                __8=Math.Max(__8,(int)Math.Ceiling(vig*multiplier));
-                __9=Math.Max(__9,(int)Math.Ceiling(str*multiplier));
+                __10=Math.Max(__10,(int)Math.Ceiling(vig*multiplier));
+                __6=Math.Max(__6,(int)Math.Ceiling(str*multiplier));
             }
             else if(!done&&boss&&undead){
                 // Undead bosses scale all five slots by 1.15 rounded up: 40 becomes 46, and 0
