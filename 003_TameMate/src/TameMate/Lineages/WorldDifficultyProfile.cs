@@ -100,6 +100,7 @@ namespace TameMate.Lineages
                    EnemySpeedSizeOverride.HasValue || EnemyBaseHealthOverride.HasValue || StarHealthMultiplierOverride.HasValue || StarDamageMultiplierOverride.HasValue ||
                    EpicMmoExpRateOverride.HasValue || EpicMmoMaxLevelOverride.HasValue || EpicMmoFreePointsOverride.HasValue || EpicMmoLowDamageLevelOverride.HasValue || EpicMmoPhysicDamageOverride.HasValue || EpicMmoPhysicArmorOverride.HasValue || EpicMmoHealthPerPointOverride.HasValue ||
                    EpicLootDropRateOverride.HasValue || EpicLootStarScalingOverride.HasValue || EpicLootItemRatioOverride.HasValue || EpicLootSetChanceOverride.HasValue ||
+                   StaminaRateOverride.HasValue || MoveStaminaRateOverride.HasValue || StaminaRegenRateOverride.HasValue ||
                    (BiomeStarCapOverrides != null && BiomeStarCapOverrides.Count > 0);
         }
 
