@@ -34,6 +34,7 @@ namespace TameMate
         private MasteryId selectedMastery = MasteryId.None;
 
         private Vector3 lastPlayerPos = Vector3.zero;
+        private float rideDistanceAccum = 0f;
         private float lastAuraTime = 0f;
         private int activeTab = 0;
 
@@ -139,10 +140,16 @@ namespace TameMate
                     // not counted on the next frame either.
                     if (dist > 0.1f && dist < 50f)
                     {
-                        // The cast truncates toward zero: 0.9 m in one frame adds 0 progress and
-                        // 1.7 m adds 1.
-                        if (MasteriesSystem.Catalog.TryGetValue(MasteryId.GrandCavalier, out var m))
-                            m.AddProgress(player, (int)dist);
+                        // Distance accumulates across frames; only whole metres are credited and
+                        // the remainder carries over to later frames.
+                        rideDistanceAccum += dist;
+                        int wholeMeters = (int)rideDistanceAccum;
+                        if (wholeMeters > 0)
+                        {
+                            rideDistanceAccum -= wholeMeters;
+                            if (MasteriesSystem.Catalog.TryGetValue(MasteryId.GrandCavalier, out var m))
+                                m.AddProgress(player, wholeMeters);
+                        }
                     }
                 }
                 lastPlayerPos = player.transform.position;
