@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J18-J20: boss pacts, played in the shared host world. Each test starts and ends with no
+    // Boss pacts, played in the shared host world. Each test starts and ends with no
     // stored ranks, no guardian power and none of its trophies or gear.
     [Collection("Host")]
     public class BossPactTests
@@ -38,7 +38,7 @@ namespace TameMate.Tests
             Clear();
             try
             {
-                // J18: chat, then the offering bowl (E), the guardian stone (Shift+E), the inventory and F11.
+                // Chat, then the offering bowl (E), the guardian stone (Shift+E), the inventory and F11.
                 Assert.Contains("[TopLeft] <color=#888888>[BLOQUEADO", host.Run("chat /pactos"));
                 host.Run("give TrophyBonemass 1");
                 string o = host.Run("chat /consagrar bonemass");
@@ -82,7 +82,7 @@ namespace TameMate.Tests
             host.Player.GetInventory().GetAllItems().Clear();
             try
             {
-                // J19: Fader (+5 % damage, +80 carry, +5 % speed), Bonemass (-8 % physical taken),
+                // Fader (+5 % damage, +80 carry, +5 % speed), Bonemass (-8 % physical taken),
                 // Eikthyr (+4 % speed) at rank 1; the Polar Crown takes all frost.
                 Player p = host.Player;
                 // Without the companions other tests leave (their pack strike adds to hits).
@@ -128,7 +128,7 @@ namespace TameMate.Tests
             Clear();
             try
             {
-                // J20: the power key shows the pact and never starts the power; the HUD reads the rank.
+                // The power key shows the pact and never starts the power; the HUD reads the rank.
                 host.Run("spawn BossStone_Eikthyr 1 3 0 as GS");
                 host.Run("give TrophyEikthyr");
                 host.Run("look GS");

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J21: wild creature damage to the player is bounded by the difficulty's budget.
+    // Wild creature damage to the player is bounded by the difficulty's budget.
     public class CombatBudgetTests
     {
         [Fact]

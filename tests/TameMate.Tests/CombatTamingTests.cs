@@ -13,7 +13,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Taming jobs J32-J36: wildlife companions, the combat duel, GP-04 behind its pin, the tame
+    // Taming jobs: wildlife companions, the combat duel, GP-04 behind its pin, the tame
     // bootstrap and the breeding mutations.
     [Collection("Host")]
     public class CombatTamingTests
@@ -35,7 +35,7 @@ namespace TameMate.Tests
         [Fact]
         public void TamedWildlifeBecomesACompanionThatCannotBeRidden()
         {
-            // J32: the deer's AnimalAI is swapped for a MonsterAI; it takes orders but refuses a rider.
+            // The deer's AnimalAI is swapped for a MonsterAI; it takes orders but refuses a rider.
             host.Run("pos 0 0");
             host.Run("spawn Deer 1 -3 3 as FD");
             Assert.Contains("Fauna AI handoff complete: Deer(Clone)", host.Run("console tame"));
@@ -52,7 +52,7 @@ namespace TameMate.Tests
         [Fact]
         public void ADuelSubduesABoarOnlyWithItsTrophyCarried()
         {
-            // J33: without the trophy a boar beaten below 35 % stays wild; with it, one more hit
+            // Without the trophy a boar beaten below 35 % stays wild; with it, one more hit
             // starts the trial and the boar yields.
             HostFixture.RemoveCompanions(host);
             host.Run("pos 0 0");
@@ -84,7 +84,7 @@ namespace TameMate.Tests
         [Fact]
         public void ARefusedSpecialTameEnragesTheCreatureUntilItsCooldownEnds()
         {
-            // J33 roll (sv RevisionRuntime.Attempt): an undead creature is tamed at 20 %. A miss
+            // Roll (sv RevisionRuntime.Attempt): an undead creature is tamed at 20 %. A miss
             // adds fury (+10 % health) and a 30 s cooldown; a later hit of the roll removes it.
             host.Run("pos 0 0");
             host.Run("spawn Boar 1 -4 4 as UB");
@@ -113,7 +113,7 @@ namespace TameMate.Tests
         [Fact]
         public void GP04StaysBehindItsPinAndLogsThatItIsOff()
         {
-            // J34: the encounter announces itself, then the integrity pin turns it off; its console
+            // The encounter announces itself, then the integrity pin turns it off; its console
             // commands are never registered.
             string log = host.StartLog;
             int active = log.IndexOf("TameMate 0.8.5 Combat Taming active", StringComparison.Ordinal);
@@ -133,7 +133,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheEncounterNeedsSurvivedTimeThenOneConfirmedCapture()
         {
-            // J34 CombatCoordinator: survived threats add time; a player attack before the
+            // CombatCoordinator: survived threats add time; a player attack before the
             // challenge passes wipes it; a rejection sets a cooldown; a confirmed capture pays once;
             // another authority ends the encounter.
             var scope = new Stamp("s", "boar", "peer", 1);
@@ -168,7 +168,7 @@ namespace TameMate.Tests
         [Fact]
         public void ThePressureClockCountsOnlyContinuousPressureInHalfSecondChunks()
         {
-            // J34 PressureClock: a sensed hostile with an attack or a lease, in steps of 250 ms at
+            // PressureClock: a sensed hostile with an attack or a lease, in steps of 250 ms at
             // most; chunks of 500 ms; a gap discards the partial segment. Duration: 10-60 s.
             var clock = new PressureClock();
             clock.Reset(0);
@@ -189,7 +189,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheProtocolLocksACreatureToOnePlayerAndCoolsItDownOnFailure()
         {
-            // J34 CombatTamingNetworkProtocol: a lock holds against others for its time plus 5 s
+            // CombatTamingNetworkProtocol: a lock holds against others for its time plus 5 s
             // grace; only the locking actor with the nonce confirms after the lock time; a failure
             // sets a 30 s cooldown for everyone.
             var ints = new System.Collections.Generic.Dictionary<string, int>();
@@ -217,7 +217,7 @@ namespace TameMate.Tests
         [Fact]
         public void ThePhaseBannersFollowTheEncounterInEitherLanguage()
         {
-            // J34 PhasePresenter: "¡RESISTE!" on start, "COMBAT ENABLED!" when the challenge passes,
+            // PhasePresenter: "¡RESISTE!" on start, "COMBAT ENABLED!" when the challenge passes,
             // "TAMING COMPLETE!" on confirmation; stale sequences and other scopes are refused.
             var es = new PhasePresenter("enc", new Verified(), new PresentationOptions());
             Assert.True(es.Consume(new PhaseNotice { Scope = "enc", Sequence = 1, Transition = 1, Kind = NoticeKind.Started, RequiredMilliseconds = 12000 }, 0));
@@ -238,7 +238,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheRequirementPanelListsWhatStillBlocksTheTame()
         {
-            // J34 RequirementPanel: the missing trophy is named without tags; peaceful creatures
+            // RequirementPanel: the missing trophy is named without tags; peaceful creatures
             // skip the trophy row; unknown facts add the incompleteness row.
             var facts = new RequirementFacts { Enabled = true, Blocked = false, Peaceful = false, Cooling = false, Authority = true, NativeAllowed = true, Trophy = false, TrophyName = "<b>TrophyBoar</b>" };
             RequirementLine[] rows = RequirementPanel.Describe(facts);
@@ -252,7 +252,7 @@ namespace TameMate.Tests
         [Fact]
         public void AFirstTameIsOwnedFollowingAndBringsHuginsTip()
         {
-            // J35: a fresh world; the tamed boar is the player's, following, level 1, defensive;
+            // A fresh world; the tamed boar is the player's, following, level 1, defensive;
             // Hugin then reads the first-tame tip after the tips queued before it.
             string script = "spawn Boar 1 0 3 as B\nconsole tame\nzdo B\n"
                 + string.Concat(Enumerable.Repeat("tick 7\nlook Raven\nuse\n", 10));
@@ -267,7 +267,7 @@ namespace TameMate.Tests
         [Fact]
         public void ANewbornBredInAPenMayMutateOneStarUp()
         {
-            // J36: two tamed boars told to stay by their food breed with the player by the pen (the
+            // Two tamed boars told to stay by their food breed with the player by the pen (the
             // core gives the newborn its first owner and order). With the chance at 1 the newborn
             // rolls: one level more, health x1.25, marked mutated, and the player is told.
             host.Run("config \"4 - Care\" \"Growth minutes\" 1");
@@ -313,7 +313,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCoreAloneRollsNoAdultWhileNoNewbornComes()
         {
-            // J36, core alone: the breeding calls before a birth roll nobody, so the two tamed
+            // Core alone: the breeding calls before a birth roll nobody, so the two tamed
             // adults by the pen keep their level and stay unchecked.
             string o = HostProcess.Play(string.Join("\n", "config \"9 - Breeding & Genetics\" \"Mutation chance\" 1",
                 "spawn Boar 1 -0.5 2 as MA", "spawn Boar 1 0.5 2 as MB", "console tame", "look MA", "tick 1", "console tm order Stay",
@@ -327,7 +327,7 @@ namespace TameMate.Tests
         [Fact]
         public void MutationsFollowTheCoreToggleAndRollOncePerNewborn()
         {
-            // J36 rules: Lineages' roll reads the core's "Enable genetic mutations" (off gives a
+            // Rules: Lineages' roll reads the core's "Enable genetic mutations" (off gives a
             // chance of 0); a newborn is latched checked on its one roll, hit or miss.
             host.Run("config \"9 - Breeding & Genetics\" \"Enable genetic mutations\" false");
             Assert.Equal(0f, PriorityFixesIntegration.RuntimeBindings.GetMutationChanceFunc());

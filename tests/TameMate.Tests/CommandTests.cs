@@ -8,8 +8,8 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Companion commands and behaviour: `tm status` (D1), the command wheel (J37), levels and
-    // points (J39), undead reanimation (J43) and the whistles (J48).
+    // Companion commands and behaviour: `tm status`, the command wheel, levels and
+    // points, undead reanimation and the whistles.
     [Collection("Host")]
     public class CommandTests
     {
@@ -31,7 +31,7 @@ namespace TameMate.Tests
         [Fact]
         public void StatusPrintsTheLookedAtCompanionsLine()
         {
-            // D1: a wild creature is not a companion; a tame one prints its line, with or without "status".
+            // A wild creature is not a companion; a tame one prints its line, with or without "status".
             host.Run("pos 0 0");
             host.Run("spawn Greyling 1 3 3 as SW");
             host.Run("look SW");
@@ -48,7 +48,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheWheelCommandsTheCompanionAndBlocksThePlayer()
         {
-            // J37: U opens the wheel; while it is open the player does not move; an arrow and Enter
+            // U opens the wheel; while it is open the player does not move; an arrow and Enter
             // open Órdenes and 2 (Quédate) confirms, and the same digit does not reach the hotbar;
             // Esc closes; Alt+3 sets group 3.
             ZDO zdo = TameAndSelect("Boar", "WB");
@@ -92,7 +92,7 @@ namespace TameMate.Tests
         [Fact]
         public void KillsAndTheXpCommandRaiseLevelsAndPointsBuyStats()
         {
-            // J39: `tm xp` raises the level and heals; a kill by the companion adds XP; a point from
+            // `tm xp` raises the level and heals; a kill by the companion adds XP; a point from
             // the wheel's Atributos page buys +1 health.
             ZDO zdo = TameAndSelect("Boar", "XB");
             Character boar = host.Find("XB").GetComponent<Character>();
@@ -119,7 +119,7 @@ namespace TameMate.Tests
         [Fact]
         public void OnlyTheServerOrAnAdminMayAddXp()
         {
-            // J39: a client that is not an admin is refused and the companion keeps its XP.
+            // A client that is not an admin is refused and the companion keeps its XP.
             ZDO zdo = TameAndSelect("Boar", "NB");
             ZNet.instance.SetServer(false, true, false);
             ZNet.instance.SetAdmin(false);
@@ -163,7 +163,7 @@ namespace TameMate.Tests
         [Fact]
         public void DefeatedCreaturesRiseAsUndeadAndTheElixirRevives()
         {
-            // J43: during a blood moon a wild Greyling may rise hostile, a tamed Wolf rises as the
+            // During a blood moon a wild Greyling may rise hostile, a tamed Wolf rises as the
             // player's undead companion with its level and points; a carried elixir revives instead.
             host.Run("pos 0 0");
             host.Run("config 4 - Care Recovery instead of death false");
@@ -200,7 +200,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheElixirRevivalIsNoDeathForTheCore()
         {
-            // J43, core alone: the revived companion keeps what its saddlebags hold.
+            // Core alone: the revived companion keeps what its saddlebags hold.
             string output = HostProcess.Play(string.Join("\n", "spawn Wolf 2 0 2 as W", "console tame", "give Wood 3", "put W Wood 3",
                 "give TM_Elixir_Undead", "kill W", "tick 1", "inv W", "quit"), HostProcess.NewFolder("config"), HostProcess.Plugins("TameMate.dll", "TameMate.SoldaVia.dll"));
             Assert.Contains("ha desafiado la muerte!", output);
@@ -210,7 +210,7 @@ namespace TameMate.Tests
         [Fact]
         public void EachLevelNeedsMoreXpAndUndeadOddsFollowTheTable()
         {
-            // J39: leaving level n takes 75n² + 125n XP in total. J43: with Lineages a tame rises at
+            // Leaving level n takes 75n² + 125n XP in total. With Lineages a tame rises at
             // 1–4 % and a wild creature at 3–10 %, night and blood moon raising the odds.
             var xpFor = AccessTools.MethodDelegate<System.Func<int, int>>(AccessTools.Method("TameMate.CompanionState:XpForLevel"));
             Assert.Equal(new[] { 200, 550, 1050 }, new[] { xpFor(1), xpFor(2), xpFor(3) });
@@ -223,7 +223,7 @@ namespace TameMate.Tests
         [Fact]
         public void AWheelOrderWhistles()
         {
-            // J48: "Cancela ataque" on the Conducta page whistles Stop near the player.
+            // "Cancela ataque" on the Conducta page whistles Stop near the player.
             TameAndSelect("Boar", "HB");
             AudioSource.Played.Clear();
             host.Run("key U");
@@ -236,7 +236,7 @@ namespace TameMate.Tests
         [Fact]
         public void EveryWhistleKindHasItsSoundWithin90Metres()
         {
-            // J48: each kind 0..9 (Generic … Unequip) plays its own clip; a kind out of range plays
+            // Each kind 0..9 (Generic … Unequip) plays its own clip; a kind out of range plays
             // the last; a whistle farther than 90 m is not heard.
             host.Run("pos 0 0");
             Vector3 here = Player.m_localPlayer.transform.position;

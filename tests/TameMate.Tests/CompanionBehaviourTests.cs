@@ -13,9 +13,9 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Issue 14: companions carry out orders (J38), recover instead of dying (J41), get the survival
-    // health floor (J42), leave their belongings once (J44), travel with the player (J45), and a
-    // tamed boss gets no enemy HUD (J49).
+    // Companions carry out orders, recover instead of dying, get the survival
+    // health floor, leave their belongings once, travel with the player, and a
+    // tamed boss gets no enemy HUD.
     [Collection("Host")]
     public class CompanionBehaviourTests
     {
@@ -33,7 +33,7 @@ namespace TameMate.Tests
         [Fact]
         public void OrdersAreCarriedOutAndAFightReturnsToTheLastOrder()
         {
-            // J38, with a Neck (it bites): Stay holds the point, Follow keeps up and is brought back
+            // With a Neck (it bites): Stay holds the point, Follow keeps up and is brought back
             // past 35 m, an attack on the owner is answered and Follow comes back, an Attack order
             // fights and returns to Follow, and E toggles the game's own follow in step.
             // The companions other tests leave would share the formation: they go first.
@@ -93,7 +93,7 @@ namespace TameMate.Tests
         [Fact]
         public void AProtectedTameIsKnockedOutThenHealed()
         {
-            // J41: with "Recovery instead of death" on, a deadly hit leaves 1 HP and a recovery time,
+            // With "Recovery instead of death" on, a deadly hit leaves 1 HP and a recovery time,
             // further hits do nothing, and the tame is healed when the time is up.
             ConfigEntryBase protect = Setting("solrerex.tamemate", "4 - Care", "Recovery instead of death");
             object was = protect.BoxedValue;
@@ -118,7 +118,7 @@ namespace TameMate.Tests
         [Fact]
         public void AFragileCompanionGetsAHealthFloorKeptOnLevelUp()
         {
-            // J42: a Neck (5 HP, 6 damage bite) gets the floor min(4·5, 3·6) = 18 when tamed; a level
+            // A Neck (5 HP, 6 damage bite) gets the floor min(4·5, 3·6) = 18 when tamed; a level
             // up recalculates it with +0.5 % a level and heals it fully.
             Assert.Contains("0.7.42 companion survival active", host.StartLog);
             host.Run("pos 0 0");
@@ -141,7 +141,7 @@ namespace TameMate.Tests
         [Fact]
         public void ADeadCompanionsBagIsDroppedOnceOrBuried()
         {
-            // J44: the bag's items fall where the tame died, delivered once; with graves on, a
+            // The bag's items fall where the tame died, delivered once; with graves on, a
             // tombstone holds them instead.
             ConfigEntryBase protect = Setting("solrerex.tamemate", "4 - Care", "Recovery instead of death");
             ConfigEntryBase graves = Setting("solrerex.tamemate.lineages", "Companion.Graves", "EnableCompanionGraves");
@@ -179,7 +179,7 @@ namespace TameMate.Tests
         [Fact]
         public void CompanionsGoThroughAPortalOnceAndWaitOutsideDungeons()
         {
-            // J45: a staying tame crosses a portal pair with the player once (002's runner) and keeps
+            // A staying tame crosses a portal pair with the player once (002's runner) and keeps
             // its Stay order; at a dungeon entrance it waits outside (the tip says so) until Regroup
             // on the wheel rescues it.
             host.Run("pos 0 0");
@@ -220,7 +220,7 @@ namespace TameMate.Tests
         [Fact]
         public void ATamedBossGetsNoEnemyHudOrBossBar()
         {
-            // J49: a wild boss shows the boss bar; once tamed it has neither the enemy HUD nor the bar.
+            // A wild boss shows the boss bar; once tamed it has neither the enemy HUD nor the bar.
             host.Run("pos 0 0");
             host.Run("spawn Eikthyr 1 0 6 as TE");
             host.Run("tick 1");
@@ -239,7 +239,7 @@ namespace TameMate.Tests
         [Fact]
         public void SurvivalFloorAndSofteningFollowTheirBounds()
         {
-            // J42 rules: the floor is min(240, 4·native, 3·bite) but never below native; only
+            // Rules: the floor is min(240, 4·native, 3·bite) but never below native; only
             // species under 200 HP with a bite get it; +0.5 % a level up to 49 levels; special tiers
             // keep 1. Wild growth against companions is halved and capped, never raised.
             Assert.Equal(18f, SurvivalPolicy0741.FunctionalBase(5f, 6f));
@@ -257,7 +257,7 @@ namespace TameMate.Tests
         [Fact]
         public void PortalAndDungeonTravelRulesPickWhoMoves()
         {
-            // J45 rules: a portal takes own companions in range, an unowned one only if it follows or
+            // Rules: a portal takes own companions in range, an unowned one only if it follows or
             // is the mount (which skips the range), nobody ridden by someone else, and only on the
             // surface; the trip starts once the player has arrived. Dungeon heights and entrances
             // block automatic transit; a staying tame is never pulled back.
@@ -283,7 +283,7 @@ namespace TameMate.Tests
         [Fact]
         public void AStayingTameWalksBackOnlyPastTheLooseEdge()
         {
-            // J38 rule: an idle staying tame starts back past arrive + 1, a walking one stops inside
+            // Rule: an idle staying tame starts back past arrive + 1, a walking one stops inside
             // arrive, a new point counts at once.
             Assert.False(StayPositionPolicy.ShouldReturn(3.9f, 1f, false, false));
             Assert.True(StayPositionPolicy.ShouldReturn(4.1f, 1f, false, false));

@@ -16,7 +16,7 @@ namespace TameMate.Tests
         [Fact]
         public void ShiftEOpensTheSaddlebagsThroughTheAuthorizedRoute()
         {
-            // J61: with Lineages loaded, only OpenAuthorized opens the bag (it takes the server lock).
+            // With Lineages loaded, only OpenAuthorized opens the bag (it takes the server lock).
             host.Run("pos 0 0");
             host.Run("spawn Boar 1 0 3 as SB");
             host.Run("console tame");
@@ -44,7 +44,7 @@ namespace TameMate.Tests
         [Fact]
         public void EquipmentIsRefusedToBeastsAndToLowLevels()
         {
-            // J89: a beast cannot wear gear; a humanoid below the item's level is refused; the
+            // A beast cannot wear gear; a humanoid below the item's level is refused; the
             // item stays with the player either way.
             host.Run("pos 0 0");
             host.Run("give AxeStone");

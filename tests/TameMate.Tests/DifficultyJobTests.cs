@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J4 and J6 without Lineages (it takes the set path over and mutes the other mods' files): a host of
+    // The difficulty jobs without Lineages (it takes the set path over and mutes the other mods' files): a host of
     // their own with the core and SoldaVia, the cfgs of four other mods in its config folder and none of
     // WorldCataclysms.
     public sealed class CoreOnlyDifficultyRun
@@ -62,7 +62,7 @@ namespace TameMate.Tests
         }
     }
 
-    // J5, J7 and J8 with the three plug-ins, as the host starts them.
+    // The difficulty jobs with the three plug-ins, as the host starts them.
     [Collection("Host")]
     public class DifficultyJobTests
     {
@@ -93,7 +93,7 @@ namespace TameMate.Tests
             Assert.Contains("[TameMate] Dificultad global aplicada: Dificil", again);
             Assert.Contains("Combat rates applied: Player x0.85", again);
 
-            // J7: on Difícil a wild creature's max health is 1.25 times its own and it starts at
+            // On Difícil a wild creature's max health is 1.25 times its own and it starts at
             // full health (a level-3 one too, whose tier sets its health); a tame's is not raised.
             host.Run("spawn Greyling 1 3 3 as DG");
             host.Run("spawn Greyling 3 -3 3 as DG3");
@@ -139,7 +139,7 @@ namespace TameMate.Tests
         [Fact]
         public void WithoutStarLevelSystemNothingRepairsItsSettings()
         {
-            // J8: the repair runs only with that mod loaded.
+            // The repair runs only with that mod loaded.
             Assert.DoesNotContain("SLS", host.StartLog.Split('\n').Where(l => l.Contains("repair")).FirstOrDefault() ?? "");
         }
     }

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J86 engine guards (no verb makes their broken state, so the test makes it in the world) and J88 a Lineages registry.
+    // Engine guards (no verb makes their broken state, so the test makes it in the world) and a Lineages registry.
     [Collection("Host")]
     public class EngineGuardTests
     {
@@ -94,7 +94,7 @@ namespace TameMate.Tests
             return screen;
         }
 
-        // J88: a capability provider registered by another mod counts in the F10 codex's classification.
+        // A capability provider registered by another mod counts in the F10 codex's classification.
         [Fact]
         public void AProviderRegisteredWithTheRpgRegistryShapesTheCharacterCodex()
         {
@@ -111,7 +111,7 @@ namespace TameMate.Tests
         }
     }
 
-    // J87: the names and signatures that 002 and 003 reach in the core (and in 002 and 003) by string. Each row is one
+    // The names and signatures that 002 and 003 reach in the core (and in 002 and 003) by string. Each row is one
     // lookup as the code makes it: where, the type's name, "<how> <member> [binding flags]", then the parameter types
     // the code gives (a name for a type the test cannot see; "&" for by-ref), a delegate type the code binds the member
     // to, or for a field the type the code casts its value to. PriorityFixesIntegration.cs:727 and MonstrumTaming.cs:100

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J89: companion equipment (core CompanionEquipment, 002's gates, 003's record and level gate).
+    // Companion equipment (core CompanionEquipment, 002's gates, 003's record and level gate).
     [Collection("Host")]
     public class EquipmentTests
     {
@@ -84,7 +84,7 @@ namespace TameMate.Tests
         [Fact]
         public void ACompanionThatRisesUndeadKeepsItsGearRecords()
         {
-            // J43 with J89: a Greyling with an axe dies in a blood moon until it rises as the
+            // A Greyling with an axe dies in a blood moon until it rises as the
             // player's undead; the axe's record comes along, so Alt+E gives the axe back.
             HostFixture.RemoveCompanions(host);
             host.Run("pos -40 -40");
@@ -136,7 +136,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCoreAloneDropsADeadCompanionsGear()
         {
-            // J89, core alone: the chest a companion wore lies where it died and is picked up.
+            // Core alone: the chest a companion wore lies where it died and is picked up.
             string o = HostProcess.Play(string.Join("\n", "config \"4 - Care\" \"Recovery instead of death\" false",
                 "config \"12 - Undead System\" \"Enable undead reanimation\" false", "spawn Greyling 1 0 2 as G", "console tame", "look G",
                 "tick 1", "console tm xp 500", "give ArmorLeatherChest", "look G", "useitem ArmorLeatherChest", "kill G", "tick 2", "inv", "quit"),

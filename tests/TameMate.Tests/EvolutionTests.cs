@@ -7,7 +7,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Issue 17: evolution items, essences and buffs (J64) and ascension with elixirs (J65), played in
+    // Evolution items, essences and buffs and ascension with elixirs, played in
     // the shared host world. Each test removes the creatures and items it made and moves the player back.
     [Collection("Host")]
     public class EvolutionTests
@@ -33,7 +33,7 @@ namespace TameMate.Tests
             host.Run("pos -70 70");
             try
             {
-                // J64: a 2-star Greyling is Alpha; each kill leaves Alpha Blood half the time, picked up by the player.
+                // A 2-star Greyling is Alpha; each kill leaves Alpha Blood half the time, picked up by the player.
                 for (int i = 0; i < 20 && Count("TM_AlphaBlood") == 0; i++)
                 {
                     host.Run("spawn Greyling 3 0 1 as EG");
@@ -76,7 +76,7 @@ namespace TameMate.Tests
             host.Run("pos -70 -70");
             try
             {
-                // J65, inventory: the preview window, Esc cancels and keeps the elixir; Tab + Enter ascends.
+                // Inventory: the preview window, Esc cancels and keeps the elixir; Tab + Enter ascends.
                 host.Run("spawn Boar 1 0 2 as AB");
                 host.Run("console tame");
                 host.Run("give TM_Elixir_Alpha");

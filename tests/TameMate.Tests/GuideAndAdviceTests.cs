@@ -13,7 +13,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Guides, hover and advice (J50, J51, J74, J75): the companion panel, the damage numbers, the
+    // Guides, hover and advice: the companion panel, the damage numbers, the
     // guidebook, Hugin's tips. Each in-process test plays in its own spot of the map.
     [Collection("Host")]
     public class GuideAndAdviceTests
@@ -26,7 +26,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCompanionPanelShowsItsLinesAndIsBlankWhileTheWheelIsOpen()
         {
-            // J50: TAME · SEL · the compact panel; the order is named as `tm status` names it.
+            // TAME · SEL · the compact panel; the order is named as `tm status` names it.
             host.Run("pos 160 160");
             host.Run("spawn Boar 1 0 2 as HP");
             host.Run("console tame");
@@ -48,7 +48,7 @@ namespace TameMate.Tests
         [Fact]
         public void DamageNumbersAreDoubledBoldAndColouredByWhoHit()
         {
-            // J51: a wild Greyling hits the companion (red), the companion hits it (green), the
+            // A wild Greyling hits the companion (red), the companion hits it (green), the
             // player (white); the staggered Greyling then takes a critical (gold).
             host.Run("pos 160 100");
             host.Run("spawn Boar 1 0 2 as DB");
@@ -70,7 +70,7 @@ namespace TameMate.Tests
         [Fact]
         public void F11AndTheTomeOpenTheGuidebookAndF11AndEscapeCloseIt()
         {
-            // J74: the codex, a chapter by its index button and by the arrow; F11 closes it again.
+            // The codex, a chapter by its index button and by the arrow; F11 closes it again.
             const string title = "📜 CÓDICE DE TAMEMATE v0.8.4 · GUÍA Y CONFIGURACIÓN";
             host.Run("key F11");
             string screen = host.Run("screen");
@@ -153,7 +153,7 @@ namespace TameMate.Tests
         }
     }
 
-    // J75: a host of its own, so Hugin's queue holds only the start-up tips and the ones played here.
+    // A host of its own, so Hugin's queue holds only the start-up tips and the ones played here.
     public class WelcomeAndRavenJobTests
     {
         [Fact]

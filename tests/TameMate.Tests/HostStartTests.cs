@@ -50,7 +50,7 @@ namespace TameMate.Tests
         public void ThePluginsStartWithTheirOwnStartLines()
         {
             string log = host.StartLog;
-            // J1: the core's Harmony pass and its start line; no class fails.
+            // The core's Harmony pass and its start line; no class fails.
             Match m = Regex.Match(log, @"TameMate: (\d+) clases de parches Harmony aplicadas correctamente\.");
             Assert.True(m.Success, log);
             Assert.True(int.Parse(m.Groups[1].Value) > 0);
@@ -61,7 +61,7 @@ namespace TameMate.Tests
             Assert.Contains("Cuerno de las Mareas registrado", log);
             Assert.Contains("Cuerno de las Mareas registrados con éxito", log);
             Assert.True(Harmony.GetAllPatchedMethods().Any(o => Harmony.GetPatchInfo(o).Owners.Contains("solrerex.tamemate.soldavia")), "002's Harmony patches are applied");
-            // J2: the Lineages banner and its subsystems' own lines.
+            // The Lineages banner and its subsystems' own lines.
             Assert.Contains("TAMEMATE 0.8.5 — GP-04 COMPATIBILITY HOTFIX", log);
             Assert.Contains("0.7.42 taming rules active", log);
             Assert.Contains("[PriorityFixes] D-09.9.8 Initialization State: FullyOperational", log);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J3: the mod's language (setting, F11 buttons) through LanguageCatalog's texts and tokens.
+    // The mod's language (setting, F11 buttons) through LanguageCatalog's texts and tokens.
     [Collection("Host")]
     public class LanguageTests
     {

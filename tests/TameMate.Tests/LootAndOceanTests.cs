@@ -9,7 +9,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Issue 10: the loot balance and guaranteed trophy (J15) and the ocean boss horn and its trophy (J17).
+    // The loot balance and guaranteed trophy and the ocean boss horn and its trophy.
     [Collection("Host")]
     public class LootAndOceanTests
     {
@@ -20,7 +20,7 @@ namespace TameMate.Tests
         [Fact]
         public void ABoarsLootReachesTheInventoryWithItsTrophy()
         {
-            // J15: a 2-star boar always leaves a trophy; the drops land by the player, who picks them up.
+            // A 2-star boar always leaves a trophy; the drops land by the player, who picks them up.
             host.Run("pos 60 60");
             Inventory inv = host.Player.GetInventory();
             int trophies = inv.CountItems("$item_trophyboar"), meat = inv.CountItems("$item_rawmeat"), scraps = inv.CountItems("$item_leatherscraps");
@@ -40,7 +40,7 @@ namespace TameMate.Tests
         [Fact]
         public void LootIsCappedBySizeWithOneTrophyAndBossesKeepTheirs()
         {
-            // J15 rules, through the patched CharacterDrop.GenerateDropList of creatures far from the
+            // Rules, through the patched CharacterDrop.GenerateDropList of creatures far from the
             // player (out of the hunting skill's 35 m): fauna and large creatures have their own stack
             // cap, trophies are cut to 1, a starred creature gets its trophy, a boss is left alone.
             host.Run("pos 0 0");
@@ -76,7 +76,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheHornSummonsTheOceanBossAndItsSunkTrophyIsLifted()
         {
-            // J17: refused (with its reason) outside the Ocean; in the Ocean the boss rises and the horn
+            // Refused (with its reason) outside the Ocean; in the Ocean the boss rises and the horn
             // is kept; within the 10 s cooldown nothing happens; the boss's trophy, dropped under the
             // surface where the serpent swims, is lifted to the surface (water 30 + 0.3) in its ZDO.
             host.Run("pos 0 0");

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // The masteries codex (J76), mastery progress (J77), mastery effects and the radar (J78), the Beast
-    // Shaman rituals (J79) and the F10 character codex (J80). Ranks take long to earn, so the tests seed
+    // The masteries codex, mastery progress, mastery effects and the radar, the Beast
+    // Shaman rituals and the F10 character codex. Ranks take long to earn, so the tests seed
     // the player's saved data; each test starts with no mastery data and puts the player's data back.
     [Collection("Host")]
     public class MasteryTests
@@ -43,7 +43,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCodexShowsTheCardsEquipsAnUnlockedOneAndLocksInput()
         {
-            // J76: F7 opens the codex and takes the player's input; a locked card says so, an unlocked
+            // F7 opens the codex and takes the player's input; a locked card says so, an unlocked
             // one goes to slot I; the corral tab lists a boar being tamed; Escape closes it.
             Play(() =>
             {
@@ -71,7 +71,7 @@ namespace TameMate.Tests
         [Fact]
         public void AKillWithACompanionCountsAndPromotes()
         {
-            // J77: a kill with a tamed boar nearby is the 50th Beast King kill: promotion, and the count
+            // A kill with a tamed boar nearby is the 50th Beast King kill: promotion, and the count
             // shows in F7. The console's tame gives no Master Tamer progress.
             Play(() =>
             {
@@ -92,7 +92,7 @@ namespace TameMate.Tests
         [Fact]
         public void EquippedMasteriesStrengthenSaveAndPinPrey()
         {
-            // J78: Beast King makes the boar's hit ×1.02; the Shaman's Life Pact saves it from a fatal
+            // Beast King makes the boar's hit ×1.02; the Shaman's Life Pact saves it from a fatal
             // blow; the Apex Tracker's radar pins the troll on the minimap.
             Play(() =>
             {
@@ -120,7 +120,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheShamansOfferingTakesThreeTrophiesAtAStand()
         {
-            // J79: with Beast Shaman equipped the stand offers the ritual; Shift+E takes one trophy of
+            // With Beast Shaman equipped the stand offers the ritual; Shift+E takes one trophy of
             // each of three species, once.
             Play(() =>
             {
@@ -145,7 +145,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCharacterCodexShowsTheArchetypeStatsAndAbsentProviders()
         {
-            // J80: F10 shows the archetype, the live stats, and EpicMMO and EpicLoot as not present.
+            // F10 shows the archetype, the live stats, and EpicMMO and EpicLoot as not present.
             string identity = host.Run("key F10") + host.Run("click Identidad") + host.Run("screen"); // the codex keeps its last tab
             Assert.Contains("Códice del Personaje | Adaptive RPG Archetypes (v0.8.4)", identity);
             Assert.Contains("Arquetipo Primario (Líder):", identity);

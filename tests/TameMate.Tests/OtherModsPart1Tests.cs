@@ -11,7 +11,7 @@ namespace TameMate.Tests
 {
     // The stand-ins of EpicMMO, StarLevelSystem, EpicLoot and WorldCataclysms in the plug-ins folder of a host of its
     // own, with the three plug-ins, and StarLevelSystem's LevelSettings.yaml holding boss caps under a commented-out
-    // header (J8), a summoner Greydwarf (J85) and no stars for the creatures played.
+    // header, a summoner Greydwarf and no stars for the creatures played.
     public sealed class StandInModsRun
     {
         private static readonly string Bosses = string.Concat(new[] { "Eikthyr", "gd_king", "Bonemass", "Dragon", "GoblinKing",
@@ -56,7 +56,7 @@ namespace TameMate.Tests
         }
     }
 
-    // J6 and J85's presets without Lineages (it keeps the other mods' settings to itself): the core and SoldaVia
+    // The difficulty presets without Lineages (it keeps the other mods' settings to itself): the core and SoldaVia
     // with the stand-ins of EpicMMO, StarLevelSystem and WorldCataclysms.
     public sealed class CoreWithStandInsRun
     {
@@ -92,7 +92,7 @@ namespace TameMate.Tests
         [Fact]
         public void ThePresetIsPushedIntoTheModsLiveSettings()
         {
-            // J6: Difícil's values reach the loaded mods' entries, saved to their files; WorldCataclysms'
+            // Difícil's values reach the loaded mods' entries, saved to their files; WorldCataclysms'
             // Blizzard damage is set only there (its file on disk gets the structure damage alone).
             Assert.Contains("PlayerDamage = 7", core.Cfg("mitsu.worldcataclysms"));
             Assert.Contains("CreatureDamage = 7", core.Cfg("mitsu.worldcataclysms"));
@@ -103,7 +103,7 @@ namespace TameMate.Tests
         [Fact]
         public void StarLevelSystemsMisplacedBossCapsAreRepairedAtStart()
         {
-            // J8: SLS could not load the file; its own check, backup and edit take the repaired text.
+            // SLS could not load the file; its own check, backup and edit take the repaired text.
             Assert.Contains("[Error:StarLevelSystem] Could not load", run.Output);
             Assert.Contains("0.7.50 SLS misplaced boss rules repaired through native validation/backup/edit.", run.Output);
             string dir = Path.Combine(run.Config, "StarLevelSystem");
@@ -116,7 +116,7 @@ namespace TameMate.Tests
         [Fact]
         public void AWorldCataclysmShowsOnTamesAndStrengthensWildHits()
         {
-            // J25: the Blizzard shows on the tame's hover; a wild creature's hit does more in it than in calm.
+            // The Blizzard shows on the tame's hover; a wild creature's hit does more in it than in calm.
             Assert.DoesNotContain("Ventisca", run.After("look B"));
             Assert.Contains("Ventisca: frío y movimiento reducido", run.After("look B", 1));
             float inEvent = Health(run.After("hit P 5 from W"), 2) - Health(run.After("hit P 5 from W")); // from full health
@@ -129,7 +129,7 @@ namespace TameMate.Tests
         [Fact]
         public void EpicMmoSharesTamingAndKillExperienceAndItsAttributesFeedTheCompanion()
         {
-            // J81: each tame is a milestone for EpicMMO's level, once per creature; Strength shows in the bond
+            // Each tame is a milestone for EpicMMO's level, once per creature; Strength shows in the bond
             // and the level in the taming floor.
             string tame = run.After("console tame");
             Assert.Equal(4, Regex.Matches(tame, @"\[TopLeft\] ¡Hito de Doma! \+30 EXP de Cazador").Count);
@@ -152,7 +152,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCodexShowsEpicMmoAndEpicLootValues()
         {
-            // J80: Strength points count as permanent physical power, the enchanted chest as magic equipment.
+            // Strength points count as permanent physical power, the enchanted chest as magic equipment.
             string attributes = run.After("screen");
             Assert.Contains("| Poder Físico\n| 1 %\n| Perm: 1 % | Equip: 0 %", attributes);
             Assert.Contains("| Defensa\n| 5 %\n| Perm: 0 % | Equip: 9 %", attributes);
@@ -175,7 +175,7 @@ namespace TameMate.Tests
         [Fact]
         public void TamedSummonersSendNoWavesAndThePresetBoundsStarLevelSystem()
         {
-            // J85: the wild summoner calls its wave; once tamed it calls none.
+            // The wild summoner calls its wave; once tamed it calls none.
             Assert.Contains("[Info:StarLevelSystem] Greydwarf summons a wave of 2 Skeleton", run.After("tick 21"));
             Assert.DoesNotContain("summons a wave", run.After("tick 21", 1));
             Assert.Contains("Hostile SLS summon waves blocked for tamed creatures; wild summoners unchanged.", run.Output);
@@ -205,7 +205,7 @@ namespace TameMate.Tests
         [Fact]
         public void OnlyACompleteMisplacedBossBlockIsMoved()
         {
-            // J8: all ten bosses move under the active section, an existing creature keeps its entry.
+            // All ten bosses move under the active section, an existing creature keeps its entry.
             Assert.True(Prepare(StandInModsRun.Yaml, out string repaired, out string reason));
             Assert.StartsWith("# CreatureConfiguration:\n#   Eikthyr:", repaired);
             Assert.Contains("  Greydwarf:\n    CreatureMaxLevelOverride: 0\n    Modifiers: Summoner\n", repaired);

@@ -8,8 +8,8 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Jobs with other mods, part 2: RegresoAlCadaver (J46), CofreFijo (J47), Seasonality's season keys (J82),
-    // PortablePals (J83), BossAdd (J84), SeasonalSLSBridge (J85 skins), RideOnTroll and the Monstrum creatures.
+    // Jobs with other mods, part 2: RegresoAlCadaver, CofreFijo, Seasonality's season keys,
+    // PortablePals, BossAdd, SeasonalSLSBridge (skins), RideOnTroll and the Monstrum creatures.
     // A mod's job is played in a host of its own whose plug-ins folder holds the three TameMate assemblies and
     // that mod's stand-in (stubs/); the shared in-process host has none of them.
     public class OtherModsPart2Tests
@@ -26,7 +26,7 @@ namespace TameMate.Tests
         [Fact]
         public void RegresoAlCadaverReturnRescuesTheCompanionsAtTheCorpse()
         {
-            // J46: the wolf (10/80) stayed by the respawn point, 40 m from where the player died; F9 takes
+            // The wolf (10/80) stayed by the respawn point, 40 m from where the player died; F9 takes
             // the player back, and Lineages' routine brings the wolf, heals it by a quarter and shields it.
             string o = Play("RegresoAlCadaver", new[] { "spawn Wolf 1 0 3 as W", "console tame", "hit W 70", "teleport 40 0", "kill P", "tick 11",
                 "key F9", "tick 1", "zdo W", "hit W 10" }.Concat(Enumerable.Repeat("tick 50\nlook Raven\nuse", 11)).ToArray());
@@ -40,7 +40,7 @@ namespace TameMate.Tests
         [Fact]
         public void CofreFijoSendEmptiesTheSaddlebagsIntoTheirChests()
         {
-            // J47: U is taken from CofreFijo's refill; its send key J moves the wolf's wood into the chest
+            // U is taken from CofreFijo's refill; its send key J moves the wolf's wood into the chest
             // that keeps wood, while the resin (no chest keeps it) stays in the bag.
             string o = Play("CofreFijo", out string config, "spawn piece_chest_wood 1 3 0 as C", "give Wood 2", "put C Wood 1",
                 "spawn Wolf 1 0 3 as W", "console tame", "put W Wood 1", "give Resin 3", "put W Resin 3", "key J", "tick 1", "inv C", "inv W");
@@ -54,7 +54,7 @@ namespace TameMate.Tests
         [Fact]
         public void SeasonKeysChangeXpHitsAndTheHover()
         {
-            // J82: Spring gives 1.25 times the XP, Winter adds 10 % frost to a tame's hit and Autumn 5 % slash
+            // Spring gives 1.25 times the XP, Winter adds 10 % frost to a tame's hit and Autumn 5 % slash
             // and its hover line; with no season key nothing changes.
             string o = Play(null, "spawn Boar 1 0 3 as B", "console tame", "spawn Greydwarf 1 3 3 as G", "look B", "tick 1",
                 "hit G 10 from B", "console setkey Season_Winter", "tick 3", "hit G 10 from B",
@@ -73,7 +73,7 @@ namespace TameMate.Tests
         [Fact]
         public void PortablePalsKeepsTheKeysTheCompanionsWrite()
         {
-            // J83: the 33 keys, with the buffs under the names CompanionState writes.
+            // The 33 keys, with the buffs under the names CompanionState writes.
             string o = Play("PortablePals", "tick 1");
             Assert.Contains("PortablePals detectado: 33 claves ZDO de TameMate registradas para conservación en Pal Stones.", o);
             Assert.Contains("keep the stored value tm_buff_necro_fury\n", o);
@@ -84,7 +84,7 @@ namespace TameMate.Tests
         [Fact]
         public void BossAddOrphanCorpseBurstIsPurgedSoTheTeleportLands()
         {
-            // J84: BossAdd 1.2.4 leaves its Bonemass corpse burst's ZDO behind; the zone cannot finish
+            // BossAdd 1.2.4 leaves its Bonemass corpse burst's ZDO behind; the zone cannot finish
             // loading, and the adapter purges it on the third look so the teleport lands.
             string o = Play("BossAdd", "spawn Bonemass 1 0 10 as BM", "tick 1", "kill BM", "tick 4", "teleport 20 0");
             Assert.Contains("0.8.1 BossAdd compatibility active", o);
@@ -95,7 +95,7 @@ namespace TameMate.Tests
         [Fact]
         public void SeasonalSkinsStayOnTamedCompanions()
         {
-            // J85: the bridge skins wild creatures only; TameMate keeps the skin on its tames until the season ends.
+            // The bridge skins wild creatures only; TameMate keeps the skin on its tames until the season ends.
             string o = Play("SeasonalSLSBridge", "console setkey Season_Winter", "spawn Wolf 1 0 4 as W", "tick 1", "console tame", "tick 2",
                 "console removekey Season_Winter", "tick 1");
             Assert.Contains("Bridge visual eligibility extended to companions; seasonal gameplay eligibility unchanged.", o);
@@ -131,7 +131,7 @@ namespace TameMate.Tests
         [Fact]
         public void CorpseRescueTakesOwnFollowersAndHealsTheBadlyHurt()
         {
-            // J46's rules: an owned companion on Follow, or a direct follower with no place order, is
+            // Rules: an owned companion on Follow, or a direct follower with no place order, is
             // rescued; another player's, a boss, or one holding a Guard order is not. Below 35 % health
             // a quarter of the maximum is healed.
             bool Rescue(bool boss, bool following, long owner, int order, bool command) =>

@@ -4,8 +4,8 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Issue 10, world events and progression: J10 readiness report, J11 boss-defeat announcements,
-    // J12 biome ascension. Every boss key set here is removed again.
+    // World events and progression: the readiness report, boss-defeat announcements,
+    // biome ascension. Every boss key set here is removed again.
     [Collection("Host")]
     public class ProgressionTests
     {

@@ -10,9 +10,9 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Riding (J52-J60): the virtual saddle, steering, handling, mounted combat, gathering, distance
+    // Riding: the virtual saddle, steering, handling, mounted combat, gathering, distance
     // rewards, flying, hits on the rider and the collision guard. Each test rides in its own spot
-    // of the map and ends by killing its mount, which lets the player go (J60).
+    // of the map and ends by killing its mount, which lets the player go.
     [Collection("Host")]
     public class RidingTests
     {
@@ -46,7 +46,7 @@ namespace TameMate.Tests
         [Fact]
         public void AnyCompanionIsRiddenOnItsFittedSeat()
         {
-            // J52: `tm mount` makes the virtual saddle, fitted to a boar's back (sv); the player
+            // `tm mount` makes the virtual saddle, fitted to a boar's back (sv); the player
             // sits on it; after getting off, the wheel's "Montar" (U, 6) mounts again.
             Ride("Boar", "RS", 170, 170);
             try
@@ -70,7 +70,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheMountGoesWhereTheRiderSteersAndNowhereElse()
         {
-            // J53: ridden, the boar picks no target (a Greyling stands by) and stays put; W moves
+            // Ridden, the boar picks no target (a Greyling stands by) and stays put; W moves
             // it (and its rider) forward.
             Ride("Boar", "RT", 170, 130);
             try
@@ -94,7 +94,7 @@ namespace TameMate.Tests
         [Fact]
         public void HandlingFollowsTheSizeClassAndTheCameraIsPulledBack()
         {
-            // J54: a boar is light: acceleration x1.22 while ridden; the camera goes back to at
+            // A boar is light: acceleration x1.22 while ridden; the camera goes back to at
             // least 10 m, and both return when the ride ends.
             float camera = GameCamera.instance.m_maxDistance;
             Ride("Boar", "RH", 130, 170);
@@ -112,7 +112,7 @@ namespace TameMate.Tests
         [Fact]
         public void MountedCombatIsPaidOnceFromTheSaddle()
         {
-            // J55: Z aims; Space jumps once and pays once (Lineages' jump); empty, it says
+            // Z aims; Space jumps once and pays once (Lineages' jump); empty, it says
             // $msg_nostamina. A bear: left click attacks, C and Alt+C are its second and third attacks.
             Ride("Boar", "RC", 130, 130);
             try
@@ -133,7 +133,7 @@ namespace TameMate.Tests
             Ride("Bjorn", "RJ", 130, 130);
             try
             {
-                // J52: the saddle's maximum is SoldaVia's, the 140 the hover promised.
+                // The saddle's maximum is SoldaVia's, the 140 the hover promised.
                 Assert.Contains("⚡</color> 140 / 140", host.Run("look RJ"));
                 float full = Saddle("RJ").GetStamina();
                 host.Run("key Mouse0");
@@ -151,7 +151,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheCoreAloneJumpsFromItsOwnSetting()
         {
-            // J55, core alone: Space jumps and pays "Jump stamina cost" less the riding discount
+            // Core alone: Space jumps and pays "Jump stamina cost" less the riding discount
             // (not the wolf's own cost); with "Mounted jump" off Space does nothing.
             string o = HostProcess.Play(string.Join("\n", "spawn Wolf 1 0 3 as W", "console tame", "look W", "tick 1",
                 "console tm mount", "tick 1", "config \"3 - Riding\" \"Jump stamina cost\" 18", "key Space", "zdo W",
@@ -167,7 +167,7 @@ namespace TameMate.Tests
         [Fact]
         public void GatheringWhileMountedFillsTheBagWhenThePlayerIsFull()
         {
-            // J56: right click strikes the tree in front; its wood is picked up; with the player
+            // Right click strikes the tree in front; its wood is picked up; with the player
             // full, dropped wood goes into the mount's saddlebags.
             Ride("Boar", "RG", 170, 90);
             Inventory inv = host.Player.GetInventory();
@@ -198,7 +198,7 @@ namespace TameMate.Tests
         [Fact]
         public void RidingAHundredMetresEarnsCompanionExperience()
         {
-            // J57: 130 m ridden give one reward: 8 XP (times the experience setting).
+            // 130 m ridden give one reward: 8 XP (times the experience setting).
             var xp = (ConfigEntry<float>)Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config[new ConfigDefinition("2 - Progression", "Experience multiplier")];
             Ride("Boar", "RX", 150, -90);
             try
@@ -215,7 +215,7 @@ namespace TameMate.Tests
         [Fact]
         public void AFlyingMountGoesUpAndDown()
         {
-            // J58: Space held climbs, LeftControl held descends (the Controls RPC carries y).
+            // Space held climbs, LeftControl held descends (the Controls RPC carries y).
             Ride("Hatchling", "RF", 90, 170);
             try
             {
@@ -235,7 +235,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheMountTakesTheRidersHits()
         {
-            // J59: a Greyling's hit on the rider lands on the mount (once per 0.35 s); the
+            // A Greyling's hit on the rider lands on the mount (once per 0.35 s); the
             // rider's own hit on the mount does nothing.
             Ride("Boar", "RD", 130, 90);
             try
@@ -257,7 +257,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheMountsDeathEndsTheRideCleanly()
         {
-            // J60: the contact guard starts with the ride; the mount's death throws nothing and
+            // The contact guard starts with the ride; the mount's death throws nothing and
             // lets the rider go.
             host.Run("pos 90 130");
             host.Run("spawn Boar 1 0 3 as RK");
@@ -275,7 +275,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheSaddleOfTheAimedCreatureWinsAndAnotherPlayersMountIsRefused()
         {
-            // J52 rules: with two tames overlapping, the hovered creature's saddle in reach is
+            // Rules: with two tames overlapping, the hovered creature's saddle in reach is
             // preferred; out of reach, or the same creature, the hover stays. A mount bound to
             // another player refuses its saddle.
             Ride("Boar", "RO", 90, 90);

@@ -9,7 +9,7 @@ namespace TameMate.Tests
         [Fact]
         public void DifficultyNamesParseInBothLanguages()
         {
-            // J4: `tm difficulty <x>` and `/dificultad <x>`.
+            // `tm difficulty <x>` and `/dificultad <x>`.
             Assert.True(DifficultyManager.TryParseDifficulty(" HARD ", out GameDifficulty d));
             Assert.Equal(GameDifficulty.Dificil, d);
             Assert.True(DifficultyManager.TryParseDifficulty("supremo", out d));
@@ -21,7 +21,7 @@ namespace TameMate.Tests
         [Fact]
         public void CombatTamingNeedsTheDifficultyHoldTime()
         {
-            // J33: the subdue hold lasts 4 s on Hard (2) for a creature, 15 s for a boss, and
+            // The subdue hold lasts 4 s on Hard (2) for a creature, 15 s for a boss, and
             // breaks when the last step is older than 15 s.
             Assert.False(TamingPolicy0740.Mature(3f, 0f, 3f, 2, false));
             Assert.True(TamingPolicy0740.Mature(4f, 0f, 4f, 2, false));

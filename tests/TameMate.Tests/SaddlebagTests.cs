@@ -5,8 +5,8 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // The companion's saddlebags: eating from them (J62), resources gathered into them (J63), and the
-    // rules of their stored form and lock (J61).
+    // The companion's saddlebags: eating from them, resources gathered into them, and the
+    // rules of their stored form and lock.
     [Collection("Host")]
     public class SaddlebagTests
     {
@@ -17,7 +17,7 @@ namespace TameMate.Tests
         [Fact]
         public void AHurtCompanionEatsFromItsOwnBag()
         {
-            // J62: a Mushroom put in the bag is eaten when the boar is hurt (or hungry), and heals it.
+            // A Mushroom put in the bag is eaten when the boar is hurt (or hungry), and heals it.
             host.Run("pos 0 0");
             host.Run("spawn Boar 1 0 3 as FB");
             host.Run("console tame");
@@ -33,7 +33,7 @@ namespace TameMate.Tests
         [Fact]
         public void ACompanionGathersItsResourceIntoTheBagOverTime()
         {
-            // J63: every 300 s a tamed Lox gathers a Cloudberry into its bag.
+            // Every 300 s a tamed Lox gathers a Cloudberry into its bag.
             host.Run("pos 0 0");
             host.Run("spawn Lox 1 0 8 as GL");
             host.Run("console tame");

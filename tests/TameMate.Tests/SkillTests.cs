@@ -7,8 +7,8 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Issue 18: the custom skills and what raises them (J66-J69), souls-like combat (J70), fish (J71),
-    // gore (J72), equipping while running and wielding while swimming (J73).
+    // The custom skills and what raises them, souls-like combat, fish,
+    // gore, equipping while running and wielding while swimming.
     [Collection("Host")]
     public class SkillTests
     {
@@ -36,7 +36,7 @@ namespace TameMate.Tests
         [Fact]
         public void TwelveSkillsAreRegisteredAndListed()
         {
-            // J66: registered through Jotunn at start, each with its own type; the readiness report lists them.
+            // Registered through Jotunn at start, each with its own type; the readiness report lists them.
             Assert.Contains("TameMate SkillsEngine: 12 habilidades registradas con éxito vía Jotunn.", host.StartLog);
             string[] names = { "PackMastery", "VisceralArts", "NecroticLore", "ApexInstinct", "PrimalResilience", "CulinaryArts",
                 "HomesteadMastery", "Crafting", "Sailing", "Strength", "Vitality", "Hunting" };
@@ -49,7 +49,7 @@ namespace TameMate.Tests
         [Fact]
         public void ADishIsCountedOnceAndItsFoodLastsLongerAndGivesMore()
         {
-            // J67: placing the raw meat counts the dish for the cook; taking it out does not count it again.
+            // Placing the raw meat counts the dish for the cook; taking it out does not count it again.
             host.Run("pos 0 0");
             Player p = host.Player;
             p.m_customData.Remove("TM_CookedDishes");
@@ -82,7 +82,6 @@ namespace TameMate.Tests
         [Fact]
         public void LifeSkillsRiseFromCraftingHuntingBeingHitAndSailing()
         {
-            // J68
             host.Run("pos 0 0");
             host.Run("tick 1");
             Player p = host.Player;
@@ -128,7 +127,7 @@ namespace TameMate.Tests
         [Fact]
         public void HomesteadMasteryGrowsAtHomeWithCheaperToolsAndLongerRest()
         {
-            // J69: the bed makes this the homestead; a harvest there gives XP.
+            // The bed makes this the homestead; a harvest there gives XP.
             host.Run("pos 0 0");
             host.Run("tick 1");
             Player p = host.Player;
@@ -163,7 +162,7 @@ namespace TameMate.Tests
         [Fact]
         public void ParryRipostePackStrikePostureBreakAndBossWeakness()
         {
-            // J70: a block raised just before the hit is a parry; the next hit is a riposte.
+            // A block raised just before the hit is a parry; the next hit is a riposte.
             host.Run("pos -60 60");
             Player p = host.Player;
             host.Run("give AxeStone");
@@ -197,7 +196,7 @@ namespace TameMate.Tests
         [Fact]
         public void FishShowTheirTierGiveMoreWhereRarerAndDropFishWhenKilled()
         {
-            // J71: a Meadows fish is Feral (one fish), a Black Forest fish Alpha (one more).
+            // A Meadows fish is Feral (one fish), a Black Forest fish Alpha (one more).
             host.Run("pos 0 0");
             int fish = Inv.CountItems("$animal_fish1"), blood = Inv.CountItems("$tm071_text_788");
             host.Run("spawn Fish1 1 0 2 as F1");
@@ -221,7 +220,6 @@ namespace TameMate.Tests
         [Fact]
         public void ADefeatedCreatureLeavesBloodForTwoAndAHalfSeconds()
         {
-            // J72
             host.Run("pos 0 0");
             host.Run("tick 1");
             host.Run("spawn Greyling 3 0 4 as GG");
@@ -234,7 +232,7 @@ namespace TameMate.Tests
         [Fact]
         public void ArmourGoesOnWhileRunningAndTheAxeStaysInHandWhileSwimming()
         {
-            // J73: the chest's 1 s equip is not cancelled by running.
+            // The chest's 1 s equip is not cancelled by running.
             host.Run("pos 0 0");
             Player p = host.Player;
             host.Run("give ArmorLeatherChest");
@@ -266,7 +264,7 @@ namespace TameMate.Tests
         [Fact]
         public void SkillRaisesWithinThreeQuartersOfASecondAreBankedAndSentWithTheNext()
         {
-            // J66 rule (SkillsEngine.RaiseSkill): an unregistered skill (0) takes nothing; the second raise
+            // Rule (SkillsEngine.RaiseSkill): an unregistered skill (0) takes nothing; the second raise
             // inside the 0.75 s window is banked and goes out with the next raise after it.
             host.Run("tick 1");
             Player p = host.Player;
@@ -285,7 +283,7 @@ namespace TameMate.Tests
         [Fact]
         public void EveryFifthDishIsAnnouncedAndTheFoodBonusStopsAtHalf()
         {
-            // J67 rules (CompactQolEngine): the count is the player's own; every 5th dish is announced
+            // Rules (CompactQolEngine): the count is the player's own; every 5th dish is announced
             // (a Center message the routine policy lets through); 0.2 % a dish, capped at +50 %.
             Player p = host.Player;
             p.m_customData["TM_CookedDishes"] = "3";
@@ -303,7 +301,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheHomesteadIsWithinSixtyMetresOfTheBed()
         {
-            // J69 rule (SkillsEngine.IsAtHomestead): no bed, no homestead (the player is not in a shelter).
+            // Rule (SkillsEngine.IsAtHomestead): no bed, no homestead (the player is not in a shelter).
             host.Run("pos 0 0");
             Player p = host.Player;
             PlayerProfile profile = Game.instance.GetPlayerProfile();
@@ -319,7 +317,7 @@ namespace TameMate.Tests
         [Fact]
         public void AParryPaysOneRiposteWithinItsWindow()
         {
-            // J70 rule (SoulsCombatEngine): a recorded parry is used by the next hit; a parry older
+            // Rule (SoulsCombatEngine): a recorded parry is used by the next hit; a parry older
             // than the 3.5 s window (at skill 0) pays nothing.
             host.Run("pos -60 -120");
             host.Run("spawn Troll 1 0 4 as RT");

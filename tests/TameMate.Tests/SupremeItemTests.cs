@@ -5,7 +5,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J13 (supreme items and the master-key crypt gate) and J14 (the progressive wisp).
+    // Supreme items, the master-key crypt gate and the progressive wisp.
     [Collection("Host")]
     public class SupremeItemTests
     {
@@ -46,7 +46,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheMasterKeyOpensTheCryptGateAndThePickaxeSavesStamina()
         {
-            // J13: the gate refuses the ordinary key; the master key, crafted from one, opens it.
+            // The gate refuses the ordinary key; the master key, crafted from one, opens it.
             host.Run("pos 0 0");
             host.Run("spawn dungeon_sunkencrypt_irongate 1 0 3 as CG");
             host.Run("give CryptKey 2");
@@ -72,7 +72,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheWispFieldFollowsTheBossesAndSoftensMountainFrost()
         {
-            // J14: the wisp's force field is set from the bosses defeated; in the Mountain it takes
+            // The wisp's force field is set from the bosses defeated; in the Mountain it takes
             // 40 % off frost.
             host.Run("biome Mountain");
             host.Run("spawn Hatchling 1 3 0 as WH");
@@ -93,7 +93,7 @@ namespace TameMate.Tests
         [Fact]
         public void WithTheGateOffTheOrdinaryKeyOpensAndThePickaxeCostsInFull()
         {
-            // J13's branch: the setting off leaves the game's own key and stamina rules.
+            // Branch: the setting off leaves the game's own key and stamina rules.
             host.Run("pos 0 0");
             host.Run("config \"2 - Progression\" \"Multi-Boss Progression Gate\" false");
             try
@@ -118,7 +118,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheWispFieldGrowsWithEachBossTier()
         {
-            // J14: 16 m with no boss, 20 m after Eikthyr, 36 m after Moder, 55 m after Fader.
+            // 16 m with no boss, 20 m after Eikthyr, 36 m after Moder, 55 m after Fader.
             ZoneSystem zs = ZoneSystem.instance;
             string[] kept = zs.GetGlobalKeys().Where(k => k.StartsWith("defeated")).ToArray();
             try
@@ -142,7 +142,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheWispSoftensOneDamageTypePerBiome()
         {
-            // J14: frost x0.6 in the Mountain, fire x0.75 in the AshLands, pierce x0.85 in the
+            // Frost x0.6 in the Mountain, fire x0.75 in the AshLands, pierce x0.85 in the
             // Plains; nothing in the Meadows, nor without the wisp.
             HitData Mitigated(string biome)
             {

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // Taming (J26-J31): universal taming, the timers, who may tame what, the readouts, chest feeding.
+    // Taming: universal taming, the timers, who may tame what, the readouts, chest feeding.
     // Each in-process test plays in its own spot of the map, away from the other tests' creatures.
     [Collection("Host")]
     public class TamingTests
@@ -27,7 +27,7 @@ namespace TameMate.Tests
         [Fact]
         public void EveryCreatureGetsATameableAndADiet()
         {
-            // J26: a Greyling (no Tameable of its own) and a Deer (AnimalAI) become tameable; the
+            // A Greyling (no Tameable of its own) and a Deer (AnimalAI) become tameable; the
             // MonsterAI gets a diet shown on the hover. With the switch off, nothing is added.
             host.Run("pos 100 -80");
             host.Run("spawn Greyling 1 2 2 as UG");
@@ -52,7 +52,7 @@ namespace TameMate.Tests
         [Fact]
         public void TamingGrowthAndBreedingTimesComeFromTheSettings()
         {
-            // J27: Taming minutes x 60 on Tameable.Awake; 3 love points and a pregnancy of
+            // Taming minutes x 60 on Tameable.Awake; 3 love points and a pregnancy of
             // Growth minutes x 30 s (at least 60 s); Growth minutes x 60 on Growup.Start.
             ConfigFile cfg = Chainloader.PluginInfos["solrerex.tamemate"].Instance.Config;
             var taming = (ConfigEntry<float>)cfg[new ConfigDefinition("4 - Care", "Taming minutes")];
@@ -78,7 +78,7 @@ namespace TameMate.Tests
         [Fact]
         public void ARefusedCreatureShowsItsReasonAndAnEligibleOneIsNotRefused()
         {
-            // J28: a Black Forest troll (Apex) needs The Elder's key: the hover is locked and E
+            // A Black Forest troll (Apex) needs The Elder's key: the hover is locked and E
             // shows the reason in the centre. A Greyling there may be tamed: E shows nothing.
             host.Run("teleport 300 0");
             host.Run("spawn Troll 1 3 0 as WT");
@@ -98,7 +98,7 @@ namespace TameMate.Tests
         [Fact]
         public void WildCreaturesShowTheTamingReadouts()
         {
-            // J29: armed, the hover is compact with a Shift hint; with Shift it gives the full
+            // Armed, the hover is compact with a Shift hint; with Shift it gives the full
             // requirement readout and the diet; beyond reach the crosshair shows the remote readout
             // (stars, tier badge, bar).
             host.Run("pos 100 40");
@@ -134,7 +134,7 @@ namespace TameMate.Tests
         [Fact]
         public void ABoarFedFromAChestIsTamedInItsSetTime()
         {
-            // J30: the boar takes one raspberry at a time from the chest the player placed; the
+            // The boar takes one raspberry at a time from the chest the player placed; the
             // feeding time goes to its ZDO; fed for the 15 minutes of the preset, it is tamed.
             string output = HostProcess.Play(string.Join("\n",
                 "spawn piece_chest_wood as C", "give Raspberry 40", "put C Raspberry 40", "spawn Boar 1 0 4 as B",
@@ -149,7 +149,7 @@ namespace TameMate.Tests
         [Fact]
         public void ADeerIsTamedByChestFoodWhileCalm()
         {
-            // J31: Lineages feeds the wild deer (AnimalAI) from the chest and counts its taming
+            // Lineages feeds the wild deer (AnimalAI) from the chest and counts its taming
             // down while it is calm; at 0 it is tamed with the game's message.
             string output = HostProcess.Play(string.Join("\n",
                 "spawn piece_chest_wood as C", "give Raspberry 5", "put C Raspberry 5", "spawn Deer 1 0 4 as D",
@@ -162,7 +162,7 @@ namespace TameMate.Tests
         [Fact]
         public void CanTamePassesTheCreatureToItsSpecialRequirement()
         {
-            // J28: the core's CanTame hands the creature (argument 1) to SpecialRequirement; the
+            // The core's CanTame hands the creature (argument 1) to SpecialRequirement; the
             // Lineages transpiler keeps that and refuses a body that passes anything else.
             MethodInfo canTame = AccessTools.Method(AccessTools.TypeByName("TameMate.TamingRequirements"), "CanTame");
             List<CodeInstruction> kept = TamingRules0740.CreatureRequirement(PatchProcessor.GetOriginalInstructions(canTame)).ToList();
@@ -177,7 +177,7 @@ namespace TameMate.Tests
         [Fact]
         public void BossesNeedTheirKeyOrTrophyAndLineagesScalesTheRequirements()
         {
-            // J28: a boss is refused until its realm key is set or its trophy is carried. Lineages'
+            // A boss is refused until its realm key is set or its trophy is carried. Lineages'
             // requirement scale per difficulty: Easy .5, Normal .85, Hard 1, Supreme 1.15.
             MethodInfo canTame = AccessTools.Method(AccessTools.TypeByName("TameMate.TamingRequirements"), "CanTame");
             host.Run("pos 100 100");

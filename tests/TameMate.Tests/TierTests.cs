@@ -12,7 +12,7 @@ using Store = TameMate.Lineages.PriorityFixesIntegration.InMemoryEvolutionarySta
 
 namespace TameMate.Tests
 {
-    // J21-J24: creature tiers, their stored identity, the special tiers and the tier aura.
+    // Creature tiers, their stored identity, the special tiers and the tier aura.
     [Collection("Host")]
     public class TierTests
     {
@@ -31,7 +31,7 @@ namespace TameMate.Tests
         [Fact]
         public void ATierScalesTheCreatureAndItsDamageStaysWithinTheBudget()
         {
-            // J21: a 2-star Greyling is Alpha in the Meadows; a 0-star one stays Feral.
+            // A 2-star Greyling is Alpha in the Meadows; a 0-star one stays Feral.
             host.Run("pos -60 -60");
             host.Run("spawn Greyling 3 0 4 as TA");
             host.Run("spawn Greyling 1 3 4 as TF");
@@ -60,7 +60,7 @@ namespace TameMate.Tests
         [Fact]
         public void ACompanionKeepsTheTierOfItsOriginBiome()
         {
-            // J22: a wolf tamed in the Meadows stays Feral in the Black Forest, where a wild wolf
+            // A wolf tamed in the Meadows stays Feral in the Black Forest, where a wild wolf
             // is Alpha; its origin and natural tier are stored and sealed.
             host.Run("pos 100 100");
             host.Run("spawn Wolf 1 0 3 as TW");
@@ -84,7 +84,7 @@ namespace TameMate.Tests
         [Fact]
         public void AnUndeadCreatureIsNotTamedByFoodAndKeepsItsProfileWhenTamed()
         {
-            // J23: an undead boar (made so by the core's own UndeadSystem.SetUndead) eats, but
+            // An undead boar (made so by the core's own UndeadSystem.SetUndead) eats, but
             // makes no taming progress; tamed, its tier profile is stored with its base tier (undead
             // combines with any tier) and the Raven has a tip.
             host.Run("pos -60 60");
@@ -111,7 +111,7 @@ namespace TameMate.Tests
         [Fact]
         public void TheTierAuraLightsAndTheUndeadGetTheirEyes()
         {
-            // J24: a tiered creature carries the aura child with its light; an undead one the eyes.
+            // A tiered creature carries the aura child with its light; an undead one the eyes.
             host.Run("pos 60 -60");
             host.Run("spawn Greyling 3 0 4 as TV");
             host.Run("spawn Boar 1 3 4 as TD");

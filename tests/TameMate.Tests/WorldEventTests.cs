@@ -6,7 +6,7 @@ using Xunit;
 
 namespace TameMate.Tests
 {
-    // J9 Blood Moon: a host of its own, so the Raven's queue holds only the start-up tips (seven, the spawn tips first).
+    // Blood Moon: a host of its own, so the Raven's queue holds only the start-up tips (seven, the spawn tips first).
     public class BloodMoonJobTests
     {
         [Fact]
@@ -90,7 +90,7 @@ namespace TameMate.Tests
         }
     }
 
-    // J16 without the Monstrum locations: a host of its own, so the warning's once-per-altar state is fresh.
+    // Without the Monstrum locations: a host of its own, so the warning's once-per-altar state is fresh.
     public class MonstrumJobTests
     {
         [Fact]
