@@ -509,7 +509,7 @@ namespace TameMate.SoldaVia
             new Entry("Alimento +", "Alimento +", "Food +", "tm071_text_1492"),
 
             // $tm071_text_N tokens: item names and descriptions (EvolutionItems.cs, Feature.cs) and
-            // skill names and descriptions (TameMate.2.cs). Source is the Spanish text.
+            // skill names and descriptions (SkillsAndSoulsCombat.cs). Source is the Spanish text.
             new Entry("Sangre Alpha", "Sangre Alpha", "Alpha Blood", "tm071_text_788"),
             new Entry("Esencia vital concentrada de bestias Alpha.\nSe usa en el caldero o mesa para forjar Elixires de Ascensión de compañeros.", "Esencia vital concentrada de bestias Alpha.\nSe usa en el caldero o mesa para forjar Elixires de Ascensión de compañeros.", "Concentrated life essence of Alpha beasts.\nUsed at the cauldron or workbench to craft companion Ascension Elixirs.", "tm071_text_548"),
             new Entry("Esencia Apex", "Esencia Apex", "Apex Essence", "tm071_text_547"),
