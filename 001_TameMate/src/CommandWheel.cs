@@ -239,8 +239,8 @@ internal sealed class CommandWheel : MonoBehaviour
         if (index == 6) { page = WheelPage.Main; selected = -1; return; }
         if (index == 7) { Close(); return; }
         var targets = Targets();
-        // Each target keeps its current order and gets a point at its own position. Only the
-        // stance changes.
+        // Each target keeps its current order and its stored target point. Only the stance
+        // changes.
         foreach (var t in targets)
         {
             if (index == 5) CompanionNet.CancelAttack(t);
@@ -250,7 +250,7 @@ internal sealed class CommandWheel : MonoBehaviour
                 // to Agresivo, indices 0–4.
                 var stance = index == 5 ? CompanionState.Stance(t) : (CompanionStance)index;
                 var order = index == 5 ? CompanionOrder.Follow : CompanionState.Order(t);
-                var point = index == 5 ? Player.m_localPlayer.transform.position : t.transform.position;
+                var point = index == 5 ? Player.m_localPlayer.transform.position : CompanionState.Zdo(t)?.GetVec3(CompanionState.TargetKey, t.transform.position) ?? t.transform.position;
                 CompanionNet.Command(t, order, stance, point);
             }
         }

@@ -85,6 +85,16 @@ namespace TameMate.Tests
             Assert.Contains("Orden Guard enviada.", host.Run("console tm order Guard"));
             Assert.Contains("Orden MoveTo enviada.", host.Run("console tm order move"));
             Assert.Equal(2, zdo.GetInt("tm_order"));
+            // A stance change, from the console or the wheel's Conducta page, keeps the order's target.
+            Vector3 target = zdo.GetVec3("tm_target", Vector3.zero);
+            Assert.Contains("Conducta Aggressive enviada.", host.Run("console tm stance Aggressive"));
+            Assert.Equal(4, zdo.GetInt("tm_stance"));
+            Assert.Equal(target, zdo.GetVec3("tm_target", Vector3.zero));
+            host.Run("key U");
+            host.Run("key Alpha2");
+            Assert.Contains("Pasivo (1)", host.Run("key Alpha1"));
+            Assert.Equal(0, zdo.GetInt("tm_stance"));
+            Assert.Equal(target, zdo.GetVec3("tm_target", Vector3.zero));
             host.Run("drop AxeStone");
             host.Run("kill WB");
         }
