@@ -637,17 +637,21 @@ namespace GP045
             }
         }
 
+        // The shared record (tm_combat_until, tm_hit_time, tm_combat_threat) is read by other
+        // machines, so its times are world milliseconds, which every peer shares.
+        private static long WorldNow { get { return ZNet.instance.GetTime().Ticks / 10000L; } }
+
         private static void ExecuteServerCaptureInitiation(ZDO zdo, long senderPeer, ZDOID targetUid, long actorId, long nonce, int tier, int difficultyVal)
         {
             long dur = 15000L;
             if (approvedSurvivalDuration != null && NativePolicy.TrySurvivalDuration(approvedSurvivalDuration, difficultyVal, tier, false, out long d))
                 dur = d;
 
-            CombatTamingNetworkProtocol.ApplyEncounterLock(zdo.Set, zdo.Set, actorId, dur, nonce, Now);
+            CombatTamingNetworkProtocol.ApplyEncounterLock(zdo.Set, zdo.Set, actorId, dur, nonce, WorldNow);
             zdo.Set("tm_hit_actor", 0L);
             zdo.Set("tm_hit_time", 0L);
 
-            SendAck(senderPeer, targetUid, actorId, nonce, true, CombatRejectReason.None, dur, Now + dur);
+            SendAck(senderPeer, targetUid, actorId, nonce, true, CombatRejectReason.None, dur, ZNet.instance.GetTime().Ticks + dur * 10000L);
         }
 
         private static void RPC_RequestCombatCapture(long sender, ZPackage pkg)
@@ -745,7 +749,7 @@ namespace GP045
                 bool dead = zdo.GetBool("dead", false);
 
                 CombatRejectReason initReason;
-                bool canInit = CombatTamingNetworkProtocol.CanInitiateCapture(ownerActor, state, until, actorId, Now, tamed, dead, out initReason);
+                bool canInit = CombatTamingNetworkProtocol.CanInitiateCapture(ownerActor, state, until, actorId, WorldNow, tamed, dead, out initReason);
                 if (!canInit)
                 {
                     SendAck(sender, targetUid, actorId, nonce, false, initReason, 0L, until);
@@ -757,7 +761,7 @@ namespace GP045
                 long hitActor = zdo.GetLong("tm_hit_actor", 0L);
                 long hitTime = zdo.GetLong("tm_hit_time", 0L);
 
-                bool evidenceValid = CombatTamingNetworkProtocol.IsHitEvidenceValid(hitActor, hitTime, actorId, Now);
+                bool evidenceValid = CombatTamingNetworkProtocol.IsHitEvidenceValid(hitActor, hitTime, actorId, WorldNow);
 
                 if (evidenceValid)
                 {
@@ -860,7 +864,7 @@ namespace GP045
 
                 if (state == 1 && ownerActor == sender && zdoNonce == nonce)
                 {
-                    zdo.Set("tm_combat_threat", Now);
+                    zdo.Set("tm_combat_threat", WorldNow);
                 }
             }
             catch { errors++; }
@@ -1043,7 +1047,7 @@ namespace GP045
             if (sessions.Count >= 32) return null;
             ZDO z = v.GetZDO();
             CombatRejectReason init;
-            if (!CombatTamingNetworkProtocol.CanInitiateCapture(z.GetLong("tm_combat_actor",0L), z.GetInt("tm_combat_state",0), z.GetLong("tm_combat_until",0L), p.GetPlayerID(), Now, c.IsTamed(), c.IsDead(), out init)) return null;
+            if (!CombatTamingNetworkProtocol.CanInitiateCapture(z.GetLong("tm_combat_actor",0L), z.GetInt("tm_combat_state",0), z.GetLong("tm_combat_until",0L), p.GetPlayerID(), WorldNow, c.IsTamed(), c.IsDead(), out init)) return null;
             long n = ++nextId;
             int tr = tier(c); int dif = difficulty();
             long req; if (!NativePolicy.TrySurvivalDuration(approvedSurvivalDuration, dif, tr, c.IsBoss(), out req)) return null;
@@ -1208,7 +1212,7 @@ namespace GP045
                         if (z != null)
                         {
                             z.Set("tm_hit_actor", __state.AttackerPlayerId);
-                            z.Set("tm_hit_time", Now);
+                            z.Set("tm_hit_time", WorldNow);
                             
                             // Client-side initiative: Send RPC to server immediately if shared ownership short-circuits network replication
                             if (ZNet.instance != null && !ZNet.instance.IsServer() && ZRoutedRpc.instance != null)
@@ -1216,7 +1220,7 @@ namespace GP045
                                 ZPackage pkg = new ZPackage();
                                 pkg.Write(z.m_uid);
                                 pkg.Write(__state.AttackerPlayerId);
-                                pkg.Write(Now);
+                                pkg.Write(WorldNow);
                                 ZRoutedRpc.instance.InvokeRoutedRPC(ZRoutedRpc.Everybody, "TM_RPC_CombatHitAttribution", new object[] { pkg });
                             }
                         }
@@ -1288,11 +1292,11 @@ namespace GP045
                                     lastLethalTarget = c;
                                     c.SetHealth(Math.Min(1f, max / 2f)); // Keep alive locally
 
-                                    bool survivalMet = Now >= until;
+                                    bool survivalMet = WorldNow >= until;
                                     if (survivalMet)
                                     {
                                         // Server can execute immediately
-                                        CombatTamingNetworkProtocol.ApplyResolution(z.Set, z.Set, z.Set, actorId, true, 0L, Now);
+                                        CombatTamingNetworkProtocol.ApplyResolution(z.Set, z.Set, z.Set, actorId, true, 0L, WorldNow);
                                         c.SetTamed(true); // Force apply local native visuals & owner ID
 
                                         // Broadcast resolution to clients
@@ -1301,7 +1305,7 @@ namespace GP045
                                     else
                                     {
                                         long cd = 30000L;
-                                        CombatTamingNetworkProtocol.ApplyResolution(z.Set, z.Set, z.Set, actorId, false, cd, Now);
+                                        CombatTamingNetworkProtocol.ApplyResolution(z.Set, z.Set, z.Set, actorId, false, cd, WorldNow);
                                         BroadcastResolution(z.m_uid, actorId, nonce, false, (int)CombatRejectReason.TimeoutExpired, cd);
                                     }
                                     return;
@@ -1338,7 +1342,7 @@ namespace GP045
                 s.ExperimentalPrelethal = true; s.DecisionEvaluated = false; s.EvaluationInFlight = false; s.Effects = null; s.Held = true;
                 if (s.Zdo != null)
                 {
-                    CombatTamingNetworkProtocol.ApplyEncounterLock(s.Zdo.Set, s.Zdo.Set, s.ActorId, s.RequiredSurvivalMs, s.Nonce, Now);
+                    CombatTamingNetworkProtocol.ApplyEncounterLock(s.Zdo.Set, s.Zdo.Set, s.ActorId, s.RequiredSurvivalMs, s.Nonce, WorldNow);
                 }
                 c.SetHealth(Math.Max(1f, value));
                 
@@ -1363,7 +1367,7 @@ namespace GP045
                     s.ResolvedAction = __state.Origin.Action;
                     if (s.Zdo != null)
                     {
-                        CombatTamingNetworkProtocol.ApplyResolution(s.Zdo.Set, s.Zdo.Set, s.Zdo.Set, s.ActorId, true, 0L, Now);
+                        CombatTamingNetworkProtocol.ApplyResolution(s.Zdo.Set, s.Zdo.Set, s.Zdo.Set, s.ActorId, true, 0L, WorldNow);
                         BroadcastResolution(s.Zdo.m_uid, s.ActorId, s.Nonce, true, 0, 0L);
                     }
                     SafeLog(s, "CONFIRMED", s.ResolvedAction, "actor=" + s.ActorId); Show(s, GP04.Presentation.NoticeKind.Confirmed);
@@ -1375,7 +1379,7 @@ namespace GP045
                     long cd = s.Until > worldTicks ? (s.Until - worldTicks) / 10000L : 30000L;
                     if (s.Zdo != null)
                     {
-                        CombatTamingNetworkProtocol.ApplyResolution(s.Zdo.Set, s.Zdo.Set, s.Zdo.Set, s.ActorId, false, cd, Now);
+                        CombatTamingNetworkProtocol.ApplyResolution(s.Zdo.Set, s.Zdo.Set, s.Zdo.Set, s.ActorId, false, cd, WorldNow);
                         BroadcastResolution(s.Zdo.m_uid, s.ActorId, s.Nonce, false, (int)CombatRejectReason.TimeoutExpired, cd);
                     }
                     SafeLog(s, "REJECTED", s.ResolvedAction, "critical=" + s.Creature.GetHealth() + " fury=" + s.Fury + " cooldown-until-world-ticks=" + s.Until);
