@@ -1027,6 +1027,8 @@ namespace TameMate.Lineages
                         failureReasons.Add(string.Format("VanillaWorldAdapter Combat falló: {0}", combatRes.ErrorMessage));
                         throw new InvalidOperationException("Fallo al aplicar combate vanilla: " + combatRes.ErrorMessage);
                     }
+                    // From here a later vanilla step's failure must roll the combat rates back too.
+                    vanillaChanged = true;
 
                     var resourceRes = VanillaWorldAdapter.SetResourceRate(resRate);
                     if (!resourceRes.Success)
