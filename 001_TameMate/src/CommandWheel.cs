@@ -250,7 +250,7 @@ internal sealed class CommandWheel : MonoBehaviour
                 // to Agresivo, indices 0–4.
                 var stance = index == 5 ? CompanionState.Stance(t) : (CompanionStance)index;
                 var order = index == 5 ? CompanionOrder.Follow : CompanionState.Order(t);
-                var point = index == 5 ? Player.m_localPlayer.transform.position : CompanionState.Zdo(t)?.GetVec3(CompanionState.TargetKey, t.transform.position) ?? t.transform.position;
+                var point = index == 5 ? Player.m_localPlayer.transform.position : CompanionState.Target(t);
                 CompanionNet.Command(t, order, stance, point);
             }
         }

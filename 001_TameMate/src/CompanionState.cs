@@ -168,6 +168,12 @@ namespace TameMate
             return Zdo(c)?.GetVec3(HomeKey, c ? c.transform.position : Vector3.zero) ?? Vector3.zero;
         }
 
+        internal static Vector3 Target(Character c)
+        {
+            // The point of the current order; without one, the character's own position.
+            return Zdo(c)?.GetVec3(TargetKey, c.transform.position) ?? c.transform.position;
+        }
+
         internal static bool Recovering(Character c)
         {
             return (Zdo(c)?.GetLong(RecoverUntilKey) ?? 0L) > NowMs();

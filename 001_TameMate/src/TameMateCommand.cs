@@ -126,7 +126,7 @@ internal sealed class TameMateCommand : ConsoleCommand
         else if (action == "stance" && args.Length > 1 && Enum.TryParse(args[1], true, out CompanionStance stance))
         {
             // A stance change re-sends the current order and its stored target, so only the stance changes.
-            CompanionNet.Command(selected, CompanionState.Order(selected), stance, CompanionState.Zdo(selected)?.GetVec3(CompanionState.TargetKey, selected.transform.position) ?? selected.transform.position);
+            CompanionNet.Command(selected, CompanionState.Order(selected), stance, CompanionState.Target(selected));
             Print(string.Format(ModLanguage.Text("Conducta {0} enviada."), stance));
         }
         else if (action == "xp" && args.Length > 1 && int.TryParse(args[1], out int bonusXp))

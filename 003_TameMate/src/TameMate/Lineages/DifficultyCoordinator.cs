@@ -1027,7 +1027,7 @@ namespace TameMate.Lineages
                         failureReasons.Add(string.Format("VanillaWorldAdapter Combat falló: {0}", combatRes.ErrorMessage));
                         throw new InvalidOperationException("Fallo al aplicar combate vanilla: " + combatRes.ErrorMessage);
                     }
-                    // From here a later vanilla step's failure must roll the combat rates back too.
+                    // Set once the combat rates are in, so a later vanilla step's failure rolls them back too.
                     vanillaChanged = true;
 
                     var resourceRes = VanillaWorldAdapter.SetResourceRate(resRate);
@@ -1083,7 +1083,6 @@ namespace TameMate.Lineages
                         throw new InvalidOperationException("Fallo al aplicar estamina vanilla: " + stamRes.ErrorMessage);
                     }
 
-                    vanillaChanged = true;
                     appliedSteps.Add(string.Format("Vanilla aplicado: PlayerDmg={0:F2}, EnemyDmg={1:F2}, Resources={2:F2}, Raids={3} (x{4:F2}), Portals={5}, Death={6}, FreeBuild={7}, FreeCraft={8}, Stamina={9:F2}, MoveStamina={10:F2}, StaminaRegen={11:F2}",
                         playerDmg, enemyDmg, resRate, raidEnabled, raidRate, portalMode, deathMode, freeBuild, freeCraft, stamina, moveStamina, staminaRegen));
                 }
